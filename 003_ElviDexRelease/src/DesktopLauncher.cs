@@ -15,7 +15,6 @@ using System.Web.Script.Serialization;
 using ElviDex.Runtime;
 
 namespace ElviDex.Release {
-internal sealed class ReleaseFailure { public string hash; public int revision; }
 
 // 网络不可用或发行无法启动时，回退到此前可用的发行或当前客户端目录。
 internal static class BoxStart {
