@@ -9,11 +9,6 @@ using System.Security.Cryptography;
 using System.Security.Principal;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using DalriVan.Hosting;
-using DalriVan.Live;
-using DalriVan.Native;
-using DalriVan.Networking;
-using DalriVan.Support;
 
 namespace ElviDex.Foundation
 {
@@ -134,7 +129,7 @@ namespace ElviDex.Foundation
         }
         private async void ToggleLiveClicked(object sender, EventArgs e)
         {
-            await ToggleLive();
+            await ConnectLive();
         }
         private async void ShowCommentsClicked(object sender, EventArgs e)
         {
@@ -243,7 +238,7 @@ namespace ElviDex.Foundation
             var error = unauthorized;
             // Only a plain invalid session (401 SESSION_INVALID) may be recovered from saved
             // credentials, and only when the caller allows it.
-            if (error.Status == 401 && error.Code == "SESSION_INVALID" && allowSavedRecovery && await RecoverSavedSession(token, generation)) return;
+            if (error.Status == 401 && error.Code == "SESSION_INVALID" && allowSavedRecovery && await TryRestoreSession(generation, token)) return;
             // Recovery awaited, so it is checked again that no other login change has taken place
             // before the session is cleared.
             if (generation != accountGeneration || token != api.SessionToken) return;
@@ -268,39 +263,6 @@ namespace ElviDex.Foundation
             ResetIdentitySwitch();
             notice = accountMessage = error.Message;
             Render();
-        }
-        private async Task<bool> RecoverSavedSession(string oldToken, int generation)
-        {
-            var context = SessionOwnerContext(oldToken);
-            var store = new CredentialStore(InstallationPaths.Css);
-            var saved = store.Load();
-            if (saved == null) return false;
-            try
-            {
-                var session = await api.Restore(saved);
-                context = ContextFor(session.account);
-                // The store is read again: if it was updated meanwhile, or the login changed, the
-                // restored session is logged out and true is still returned so the current session
-                // is not cleared.
-                var latest = new CredentialStore(InstallationPaths.Css).Load();
-                if (!context.IsCurrent || generation != accountGeneration || oldToken != api.SessionToken
-                    || latest == null || latest.UpdatedAt > saved.UpdatedAt)
-                {
-                    try { await api.Call<object>("logout", new { }, false, default, CallTimeoutMs); } catch (ApiError) { }
-                    return true;
-                }
-                var wasUncertain = identityUncertain;
-                AdoptIdentity(session);
-                if (page == "games" && (wasUncertain || gameSessions.Count > 0)) Render();
-                else
-                {
-                    UpdateAccountPresentation();
-                    if (page == "home") RefreshHomeAccount();
-                    RefreshLiveState();
-                }
-                return true;
-            }
-            catch { return false; }
         }
     }
 }

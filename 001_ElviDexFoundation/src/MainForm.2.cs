@@ -53,20 +53,6 @@ namespace ElviDex.Foundation {
             (page == "games" ? (Action)Games : Render)();
         }
 
-        private async Task CloseGameScene(GameSession session) {
-            var token = Guid.NewGuid().ToString("N");
-            // The transaction scope with a fresh token stays open across the report, retry and
-            // close calls, so all three run while the active game transaction for this session is
-            // held.
-            using (var transaction = DalriVan.Storage.EnterActiveGameTransaction(session.id, session.game_id, token)) {
-                await programExits.Report();
-                await RetryGameExit();
-                if (!await ReportCheckedGameExit(
-                    () => api.CloseScene(session.id, new Dictionary<string, object>()), session.game_id)) {
-                    notice = UiText.T("场次已关闭");
-                }
-            }
-        }
 
         private void Games() {
             Heading(UiText.T("游戏中心"));
@@ -328,57 +314,6 @@ namespace ElviDex.Foundation {
             if (ReferenceEquals(gameInstallCancellation, source)) Render();
         }
 
-        private async Task Launch(GameRecord game) {
-            if (!connected) { notice = UiText.T("请先让顶部提示变为“已连接”。"); Render(); return; }
-            if (disabledGameCloseToken != null) {
-                notice = UiText.T("上一局的关闭还没有确认，暂不能再次开始。");
-                (page == "games" ? (Action)Games : Render)();
-                return;
-            }
-            var timeGame = game.billing_kind == "time";
-            var atomic = game.adapter == "atom_v2";
-            // Adapters other than atom_v2 first go through the purchase dialog and wait for
-            // recharge sync before starting.
-            if (!atomic) {
-                using (var dialog = new GrantForm(api)) {
-                    var result = dialog.ShowDialog(this);
-                    busy = true; page = "games"; notice = UiText.T(result == DialogResult.OK
-                        ? "已提交购买或续订，请稍候。" : "购买已取消。"); Render();
-                    if (result == DialogResult.OK) {
-                        var accepted = balanceLabel.Text.StartsWith("+");
-                        await WaitForRechargeSync(accepted);
-                    }
-                }
-                busy = false; notice = UiText.T("点击“启动游戏”开始一局。");
-            }
-            Games();
-            // Diamond billing on atom_v2 needs a consume confirmation; a cancelled dialog aborts
-            // the launch.
-            if (!timeGame && atomic) {
-                using (var dialog = new DiamondConsumeForm(api, game.id, game.name,
-                    () => gameSessions.Any(session => session.game_id == game.id &&
-                        (session.state == "ACTIVE" || session.state == "CLOSING")),
-                    delegate (DiamondConsumeQuote quote) {
-                        return ConfirmDiamondConsume(() => api.DiamondQuote(quote.direction,
-                            quote.consume_id, quote.amount));
-                    })) {
-                    if (dialog.ShowDialog(this) != DialogResult.OK) return;
-                    var accepted = balanceLabel.Text.StartsWith("+");
-                    await WaitForRechargeSync(accepted);
-                }
-            }
-            // Only non-time, non-atomic starts wait for recharge sync again after the start; the
-            // "+" balance state is captured before the start call.
-            var confirmPurchase = !timeGame && !atomic;
-            var purchaseAccepted = confirmPurchase && balanceLabel.Text.StartsWith("+");
-            await DiamondConsume(() => api.Start(game.id, null),
-                GameNarrative.Start(game.name, app.CommandLineArgs()),
-                delegate(LocalEntitlement authorization) { return CreateAuthorizedSession(
-                    authorization.gameId, authorization.sceneId, authorization.clientToken,
-                    authorization.nonce, timeGame); });
-            if (confirmPurchase) await WaitForRechargeSync(purchaseAccepted);
-            await RefreshAsync();
-        }
 
         private int PageWidth {
             // The width is clamped to 1 so layouts never get a zero or negative width on a very

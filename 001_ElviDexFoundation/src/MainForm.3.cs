@@ -35,111 +35,9 @@ namespace ElviDex.Foundation {
 		title.SetBounds(PageInset,stacked?10:16,Math.Max(1,stacked?available:right-PageInset),42); subtitle.SetBounds(PageInset,headerBase-2,Math.Max(1,available),22); subtitle.Visible=hasSub;
 		updateNoticeLabel.SetBounds(PageInset,headerBase+(hasSub?22:0)-2,Math.Max(1,available),22);updateNoticeLabel.Visible=hasUpdate;
 	}
-	/// <summary>本地始终保留等待模式；用户在“直播连接”页触发真实连接。</summary>
-	private async Task MaintainConnection(){
-		while(!closing){
-			if(collector!=null) collector.RefreshStatus();int wait=1000;
-			// While a game process runs and the live page is not shown, the room connection is
-			// closed rather than kept.
-			if(collector!=null&&ElviDex.Runtime.ProcessInstance.Running("Game")&&(collector.Running||collector.CanReconnect)&&page!="live"){await collector.DisconnectAsync();RefreshLiveState();}
-			// A stable running connection is only re-polled every 30 s. Otherwise the loop polls
-			// every second.
-			if(collector!=null&&collector.Running&&!collector.CanReconnect)wait=30000;await Task.Delay(wait);}
-	}
 
 	private void SetFooter(string message,Color color){footerMessage=message;UpdateText(footer,UiText.T(message));footer.ForeColor=color;}
 
-	private async Task Reload(bool reconnecting=false) {
-		if(giftTestSession!=null){UpdateGiftTestPresentation();return;}
-		bool knownAccountChanged=reconnecting&&account!=null,accountRemoved=reconnecting&&account==null;
-		// Each reload takes a new generation number. Any await that returns after another login or
-		// reload has bumped accountGeneration must drop its result rather than overwrite newer
-		// state.
-		int generation=++accountGeneration,heartbeatIdentity=collector==null?0:collector.Identity;
-		if(reconnecting)SecureHeartbeatState.FailInFlight();
-		string savedToken=reconnecting?null:SessionStore.Load();
-		string knownToken=reconnecting?api.SessionToken:null;
-		// Only an unchanged, already known session is retried on busy failures. A fresh restore or
-		// a changed account gets a single attempt.
-		int maxAttempts=knownToken!=null&&!knownAccountChanged?Constants.SessionBusyAttempts:1;
-		Exception error=null; SessionCheckResult knownResult=null;
-		for(int attempt=1;attempt<=maxAttempts;attempt++){
-			try{
-				// The known token is set only for this exact check. It is cleared afterwards only
-				// if no newer generation has taken over, so a newer login's token is never wiped.
-				if(knownToken!=null){api.SessionToken=knownToken;try{knownResult=await api.SessionExactlyAsync(knownAccountChanged);}finally{if(generation==accountGeneration)api.SessionToken=null;};error=null;break;}
-				await SyncAccount(!reconnecting&&savedToken!=null);error=null;break;
-			}catch(Exception caught){error=caught;if(!reconnecting||knownToken==null||!RetryableAccountFailure(caught)||attempt==maxAttempts)break;SetFooter("账号服务繁忙，正在重试",Muted);await Task.Delay(Constants.SessionBusyRetryDelay);}
-		}
-		// A newer login or reload finished while this one was waiting, so its outcome wins.
-		if(generation!=accountGeneration)return;
-		// While reconnecting, timeouts, rejections and busy errors keep the current login and get
-		// a softer message. A first sign-in that is rate limited is told how long to wait instead.
-		if(knownResult==null&&error!=null){connected=false;SecureHeartbeatState.FailInFlight();ResetIdentitySwitch();string message=ElviDex.Client.AuthenticationHelper.UserMessage(error);if(reconnecting){if(JsonClient.TimedOut(error))message="网络较慢，已保留当前登录";else if(JsonClient.PermissionRejected(error)||JsonClient.RateLimited(error))message="账号卡暂不可用，请稍后重试";else if(RetryableAccountFailure(error))message="账号服务繁忙，请稍后重试";}else if(JsonClient.RateLimited(error))message="“直播账号登录服务”每分钟限制 10 次尝试；"+ElviDex.Client.AuthenticationHelper.RetryText(error)+"后可重新连接，已记录内容不会丢失";
-			notice=UiText.T(message);accountMessage=message;SetFooter(reconnecting?accountMessage:notice,reconnecting?Color.FromArgb(185,28,28):Muted);UpdateAccountActions();Render();return;
-		}
-		CardAccount loadedAccount=knownResult!=null?knownResult.account:api.LastCardAccount;
-		PlatformIdentity loadedIdentity=knownResult!=null?knownResult.identity:api.LastIdentity;
-		int revision=knownResult!=null?knownResult.credentialVersion?.Revision??0:0;
-		bool exactSessionChanged=false,walletDecreased=false;
-		if(knownToken!=null){
-			var oldAccount=account;walletDecreased=CompareWalletRevision(loadedAccount.wallet_revision,oldAccount.wallet_revision)<0;
-			if(oldAccount.card_id!=loadedAccount.card_id||oldAccount.card_number!=loadedAccount.card_number)exactSessionChanged=true;
-			if(oldAccount.qa_diamond_balance!=loadedAccount.qa_diamond_balance||walletDecreased)exactSessionChanged=true;
-			if(identity!=null&&loadedIdentity!=null)exactSessionChanged=exactSessionChanged||identity.ownerID!=loadedIdentity.ownerID||identity.uid!=loadedIdentity.uid||!identity.tiktokId.Equals(loadedIdentity.tiktokId,StringComparison.OrdinalIgnoreCase);
-			if(generation!=accountGeneration)return;
-		}
-		// If the config request fails, the server entry falls back to the synced cache while an
-		// account sync is running, and to the local defaults otherwise.
-		ConfigResult loadedConfig;try{loadedConfig=await api.ConfigAsync();}catch{loadedConfig=new ConfigResult{id=accountSyncing?ConfigCache.Entries[ConfigCache.Server].id:LocalConfig.Entries[LocalConfig.Server].id,value={server=accountSyncing?ConfigCache.Entries[ConfigCache.Server].value.server:LocalConfig.Entries[LocalConfig.Server].value.server}};}
-		if(generation!=accountGeneration)return;
-		// A changed server URL skips the heartbeat advance, so heartbeatState stays null and the
-		// early return below cannot fire.
-		bool configServerChanged=collector!=null&&collector.BaseUrl!=loadedConfig.value.server;
-		var heartbeatState=configServerChanged?null:SecureHeartbeatState.AdvanceBestEffort(heartbeatIdentity,loadedIdentity);bool heartbeatChanged=heartbeatState!=null&&heartbeatState.Changed;
-		// Nothing relevant changed, so only the status footer is refreshed and the existing
-		// session state is kept.
-		if(reconnecting&&!exactSessionChanged&&!configServerChanged&&heartbeatState!=null){notice=UiText.T("当前登录状态正常。");SetFooter(notice,Color.FromArgb(2,128,122));Render();return;}
-		SecureHeartbeatState committedHeartbeatState=heartbeatState;
-		if(logoutInFlight)return;
-		// Stop the old generation before its heartbeat/network result can be interpreted.
-		if(reconnecting&&(accountRemoved||knownAccountChanged)){accountSyncing=false;api.InvalidateSession();ConfigCache.InvalidateAll();games=null;config=null;account=null;identity=null;accountMessage=null;ResetIdentitySwitch();gameSessions.Clear();}
-		// Games whose policy is FatalClose are collected only when the wallet revision went
-		// backwards. A running game is stopped before new state is applied.
-		var goneGames=walletDecreased&&games!=null?games.Where(candidate=>Game.EntitlementLossPolicy(candidate.key)==EntitlementLossPolicy.FatalClose).ToList():new List<GameRecord>();if(reconnecting&&goneGames.Count>0&&ElviDex.Runtime.ProcessInstance.Running("Game"))await Game.StopAsync();
-		if(generation!=accountGeneration)return;
-		List<GameRecord> loadedGames;try{loadedGames=await api.GamesAsync();}catch{loadedGames=games;}
-		if(generation!=accountGeneration)return;
-		if(reconnecting)await Game.RefreshLocalAsync();
-		// A changed heartbeat state makes the old collector unusable, so it is dropped before any
-		// new state is applied.
-		if(heartbeatChanged){collector?.Dispose();collector=null;}
-		// A new account generation must not judge in-flight work by the previous wallet.
-		if(reconnecting&&(accountRemoved||knownAccountChanged)){try{collector?.Stop();}catch{}gameSessions.Clear();await Game.FinishAsync(true,"已退出当前账号并关闭游戏，请核验账号后选择【重新连接】");return;}
-		// Bumping the generation past this reload makes any other reload still in flight discard
-		// its result.
-		games=loadedGames;config=loadedConfig;accountGeneration=generation+1;
-		// Balances are kept only when the wallet revision is strictly newer than the last
-		// purchasable revision. Otherwise they are blanked, and the header then shows the "balance
-		// not read" text instead of a number.
-		bool walletPurchasable=CompareWalletRevision(loadedAccount.wallet_revision,loadedAccount.last_purchasable_revision)>0;
-		// card_id 0 from the server keeps the previously known id. Null strings become empty so
-		// later comparisons never see null.
-		account=new CardAccount{display_label=loadedAccount.display_label??"",card_id=loadedAccount.card_id==0?(account?.card_id??0):loadedAccount.card_id,card_number=loadedAccount.card_number??"",diamond_balance=walletPurchasable?loadedAccount.diamond_balance??"":"",main_diamond=walletPurchasable?loadedAccount.main_diamond??"":"",qa_diamond_balance=loadedAccount.qa_diamond_balance??"",wallet_revision=loadedAccount.wallet_revision??"",last_purchasable_revision=loadedAccount.last_purchasable_revision??"",server_now=loadedAccount.server_now??""};
-		identity=loadedIdentity;accountMessage=null;
-		// A failed local save is ignored, and the in-memory login stays valid.
-		try{SessionStore.Save(api.SessionToken,account.card_number,identity,revision);}catch{}
-		if(collector!=null&&!heartbeatChanged)collector.UpdateBoundChannel(identity);ApplyLoginIcon();
-		RaiseHeartbeatStateImmediately(committedHeartbeatState);
-		// The weak table attaches the credential-wipe handler at most once per form. It does not
-		// keep disposed forms alive.
-		foreach (var form in new Form[] { this, rechargeForm }) { if (form == null || form.IsDisposed || watchedForms.TryGetValue(form, out _)) continue; watchedForms.GetValue(form, key => { form.Disposed += (sender, args) => { account = null; identity = null; api.SessionToken = null; RestoreIdentityIcon(); }; return new object();}); }// credential wipe (once per surface)
-		// A gift-test session belonging to another owner is closed and the view returns to the
-		// live page.
-		notice=UiText.T("卡号登录成功，后台可查看账号在线状态。");if(giftTestSession!=null&&giftTestSession.identity.ownerID!=(loadedIdentity?.ownerID??0)){CloseGiftTestWindow();giftTestSession=null;page="live";}
-		if(reconnecting)SetFooter(UiText.T("连接保险账号已变化，已重置当前连接"),Color.FromArgb(0,112,105));await UpdateSession();Render();
-		if(goneGames.Count>0)await GameSession.EnsurePolicyAsync();
-	}
 
 	private void UpdateAccountPresentation(){
 		if(giftTestSession!=null){UpdateGiftTestPresentation();return;}bool hasEntry=RechargeForm.HasEntry(account);bool headerChanged=hasEntry!=(rechargeButton.Parent==header);if(headerChanged){if(hasEntry)header.Controls.Add(rechargeButton);else header.Controls.Remove(rechargeButton);}
@@ -225,10 +123,6 @@ namespace ElviDex.Foundation {
 		};
 	}
 
-	private async Task ShowRecharge() {
-		var result=await api.RechargeViewAsync();
-		rechargeForm.ShowRecharge(result);
-	}
 	private void Live() {
 		// A five-eighths split, for example a width of 816 gives 500 on the left and 300 on the
 		// right.
@@ -238,11 +132,11 @@ namespace ElviDex.Foundation {
 		liveIdentityLabel=LabelAt("",22,78,left-44,PageInset*2-5,9,Muted,false);pnl.Controls.Add(Stretch(liveIdentityLabel));
 		pnl.Controls.Add(LabelAt("TikTok ID",22,135,200,PageInset,10,Navy,true));
 		liveIdBox=new TextBox{Location=new Point(22,172),Width=left-194,ReadOnly=true,ForeColor=Muted,BackColor=Canvas,BorderStyle=BorderStyle.FixedSingle};pnl.Controls.Add(Stretch(liveIdBox));
-		liveToggleButton=ButtonAt("",left-160,165,138,async delegate{ await ToggleLive(); },true);liveToggleButton.Anchor=AnchorStyles.Top|AnchorStyles.Right;pnl.Controls.Add(liveToggleButton);
+		liveToggleButton=ButtonAt("",left-160,165,138,async delegate{ await ConnectLive(); },true);liveToggleButton.Anchor=AnchorStyles.Top|AnchorStyles.Right;pnl.Controls.Add(liveToggleButton);
 		liveDetailLabel=LabelAt("",22,220,left-44,65,9,Muted,false);pnl.Controls.Add(Stretch(liveDetailLabel));
 		var tools=Card(PageInset+left+16,22,right,142,false);
 		viewLivePageButton=ButtonAt("",16,21,right-32,delegate{ if(collector!=null)collector.ShowPage(); },false);tools.Controls.Add(Stretch(viewLivePageButton));
-		liveCommentsButton=ButtonAt("",16,77,right-32,async delegate{ await ShowLiveComments(); },false);tools.Controls.Add(Stretch(liveCommentsButton));
+		liveCommentsButton=ButtonAt("",16,77,right-32,async delegate{ await RecentComments(); },false);tools.Controls.Add(Stretch(liveCommentsButton));
 		content.Controls.AddRange(new Control[]{pnl,tools});fitPage=delegate{int w=PageWidth,wLeft=(w-16)*5/8;pnl.Width=wLeft;tools.Left=PageInset+wLeft+16;tools.Width=w-16-wLeft;};UpdateLiveLanguage();RefreshLiveState();
 	}
 		private void UpdateLiveLanguage(){ Heading(UiText.T("直播连接"));UpdateText(viewLivePageButton,UiText.T("查看直播页"));UpdateText(liveCommentsButton,UiText.T("最近文字弹幕")); }
@@ -259,37 +153,6 @@ namespace ElviDex.Foundation {
 				UpdateText(liveToggleButton,UiText.T(reconnect?"重新连接":"连接直播"));liveToggleButton.Visible=visible;liveToggleButton.Enabled=visible&&!liveBusy&&!logoutInFlight&&!identitySwitching&&!identityUncertain&&liveIdentity!=null&&(giftTestSession==null?connected:giftTestConnected);
 				UpdateText(liveDetailLabel,!string.IsNullOrEmpty(accountMessage)?UiText.T(accountMessage):collector==null?UiText.T("连接后可在这里查看互动接收和同步进度。"):collector.DisplayDetail);
 			}
-	private async Task ToggleLive(){
-		// A gift-test session uses its own identity. A running connection is stopped, and
-		// otherwise it optionally disconnects and reopens with the test identity.
-		if(giftTestSession!=null){if(liveBusy||collector==null)return;if(collector.Running){liveBusy=true;UpdateText(liveToggleButton,UiText.T("正在停止"));liveToggleButton.Enabled=false;await collector.DisconnectAsync();liveBusy=false;RefreshLiveState();return;}
-		 try{if(collector.CanReconnect){liveBusy=true;UpdateText(liveToggleButton,UiText.T("正在重连"));liveToggleButton.Enabled=false;await collector.DisconnectAsync();}
-		     var state=await BaseLaunch.InitialAsync(giftTestSession.identity,AppLifetime.Cancellation);collector.ConnectOpening(state);}
-		 catch(Exception error){if(!IsDisposed)UpdateText(liveDetailLabel,UserError.FriendlyMessage(error));}
-		 finally{liveBusy=false;RefreshLiveState();}return;}
- 		if(collector==null){if(account==null){ShowCardLogin();return;}notice="先登录主播账号后再连接直播。";Render();return;}
- 		if(liveBusy)return;liveBusy=true;
-		try{
-			// The disclosure is shown before every new connect or reconnect, together with the
-			// lease wait.
-			if(!collector.Running||collector.CanReconnect) await ShowLiveConnectDisclosure(collector.NextLeaseWaitMilliseconds,collector.CanReconnect);
-			// Same-session retry never releases the ready gate or peek-handler.
-			if(collector.Running&&collector.CanReconnect){
-				UpdateText(liveToggleButton,UiText.T("正在重新连接"));liveToggleButton.Enabled=false;
-				await collector.RefreshBindingAsync();
-				await collector.ReconnectAsync();
-			}else{
-				// A pending heartbeat change blocks a new connection. The message text is matched
-				// again in the catch to be shown verbatim.
-				if(SecureHeartbeatState.Get(collector.Identity).Changed)throw new InvalidOperationException("正在更新账号保护，请稍候后再连接");
-				var state=await BaseLaunch.InitialAsync(identity,AppLifetime.Cancellation);
-				collector.ConnectOpening(state);accountMessage=""; notice="正在连接直播服务。";
-			}
-		}
-		catch(Exception error){var launchCanceled=logoutInFlight||AppLifetime.Closing;accountMessage=launchCanceled?"已取消连接，请核对账号后再试":String.Equals(error.Message,"正在更新账号保护，请稍候后再连接",StringComparison.Ordinal)?error.Message:UserError.FriendlyMessage(error);notice=accountMessage;if(SecureHeartbeatState.Get(HistoricalConnectionIdentity).Changed){var ownerSafe=new List<GameRecord>(games??new List<GameRecord>());EnterSecureLockdown(logoutInFlight?futureConnectionBlocked:false,allowIdleUpdate:!currentGamesRunning,ownerSafeGames:ownerSafe);}SetFooter(accountMessage,Color.FromArgb(185,28,28));
-            Log.Warning("Live connection failed: " + error);}
-		finally{liveBusy=false;UpdateAccountActions();RefreshLiveState();Render();}
-	}
 	private void Settings() {
 		Heading(UiText.T("设置"));int width=PageWidth;
 		var path=Card(PageInset,22,width,191,false);content.Controls.Add(path);
@@ -303,7 +166,7 @@ namespace ElviDex.Foundation {
                 editPath.Enabled=!busy&&!ElviDex.Runtime.ProcessInstance.Running("Game");path.Controls.Add(editPath);
 		var boxAnnouncement=Card(PageInset,229,width,82,false);content.Controls.Add(boxAnnouncement);
 		boxAnnouncement.Controls.Add(LabelAt(UiText.T("公告"),22,PageInset,210,35,15,Navy,true));
-		var noticeButton=ButtonAt(UiText.T("查看公告"),width-192,22,170,async delegate{ await ShowBoxAnnouncement(); },false);noticeButton.Anchor=AnchorStyles.Top|AnchorStyles.Right;boxAnnouncement.Controls.Add(noticeButton);
+		var noticeButton=ButtonAt(UiText.T("查看公告"),width-192,22,170,async delegate{ await ShowNotices(); },false);noticeButton.Anchor=AnchorStyles.Top|AnchorStyles.Right;boxAnnouncement.Controls.Add(noticeButton);
 		fitPage=FitWidePage;
 	}
 
@@ -332,43 +195,7 @@ namespace ElviDex.Foundation {
 	/// the result is negative. Null and "0" compare equal.
 	/// </summary>
 	private static int CompareWalletRevision(string left,string right){left=(left??"0").TrimStart('0');right=(right??"0").TrimStart('0');return left.Length!=right.Length?left.Length.CompareTo(right.Length):string.CompareOrdinal(left,right);}
-	private async Task SyncAccount(bool allowSavedRecovery=false) {
-		Log.Debug("Refreshing account status");
-		// The generation and heartbeat identity are captured before any await, so the later checks
-		// compare against this starting point.
-		int networkGeneration=accountGeneration,syncHeartbeatIdentity=collector==null?0:collector.Identity; CardSession result;
-		{string savedToken=null;if(!allowSavedRecovery){savedToken=api.SessionToken;api.SessionToken=null;}result=await api.RestoreCardSessionAsync(savedToken);}
-		// A newer login result owns the current state; do not restore or render the old one.
-		if (networkGeneration!=accountGeneration) return;
-		SessionStore.Save(api.SessionToken,result.account.card_number,result.identity,result.credentialVersion);
-		await Game.RefreshLocalAsync();
-		if (networkGeneration!=accountGeneration) return;
-		var freshAccount=result.account??new CardAccount();
-		bool walletPurchasable=CompareWalletRevision(freshAccount.wallet_revision,freshAccount.last_purchasable_revision)>0;
-		account=new CardAccount{
-			display_label=freshAccount.display_label??"",
-			card_id=freshAccount.card_id==0?(account?.card_id??0):freshAccount.card_id,
-			card_number=freshAccount.card_number??"",
-			diamond_balance=walletPurchasable?freshAccount.diamond_balance??"":"",
-			main_diamond=walletPurchasable?freshAccount.main_diamond??"":"",
-			qa_diamond_balance=freshAccount.qa_diamond_balance??"",
-			wallet_revision=freshAccount.wallet_revision??"",
-			last_purchasable_revision=freshAccount.last_purchasable_revision??"",
-			server_now=freshAccount.server_now??""};
-		// identity is never null after a sync, which keeps the later comparisons free of null
-		// checks.
-		identity=result.identity??new PlatformIdentity();
-		if(collector!=null){
-			var state=SecureHeartbeatState.AdvanceBestEffort(syncHeartbeatIdentity,identity);
-			// A changed heartbeat state disposes the collector at once. An unchanged one only
-			// rebinds the channel to the new identity.
-			if(state.Changed){collector.Dispose();collector=null;RaiseHeartbeatStateImmediately(state);}
-			else collector.UpdateBoundChannel(identity);
-		}
-		ApplyLoginIcon();
-	}
 
-    private static void PrepareLocalProbe(){DravoliaAdapter.PrepareLocalProbe();}
     /// <summary>
     /// The collector is disposed first, before the shared api that it may still use.
     /// </summary>

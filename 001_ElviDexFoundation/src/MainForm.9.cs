@@ -1,4 +1,4 @@
-using ElviDex.Foundation.Update;
+
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 using System;

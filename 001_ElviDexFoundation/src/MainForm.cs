@@ -434,93 +434,6 @@ namespace ElviDex.Foundation
             }
             catch { notice = UiText.T("主播已同步，但本机保存未完成；下次启动会重新核对当前主播。"); }
         }
-        private async Task SwitchIdentity(string value)
-        {
-            if (logoutInFlight || closing || account == null) return;
-            // The streamer before the switch; a cancellation is treated as a no-op only when it
-            // matches the streamer this request was created from.
-            string requestedTikTokId = identity == null ? "" : identity.tiktokId;
-            if (busy || liveBusy || refreshing || heartbeatInFlight)
-            {
-                notice = UiText.T("请先停止采集或等待当前操作完成；已保存的主播未改变。");
-                UpdateText(subtitle, notice);
-                UpdateAccountActions();
-                return;
-            }
-            busy = true;
-            identitySwitching = true;
-            UpdateText(subtitle, "正在把直播账号切到 @" + value.ToLowerInvariant() + "…");
-            subtitle.ForeColor = Brand.Muted;
-            UpdateAccountActions();
-            // After an uncertain attempt the same request, with its operation id, is reused so the
-            // server can match the retry to the first attempt rather than start a second switch.
-            IdentitySwitchRequest pending = identityUncertain ? pendingIdentitySwitch : new IdentitySwitchRequest(value);
-            try
-            {
-                if (pending == null)
-                    throw new InvalidDataException(UiText.T("未获得可用的切换结果，请稍后重试。"));
-                pendingIdentitySwitch = pending;
-                pendingSwitchToken = api.SessionToken;
-                // Reconcile comes first; "confirm" is sent only if the server still reports the
-                // operation as pending, so a switch already applied is not submitted twice.
-                CardSession result = await ReadSwitchResolution();
-                if (result.outcome == "pending")
-                    result = await api.Call<CardSession>("cards/switch-identity", new
-                    {
-                        operationId = pending.operationId,
-                        deviceId = pending.deviceId,
-                        cardNumber = account.card_number,
-                        action = "confirm",
-                        expectedBindingId = pending.expectedBindingId,
-                        expectedBindingRevision = pending.expectedBindingRevision,
-                        expectedIdentityRevision = pending.expectedIdentityRevision,
-                        tiktokId = pending.tiktokId
-                    }, true);
-                // A cancel of this attempt's own request under the same login changes nothing
-                // locally, so the state is just released without adopting anything.
-                if (result.outcome == "cancelled" && !identityUncertain
-                    && requestedTikTokId == pending.requestedTikTokId && api.SessionToken == pending.token)
-                {
-                    pendingIdentitySwitch = null;
-                    pendingSwitchToken = null;
-                    busy = false;
-                    identitySwitching = false;
-                    UpdateAccountActions();
-                    return;
-                }
-                CompleteSwitchResolution(result);
-                busy = false;
-                needFit = true;
-                Render();
-                if (page == "home") UpdateLiveIdentityPresentation();
-                else if (page == "live") UpdateLiveLanguage();
-            }
-            catch (Exception ex)
-            {
-                try { ActivityStore.Write("切换直播账号失败", ex); }
-                catch { }
-                ApiException failure = ex as ApiException;
-                // Not-found means the server holds no such operation, so the pending state is
-                // dropped and the error is shown as a warning; every other failure leaves the
-                // result unknown.
-                if (failure != null && failure.HttpStatus == HttpStatusCode.NotFound)
-                {
-                    identityUncertain = false;
-                    pendingIdentitySwitch = null;
-                    pendingSwitchToken = null;
-                    switchRevision = null;
-                }
-                else identityUncertain = true;
-                // Red for an unknown result or non-API error, amber for a definite API refusal.
-                subtitle.ForeColor = (identityUncertain || !(ex is ApiException)) ? ElviDex.Foundation.Brand.Danger : ElviDex.Foundation.Brand.Warning;
-                UpdateText(subtitle, identityUncertain
-                    ? UiText.T("无法获得最终结果。历史卡密尚未恢复；请重新核对后再操作。")
-                    : UiText.Message(ex.Message));
-                busy = false;
-                identitySwitching = false;
-                UpdateAccountActions();
-            }
-        }
         private static void ValidateReleaseResources()
         {
             string directory = AppDomain.CurrentDomain.BaseDirectory;
@@ -735,32 +648,6 @@ namespace ElviDex.Foundation
             }));
         }
 
-        private async Task ShowSubscriptionOrder(RechargeOrder order, Form parent)
-        {
-            string game = order.game_id;
-            using (Form form = ToolWindow(UiText.T("订阅支付结果")))
-            {
-                FlowLayoutPanel p = Fields(form);
-                Label title = new Label { Text = order.status_text + " 畄" + order.diamond_amount, Font = new Font("Microsoft YaHei UI", 15F, FontStyle.Bold), AutoSize = true };
-                Label detail = new Label { AutoSize = true, MaximumSize = new Size(590, 0), Text = Tr(order.offer_name + " · 24 小时 · 畄" + order.diamond_amount) };
-                Label note = new Label { AutoSize = true, MaximumSize = new Size(590, 0), Text = Tr(order.message ?? "") };
-                p.Controls.Add(title);
-                p.Controls.Add(detail);
-                p.Controls.Add(note);
-                ApplyLanguage(form);
-                Task shown = form.ShowDialogAsync(parent);
-                // The order is polled while the result dialog is open; a true return closes it
-                // automatically.
-                bool expired = await PollOrder(order.id, delegate(RechargeOrder latest) {
-                    title.Text = latest.status_text + (latest.diamond_amount > 0 ? " " + I18n.Diamond(latest.diamond_amount) : "");
-                    note.Text = Tr(latest.message ?? "");
-                    return;
-                }, form);
-                if (expired) { form.DialogResult = DialogResult.OK; form.Close(); }
-                await shown;
-                ((Form)parent).BeginInvoke(new Action(async delegate { if (game != null) await ShowGameSubscription(new GameRecord { id = game, name = "游戏订阅" }); }));
-            }
-        }
         private async Task PurchaseSubscription(Offer offer, Form parent)
         {
             if (account == null || offer == null) return;
@@ -850,33 +737,6 @@ namespace ElviDex.Foundation
             else UpdateText(updateNoticeLabel, desktopUpdateFailed
                 ? Tr("盒子更新启动失败，已回退到可用版本。")
                 : Tr("盒子有新版本：") + pendingDesktopUpdate.version + Tr("；结束直播并关闭游戏后，下次启动更新。"));
-        }
-        private async Task CheckDesktopUpdate()
-        {
-            while (!closing && Visible)
-            {
-                // The wait is measured on a stopwatch, so changes to the system clock do not move
-                // the schedule; checks run every 60 seconds.
-                TimeSpan wait = TimeSpan.FromMilliseconds(nextUpdateCheck - updateClock.ElapsedMilliseconds);
-                if (wait > TimeSpan.Zero) await Task.Delay(wait);
-                if (closing || !Visible) return;
-                try
-                {
-                    ConfigResult result = await api.CallGet("desktop/update", false, CancellationToken.None);
-                    // After a failed update launch no further release is offered in this run.
-                    DesktopReleaseInfo candidate = desktopUpdateFailed ? null : result.desktop_release;
-                    DesktopReleaseInfo old = pendingDesktopUpdate;
-                    pendingDesktopUpdate = candidate != null && candidate.IsValidFor(string.Empty) ? candidate : null;
-                    // The notice is redrawn only when the offered release changes.
-                    if (!SameDesktopRelease(old, pendingDesktopUpdate)) RefreshDesktopUpdateNotice();
-                }
-                catch (Exception ex)
-                {
-                    try { ActivityStore.Write("桌面更新信息读取失败", ex); }
-                    catch { }
-                }
-                nextUpdateCheck = updateClock.ElapsedMilliseconds + 60000;
-            }
         }
         private async void RefreshMaterials()
         {
