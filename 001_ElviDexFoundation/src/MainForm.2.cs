@@ -454,7 +454,7 @@ namespace ElviDex.Foundation {
             subtitle = LabelAt("", PageInset, 72, 580, 22, 9, Muted);
             updateNoticeLabel = LabelAt("", PageInset, 72, 580, 22, 9, Muted);
             refresh = ButtonAt(UiText.T("刷新"), 0, 0, 58, async delegate { await RefreshAsync(); }, false);
-            switchAccountButton = ButtonAt(UiText.T("切换账号"), 0, 0, 86, delegate { ShowIdentitySwitch(); }, false);
+            switchAccountButton = ButtonAt(UiText.T("切换账号"), 0, 0, 86, delegate { RequestIdentitySwitch(); }, false);
             rechargeButton = ButtonAt(UiText.T("钻石充值 / 订单"), 0, 0, 140, async delegate { await Recharge(); });
             loginButton = ButtonAt(UiText.T("卡号登录"), 0, 0, 84, async delegate { await Login(); }, false);
             languageChoice = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList,

@@ -249,41 +249,6 @@ namespace ElviDex.Foundation
             refresh.Enabled = !refreshing && !identitySwitching;
         }
 
-        private async void ShowIdentitySwitch()
-        {
-            // The switch is refused while any other account, live or refresh operation is running,
-            // because each of them could replace account or identity concurrently.
-            if (logoutInFlight || closing || giftTestSession != null || account == null || identity == null || busy || liveBusy
-                || refreshing || heartbeatInFlight || identitySwitching)
-            {
-                UpdateAccountActions();
-                return;
-            }
-            identitySwitching = true;
-            UpdateAccountActions();
-            // A switch left uncertain or pending is resolved with the server before a new target
-            // may be chosen.
-            if (identityUncertain || pendingIdentitySwitch != null)
-            {
-                await PrepareIdentitySwitch();
-                return;
-            }
-            // The switch dialog is anchored two pixels below the button, in screen coordinates.
-            Point anchor = switchAccountButton.PointToScreen(new Point(0, switchAccountButton.Height + 2));
-            using (IdentitySwitchForm form = new IdentitySwitchForm(account.card_number, identity.tiktokId,
-                value => { ToolTip tip = new ToolTip(); tip.SetToolTip(switchAccountButton, Localized(value)); return tip; }))
-            {
-                bool confirmed = form.ShowDialogAt(this, anchor) == DialogResult.OK;
-                string value = form.Value;
-                if (!confirmed)
-                {
-                    identitySwitching = false;
-                    UpdateAccountActions();
-                    return;
-                }
-                await SwitchIdentity(value);
-            }
-        }
         private async Task PrepareIdentitySwitch()
         {
             if (logoutInFlight || closing || account == null)
@@ -292,7 +257,7 @@ namespace ElviDex.Foundation
                 return;
             }
             UpdateText(subtitle, identityUncertain ? "正在重新确认账号状态…" : "正在恢复上次未确认的切换…");
-            subtitle.ForeColor = ElviDex.Foundation.Brand.Muted;
+            subtitle.ForeColor = DesktopTheme.Muted;
             try
             {
                 CardSession result;
@@ -327,7 +292,7 @@ namespace ElviDex.Foundation
                 switchRevision = null;
                 identitySwitching = false;
                 UpdateText(subtitle, UiText.T("无法获得最终结果。历史卡密尚未恢复；请重新核对后再操作。"));
-                subtitle.ForeColor = ElviDex.Foundation.Brand.Danger;
+                subtitle.ForeColor = DesktopTheme.Danger;
                 UpdateAccountActions();
             }
         }
