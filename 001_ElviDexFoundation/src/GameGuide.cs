@@ -40,6 +40,8 @@ namespace ElviDex.Foundation
 	{
 		private readonly Image publishedCover;
 		private readonly bool useBundledArt;
+		internal bool ImageVisible { get { return publishedCover != null || useBundledArt; } }
+		internal bool UsesBundledMaterials { get { return useBundledArt; } }
 
 		internal GameCover(Image publishedCover, bool useBundledArt)
 		{

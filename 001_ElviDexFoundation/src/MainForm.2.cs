@@ -10,44 +10,35 @@ using System.Windows.Forms;
 namespace ElviDex.Foundation {
     internal sealed partial class MainForm : Form {
         private async Task<bool> ReportGameExit() {
-            var result = await programExits.Report();
+            var result = await programExits.ReportExited();
+            var recovered = result != null;
             // An early exit of the game currently being installed cancels that install instead of
             // showing the exit notice, and only while the install has not already been cancelled.
-            if (result.recovered && result.gameId == installingGameId &&
+            if (recovered && result.game_id == installingGameId &&
                 gameInstallCancellation != null && !gameInstallCancellation.IsCancellationRequested) {
                 CancelGameInstall();
-            } else if (result.recovered) {
+            } else if (recovered) {
                 notice = "游戏提前退出，已停止继续加款。";
                 (page == "games" ? (Action)Games : Render)();
             }
             // Retry runs on every path, including when nothing was recovered, so exits left
             // pending earlier are retried on each report.
             await RetryGameExit();
-            return result.recovered;
+            return recovered;
         }
 
         private async Task ObserveGameProcess() {
-            var used = await programExits.Observe("Game");
-            var watched = DalriVan.Storage.GameExitWatchToken();
-            // The game-specific watch token wins; the active token is the fallback only when the
-            // game token is null or empty.
-            if (string.IsNullOrEmpty(watched)) watched = DalriVan.Storage.ActiveExitWatchToken();
-            var live = ElviDex.Runtime.ProcessInstance.Running("Game");
-            // Report only when this watch saw the process in use, a watch token exists and the
-            // process is no longer running; a live process or a missing token skips the report but
-            // still retries.
-            if (used && !string.IsNullOrEmpty(watched) && !live) {
-                await ReportGameExit();
-            }
-            await RetryGameExit();
+            // The exit is reported once no game process runs; a pending report is retried either way.
+            if (!ElviDex.Runtime.ProcessInstance.Running("Game")) await ReportGameExit();
+            else await RetryGameExit();
         }
 
         private async Task RetryGameExit() {
-            var outcome = await programExits.Retry();
-            if (!outcome.recovered) return;
-            // The "stopped further charges" wording is used only when the exit was both inspected
-            // and its scene closed; otherwise the notice says the scene is still closing.
-            var key = outcome.inspected && outcome.scene_closed ? "游戏提前退出，已停止继续加款。" :
+            var outcome = await programExits.ReportExited();
+            if (outcome == null) return;
+            // The "stopped further charges" wording is used only when the scene closed; otherwise
+            // the notice says the scene is still closing.
+            var key = outcome.state == "CLOSED" || outcome.superseded ? "游戏提前退出，已停止继续加款。" :
                 "游戏窗口已关闭，课时已保存；场次仍在关闭中。";
             notice = UiText.T(key);
             (page == "games" ? (Action)Games : Render)();
@@ -81,28 +72,12 @@ namespace ElviDex.Foundation {
                     UiText.T("旧场待收尾") + " · " + scene.game_id + " · " +
                     scene.id.Substring(0, 8), 22, 18, width - 216, 36, 10, Navy)));
                 var closeButton = ButtonAt(UiText.T("关闭场次"), width - 168, 17, 145,
-                    delegate {
-                        // Whether the balance text starts with "+" is captured before closing, so
-                        // the later recharge sync can compare against the state at the moment of
-                        // the click.
-                        var accepted = balanceLabel.Text.StartsWith("+");
-                        // A close the ownership check refuses returns before busy is set, so the
-                        // page stays operable.
-                        if (!OwnershipClose.Intend(DalriVan.Storage.ActiveGameExit(scene.id),
-                                scene.id, scene.game_id)) return;
-                        busy = true; notice = UiText.T("正在关闭场次…"); Render();
-                        // The platform shutdown request decides the path: with no owner the scene
-                        // is closed here and pending exits are retried; with an owner only the
-                        // exit report runs. The ownership intent is discarded on both paths.
-                        Task.Run(async () => {
-                            var owner = await ClientRuntime.RequestPlatformShutdown();
-                            if (owner == null) await CloseGameScene(scene);
-                            if (owner != null) await ReportGameExit();
-                            if (owner == null) await RetryGameExit();
-                            OwnershipClose.Discard();
-                            ConfirmRechargeResultSync(accepted);
-                            await RefreshAsync();
-                        });
+                    async delegate {
+                        // CloseGameScene sets and clears busy itself; the exit report and the
+                        // refresh follow it.
+                        await CloseGameScene(scene);
+                        await ReportGameExit();
+                        await RefreshData(false);
                     }, false);
                 closeButton.Anchor = AnchorStyles.Top | AnchorStyles.Right;
                 closeButton.Enabled = canOperate;
@@ -186,25 +161,16 @@ namespace ElviDex.Foundation {
             primary.Enabled = installing ? !gameInstallCancellation.IsCancellationRequested :
                 canOperate && connected && disabledGameCloseToken == null && (probe || atomic);
             var documents = GameAction("开播文档", primary.Right + 8, y, delegate {
-                using (var viewer = new DocumentsForm(api, game.id, game.name)) {
-                    // If the catalogue reloaded after the dialog matches the old one, the old list
-                    // object is kept, then the page is rebuilt.
-                    var old = games;
-                    viewer.DocumentsChanged += delegate { materials.Synchronize(api, games); };
-                    games = materials.Catalog();
-                    viewer.ShowDialog(this);
-                    if (SameCatalog(old, games)) games = old;
-                    Games();
-                }
+                using (var viewer = new GameGuideForm(game.name, materials.Get(game.id), materials)) viewer.ShowDialog(this);
             });
             details.Controls.AddRange(new[] { primary, documents });
             var rowWidth = 0;
             if (timeGame) {
-                var buy = GameAction("购买/续订", 0, y + GameNoticeSpace + 11, delegate {
-                    using (var dialog = new GrantForm(api)) {
-                        var accepted = balanceLabel.Text.StartsWith("+");
-                        if (dialog.ShowDialog(this) == DialogResult.OK) ConfirmRechargeResultSync(accepted);
-                    }
+                var buy = GameAction("购买/续订", 0, y + GameNoticeSpace + 11, async delegate {
+                    // The purchase may have changed the balance, so the account is synced after it.
+                    await Purchase(game);
+                    await SyncAccount(false);
+                    if (!closing) Render();
                 });
                 details.Controls.Add(buy);
                 rowWidth = buy.Right;
@@ -229,10 +195,7 @@ namespace ElviDex.Foundation {
                 var cardWidth = card.ClientSize.Width;
                 var canvasSize = details.Size = new Size(Math.Max(296, cardWidth - PageInset * 2), y + GameNoticeSpace + (rowWidth > 0 ? 48 : 0) + 30);
                 if (cover != null) {
-                    cover.Bounds = cover.ImageVisible
-                        ? (cover.UsesBundledMaterials ? GameGuideAssets.Placement(new Size(236, 296)) :
-                            Enlarge(CoverLayout.Bounds(new Size(236, 296))))
-                        : new Rectangle(cardWidth - 266, 24, 236, 296);
+                    cover.Bounds = new Rectangle(cardWidth - 266, 24, 236, 296);
                     details.Location = new Point(cover.ImageVisible ? 24 : 24,
                         cover.ImageVisible ? 24 : Math.Max(24, card.ClientSize.Height - canvasSize.Height - 24));
                     details.Anchor = cover.ImageVisible ? (AnchorStyles.Top | AnchorStyles.Right) :
@@ -263,7 +226,7 @@ namespace ElviDex.Foundation {
         }
 
         private async void ReadLocalInstallStatus(string gameId, Label label) {
-            var version = await InstalledGameScanner.Version(gameId);
+            var version = await Task.Run(() => DalriVan.Storage.Current(new DalriVan.Game { id = gameId })?.version);
             // The scan finishes asynchronously, so the form or card may already have been rebuilt
             // and disposed.
             if (IsDisposed || label.IsDisposed) return;
@@ -315,6 +278,8 @@ namespace ElviDex.Foundation {
         }
 
 
+        private void Go(string target) { page = target; Render(); }
+
         private int PageWidth {
             // The width is clamped to 1 so layouts never get a zero or negative width on a very
             // narrow panel.
@@ -323,6 +288,10 @@ namespace ElviDex.Foundation {
 
         internal MainForm() {
             Directory.CreateDirectory(DalriVan.Storage.Root);
+            api = new ClientApi(); materials = new GameMaterialStore(); updateClock = System.Diagnostics.Stopwatch.StartNew();
+            nav = new Dictionary<string, Button>(); heartbeat = new System.Windows.Forms.Timer { Interval = 15000 };
+            gameProcessWatch = new System.Windows.Forms.Timer { Interval = 2000 };
+            page = "home"; gameSessions = new List<GameSession>(); startupRecoveryPending = true;
             programExits = new GameProgramExitStore(DalriVan.Storage.Root, api);
             var idPath = Path.Combine(DalriVan.Storage.Root, "device-id.txt");
             Guid current;
@@ -350,19 +319,10 @@ namespace ElviDex.Foundation {
             AutoScaleMode = AutoScaleMode.Dpi; DoubleBuffered = true;
             BuildShell();
             ApplyLanguage(this);
-            Shown += async delegate {
-                await RequestStartupRecoveryAsync();
-                await RefreshAsync();
-            };
-            heartbeat.Tick += async delegate { await Beat(false); };
+            Shown += delegate { Init(); };
+            heartbeat.Tick += async delegate { await IdentityCoordinator(); };
             gameProcessWatch.Tick += async delegate { await ObserveGameProcess(); };
-            FormClosing += async delegate(object sender, FormClosingEventArgs e) {
-                // With the game running or identity uncertain, the close is allowed to proceed.
-                // Otherwise it is cancelled and the shell shutdown is left to close the app.
-                if (e.Cancel || identityUncertain || ElviDex.Runtime.ProcessInstance.Running("Game")) return;
-                e.Cancel = true; busy = true; notice = UiText.T("正在关闭课程…"); Render();
-                await ClientRuntime.CloseShell();
-            };
+            FormClosing += MainForm_FormClosing;
             FormClosed += delegate { if (collector != null) collector.Dispose(); gameProcessWatch.Dispose();
                 heartbeat.Dispose(); api.Dispose(); };
         }
@@ -453,10 +413,10 @@ namespace ElviDex.Foundation {
             title.TextAlign = ContentAlignment.MiddleLeft;
             subtitle = LabelAt("", PageInset, 72, 580, 22, 9, Muted);
             updateNoticeLabel = LabelAt("", PageInset, 72, 580, 22, 9, Muted);
-            refresh = ButtonAt(UiText.T("刷新"), 0, 0, 58, async delegate { await RefreshAsync(); }, false);
+            refresh = ButtonAt(UiText.T("刷新"), 0, 0, 58, async delegate { await RefreshData(false); }, false);
             switchAccountButton = ButtonAt(UiText.T("切换账号"), 0, 0, 86, delegate { RequestIdentitySwitch(); }, false);
-            rechargeButton = ButtonAt(UiText.T("钻石充值 / 订单"), 0, 0, 140, async delegate { await Recharge(); });
-            loginButton = ButtonAt(UiText.T("卡号登录"), 0, 0, 84, async delegate { await Login(); }, false);
+            rechargeButton = ButtonAt(UiText.T("钻石充值 / 订单"), 0, 0, 140, async delegate { await OpenRecharge(); });
+            loginButton = ButtonAt(UiText.T("卡号登录"), 0, 0, 84, delegate { LogoutButton_Click(loginButton, EventArgs.Empty); }, false);
             languageChoice = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList,
                 FlatStyle = FlatStyle.Flat, Width = 114, BackColor = Canvas,
                 ForeColor = Navy, AccessibleName = UiText.T("语言") };

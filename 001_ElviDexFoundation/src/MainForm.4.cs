@@ -124,7 +124,7 @@ namespace ElviDex.Foundation
             giftTestGames.Clear();
             page = "home";
             Render();
-            await Reload(false);
+            await RefreshData(false);
         }
         private async void RequestIdentitySwitch()
         {
@@ -316,7 +316,7 @@ namespace ElviDex.Foundation
             // so a late click from a superseded session is ignored.
             int captured = accountGeneration;
             Form announceForm = null;
-            Button row = Action(item.title, async delegate(object sender, EventArgs e)
+            Button row = ActionButton((item.readAt == null ? "● " : "") + item.title, async delegate(object sender, EventArgs e)
             {
                 // A click from a window created under an older session is ignored.
                 if (captured != accountGeneration) return;

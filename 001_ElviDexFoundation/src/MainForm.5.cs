@@ -32,7 +32,7 @@ namespace ElviDex.Foundation
                     // Unread announcements (readAt null) get a leading dot. The handler captures
                     // the loop variable, which in C# 5 and later is a fresh copy per iteration, so
                     // each button opens its own item.
-                    foreach (AnnounceRow item in rows) p.Controls.Add(ActionButton((item.readAt == null ? "● " : "") + item.title, async delegate { await AnnouncementDetail(window, item); }));
+                    foreach (AnnounceRow item in rows) AddAnnouncement(p, item);
                     ApplyLanguage(window); window.ShowDialog(this);
                 }
             }

@@ -176,7 +176,7 @@ namespace ElviDex.Foundation {
             Render();
             try {
                 await api.Call<object>(
-                    "client/game-sessions/" + session.id + "/close", new CloseRequest(), true,
+                    "client/game-sessions/" + session.id + "/close", new { }, true,
                     CancellationToken.None, disabledGameCloseToken);
                 ForgetGameScene(session.id);
                 notice = UiText.T("场次已关闭。");

@@ -9,7 +9,7 @@ namespace ElviDex.Foundation {
 	sealed partial class MainForm : Form {
 
 		async void Refresh(Label label, string gameId) {
-			var installed = await Task.Run(() => GamePackageAdapter.IsInstalled(gameId));
+			var installed = await Task.Run(() => GameStartPath.HasInstalledExecutable(new DalriVan.Game { id = gameId }));
 			if (closing || label.IsDisposed) return;
 			label.Text = UiText.T("安装状态：") + UiText.T(installed ? "本机已安装" : "本机未安装");
 			label.ForeColor = installed ? Success : Muted;
@@ -176,7 +176,7 @@ namespace ElviDex.Foundation {
 				return;
 			}
 			gameProcessWatch.Start();
-			await Reload(false);
+			await RefreshData(false);
 			if (closing) return;
 			heartbeat.Start();
 			// The launcher is signalled only after the first reload completes and the form is
@@ -184,10 +184,6 @@ namespace ElviDex.Foundation {
 			if (signalled)
 				using (var handshake = System.Threading.EventWaitHandle.OpenExisting(startSignal))
 					handshake.Set();
-		}
-
-		async void Heartbeat() {
-			await MaintainConnection();
 		}
 	}
 }

@@ -71,19 +71,19 @@ namespace ElviDex.Foundation
 
         private async void WhenShown()
         {
-            await Reload(false);
+            await RefreshData(false);
         }
 
         private async void RechargeButton_Click(object sender, EventArgs e)
         {
-            await ShowRecharge();
+            await OpenRecharge();
         }
 
         private async void LogoutButton_Click(object sender, EventArgs e)
         {
             if (giftTestSession != null)
             {
-                await LogoutGiftTest();
+                await PerformLogout();
             }
             else if (!string.IsNullOrEmpty(api.SessionToken))
             {
@@ -130,7 +130,7 @@ namespace ElviDex.Foundation
                 if (closing || sessionGeneration != loadGeneration) return;
                 // A heartbeat that succeeds after a disconnect, or before any config is loaded,
                 // triggers a full resync.
-                if (!connected || config == null) await Reload(true);
+                if (!connected || config == null) await RefreshData(true);
                 else SetFooter("本机服务已连接  ·  本地预览", Success);
             }
             catch
