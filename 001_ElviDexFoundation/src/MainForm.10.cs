@@ -25,7 +25,7 @@ namespace ElviDex.Foundation
             // normal sync is skipped entirely.
             if (giftTestSession != null)
             {
-                await RefreshGiftTestAccount(true);
+                await RefreshGiftTestSummary(true);
                 return;
             }
             if (refreshing || closing || identitySwitching) return;

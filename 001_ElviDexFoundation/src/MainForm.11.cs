@@ -22,6 +22,7 @@ namespace ElviDex.Foundation {
         /// revisions (at least 1) are present.
         /// </summary>
         async Task<bool> TryRestoreSession(int generation, string oldToken) { try { var context=SessionStore.Context; if(context==null||string.IsNullOrEmpty(context.card)||string.IsNullOrEmpty(context.uid)||string.IsNullOrEmpty(context.bindingId)||context.bindingRevision<1||context.credentialVersion<1) return false; var store=new CredentialStore(Storage.Root); var local=store.Read(context.card); if(local==null||!local.remembered||string.IsNullOrEmpty(local.password))return false; var silent=await api.Call<CardSession>("cards/login",new{card_number=context.card,password=local.password,tiktok_id=context.tiktokId,uid=context.uid,device_id=deviceId,binding=new{account_generation=context.bindingId,expected_binding_revision=context.bindingRevision,credential_version=context.credentialVersion}},false); var currentLocal=store.Read(context.card); if(closing||generation!=accountGeneration||oldToken!=api.SessionToken||currentLocal==null||currentLocal.generation!=local.generation||silent.account.id!=local.accountId||silent.identity.uid!=context.uid){using(var silentApi=new ClientApi(null,25)){silentApi.SessionToken=silent.token;try{await silentApi.Call<CardSession>("cards/logout",new{},true);}catch{}}return false;} ResetIdentitySwitch();account=silent.account;identity=silent.identity;api.SessionToken=silent.token;accountMessage="";try{SessionStore.Save(silent.token,account.card_number,identity,silent.credentialVersion);}catch{notice=UiText.T("登录已恢复，但本机会话保存失败。");}Render();return true; } catch { return false; } }
+        static readonly Lazy<ElviDex.Runtime.ClientRuntimeLog> ActivityLog=new Lazy<ElviDex.Runtime.ClientRuntimeLog>(()=>new ElviDex.Runtime.ClientRuntimeLog("box",true));
         async Task Logout()
         {
             if(logoutInFlight||identitySwitching||identityUncertain)return;
@@ -48,6 +49,17 @@ namespace ElviDex.Foundation {
         public string tiktokId;
         public string expectedIdentityRevision;
         public int expectedBindingRevision;
+    }
+    internal sealed class Notice{public int priority;public string version,published_text,title,content;}
+    internal sealed class ReleaseNote{public string released_at,version,released_text,title,content;public bool required;}
+    internal sealed class Comment{public string status,relation,title,content;}
+    /// <summary>The reply of notices/active (notices, release notes) and comments/active (comments).</summary>
+    internal sealed class NoticeBoard{public List<Notice> notices=new List<Notice>();public List<ReleaseNote> release_notes=new List<ReleaseNote>();public List<Comment> comments=new List<Comment>();}
+    internal static class DialogExtensions
+    {
+        /// <summary>Shows the dialog modally once the caller yields, so that it can fill the dialog meanwhile.</summary>
+        internal static Task ShowDialogAsync(this Form form,Control owner){var done=new TaskCompletionSource<DialogResult>();owner.BeginInvoke(new Action(delegate{try{done.SetResult(form.ShowDialog(owner));}catch(Exception error){done.SetException(error);}}));return done.Task;}
+        internal static bool ConfirmAction(this Form form,string text){return MessageBox.Show(form,UiText.T(text),form.Text,MessageBoxButtons.YesNo,MessageBoxIcon.Question)==DialogResult.Yes;}
     }
     internal sealed class AnnounceRow{public string id,title,body,published_at,readAt;}
     internal sealed class CommentRow{public string nickname,text_content,received_at;}

@@ -111,14 +111,14 @@ namespace ElviDex.Foundation
                             // cannot start two orders; it is re-enabled only if the window still
                             // exists.
                             Button b = (Button)sender; b.Enabled = false;
-                            try { Offer offer = (Offer)box.SelectedItem; await PurchaseSubscription(offer, window); }
+                            try { Offer offer = (Offer)box.SelectedItem; await StartSubscriptionPurchase(offer, window); }
                             catch (Exception ex) { MessageBox.Show(window, UiText.T(ex.Message)); }
                             finally { if (!b.IsDisposed) b.Enabled = true; }
                         }));
                     }
                     if (account != null && game.billing_kind == "time") p.Controls.Add(ActionButton(Tr("订阅订单"), async delegate
                     {
-                        try { await SubscriptionHistory(game.id, window, gen); }
+                        try { await OpenSubscriptionCenterAsync(game.id, window, gen); }
                         catch (Exception ex) { MessageBox.Show(window, UiText.T(ex.Message)); }
                     }));
                     ApplyLanguage(window); window.ShowDialog(this);

@@ -103,7 +103,7 @@ namespace ElviDex.Foundation
         {
             if (giftTestSession != null)
             {
-                await RefreshGiftTestAccount(false);
+                await RefreshGiftTestSummary(false);
                 return;
             }
             if (refreshing || closing || busy || heartbeatInFlight || identitySwitching) return;

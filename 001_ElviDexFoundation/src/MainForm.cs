@@ -165,68 +165,6 @@ namespace ElviDex.Foundation
             }
             fitPage = FitWidePage;
         }
-        private async Task RefreshGiftTestAccount(bool redraw)
-        {
-            if (logoutInFlight || closing) return;
-            // Captured before the await; LogoutGiftTest increments accountGeneration, so a
-            // response that lands after logout is dropped instead of restoring the old account.
-            int generation = accountGeneration;
-            try
-            {
-                CardSession session = await giftTestSession.api.Call<CardSession>("cards/session", null, false, CancellationToken.None);
-                giftTestSession = new CardSession(session.token, session.account, session.identity);
-                // The refreshed gift-test session is kept even when the result is stale, but the
-                // shared account and identity are only replaced if no refresh, logout or close
-                // started and the account generation is unchanged since the call began.
-                if (refreshing || generation != accountGeneration || logoutInFlight || closing) return;
-                account = session.account;
-                identity = session.identity;
-                if (redraw) Render();
-            }
-            catch (Exception ex)
-            {
-                try { ActivityStore.Write("账号校验失败", ex); }
-                catch { }
-                if (generation != accountGeneration || logoutInFlight || closing) return;
-                accountMessage = UiText.T("钻石余额和订单尚未更新；请确认联网后再操作。");
-                Render();
-            }
-        }
-
-        private async Task LogoutGiftTest()
-        {
-            string token = giftTestSession.api.SessionToken;
-            // Bumping the generation first makes every in-flight account read that captured the
-            // old value discard its result.
-            accountGeneration++;
-            logoutInFlight = true;
-            UpdateAccountActions();
-            if (giftTestForm != null) { giftTestForm.Dispose(); giftTestForm = null; }
-            Text = "ElviDex";
-            UpdateText(loginButton, "退出");
-            try
-            {
-                await giftTestSession.api.Call<OkResult>("auth/logout", null, true, CancellationToken.None);
-                // The session token is read before the logout call so exactly that token is
-                // cleared, even if the session changes while the call is awaited.
-                giftTestSession.api.ClearSession(token);
-                giftTestSession = null;
-                giftTestGames = null;
-                connected = false;
-                giftTestConnected = false;
-                Render();
-            }
-            catch (Exception ex)
-            {
-                try { ActivityStore.Write("退出礼物测试失败", ex); }
-                catch { }
-                // On failure the gift-test session stays in place and only the logout lock is
-                // released, so the user can retry.
-                logoutInFlight = false;
-                Render();
-            }
-        }
-
         private void ResetIdentitySwitch()
         {
             identityUncertain = false;
@@ -283,7 +221,7 @@ namespace ElviDex.Foundation
             }
             catch (Exception ex)
             {
-                try { ActivityStore.Write("恢复切换状态失败", ex); }
+                try { ActivityLog.Value.WriteLine("恢复切换状态失败" + ": " + ex); }
                 catch { }
                 // Any failure leaves the switch marked uncertain and drops the token and revision,
                 // which keeps the login and switch buttons disabled until a later check succeeds.
@@ -496,7 +434,7 @@ namespace ElviDex.Foundation
                 Task shown = form.ShowDialogAsync(this);
                 try
                 {
-                    ConfigResult latest = await api.CallGet("notices/active", false, CancellationToken.None);
+                    NoticeBoard latest = await api.Call<NoticeBoard>("notices/active", null, false, CancellationToken.None);
                     title.Text = UiText.T("总信息") + (latest.notices.Count + latest.release_notes.Count);
                     form.Text = title.Text;
                     List<string> items = new List<string>();
@@ -508,7 +446,7 @@ namespace ElviDex.Foundation
                 }
                 catch (Exception ex)
                 {
-                    try { ActivityStore.Write("公告和更新日志读取失败", ex); }
+                    try { ActivityLog.Value.WriteLine("公告和更新日志读取失败" + ": " + ex); }
                     catch { }
                     title.Text = Tr("公告 / 更新日志");
                     box.Text = Tr("公告和更新日志暂时无法获取。");
@@ -533,115 +471,17 @@ namespace ElviDex.Foundation
                     if (a == null) return;
                     // The card is taken once at click time; if the identity no longer matches it,
                     // submitting is refused.
-                    if (!IdentityMatches(a)) { MessageBox.Show(form, UiText.T("账号状态已变化，请重新登录后再提交。")); return; }
+                    if (a != account || identity == null) { MessageBox.Show(form, UiText.T("账号状态已变化，请重新登录后再提交。")); return; }
                     if (!form.ConfirmAction("确认提交公开申诉 / 投诉？提交后保留供查看，不能直接撤回。")) return;
                     // The result returns on a pool thread and is marshalled back through
                     // BeginInvoke before touching the dialog.
-                    api.Call<OkResult>("comments", new { cardNumber = a.card_number, title = title.Text, content = content.Text }, true, CancellationToken.None)
-                    .ContinueWith(task => form.BeginInvoke(new Action(delegate { try { if (task.IsFaulted) throw task.Exception.InnerException ?? task.Exception; MessageBox.Show(form, UiText.T("申诉 / 投诉已提交，可在下方查看记录。")); records.Items.Insert(0,"[" + UiText.T("待审核") + "][" + UiText.T("本人") + "] " + title.Text); } catch (Exception ex) { MessageBox.Show(form, UiText.Message(ex.Message)); } })));
+                    api.Call<object>("comments", new { cardNumber = a.card_number, title = title.Text, content = content.Text }, true, CancellationToken.None)
+                    .ContinueWith(task => form.BeginInvoke(new Action(delegate { try { if (task.IsFaulted) throw task.Exception.InnerException ?? task.Exception; MessageBox.Show(form, UiText.T("申诉 / 投诉已提交，可在下方查看记录。")); records.Items.Insert(0,"[" + UiText.T("待审核") + "][" + UiText.T("本人") + "] " + title.Text); } catch (Exception ex) { MessageBox.Show(form, UiText.T(ex.Message)); } })));
                 }));
                 // Loading failures are only logged; the list stays empty and the dialog remains
                 // usable.
-                ApplyLanguage(form); Task shown=form.ShowDialogAsync(this); try { ConfigResult list=await api.CallGet("comments/active", false, CancellationToken.None); StringBuilder sb=new StringBuilder(); foreach(Comment c in list.comments) sb.AppendLine("[" + Tr(c.status)+"]["+Tr(c.relation)+"] " + c.title + "\r\n" + c.content + "\r\n"); form.Invoke(new Action(delegate { records.Items.Add(Tr("点击左侧服务公告，可打开最新公告和版本更新日志。")); records.Items.Add(""); records.Items.Add(sb.Length==0?Tr("暂无公开记录。"):sb.ToString()); })); } catch(Exception ex){ try { ActivityStore.Write("公开记录读取失败", ex); } catch { } }
+                ApplyLanguage(form); Task shown=form.ShowDialogAsync(this); try { NoticeBoard list=await api.Call<NoticeBoard>("comments/active", null, false, CancellationToken.None); StringBuilder sb=new StringBuilder(); foreach(Comment c in list.comments) sb.AppendLine("[" + Tr(c.status)+"]["+Tr(c.relation)+"] " + c.title + "\r\n" + c.content + "\r\n"); form.Invoke(new Action(delegate { records.Items.Add(Tr("点击左侧服务公告，可打开最新公告和版本更新日志。")); records.Items.Add(""); records.Items.Add(sb.Length==0?Tr("暂无公开记录。"):sb.ToString()); })); } catch(Exception ex){ try { ActivityLog.Value.WriteLine("公开记录读取失败" + ": " + ex); } catch { } }
                 await shown;
-            }
-        }
-
-        private async Task ShowGameSubscription(GameRecord game)
-        {
-            using (Form form = ToolWindow(UiText.T("游戏订阅")))
-            {
-                FlowLayoutPanel p = Fields(form);
-                Label balance = new Label { Text = "畄前余额：" + (account.diamond_balance < 0 ? I18n.Diamond("待确认") : I18n.Diamond(account.diamond_balance)) };
-                ListBox offers = new ListBox { Height = 150 };
-                ListBox history = new ListBox { Name = "history", Height = 170 };
-                p.Controls.Add(balance);
-                AddField(p, UiText.T("可订阅模式"), offers);
-                AddField(p, UiText.T("订阅记录"), history);
-                p.Controls.Add(ActionButton(UiText.T("立即订阅"), delegate {
-                    IdentityRequired(delegate { PurchaseSubscription((Offer)offers.SelectedItem, form); return; });
-                }));
-                p.Controls.Add(ActionButton(UiText.T("重试处理结果"), delegate {
-                    if (account == null || offers.SelectedItem == null) return;
-                    // The generation passed on lets the refresh give up if the account changes
-                    // before its calls return.
-                    int generation = accountGeneration;
-                    SubscriptionHistory(game.id, form, generation);
-                }));
-                ApplyLanguage(form);
-                Task shown = form.ShowDialogAsync(this);
-                try
-                {
-                    ConfigResult result = await api.CallGet("games/" + Uri.EscapeDataString(game.id) + "/subscriptions", true, CancellationToken.None);
-                    offers.Items.AddRange(result.offers.Cast<object>().ToArray());
-                    offers.SelectedIndex = offers.Items.Count == 0 ? -1 : 0;
-                    foreach (SubscriptionRecord record in result.subscriptions)
-                        history.Items.Add(record.created_text + " " + record.offer_name + " · " + record.billing_text + " · " + record.expires_text + " · " + record.status_text);
-                }
-                catch (Exception ex)
-                {
-                    history.Items.Add(UiText.Message(ex.Message));
-                }
-                await shown;
-            }
-        }
-
-        private async Task SubscriptionHistory(string game, Form parent, int generation)
-        {
-            parent.BeginInvoke(new Action(async delegate
-            {
-                try
-                {
-                    // The checks run before and after every await, because logout or a switch may
-                    // bump the generation meanwhile.
-                    if (account == null || accountGeneration != generation) return;
-                    CardAccount refreshed = await api.Call<CardAccount>("cards/session", null, false, CancellationToken.None);
-                    if (accountGeneration != generation) return;
-                    account = refreshed;
-                    UpdateText(balanceLabel, "钻石余额: " + (refreshed.diamond_balance < 0 ? I18n.Diamond("待确认") : I18n.Diamond(refreshed.diamond_balance)));
-                    ConfigResult result = await api.CallGet("games/" + Uri.EscapeDataString(game) + "/subscriptions", true, CancellationToken.None);
-                    if (account == null || accountGeneration != generation) return;
-                    // The history list is found by its name, since the dialog may already show a
-                    // different set of items.
-                    ListBox history = parent.Controls.Find("history", true).OfType<ListBox>().FirstOrDefault();
-                    if (history == null) return;
-                    history.Items.Clear();
-                    foreach (SubscriptionRecord record in result.subscriptions)
-                        history.Items.Add(record.created_text + " " + record.offer_name + " · " + record.billing_text + " · " + record.expires_text + " · " + record.status_text);
-                }
-                catch { }
-            }));
-        }
-
-        private async Task PurchaseSubscription(Offer offer, Form parent)
-        {
-            if (account == null || offer == null) return;
-            // The intent's operation id makes a retried purchase refer to the same order on the
-            // server.
-            SubscriptionIntent intent = new SubscriptionIntent(offer.id);
-            try
-            {
-                RechargeOrder order = await api.Call<RechargeOrder>("subscriptions", new { offerId = intent.offerId, cardNumber = account.card_number, operationId = intent.operationId, deviceId = intent.deviceId }, true, CancellationToken.None);
-                intent.Clear();
-                parent.Close();
-                await ShowSubscriptionOrder(order, FindForm() ?? this);
-            }
-            catch (ApiException ex)
-            {
-                // Terminal API failures drop the saved intent; other failures keep it so the same
-                // operation id can be reconciled.
-                if (intent.TerminalFailure(ex)) intent.Clear();
-                else try { intent.Save(); } catch { }
-                try { ActivityStore.Write(intent.TerminalFailure(ex) ? "订阅请求失败" : "订阅提交失败", ex); }
-                catch { }
-                MessageBox.Show(parent, UiText.Message(ex.Message));
-            }
-            catch (Exception ex)
-            {
-                // Non-API failures leave the result unknown, so the intent is always kept.
-                try { intent.Save(); } catch { }
-                try { ActivityStore.Write("订阅提交失败", ex); }
-                catch { }
             }
         }
         protected override void WndProc(ref Message message)
@@ -708,47 +548,17 @@ namespace ElviDex.Foundation
             // Only one refresh runs at a time; further calls while it runs are ignored.
             if (materialsRefreshing) return;
             materialsRefreshing = true;
-            try { await materials.Refresh(); }
+            try { await materials.Refresh(api); }
             catch (Exception ex)
             {
-                try { ActivityStore.Write("游戏资料更新失败", ex); }
+                try { ActivityLog.Value.WriteLine("游戏资料更新失败" + ": " + ex); }
                 catch { }
             }
             finally { materialsRefreshing = false; }
         }
         private async Task<bool> ReadGameSessions()
         {
-            if (account == null || identity == null || identityUncertain) return false;
-            string token = api.SessionToken;
-            string uid = identity.uid;
-            // Every new request or forget increments the counter, so only the newest response is
-            // applied.
-            int request = ++gameSessionsRequest;
-            ConfigResult result;
-            try { result = await api.CallGet("games/sessions", true, CancellationToken.None).ConfigureAwait(true); }
-            catch (ApiException ex)
-            {
-                // GAME_SESSION_NOT_FOUND means there are no sessions, so it is treated as an empty
-                // list; other errors keep the current list.
-                if (ex.Code != "GAME_SESSION_NOT_FOUND") return false;
-                result = new ConfigResult { game_sessions = new List<GameSession>() };
-            }
-            // The response is dropped if the login, streamer or request number changed while it
-            // was awaited.
-            if (account == null || identity == null || token != api.SessionToken || identity.uid != uid || request != gameSessionsRequest)
-                return false;
-            foreach (GameSession session in result.game_sessions)
-            {
-                if (session.access_state == "paused" && session.id != programExits.GameId)
-                    CompleteAlreadyRunningGame(session);
-                if (session.id == disabledGameCloseToken && session.access_state != "unopened"
-                    && session.access_state != "expired" && session.access_state != "completed")
-                    ClearDisabledGameClose();
-            }
-            // A null list from the server becomes empty so later Clear and RemoveAll calls need no
-            // null check.
-            gameSessions = result.game_sessions ?? new List<GameSession>();
-            return true;
+            return await RefreshSessions(false);
         }
         private void ClearDisabledGameClose()
         {

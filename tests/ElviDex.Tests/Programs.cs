@@ -14,13 +14,14 @@ static class Programs
         throw new FileNotFoundException("out/ with the built programs");
     }
 
-    public static Process Start(string exe, string arguments, string win32Root, string input = null)
+    public static Process Start(string exe, string arguments, string win32Root, string input = null, string dataRoot = null)
     {
         var start = new ProcessStartInfo("mono", "\"" + Path.Combine(Out, exe) + "\" " + arguments)
         {
             UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, WorkingDirectory = Out
         };
         start.EnvironmentVariables["ELVIDEX_WIN32_ROOT"] = win32Root;
+        if (dataRoot != null) start.EnvironmentVariables["ELVIDEX_CLIENT_DATA_ROOT"] = dataRoot;
         var process = Process.Start(start);
         if (input != null) process.StandardInput.Write(input);
         process.StandardInput.Close();
