@@ -154,21 +154,30 @@ void *OpenMutex(uint32_t access, BOOL inherit, const wchar16 *name)
 
 /* ---- processes ---- */
 
+/* Reads /proc/<pid>/stat into buffer; returns the state letter's position (field 3), or NULL
+ * when the process is gone. Only open, read and close, so the watchdog may call it after fork. */
+static char *process_state(int pid, char *buffer, size_t size)
+{
+    char path[64];
+    snprintf(path, sizeof path, "/proc/%d/stat", pid);
+    int fd = open(path, O_RDONLY | O_CLOEXEC);
+    if (fd < 0) return NULL;
+    ssize_t n = read(fd, buffer, size - 1);
+    close(fd);
+    if (n <= 0) return NULL;
+    buffer[n] = 0;
+    char *p = strrchr(buffer, ')');
+    return p && p[1] == ' ' ? p + 2 : NULL;
+}
+
 /* Field 22 of /proc/<pid>/stat; 0 when the process is gone or a zombie. */
 static unsigned long long start_time(int pid)
 {
-    char path[64], buffer[1024];
-    snprintf(path, sizeof path, "/proc/%d/stat", pid);
-    int fd = open(path, O_RDONLY | O_CLOEXEC);
-    if (fd < 0) return 0;
-    ssize_t n = read(fd, buffer, sizeof buffer - 1);
-    close(fd);
-    if (n <= 0) return 0;
-    buffer[n] = 0;
-    char *p = strrchr(buffer, ')');
-    if (!p || p[2] == 'Z' || p[2] == 'X') return 0;
-    int field = 3; /* p + 2 is the state, field 3 */
-    for (p += 2; *p && field < 22; p++) if (*p == ' ') field++;
+    char buffer[1024];
+    char *p = process_state(pid, buffer, sizeof buffer);
+    if (!p || *p == 'Z' || *p == 'X') return 0;
+    int field = 3;
+    for (; *p && field < 22; p++) if (*p == ' ') field++;
     return strtoull(p, NULL, 10);
 }
 
@@ -312,16 +321,10 @@ static int spawn_through_mono(char **argv, char **envp, const char *directory, i
 /* Waits until the child has stopped itself (state T) or is gone. */
 static void wait_stopped(int pid)
 {
-    char path[64], buffer[512];
-    snprintf(path, sizeof path, "/proc/%d/stat", pid);
+    char buffer[1024];
     for (int i = 0; i < 1000; i++) {
-        int fd = open(path, O_RDONLY | O_CLOEXEC);
-        if (fd < 0) return;
-        ssize_t n = read(fd, buffer, sizeof buffer - 1);
-        close(fd);
-        buffer[n > 0 ? n : 0] = 0;
-        char *p = strrchr(buffer, ')');
-        if (!p || p[2] == 'T' || p[2] == 'Z') return;
+        char *state = process_state(pid, buffer, sizeof buffer);
+        if (!state || *state == 'T' || *state == 'Z') return;
         struct timespec pause = { 0, 5 * 1000000 };
         nanosleep(&pause, NULL);
     }
