@@ -1,0 +1,15 @@
+using System;
+using System.IO;
+using ElviDex.StandIn;
+using Xunit;
+
+/// <summary>The central stand-in, started once in the test process on its usual ports, with the seeded data file.</summary>
+public sealed class CentralHost : IDisposable
+{
+    public readonly Central Service = new Central(Path.Combine(Programs.Out, "central", "central-data.json"));
+    public CentralHost() { Service.Start(); }
+    public void Dispose() { Service.Dispose(); }
+}
+
+[CollectionDefinition("central")]
+public sealed class CentralCollection : ICollectionFixture<CentralHost> { }
