@@ -1,32 +1,40 @@
 using System;
 using System.Linq;
-using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 
-/// <summary>Runs a test body on a WinForms UI thread with its message loop, as the desktop runs its forms.</summary>
+/// <summary>
+/// Runs test bodies on one WinForms UI thread with its message loop, as the desktop runs its forms.
+/// Mono's WinForms keeps one display per process, so every test shares this thread.
+/// </summary>
 static class Ui
 {
-    public static void Run(Func<Task> body, int seconds = 120)
+    static readonly Lazy<SynchronizationContext> Thread = new Lazy<SynchronizationContext>(() =>
     {
-        Exception failure = null;
-        var thread = new Thread(() =>
+        var ready = new TaskCompletionSource<SynchronizationContext>();
+        var thread = new System.Threading.Thread(() =>
         {
             var context = new WindowsFormsSynchronizationContext();
             SynchronizationContext.SetSynchronizationContext(context);
-            var loop = new ApplicationContext();
-            context.Post(async delegate
-            {
-                try { await body(); } catch (Exception error) { failure = error; }
-                finally { foreach (Form form in Application.OpenForms.Cast<Form>().ToList()) form.Dispose(); loop.ExitThread(); }
-            }, null);
-            Application.Run(loop);
-        });
+            ready.SetResult(context);
+            Application.Run();
+        }) { IsBackground = true };
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
-        if (!thread.Join(seconds * 1000)) throw new TimeoutException("the UI test did not end");
-        if (failure != null) ExceptionDispatchInfo.Capture(failure).Throw();
+        return ready.Task.Result;
+    });
+
+    public static void Run(Func<Task> body, int seconds = 120)
+    {
+        var done = new TaskCompletionSource<bool>();
+        Thread.Value.Post(async delegate
+        {
+            try { await body(); done.SetResult(true); } catch (Exception error) { done.SetException(error); }
+            finally { foreach (Form form in Application.OpenForms.Cast<Form>().ToList()) form.Dispose(); }
+        }, null);
+        if (Task.WhenAny(done.Task, Task.Delay(seconds * 1000)).Result != done.Task) throw new TimeoutException("the UI test did not end");
+        done.Task.GetAwaiter().GetResult();
     }
 
     /// <summary>Waits, with the message loop running, until the condition holds.</summary>
