@@ -385,11 +385,13 @@ namespace ElviDex.Foundation {
             var items = new[] { new { Page = "home", Caption = "首页", Icon = "\uE80f" },
                 new { Page = "games", Caption = "游戏中心", Icon = "\uE7fc" },
                 new { Page = "live", Caption = "直播连接", Icon = "\uE714" },
-                new { Page = "settings", Caption = "设置", Icon = "\uE713" } };
+                new { Page = "settings", Caption = "设置", Icon = "\uE713" },
+                new { Page = "notices", Caption = "服务公告", Icon = "\uE789" },
+                new { Page = "comments", Caption = "公开申诉 / 投诉", Icon = "\uE8bd" } };
             for (var index = 0; index < items.Length; index++) {
                 var entry = items[index];
                 var b = ButtonAt(UiText.T(entry.Caption), 11, 93 + index * 50, 146,
-                    delegate { Go(entry.Page); });
+                    delegate (object sender, EventArgs e) { if (entry.Page == "notices") ShowNoticesClicked(sender, e); else if (entry.Page == "comments") ShowCommentsClicked(sender, e); else Go(entry.Page); });
                 b.Tag = entry.Caption;
                 b.Height = 42; b.TextAlign = ContentAlignment.MiddleLeft;
                 b.Padding = new Padding(10, 0, 2, 0);

@@ -166,7 +166,7 @@ namespace ElviDex.Foundation {
                 editPath.Enabled=!busy&&!ElviDex.Runtime.ProcessInstance.Running("Game");path.Controls.Add(editPath);
 		var boxAnnouncement=Card(PageInset,229,width,82,false);content.Controls.Add(boxAnnouncement);
 		boxAnnouncement.Controls.Add(LabelAt(UiText.T("公告"),22,PageInset,210,35,15,Navy,true));
-		var noticeButton=ButtonAt(UiText.T("查看公告"),width-192,22,170,async delegate{ await ShowNotices(); },false);noticeButton.Anchor=AnchorStyles.Top|AnchorStyles.Right;boxAnnouncement.Controls.Add(noticeButton);
+		var noticeButton=ButtonAt(UiText.T("查看公告"),width-192,22,170,async delegate{ await Announcements(); },false);noticeButton.Anchor=AnchorStyles.Top|AnchorStyles.Right;boxAnnouncement.Controls.Add(noticeButton);
 		fitPage=FitWidePage;
 	}
 

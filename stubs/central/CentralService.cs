@@ -57,7 +57,8 @@ namespace ElviDex.StandIn
         readonly object gate = new object();
         readonly string folder;
         readonly Dictionary<string, object> config, release;
-        readonly List<Dictionary<string, object>> liveUsers, announcements, materials, gifts, offers, channels;
+        readonly List<Dictionary<string, object>> liveUsers, announcements, notices, releaseNotes, materials, gifts, offers, channels;
+        readonly List<Dictionary<string, object>> appeals = new List<Dictionary<string, object>>();
         readonly Dictionary<string, Card> cards = new Dictionary<string, Card>();
         readonly Dictionary<string, string> tokens = new Dictionary<string, string>();
         readonly List<Game> games = new List<Game>();
@@ -82,6 +83,7 @@ namespace ElviDex.StandIn
             var data = json.Deserialize<Dictionary<string, object>>(File.ReadAllText(dataFile));
             config = (Dictionary<string, object>)data["config"];
             liveUsers = List(data, "liveUsers"); announcements = List(data, "announcements"); materials = List(data, "materials");
+            notices = List(data, "notices"); releaseNotes = List(data, "releaseNotes");
             gifts = List(data, "gifts"); offers = List(data, "offers"); channels = List(data, "channels");
             foreach (var c in List(data, "cards"))
             {
@@ -258,6 +260,12 @@ namespace ElviDex.StandIn
                         return new { id, state = "COMPLETED", duplicate = !probesDone.Add(id) };
                     }
                 case "client/heartbeat": if (token != null) Account(token); return new { serverTime = Now() };
+                case "notices/active": return new { notices, release_notes = releaseNotes };
+                case "comments/active":
+                    {
+                        string author; tokens.TryGetValue(token ?? "", out author);
+                        return new { comments = appeals.Select(a => new { status = a["status"], relation = (string)a["card"] == author ? "本人" : "公开", title = a["title"], content = a["content"] }).Reverse().ToList() };
+                    }
             }
             if (part[0] == "game-materials" && part.Length == 2)
             {
@@ -270,6 +278,10 @@ namespace ElviDex.StandIn
             switch (path)
             {
                 case "cards/me": return CardSession(card, token, null);
+                case "comments":
+                    if (string.IsNullOrWhiteSpace(Str(body, "title")) || string.IsNullOrWhiteSpace(Str(body, "content"))) throw new Refusal(400, "COMMENT_INPUT", "请填写标题和内容。");
+                    appeals.Add(new Dictionary<string, object> { { "card", card.card_number }, { "status", "待审核" }, { "title", Str(body, "title") }, { "content", Str(body, "content") } });
+                    return new { };
                 case "cards/logout": tokens.Remove(token); return new { };
                 case "cards/switch-identity": return SwitchIdentity(card, token, body);
                 case "client/game-sessions":
