@@ -139,7 +139,7 @@ namespace ElviDex.Foundation
             Render();
             try
             {
-                await PrepareIdentitySwitch();
+                await AdoptSwitchCandidate();
                 using (IdentitySwitchForm dialog = new IdentitySwitchForm(
                     account.card_number, identity.tiktokId,
                     new Func<string, Task>(SwitchIdentity)))
@@ -207,7 +207,7 @@ namespace ElviDex.Foundation
                 }
             }
             if (string.IsNullOrEmpty(switchRevision))
-                await PrepareIdentitySwitch();
+                await AdoptSwitchCandidate();
             string targetTikTokId = normalized;
             // The pending request is reused only when it belongs to the same session token and the
             // same target ID, so a retry after an uncertain result repeats the same operation

@@ -88,7 +88,8 @@ namespace ElviDex.StandIn
             foreach (var c in List(data, "cards"))
             {
                 var card = json.ConvertToType<Card>(c);
-                card.id = Guid.NewGuid().ToString(); cards[card.card_number] = card;
+                // The account id stays the same across restarts, as a real account's does.
+                card.id = new Guid(SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(card.card_number)).Take(16).ToArray()).ToString(); cards[card.card_number] = card;
                 if (c.ContainsKey("tiktokId")) card.identity = Bind(Str(c, "tiktokId"), 1);
             }
             foreach (var g in List(data, "games"))

@@ -38,10 +38,10 @@ static class Ui
     }
 
     /// <summary>Waits, with the message loop running, until the condition holds.</summary>
-    public static async Task Until(Func<bool> condition, int seconds = 30)
+    public static async Task Until(Func<bool> condition, int seconds = 30, [System.Runtime.CompilerServices.CallerLineNumber] int line = 0)
     {
         for (var end = DateTime.UtcNow.AddSeconds(seconds); !condition(); await Task.Delay(100))
-            if (DateTime.UtcNow > end) throw new TimeoutException("the condition was not reached");
+            if (DateTime.UtcNow > end) throw new TimeoutException("the condition at line " + line + " was not reached");
     }
 
     public static T Find<T>(Control root, Func<T, bool> match = null) where T : Control
