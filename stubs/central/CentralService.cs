@@ -12,7 +12,8 @@
 // message or an array of them:
 //   {"type":"comment","nickname":"Ann","uid":"1001","text":"hello"}
 //   {"type":"gift","nickname":"Ann","uid":"1001","giftId":"rose","count":2}
-// Each comment or gift counts RECEIVED in the receipt's results; any other type is UNKNOWN_TYPE.
+// Each comment or gift counts RECEIVED in the receipt's results; any other type is UNKNOWN_TYPE. Frames
+// that come while the capture is not ACTIVE, or from outside its room ("outside:"), are IGNORED.
 // Comments are kept for client/comments and their senders are the gift-test viewers.
 using System;
 using System.Collections.Generic;
@@ -476,6 +477,8 @@ namespace ElviDex.StandIn
             if (!c.seqs.Add(seq)) return new { seq, stored = true, duplicate = true, status = "RECORDED" };
             c.last_seq = Math.Max(c.last_seq, seq);
             if (Str(body, "kind") != "frame") return new { seq, stored = true, duplicate = false, status = "RECORDED" };
+            // A frame from outside the verified room, or before the room is ACTIVE, is kept but not decoded.
+            if (c.state != "ACTIVE" || (Str(body, "socketId") ?? "").StartsWith("outside:")) return new { seq, stored = true, duplicate = false, status = "IGNORED" };
             var decoded = json.DeserializeObject(Encoding.UTF8.GetString(Convert.FromBase64String(Str(body, "payload"))));
             var list = decoded is object[] ? ((object[])decoded).Cast<Dictionary<string, object>>().ToList() : new List<Dictionary<string, object>> { (Dictionary<string, object>)decoded };
             var results = new List<object>();

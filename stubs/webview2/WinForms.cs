@@ -10,7 +10,7 @@ namespace Microsoft.Web.WebView2.WinForms
     public class WebView2 : Control
     {
         readonly TextBox address = new TextBox { Dock = DockStyle.Top, ReadOnly = true };
-        readonly TextBox view = new TextBox { Dock = DockStyle.Fill, ReadOnly = true, Multiline = true, ScrollBars = ScrollBars.Vertical };
+        readonly TextBox view = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Dock = DockStyle.Fill };
 
         public WebView2()
         {

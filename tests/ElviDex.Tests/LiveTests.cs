@@ -1,42 +1,67 @@
 extern alias desktop;
 using System;
 using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
+using System.Windows.Forms;
 using desktop::ElviDex.Foundation;
 using Xunit;
 
 [Collection("central")]
 public class LiveCaptureTests
 {
-    static readonly string SamplePage = Path.Combine(Programs.Out, "..", "stubs", "webview2", "sample-live-page.json");
+    static readonly string Stubs = Path.Combine(Programs.Out, "..", "stubs", "webview2");
 
-    static async Task<CardSession> Login(ClientApi api)
+    static async Task<MainForm> LoggedIn()
     {
-        var session = await api.Call<CardSession>("cards/login", new { card_number = "EX1001", password = "pass-1001", tiktok_id = "streamer_one" }, false);
-        api.SessionToken = session.token;
-        return session;
+        var window = await DesktopShellTests.Open("本机服务已连接  ·  目录已同步");
+        if (SessionStore.Load() != null) { await LoginTests.Click(window, "退出登录"); await LoginTests.Shows(window, "已退出卡号登录。"); }
+        await LoginTests.LogIn(window, "EX1001", "pass-1001", "streamer_one");
+        await LoginTests.Click(window, "直播连接");
+        return window;
+    }
+
+    static Form Window(string title) { return Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && f.Text.StartsWith(title)); }
+
+    [Fact]
+    public void ConnectUploadsTheFramesListsTheCommentsAndClosingThePageStops()
+    {
+        Environment.SetEnvironmentVariable("ELVIDEX_WEBVIEW2_PAGE", Path.Combine(Stubs, "sample-live-page.json"));
+        Ui.Run(async () =>
+        {
+            var window = await LoggedIn();
+            await LoginTests.Click(window, "连接直播");
+            await LoginTests.Shows(window, "已接收互动 4 条，待后台确认 0 条");
+            await LoginTests.Shows(window, "直播已连接");
+            await LoginTests.Click(window, "最近文字弹幕");
+            await Ui.Until(() => Window("最近文字弹幕") != null);
+            var comments = Window("最近文字弹幕");
+            Assert.Equal("Cy  加油\r\nBo  2\r\nAnn  1", Ui.Find<TextBox>(comments).Text.Replace(Environment.NewLine, "\r\n"));
+            comments.Close();
+            Window("TikTok 直播页").Close();
+            await LoginTests.Shows(window, "采集已停止");
+            using (var api = new ClientApi { SessionToken = SessionStore.Load() })
+                Assert.Equal("LIVE_STOPPED", (await Assert.ThrowsAsync<ApiError>(() => api.Call<object>("client/live/" + Directory.GetDirectories(Path.Combine(desktop::DalriVan.Storage.Root, "live-outbox")).Select(Path.GetFileName).Last() + "/inputs", new { kind = "close", socketId = "x", seq = 99 }))).Code);
+            await DesktopShellTests.Close(window);
+        });
     }
 
     [Fact]
-    public void CaptureReachesActiveAndUploadsTheFrames()
+    public void PageOfAnotherOwnerUploadsNothing()
     {
-        Environment.SetEnvironmentVariable("ELVIDEX_WEBVIEW2_PAGE", SamplePage);
-        var data = Temp.Folder();
+        var page = Path.Combine(Temp.Folder(), "other-owner.json");
+        File.WriteAllText(page, File.ReadAllText(Path.Combine(Stubs, "sample-live-page.json")).Replace("7100000000000000001", "7100000000000000002"));
+        Environment.SetEnvironmentVariable("ELVIDEX_WEBVIEW2_PAGE", page);
         Ui.Run(async () =>
         {
-            using (var api = new ClientApi())
-            {
-                var session = await Login(api);
-                var collector = new LiveCollector(session.token, session.account, session.identity, data);
-                await collector.Start();
-                await Ui.Until(() => collector.Received == 4 && collector.Pending == 0, 40);
-                var comments = await api.Call<CommentPage>("client/comments");
-                Assert.Equal("7300000000000000001", comments.roomId);
-                Assert.Equal(new[] { "加油", "2", "1" }, comments.items.ConvertAll(c => c.text_content));
-                await collector.Stop();
-                Assert.False(collector.Running);
-                collector.Dispose();
-            }
+            var window = await LoggedIn();
+            await LoginTests.Click(window, "连接直播");
+            await LoginTests.Shows(window, "等待直播页资料");
+            await Task.Delay(6000);
+            await LoginTests.Shows(window, "已接收互动 0 条，待后台确认 0 条");
+            Window("TikTok 直播页").Close();
+            await LoginTests.Shows(window, "采集已停止");
+            await DesktopShellTests.Close(window);
         });
     }
 }

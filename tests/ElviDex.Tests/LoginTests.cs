@@ -24,7 +24,11 @@ public class LoginTests
         return form;
     }
 
-    internal static Task Shows(Control root, string text, [System.Runtime.CompilerServices.CallerLineNumber] int line = 0) { return Ui.Until(() => Ui.Find<Label>(root, label => label.Text.Contains(text)) != null, 30, line); }
+    internal static async Task Shows(Control root, string text, [System.Runtime.CompilerServices.CallerLineNumber] int line = 0)
+    {
+        try { await Ui.Until(() => Ui.Find<Label>(root, label => label.Text.Contains(text)) != null, 30, line); }
+        catch (TimeoutException) { throw new TimeoutException("line " + line + ": no label shows \"" + text + "\"; the labels show: " + string.Join(" | ", Ui.All<Label>(root).Select(l => l.Text))); }
+    }
 
     internal static async Task LogIn(MainForm window, string card, string password, string tiktokId, string expect = null)
     {

@@ -44,6 +44,15 @@ static class Ui
             if (DateTime.UtcNow > end) throw new TimeoutException("the condition at line " + line + " was not reached");
     }
 
+    public static System.Collections.Generic.IEnumerable<T> All<T>(Control root) where T : Control
+    {
+        foreach (Control child in root.Controls)
+        {
+            if (child is T) yield return (T)child;
+            foreach (var inner in All<T>(child)) yield return inner;
+        }
+    }
+
     public static T Find<T>(Control root, Func<T, bool> match = null) where T : Control
     {
         foreach (Control child in root.Controls)
