@@ -17,7 +17,7 @@ namespace ElviDex.Foundation
                 Application.EnableVisualStyles(); Application.SetCompatibleTextRenderingDefault(false);
                 // When the ticket variable is unset, the token is null and is still posted, so the
                 // service answers and the error text is shown.
-                string token = System.Environment.GetEnvironmentVariable("DRAVOLIA_TICKET");
+                string token = System.Environment.GetEnvironmentVariable("PTV_TICKET");
                 var form = new Form { Text = UiText.T("盒子接入测试 · 不计费"), ClientSize = new Size(620, 330), StartPosition = FormStartPosition.CenterScreen, BackColor = Color.FromArgb(246, 248, 252), Font = new Font("Microsoft YaHei UI", 10) };
                 form.Controls.Add(new Label { Text = UiText.T("游戏接入测试"), Location = new Point(30, 28), Size = new Size(560, 40), Font = new Font(form.Font.FontFamily, 21, FontStyle.Bold), ForeColor = Color.FromArgb(15, 23, 42) });
                 var status = new Label { Text = UiText.T("正在向本机服务发送启动回执…"), Location = new Point(32, 100), Size = new Size(550, 70) }; form.Controls.Add(status);

@@ -16,6 +16,8 @@
  *   the kill-on-close limit is set.
  * - Window calls succeed without effect; the long-path calls (junctions, DOS devices, short
  *   names, final paths) refuse with ERROR_NOT_SUPPORTED, as Windows may.
+ * - Mono's internal calls for named events, waits and process start times are replaced when the
+ *   library loads, so that named events and start times agree across processes (see below).
  * Handles point at records whose first eight bytes are zero, so that Mono's own close of a
  * SafeHandle ignores them. Errors are returned through errno, which Mono reads for SetLastError.
  * The state lives under $ELVIDEX_WIN32_ROOT, else /tmp/elvidex-win32-<uid>.
@@ -650,3 +652,205 @@ BOOL DeviceIoControl(void *handle, uint32_t operation, const uint8_t *input, int
 uint32_t QueryDosDevice(const wchar16 *name, wchar16 *targets, int capacity) { errno = ERROR_FILE_NOT_FOUND; return 0; }
 BOOL DefineDosDevice(uint32_t flags, const wchar16 *name, const wchar16 *target) { return fail(ERROR_NOT_SUPPORTED); }
 uint32_t GetFinalPathNameByHandle(void *handle, wchar16 *path, uint32_t length, uint32_t flags) { errno = ERROR_NOT_SUPPORTED; return 0; }
+
+/* ---- named events across processes ----
+ * Mono keeps a named EventWaitHandle inside its own process, so the adopt, ready and activation
+ * events that the programs share by name would never reach the other program. When this library
+ * is loaded it replaces Mono's NativeEventCalls internal calls and WaitHandle.Wait_internal: an
+ * event with a name is an ordinary unnamed Mono event plus a state file event-<name> ("1" or "0",
+ * then "m" or "a" for manual or auto reset). A set writes the file; a wait on such an event reads
+ * the file every 50 ms and sets the local event when another process has set the name (an
+ * auto-reset event only in the process that created it, which consumes the set). Unnamed events
+ * and other handles go straight to Mono. */
+typedef struct Named { void *local; char path[512]; int manual, creator, mirrored; struct Named *next; } Named;
+static Named *named;
+static pthread_mutex_t named_lock = PTHREAD_MUTEX_INITIALIZER;
+static void *(*event_create)(int, int, const wchar16 *, int32_t, int32_t *, void *);
+static void *(*event_open)(const wchar16 *, int32_t, int32_t, int32_t *, void *);
+static int (*event_set)(void *, void *), (*event_reset)(void *, void *);
+static void (*event_close)(void *, void *);
+static int32_t (*handle_wait)(void **, int32_t, int, int32_t, void *);
+
+/* Mono's own calls run in the runtime's GC-unsafe state; the replaced calls are entered from
+ * managed code as foreign calls, so each call into Mono switches state around it. */
+#define IN_RUNTIME(call) do { void *stack_, *cookie_ = ((void *(*)(void **))mono_call("mono_threads_enter_gc_unsafe_region"))(&stack_); \
+    char error_[256] = { 0 }; call; ((void (*)(void *, void **))mono_call("mono_threads_exit_gc_unsafe_region"))(cookie_, &stack_); (void)error_; } while (0)
+
+static Named *find_named(void *local) { Named *n = named; while (n && n->local != local) n = n->next; return n; }
+static void write_state(const char *path, char state) { int fd = open(path, O_WRONLY); if (fd >= 0) { if (pwrite(fd, &state, 1, 0) != 1) errno = EIO; close(fd); } }
+
+/* Brings the local events among the handles up to their files; returns whether any is named. */
+static int sync_named(void **handles, int32_t count)
+{
+    int any = 0;
+    pthread_mutex_lock(&named_lock);
+    for (int32_t i = 0; i < count; i++) {
+        Named *n = find_named(handles[i]);
+        if (!n) continue;
+        any = 1;
+        char state[2];
+        int fd = open(n->path, O_RDWR);
+        if (fd < 0) continue;
+        if (pread(fd, state, 2, 0) == 2) {
+            if (!n->manual) {
+                if (n->creator && state[0] == '1') { IN_RUNTIME(event_set(n->local, error_)); if (pwrite(fd, "0", 1, 0) != 1) errno = EIO; }
+            } else if ((state[0] == '1') != n->mirrored) {
+                n->mirrored = state[0] == '1';
+                if (n->mirrored) IN_RUNTIME(event_set(n->local, error_)); else IN_RUNTIME(event_reset(n->local, error_));
+            }
+        }
+        close(fd);
+    }
+    pthread_mutex_unlock(&named_lock);
+    return any;
+}
+
+static int32_t wait_handles(void **handles, int32_t count, int all, int32_t timeout)
+{
+    int32_t result;
+    if (!sync_named(handles, count)) { IN_RUNTIME(result = handle_wait(handles, count, all, timeout, error_)); return result; }
+    struct timespec start; clock_gettime(CLOCK_MONOTONIC, &start);
+    for (;;) {
+        int32_t slice = 50;
+        if (timeout >= 0) {
+            struct timespec now; clock_gettime(CLOCK_MONOTONIC, &now);
+            int64_t left = timeout - ((now.tv_sec - start.tv_sec) * 1000 + (now.tv_nsec - start.tv_nsec) / 1000000);
+            if (left < slice) slice = left < 0 ? 0 : (int32_t)left;
+        }
+        IN_RUNTIME(result = handle_wait(handles, count, all, slice, error_));
+        if (result != 0x102 || slice < 50) return result; /* signalled, failed, or out of time */
+        sync_named(handles, count);
+    }
+}
+
+static void *named_event(const wchar16 *name, int32_t length, int manual, int initial, int create, int32_t *error)
+{
+    wchar16 *copy = calloc(length + 1, sizeof(wchar16));
+    memcpy(copy, name, length * sizeof(wchar16));
+    char path[512];
+    object_path(path, sizeof path, "event", copy);
+    free(copy);
+    char state[2] = { initial ? '1' : '0', manual ? 'm' : 'a' };
+    int fd = open(path, O_RDWR | (create ? O_CREAT | O_EXCL : 0), 0600), existed = 0;
+    if (fd < 0 && create && errno == EEXIST) { fd = open(path, O_RDWR); existed = 1; }
+    if (fd < 0) { *error = ERROR_FILE_NOT_FOUND; return NULL; }
+    if (create && !existed) { if (write(fd, state, 2) != 2) errno = EIO; }
+    else if (pread(fd, state, 2, 0) != 2) state[0] = '0';
+    close(fd);
+    void *local = NULL;
+    IN_RUNTIME(int32_t code = 0; local = event_create(state[1] == 'm', state[0] == '1', NULL, 0, &code, error_));
+    Named *n = calloc(1, sizeof(Named));
+    n->local = local; n->manual = state[1] == 'm'; n->creator = create && !existed; n->mirrored = state[0] == '1';
+    snprintf(n->path, sizeof n->path, "%s", path);
+    pthread_mutex_lock(&named_lock); n->next = named; named = n; pthread_mutex_unlock(&named_lock);
+    *error = existed ? ERROR_ALREADY_EXISTS : 0;
+    return local;
+}
+
+static void *create_event(int manual, int initial, const wchar16 *name, int32_t length, int32_t *error)
+{
+    if (name && length > 0) return named_event(name, length, manual, initial, 1, error);
+    void *local = NULL;
+    IN_RUNTIME(local = event_create(manual, initial, name, length, error, error_));
+    return local;
+}
+static void *open_event(const wchar16 *name, int32_t length, int32_t rights, int32_t *error) { (void)rights; return named_event(name, length, 0, 0, 0, error); }
+static int set_event(void *local)
+{
+    int done = 0;
+    pthread_mutex_lock(&named_lock);
+    Named *n = find_named(local);
+    if (n) { write_state(n->path, '1'); if (n->manual) n->mirrored = 1; }
+    pthread_mutex_unlock(&named_lock);
+    IN_RUNTIME(done = event_set(local, error_));
+    return done;
+}
+static int reset_event(void *local)
+{
+    int done = 0;
+    pthread_mutex_lock(&named_lock);
+    Named *n = find_named(local);
+    if (n) { write_state(n->path, '0'); n->mirrored = 0; }
+    pthread_mutex_unlock(&named_lock);
+    IN_RUNTIME(done = event_reset(local, error_));
+    return done;
+}
+static void close_event(void *local)
+{
+    pthread_mutex_lock(&named_lock);
+    for (Named **p = &named; *p; p = &(*p)->next)
+        if ((*p)->local == local) { Named *n = *p; *p = n->next; if (n->creator) unlink(n->path); free(n); break; }
+    pthread_mutex_unlock(&named_lock);
+    IN_RUNTIME(event_close(local, error_));
+}
+
+/* ---- process start times ----
+ * Mono works out a process's start time from /proc/uptime at the moment it is asked, so two
+ * processes see a given process start a few milliseconds apart, and ProcessInstance.Adopt, which
+ * compares the start time that the parent put in the token with the one the child reads, never
+ * matches. For the handles of Process.GetCurrentProcess and Process.GetProcessById, the replaced
+ * GetProcessTimes gives the creation time from /proc/stat's btime and the process's start ticks,
+ * which every process reads alike. */
+static void *(*current_process)(void *);
+static void *(*process_by_id)(int32_t, void *);
+static int (*process_times)(void *, int64_t *, int64_t *, int64_t *, int64_t *, void *);
+static int (*process_close)(void *, void *);
+static struct { void *handle; int pid; } known[64];
+
+static void remember_process(void *handle, int pid)
+{
+    pthread_mutex_lock(&table_lock);
+    for (int i = 0; i < 64; i++) if (!known[i].handle || known[i].handle == handle) { known[i].handle = handle; known[i].pid = pid; break; }
+    pthread_mutex_unlock(&table_lock);
+}
+static int known_pid(void *handle, int forget)
+{
+    int pid = 0;
+    pthread_mutex_lock(&table_lock);
+    for (int i = 0; i < 64; i++) if (handle && known[i].handle == handle) { pid = known[i].pid; if (forget) known[i].handle = NULL; break; }
+    pthread_mutex_unlock(&table_lock);
+    return pid;
+}
+static void *get_current_process(void) { void *h; IN_RUNTIME(h = current_process(error_)); remember_process(h, getpid()); return h; }
+static void *get_process(int32_t pid) { void *h; IN_RUNTIME(h = process_by_id(pid, error_)); if (h) remember_process(h, pid); return h; }
+static int close_process(void *handle) { int done; known_pid(handle, 1); IN_RUNTIME(done = process_close(handle, error_)); return done; }
+static int get_process_times(void *handle, int64_t *creation, int64_t *exit, int64_t *kernel, int64_t *user)
+{
+    int done, pid = known_pid(handle, 0);
+    IN_RUNTIME(done = process_times(handle, creation, exit, kernel, user, error_));
+    unsigned long long ticks = pid ? start_time(pid) : 0, boot = 0;
+    char line[256];
+    FILE *stat = ticks ? fopen("/proc/stat", "r") : NULL;
+    while (stat && fgets(line, sizeof line, stat)) if (!strncmp(line, "btime ", 6)) boot = strtoull(line + 6, NULL, 10);
+    if (stat) fclose(stat);
+    if (done && boot) *creation = 116444736000000000LL + (int64_t)boot * 10000000 + (int64_t)(ticks * 10000000ULL / sysconf(_SC_CLK_TCK));
+    return done;
+}
+
+__attribute__((constructor)) static void replace_runtime_calls(void)
+{
+    if (!mono_call("mono_add_internal_call") || !mono_call("mono_get_corlib")) return;
+    void *corlib = ((void *(*)(void))mono_call("mono_get_corlib"))();
+    Lookup find = (Lookup)mono_call("mono_class_from_name");
+    void *system = ((void *(*)(const char *))mono_call("mono_image_loaded"))("System");
+    void *events = find(corlib, "System.Threading", "NativeEventCalls"), *waits = find(corlib, "System.Threading", "WaitHandle");
+    void *natives = system ? find(system, "Microsoft.Win32", "NativeMethods") : NULL, *processes = system ? find(system, "System.Diagnostics", "Process") : NULL;
+    if (!events || !waits || !natives || !processes) return;
+    struct { void *klass; const char *name; int count; void **original; void *replacement; } calls[] = {
+        { events, "CreateEvent_icall", 5, (void **)&event_create, create_event }, { events, "OpenEvent_icall", 4, (void **)&event_open, open_event },
+        { events, "SetEvent_internal", 1, (void **)&event_set, set_event }, { events, "ResetEvent_internal", 1, (void **)&event_reset, reset_event },
+        { events, "CloseEvent_internal", 1, (void **)&event_close, close_event }, { waits, "Wait_internal", 4, (void **)&handle_wait, wait_handles },
+        { natives, "GetCurrentProcess", 0, (void **)&current_process, get_current_process }, { processes, "GetProcess_internal", 1, (void **)&process_by_id, get_process },
+        { natives, "GetProcessTimes", 5, (void **)&process_times, get_process_times }, { natives, "CloseProcess", 1, (void **)&process_close, close_process } };
+    for (size_t i = 0; i < sizeof calls / sizeof calls[0]; i++) {
+        void *method = ((void *(*)(void *, const char *, int))mono_call("mono_class_get_method_from_name"))(calls[i].klass, calls[i].name, calls[i].count);
+        *calls[i].original = method ? ((void *(*)(void *))mono_call("mono_lookup_internal_call"))(method) : NULL;
+        if (!*calls[i].original) return;
+    }
+    for (size_t i = 0; i < sizeof calls / sizeof calls[0]; i++) {
+        char full[128];
+        snprintf(full, sizeof full, "%s::%s", calls[i].klass == events ? "System.Threading.NativeEventCalls" : calls[i].klass == waits ? "System.Threading.WaitHandle"
+            : calls[i].klass == natives ? "Microsoft.Win32.NativeMethods" : "System.Diagnostics.Process", calls[i].name);
+        ((void (*)(const char *, const void *))mono_call("mono_add_internal_call"))(full, calls[i].replacement);
+    }
+}
