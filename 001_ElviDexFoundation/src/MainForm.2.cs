@@ -219,6 +219,8 @@ namespace ElviDex.Foundation {
                     details.Location = new Point(24, Math.Max(24, card.ClientSize.Height - canvasSize.Height - 24));
                     details.Width = cardWidth - PageInset * 2; details.BackColor = Color.Transparent;
                 }
+                // The labels are made 1 wide; they take the width the details panel has.
+                foreach (var label in details.Controls.OfType<Label>()) label.Width = Math.Max(1, details.Width - label.Left);
             };
             card.ClientSizeChanged += delegate { fit(); };
             fit();

@@ -545,6 +545,9 @@ namespace ElviDex.StandIn
             };
         }
 
+        /// <summary>For tests: how many probe receipts arrived.</summary>
+        public int ProbesCompleted { get { lock (gate) return probesDone.Count; } }
+
         /// <summary>For tests only: the payment of an order arrives. Recharges credit their diamonds.</summary>
         public void MarkPaid(string orderId)
         {

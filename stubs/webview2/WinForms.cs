@@ -9,13 +9,20 @@ namespace Microsoft.Web.WebView2.WinForms
 {
     public class WebView2 : Control
     {
-        readonly TextBox address = new TextBox { Dock = DockStyle.Top, ReadOnly = true };
-        readonly TextBox view = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Dock = DockStyle.Fill };
+        readonly TextBox address = new TextBox { ReadOnly = true };
+        readonly TextBox view = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical };
 
         public WebView2()
         {
             Controls.Add(view);
             Controls.Add(address);
+        }
+
+        protected override void OnLayout(LayoutEventArgs levent)
+        {
+            base.OnLayout(levent);
+            address.SetBounds(0, 0, ClientSize.Width, address.PreferredHeight);
+            view.SetBounds(0, address.Height, ClientSize.Width, System.Math.Max(0, ClientSize.Height - address.Height));
         }
 
         public CoreWebView2 CoreWebView2 { get; private set; }

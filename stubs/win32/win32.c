@@ -833,6 +833,10 @@ __attribute__((constructor)) static void replace_runtime_calls(void)
     void *corlib = ((void *(*)(void))mono_call("mono_get_corlib"))();
     Lookup find = (Lookup)mono_call("mono_class_from_name");
     void *system = ((void *(*)(const char *))mono_call("mono_image_loaded"))("System");
+    if (!system) { /* not loaded yet when the program's first Win32 call comes before any use of System.dll */
+        void *assembly = ((void *(*)(const char *, void *))mono_call("mono_assembly_load_with_partial_name"))("System", NULL);
+        system = assembly ? ((void *(*)(void *))mono_call("mono_assembly_get_image"))(assembly) : NULL;
+    }
     void *events = find(corlib, "System.Threading", "NativeEventCalls"), *waits = find(corlib, "System.Threading", "WaitHandle");
     void *natives = system ? find(system, "Microsoft.Win32", "NativeMethods") : NULL, *processes = system ? find(system, "System.Diagnostics", "Process") : NULL;
     if (!events || !waits || !natives || !processes) return;
