@@ -1,0 +1,67 @@
+extern alias desktop;
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using desktop::ElviDex.Foundation;
+using Xunit;
+
+[Collection("central")]
+public class RechargeTests
+{
+    readonly CentralHost central;
+    public RechargeTests(CentralHost central) { this.central = central; }
+
+    static async Task<MainForm> LoggedIn()
+    {
+        var window = await DesktopShellTests.Open("本机服务已连接  ·  目录已同步");
+        if (SessionStore.Load() != null) { await LoginTests.Click(window, "退出登录"); await LoginTests.Shows(window, "已退出卡号登录。"); }
+        await LoginTests.LogIn(window, "EX1001", "pass-1001", "streamer_one");
+        return window;
+    }
+
+    [Fact]
+    public void RechargeOrderStaysPendingUntilAPaymentArrivesThenIsCredited()
+    {
+        Ui.Run(async () =>
+        {
+            var window = await LoggedIn();
+            await LoginTests.Click(window, "钻石充值 / 订单");
+            var recharge = await LoginTests.Dialog<RechargeForm>();
+            var amount = recharge.Controls.OfType<TextBox>().First();
+            amount.Text = "0";
+            await LoginTests.Click(recharge, "创建充值订单");
+            await LoginTests.Shows(recharge, "请输入大于 0 的整数金额");
+            amount.Text = "10";
+            await LoginTests.Click(recharge, "创建充值订单");
+            var payment = await LoginTests.Dialog<RechargePaymentForm>();
+            await LoginTests.Shows(payment, "等待付款");
+            using (var api = new ClientApi { SessionToken = SessionStore.Load() })
+                central.Service.MarkPaid((await api.Call<RechargeOrders>("client/recharge-orders?page=1")).items[0].id);
+            await LoginTests.Shows(payment, "已到账");
+            payment.Close();
+            await Ui.Until(() => recharge.Controls.OfType<ListBox>().First().Items.Cast<object>().Any(row => row.ToString().EndsWith("10 USDT · 已到账")));
+            recharge.Close();
+            await LoginTests.Shows(window, "钻石余额：1,900");
+            await DesktopShellTests.Close(window);
+        });
+    }
+
+    [Fact]
+    public void ChangedQuoteEndsTheSavedIntent()
+    {
+        Ui.Run(async () =>
+        {
+            var window = await LoggedIn();
+            var account = (await new ClientApi { SessionToken = SessionStore.Load() }.Call<CardSession>("cards/me")).account;
+            var store = new RechargeIntentStore(desktop::DalriVan.Storage.Root, account.id);
+            store.Save(new RechargeIntent { operationId = Guid.NewGuid().ToString(), channel = "binance", amount = "20", configRevision = 2 });
+            await LoginTests.Click(window, "钻石充值 / 订单");
+            var recharge = await LoginTests.Dialog<RechargeForm>();
+            await LoginTests.Shows(recharge, "价格已更新，请重新选择。");
+            Assert.Null(store.Load());
+            recharge.Close();
+            await DesktopShellTests.Close(window);
+        });
+    }
+}
