@@ -76,6 +76,8 @@ namespace ElviDex.StandIn
         readonly Dictionary<string, string> files = new Dictionary<string, string>();
         readonly List<HttpListener> listeners = new List<HttpListener>();
         string releaseHash;
+        /// <summary>The origin the current request came in on: game packages are served on the origin that asks.</summary>
+        [ThreadStatic] static string requestOrigin;
 
         /// <summary>Seeds the state from the data file; package and release zips are named relative to it.</summary>
         public Central(string dataFile)
@@ -181,6 +183,7 @@ namespace ElviDex.StandIn
             try
             {
                 string path = context.Request.Url.AbsolutePath;
+                requestOrigin = "http://" + context.Request.Url.Authority + "/";
                 string file = FileFor(path);
                 if (file != null) { body = File.ReadAllBytes(file); type = "application/zip"; }
                 else if (path.StartsWith("/api/v1/game-assets/") || path.StartsWith("/api/v1/client/gift-tests/icons/")) { body = Image(path); type = "image/png"; }
@@ -398,7 +401,7 @@ namespace ElviDex.StandIn
 
         // ---- games ----
         object GameRecord(Game g) { return new { g.id, g.name, g.summary, g.billing_kind, g.adapter, g.updated_at, g.visible, g.revision }; }
-        object Manifest(Game g) { return g.package == null ? null : new { g.version, url = CentralPrefix + "api/v1/game-packages/" + g.sha256 + ".zip", g.sha256, g.executable, g.size }; }
+        object Manifest(Game g) { return g.package == null ? null : new { g.version, url = (requestOrigin ?? CentralPrefix) + "api/v1/game-packages/" + g.sha256 + ".zip", g.sha256, g.executable, g.size }; }
         object GameSession(Session s)
         {
             var game = games.First(g => g.id == s.game_id);

@@ -19,6 +19,7 @@ static class Driver
     {
         { "probe", GameTests.RunProbe },
         { "launch", GameTests.RunLaunch },
+        { "gifttest", GiftTestTests.RunGiftTest },
     };
 
     static int Main(string[] args)

@@ -86,10 +86,10 @@ public class GameTests
     }
 
     /// <summary>Ends a game program once it runs, as a user closing its window.</summary>
-    static void CloseWhenShown(string program)
+    internal static void CloseWhenShown(string program, int seconds = 3)
     {
         for (var end = DateTime.UtcNow.AddSeconds(120); DateTime.UtcNow < end; Thread.Sleep(500))
             foreach (var process in Process.GetProcesses())
-                try { if (File.ReadAllText("/proc/" + process.Id + "/cmdline").Contains(program)) { Thread.Sleep(3000); process.Kill(); return; } } catch { }
+                try { if (File.ReadAllText("/proc/" + process.Id + "/cmdline").Contains(program)) { Thread.Sleep(seconds * 1000); process.Kill(); return; } } catch { }
     }
 }
