@@ -186,6 +186,10 @@ namespace DalriVan
             }
             // Clears GteKeys even when the disconnect request fails.
             GteKeys.Clear();
+            gteStatus = "Offline";
+            GteLiveWeb(false);
+            GteAddLog(AppLanguage.T("ตัดการเชื่อมต่อ TikTok LIVE"), "#88AAC9", "live");
+            GteRefreshStatus();
         }
 
         /// <summary>ส่ง POST /test ไปที่ engine เพื่อทดสอบ event.</summary>

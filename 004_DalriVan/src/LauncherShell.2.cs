@@ -223,72 +223,13 @@ namespace DalriVan
             var open=Btn("\u0E40\u0E1B\u0E34\u0E14\u0E42\u0E1F\u0E25\u0E40\u0E14\u0E2D\u0E23\u0E4C\u0E40\u0E01\u0E21",ColorBrush("#193B58"));open.HorizontalAlignment=HorizontalAlignment.Left;sections.Children.Add(open);open.Click+=(s,e)=>{Directory.CreateDirectory(Storage.Root);Process.Start("explorer.exe",Storage.Root);};
             sections.Children.Add(new TextBlock{Text=AppLanguage.T("DalriVan \u2022 Launcher 2.0.9\n\u0E20\u0E32\u0E1E\u0E1B\u0E01 Roblox \u0E08\u0E32\u0E01\u0E2B\u0E19\u0E49\u0E32\u0E40\u0E01\u0E21\u0E08\u0E23\u0E34\u0E07\n\u0E14\u0E32\u0E27\u0E19\u0E4C\u0E42\u0E2B\u0E25\u0E14\u0E40\u0E01\u0E21\u0E1C\u0E48\u0E32\u0E19 GitHub Releases"),Foreground=muted,Margin=new Thickness(0,30,0,0),TextWrapping=TextWrapping.Wrap});
         }
-        async Task<bool> UpdateLauncher()
-        {
-            try
-            {
-                Directory.CreateDirectory(Storage.Root);string local=AppDomain.CurrentDomain.BaseDirectory;string manifest=Path.Combine(Storage.Root,"dalrivan_launcher.json");await Updater.Manifest("dalrivan_launcher",manifest);var updater=new Updater(settings.server);var result=await updater.Update("dalrivan_launcher",manifest,local,null);
-                if(!result.Changed){status.Text=AppLanguage.T("Launcher เป็นเวอร์ชันล่าสุดแล้ว");return false;}
-                status.Text=AppLanguage.T("พบ Launcher เวอร์ชันใหม่ กำลังปิดเพื่ออัปเดต...");
-                // This is the install folder with exactly one trailing separator. The script's
-                // copy step builds each target path from it.
-                string current=local.TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar;
-                string listPath=Path.Combine(Storage.Root,".launcher_update_list.txt");File.WriteAllLines(listPath,result.Paths);
-                string server=settings.server??"";
-                // The server value is pasted inside double quotes in the batch script, so a quote,
-                // percent, ampersand, pipe, caret, angle bracket or line break would change the
-                // commands the script runs. Such a value stops the update before any script is
-                // written.
-                if(server.IndexOfAny(new[]{'"','%','&','|','^','<','>','\r','\n'})>=0){status.Text=AppLanguage.T("อัปเดต Launcher ไม่สำเร็จ");return false;}
-                string batch=Path.Combine(Storage.Root,"dalrivan_launcher_install.cmd");
-                // The script waits up to 20 seconds for this process to exit so the files it
-                // replaces are no longer locked. It retries the download-only step up to 40 times
-                // before giving up. It then copies every downloaded file over the install folder,
-                // trying each copy 8 times 500 ms apart. The launcher is restarted whether the
-                // update succeeds or fails.
-                File.WriteAllText(batch,"@echo off\r\nsetlocal\r\nchcp 65001 >nul\r\npowershell -NoProfile -ExecutionPolicy Bypass -Command \"Get-Process -Id "+Process.GetCurrentProcess().Id+" -ErrorAction SilentlyContinue | Wait-Process -Timeout 20\"\r\n"+
-                                        "for /l %%i in (1,1,40) do ( powershell -NoProfile -ExecutionPolicy Bypass -File \""+Path.Combine(local,"DalriVan_Updater.ps1")+"\" update --id dalrivan_launcher --server \""+server+"\" --target \""+local+"\" --download-only --download-files \""+listPath+"\" --download-destination \""+result.Destination+"\" --normalize-log \""+local+"dalrivan_launcher_normalize.txt\" && goto copy )\r\ngoto fail\r\n"+
-                                        ":copy\r\npowershell -NoProfile -ExecutionPolicy Bypass -Command \"$current='"+current.Replace("'","''")+"'; $source='"+result.Destination.TrimEnd(Path.DirectorySeparatorChar).Replace("'","''")+"'; Get-ChildItem -LiteralPath $source -Force -Recurse | Where-Object {-not $_.PSIsContainer} | ForEach-Object { $relative=$_.FullName.Substring($source.Length).TrimStart('\\','/'); $target=Join-Path $current $relative; New-Item -ItemType Directory -Force -Path (Split-Path $target) ^| Out-Null; for($try=0;$try -lt 8;$try++){ try { Copy-Item -LiteralPath $_.FullName -Destination $target -Force; break } catch { Start-Sleep -Milliseconds 500; if($try -eq 7){ throw } } } }\"\r\n"+
-                                        "if errorlevel 1 goto fail\r\nstart \"\" \""+Path.Combine(local,"DalriVan.exe")+"\"\r\nexit /b 0\r\n:fail\r\npowershell -NoProfile -Command \"$o=New-Object -ComObject WScript.Shell; $o.Popup('อัปเดต Launcher ไม่สำเร็จ กรุณาเปิด DalriVan ใหม่',10,'DalriVan',48)\" >nul\r\nstart \"\" \""+Path.Combine(local,"DalriVan.exe")+"\"\r\n");
-                // The launcher closes straight after starting the script, because the script waits
-                // for this process id to exit before copying files over it.
-                var process=new Process{StartInfo=new ProcessStartInfo{FileName=batch,WorkingDirectory=Storage.Root,UseShellExecute=false,CreateNoWindow=true}};process.Start();Close();return true;
-            }catch(Exception ex){status.Text=AppLanguage.T("อัปเดต Launcher ไม่สำเร็จ")+": "+ex.Message;return false;}
-        }
         /// <summary>
         /// A failed save is shown in the status bar rather than thrown, so toggles and settings
         /// changes never crash the UI.
         /// </summary>
         void Save(){try{Storage.Save(settingsPath,settings);}catch(Exception ex){status.Text=AppLanguage.T("\u0E1A\u0E31\u0E19\u0E17\u0E36\u0E01\u0E01\u0E32\u0E23\u0E15\u0E31\u0E49\u0E07\u0E04\u0E48\u0E32\u0E44\u0E21\u0E48\u0E2A\u0E33\u0E40\u0E23\u0E47\u0E08: "+ex.Message);}}
 
-        async void OpenRoblox(Game g)
-        {
-            string desktop=Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
-            Process roblox=Updater.OpenRobloxExperience(g,desktop);
-            // A universeId takes precedence over link. Only the status message depends on whether
-            // either one is present.
-            string launch=g.universeId!=null && g.universeId.Length>0?g.universeId:(g.link??"");
-            if(launch.Length>0)status.Text=AppLanguage.T("\u0E01\u0E33\u0E25\u0E31\u0E07\u0E40\u0E1B\u0E34\u0E14 Roblox \u0E41\u0E25\u0E30\u0E40\u0E02\u0E49\u0E32\u0E41\u0E21\u0E1E... \u0E2B\u0E32\u0E01\u0E22\u0E31\u0E07\u0E44\u0E21\u0E48\u0E22\u0E49\u0E32\u0E22 Launcher \u0E44\u0E1B\u0E14\u0E49\u0E27\u0E22\u0E15\u0E31\u0E27\u0E40\u0E2D\u0E07");
-            else status.Text=AppLanguage.T("\u0E40\u0E1B\u0E34\u0E14 Roblox \u0E41\u0E25\u0E49\u0E27 \u0E42\u0E1B\u0E23\u0E14\u0E40\u0E25\u0E37\u0E2D\u0E01\u0E41\u0E21\u0E1E\u0E17\u0E35\u0E48\u0E15\u0E49\u0E2D\u0E07\u0E01\u0E32\u0E23 \u0E2B\u0E32\u0E01\u0E22\u0E31\u0E07\u0E44\u0E21\u0E48\u0E22\u0E49\u0E32\u0E22 Launcher \u0E44\u0E1B\u0E14\u0E49\u0E27\u0E22\u0E15\u0E31\u0E27\u0E40\u0E2D\u0E07");
-            // OpenRobloxExperience can return no process. In that case there is nothing to bring
-            // to the front.
-            if(roblox==null)return;
-            // The short wait gives the started process time to create its window before the
-            // running check below.
-            await Task.Delay(900);
-            if(!Updater.RobloxRunning())Updater.ActivateApplicationWindow(roblox.Id);
-        }
 
-        async Task Play(Game g)
-        {
-            // Gate handles the status message and the redirect to the store itself, so a refused
-            // game simply returns here.
-            if(!Gate(g))return;
-            if(g.category=="Roblox"){OpenRoblox(g);return;}
-            // An installed game goes through the update path, which may ask the player before
-            // downloading. A new game installs without asking.
-            var installed=Storage.Current(g);if(installed==null)await Install(g,false);else await Install(g,true);
-        }
         async Task Install(Game g,bool ask)
         {
             // busy disables the install, play and update buttons on every re-render. The finally
@@ -412,16 +353,5 @@ namespace DalriVan
         /// </summary>
         bool Locked(Game g){return AccountConfig.Current.Enabled && !AccountService.CanPlay(g);}
 
-        /// <summary>
-        /// This is async void, so a failed session check is handled here: the account is cleared
-        /// and the player is asked to sign in again. busy is reset on both paths.
-        /// </summary>
-        async void RefreshAccount()
-        {
-            if(!AccountsOn)return;
-            busy=true;Render();
-            try{await AccountService.CheckSessionAsync();busy=false;Render();}
-            catch(Exception){busy=false;AccountService.Current=null;status.Text=AppLanguage.T("กรุณาเข้าสู่ระบบอีกครั้ง");Render();}
-        }
     }
 }

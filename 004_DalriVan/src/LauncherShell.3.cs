@@ -134,16 +134,6 @@ namespace DalriVan
             sections.Children.Add(Box(acc));
         }
 
-        private async Task Act(Button b, string success, Func<Task> action)
-        {
-            // The Tag marker stops a second click from overwriting the button content while the
-            // first action is still running. IsEnabled is restored in finally, but Tag and Content
-            // are not reset here; the Refresh after success rebuilds the page instead.
-            if (b != null && b.Tag as string != "busy") { b.Tag = "busy"; b.Content = Ui.T("..."); b.IsEnabled = false; }
-            try { await action(); Ui.Toast(b, success); Refresh(); }
-            catch (Exception ex) { MessageBox.Show(AppLanguage.T(ex.Message), Title); }
-            finally { if (b != null) b.IsEnabled = true; }
-        }
         #region ── ไลบรารี: ร้านค้าเกม ───────────────────
 
         /// <summary>

@@ -222,23 +222,6 @@ namespace DalriVan
             GtePushOverlay();
             GteRefreshPreview();
         }
-        private async void GtePushOverlay()
-        {
-            try
-            {
-                if (GteData.Str(gteState, "key", "") == "" || GteData.Str(gteState, "device_id", "") == "") return;
-                var window = GteStream.Window(gteState);
-                string st = await GteData.GetText(GteData.ApiBase + "/api/lives/ping?" +
-                    "device_id=" + Uri.EscapeDataString(GteData.Str(gteState, "device_id", "")) +
-                    "&username=" + Uri.EscapeDataString(GteData.Str(gteState, "username", "")) +
-                    "&key=" + Uri.EscapeDataString(GteData.Str(gteState, "key", "")) +
-                    "&today_likes=0&today_gifts=0" +
-                    "&win_current=" + GteData.Int(window, "count", 0) +
-                    "&win_max=" + GteData.Int(window, "max", 10));
-                gteListed = true;
-            }
-            catch { }
-        }
 
         private void GteAddLog(string text, string color, string cat)
         {
@@ -309,60 +292,8 @@ namespace DalriVan
 
         // ---- Actions ----
 
-        private async Task GteConnect()
-        {
-            if (string.IsNullOrWhiteSpace(GteData.Str(gteState, "username", ""))) { GteAddLog(AppLanguage.T("ยังไม่ได้ใส่ TikTok username"), "#FF6B6B", "cmd"); return; }
-            if (!GteSignalOnly)
-            {
-                GteTakeFromStream();
-                // The preset is saved before connecting, so the engine starts with the current
-                // settings.
-                await GtePreset_SaveNow();
-                gteStatus = "Connecting";
-                GteRefreshStatus();
-                await GteEngine.Connect(gteState);
-            }
-            else if (await GteSignal.Connect(gteState))
-            {
-                GteUseSignal();
-                gteStatus = "Connecting";
-                GteRefreshStatus();
-            }
-            else
-            {
-                GteAddLog(AppLanguage.T("เชื่อมต่อไม่สำเร็จ • ลอง Refresh Token (Signal) อีกครั้ง"), "#FF6B6B", "cmd");
-            }
-        }
 
-        private void GteDisconnect()
-        {
-            GteEngine.Disconnect();
-            GteSignal.Disconnect();
-            GteKeys.Clear();
-            gteStatus = "Offline";
-            GteLiveWeb(false);
-            GteAddLog(AppLanguage.T("ตัดการเชื่อมต่อ TikTok LIVE"), "#88AAC9", "live");
-            GteRefreshStatus();
-        }
 
-        private async void GteTest(string kind, string gift, int amount)
-        {
-            try
-            {
-                // A test runs only while the engine is stopped.
-                if (GteEngine.Running) { GteAddLog(AppLanguage.T("หยุดการเชื่อมต่อ TikTok ก่อนสั่งทดสอบ"), "#FF6B6B", "cmd"); return; }
-                GteTakeFromStream();
-                await GtePreset_SaveNow();
-                var st = await GteEngine.GetState();
-                // The saved state is loaded into the stopped engine before the test event is sent.
-                GteEngine.ApplyState(st);
-                var e = await GteEngine.Send("test", kind == "gift" ? GteData.Dict("giftName", gift, "amount", amount, "diamonds", GteGiftDiamonds(gift)) : null);
-                // The test result goes through the normal handler, so it can press keys and change
-                // the win count just like a live event.
-                if (e != null) GteHandle(e);
-            }
-            catch (Exception ex) { GteAddLog(AppLanguage.T("ทดสอบไม่สำเร็จ: ") + ex.Message, "#FF6B6B", "cmd"); }
-        }
 
         private async Task GteOnRobloxOpen(Game game)
         {

@@ -17,7 +17,9 @@ namespace DalriVan
         {
             // The busy flag stops a second Play or Act from replacing the shared cancellation
             // source while one is still running.
-            if (busy || !Gate(g)) return; busy = true; cancellation = new CancellationTokenSource();
+            if (busy || !Gate(g)) return;
+            if (g.category == "Roblox") { OpenRoblox(g); return; }
+            busy = true; cancellation = new CancellationTokenSource();
             progress.Visibility = Visibility.Visible; cancel.Visibility = Visibility.Visible; Render();
             try {
                 status.Text = AppLanguage.T("กำลังตรวจเวอร์ชันก่อนเล่น " + g.name + "…"); Manifest m = await Updater.Check(g, cancellation.Token);

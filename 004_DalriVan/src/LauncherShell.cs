@@ -78,10 +78,6 @@ namespace DalriVan
         int gteJarDrops;
         int gteRouteGeneration;
         bool gteRunnerPaired;
-        bool gteChangingRoute;
-        bool gteConfiguredSignal;
-        int gteConfiguredEngine;
-        readonly SemaphoreSlim gteConfigGate = new SemaphoreSlim(1, 1);
         DispatcherTimer gteCloudTimer;
         DispatcherTimer gteCloudPush;
         bool gteCloudBusy;
