@@ -135,7 +135,7 @@ namespace DalriVan
                 gteCloudBusy = false;
                 // The push runs here, after gteCloudBusy is reset, because GteCloudPush returns at
                 // once while the flag is still set.
-                if (wplaces) GteCloudPushNow();
+                if (wplaces) GteCloudPush();
             }
         }
 
@@ -188,7 +188,7 @@ namespace DalriVan
             if (gteTimer == null) {
                 gteTimer = new System.Windows.Threading.DispatcherTimer();
                 gteTimer.Interval = TimeSpan.FromMilliseconds(300);
-                gteTimer.Tick += async delegate { await GtePoll(); };
+                gteTimer.Tick += async delegate { await GtePollEvents(); };
                 gteTimer.Start();
             }
             GtePushOverlay();

@@ -80,7 +80,7 @@ namespace DalriVan
                 Dictionary<string, object> state = await GteEngine.Get("state");
                 Dictionary<string, object> host = GteData.Sub(state, "host");
                 Account account = AccountService.Current;
-                Game game = games.FirstOrDefault(GteIsTargetGame);
+                Game game = games.FirstOrDefault(IsRobloxGame);
                 await AccountService.Rpc("live_heartbeat", new Dictionary<string, object>
                 {
                     { "p_username", GteData.Str(state, "username", GteData.Str(gteState, "username", "")) },

@@ -79,7 +79,7 @@ namespace DalriVan
             if (e.Key == Key.Return) await GteConnect();
         }
 
-        private async void GteConnectToggle()
+        private async Task GteConnectToggle()
         {
             if (gteStatus == "Connected" || gteStatus == "Connecting") { GteDisconnect(); return; }
             await GteConnect();

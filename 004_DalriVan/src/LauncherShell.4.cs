@@ -432,7 +432,7 @@ namespace DalriVan
             // Signal-only mode has no Preset tab, so an open Preset tab is switched to Live.
             if (GteSignalOnly && gteSub == SubPreset) gteSub = SubLive;
             // Only start the engine if it didn't report a startup error.
-            if (!GteEngine.Running && string.IsNullOrEmpty(GteEngine.LastError)) GteBoot();
+            if (!GteEngine.Running && string.IsNullOrEmpty(GteEngine.LastError)) GteStart();
             // References to old controls are cleared before the rebuild. Until the new page sets
             // them again, updates skip them.
             gteLogPanel = null;
@@ -504,7 +504,7 @@ namespace DalriVan
             {
                 var err = new StackPanel();
                 err.Children.Add(Line(AppLanguage.T("เริ่มระบบ Game To Earn ไม่สำเร็จ: ") + GteEngine.LastError, 13, Ui.Red));
-                err.Children.Add(GRow(GBtn("↻  ลองอีกครั้ง", accent, () => { GteEngine.LastError = ""; GteBoot(); Render(); })));
+                err.Children.Add(GRow(GBtn("↻  ลองอีกครั้ง", accent, () => { GteEngine.LastError = ""; GteStart(); Render(); })));
                 content.Children.Add(GCard(err));
             }
 

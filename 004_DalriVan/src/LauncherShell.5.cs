@@ -26,8 +26,8 @@ namespace DalriVan
             var user = GInput(GteData.Str(gteState, "username", "") == "" ? "" : "@" + GteData.Str(gteState, "username", ""), 260, v => gteState["username"] = v.Trim().TrimStart('@'));
             user.ToolTip = "@ชื่อผู้ใช้"; user.IsEnabled = !on;
             // Pressing Enter does the same as the connect button and toggles the connection.
-            user.KeyDown += async (s, e) => { if (e.Key != Key.Enter) return; await GteToggleApi(); };
-            var connect = GBtn(on ? "ตัดการเชื่อมต่อ" : "เชื่อมต่อ", on ? Ui.B("#7F1D1D") : accent, async () => await GteToggleApi());
+            user.KeyDown += async (s, e) => { if (e.Key != Key.Enter) return; await GteConnectToggle(); };
+            var connect = GBtn(on ? "ตัดการเชื่อมต่อ" : "เชื่อมต่อ", on ? Ui.B("#7F1D1D") : accent, async () => await GteConnectToggle());
             connect.FontWeight = FontWeights.Bold; connect.Padding = new Thickness(22, 9, 22, 9);
             col1.Children.Add(GRow(user, connect));
 

@@ -200,7 +200,7 @@ namespace DalriVan
         var livePrevStatus = Line(GteEngine.Running ? AppLanguage.T("แสดงผลจริงจาก LIVE • อัปเดตทุก 0.5 วินาที") : AppLanguage.T("ระบบยังไม่พร้อม • รอสักครู่"), 11, muted);
         livePrevStatus.Margin = new Thickness(0, 6, 0, 0);
         right.Children.Add(livePrevStatus);
-        right.Children.Add(GRow(new UIElement[] { GBtn("✨ ใส่ข้อมูลตัวอย่าง", accent, GteDemo), GBtn("🗑 ล้างยอด", Ui.B("#4A0000"), delegate { GteResetOverlay("likers"); GteResetOverlay("gifters"); GteResetOverlay("jar"); }) }));
+        right.Children.Add(GRow(new UIElement[] { GBtn("✨ ใส่ข้อมูลตัวอย่าง", accent, GteInjectDemo), GBtn("🗑 ล้างยอด", Ui.B("#4A0000"), delegate { GteResetOverlayDisplay("likers"); GteResetOverlayDisplay("gifters"); GteResetOverlayDisplay("jar"); }) }));
 
         content.Children.Add(GCols(GCard(left), GCard(right), 360));
 
@@ -247,7 +247,7 @@ namespace DalriVan
         slider.PreviewMouseUp += delegate { GteSave(true); GtePushOverlay(); };
         jz.Children.Add(GRow(new UIElement[] { Line("Scale", 13, muted), slider, pct }));
         gteJarCount = Line(gteJarDrops + " gifts", 13, muted);
-        jz.Children.Add(GRow(new UIElement[] { GBtn("⚗ Test Drop", Ui.B("#14375A"), async delegate { await GteEngine.Test(GteData.Credit()); }), GBtn("🗑 Clear", Ui.B("#5A1010"), delegate { GteResetOverlay("jar"); }), gteJarCount }));
+        jz.Children.Add(GRow(new UIElement[] { GBtn("⚗ Test Drop", Ui.B("#14375A"), async delegate { await GteEngine.Test(GteData.Credit()); }), GBtn("🗑 Clear", Ui.B("#5A1010"), delegate { GteResetOverlayDisplay("jar"); }), gteJarCount }));
         content.Children.Add(GCols(GCard(ww), GCard(jz), 360));
 
         var useCard = new StackPanel();
