@@ -126,7 +126,7 @@ namespace DalriVan
                 // Clears the key state and bumps the route generation so work tied to the old
                 // presets can tell it is stale before the route is reconfigured.
                 GteKeys.Clear(); gteRouteGeneration++;
-                if (GteEngine.Running) { await GteConfigureRoute(); }
+                if (GteEngine.Running) { await GteApplyRunnerConfig(); }
                 GtePushOverlay();
                 GteAddLog("☁ ใช้การตั้งค่าล่าสุดจากเว็บแล้ว", "#88AAC9", "cmd");
                 if (page == PageGte && gteSub != SubLive) Render();
@@ -170,14 +170,14 @@ namespace DalriVan
             GteEnsureLoaded();
             // When the engine is already running only the route is refreshed; a second process is
             // not started.
-            if (GteEngine.Running) { await GteConfigureRoute(); return; }
+            if (GteEngine.Running) { await GteApplyRunnerConfig(); return; }
             await GteEngine.Start(GteData.Str(gteState, "token", ""), GteData.Int(gteState, "port", 8767),
                 new Progress<string>(pb));
             // The same process id means this process was already set up, so the counters, route
             // and timer are not touched again.
             if (gteEnginePid == GteEngine.Proc.Id) return;
             gteEnginePid = GteEngine.Proc.Id; gteSeq = 0; gteStatus = "Disconnected";
-            await GteConfigureRoute();
+            await GteApplyRunnerConfig();
             // The engine may have bound a port other than the saved one; the actual port is stored
             // so the next start tries it first.
             if (GteEngine.Port != GteData.Int(gteState, "port", 8767)) {

@@ -215,7 +215,7 @@ namespace DalriVan
         private async Task GteOnGameLaunch(Game game)
         {
             GteEnsureLoaded();
-            await GteSetTarget(game);
+            await GtePlayPreview(game);
             // Only the target is set when the setting is off; the engine is left stopped.
             if (!settings.gameToEarnWithRoblox) return;
             await GteStartEngine();

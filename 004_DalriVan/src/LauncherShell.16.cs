@@ -53,7 +53,7 @@ namespace DalriVan
             gteRouteGeneration++; GteKeys.Clear(); gteLikeCounter = 0; gteFollowed.Clear();
             gteState["roblox"] = game.id; if (GteSignalOnly && gteSub == SubPreset) gteSub = SubLive; GteSave(true);
             // Replicate the selected test target into the resident engine.
-            if (GteEngine.Running) await GteConfigureRoute();
+            if (GteEngine.Running) await GteApplyRunnerConfig();
         }
 
         private async void GteResetOverlayDisplay(string what)

@@ -85,7 +85,7 @@ namespace DalriVan
             var image=new Image{Stretch=Stretch.UniformToFill};try{string local=Path.Combine(AppDomain.CurrentDomain.BaseDirectory,g.cover??("assets/"+g.id+".png"));if(File.Exists(local)){var b=new BitmapImage();b.BeginInit();b.CacheOption=BitmapCacheOption.OnLoad;b.UriSource=new Uri(local);b.EndInit();b.Freeze();image.Source=b;}}catch{}
             // When the game has a universeId, the local picture is only a placeholder until the
             // remote thumbnail replaces it.
-            if(!string.IsNullOrWhiteSpace(g.universeId))RefreshRobloxPicture(g,image);return image;
+            if(!string.IsNullOrWhiteSpace(g.universeId))LoadPreview(g,image);return image;
         }
         /// <summary>
         /// This is async void, so errors cannot reach the caller; they are all swallowed by the
@@ -199,7 +199,7 @@ namespace DalriVan
             if(Locked(g)){play.Content=AppLanguage.T("\uD83D\uDED2  \u0E0B\u0E37\u0E49\u0E2D\u0E40\u0E01\u0E21\u0E19\u0E35\u0E49 \u2022 ")+PriceTag(g);play.Background=Ui.Gold;play.Foreground=Ui.B("#2A1C00");}
             // Update checks pass ask=true, so the player confirms before a new version is
             // downloaded.
-            if(g.category!="Roblox"){var update=Btn("\u0E15\u0E23\u0E27\u0E08\u0E2A\u0E2D\u0E1A\u0E2D\u0E31\u0E1B\u0E40\u0E14\u0E15",ColorBrush("#193B58"));update.Margin=new Thickness(10,0,0,0);update.IsEnabled=!busy;actions.Children.Add(update);update.Click+=(s,e)=>Install(g,true);}
+            if(g.category!="Roblox"){var update=Btn("\u0E15\u0E23\u0E27\u0E08\u0E2A\u0E2D\u0E1A\u0E2D\u0E31\u0E1B\u0E40\u0E14\u0E15",ColorBrush("#193B58"));update.Margin=new Thickness(10,0,0,0);update.IsEnabled=!busy;actions.Children.Add(update);update.Click+=(s,e)=>Act(g,true);}
             var shortcut=Btn(settings.favorites.Contains(g.id)?"\u2665  \u0E19\u0E33\u0E2D\u0E2D\u0E01\u0E08\u0E32\u0E01\u0E23\u0E32\u0E22\u0E01\u0E32\u0E23\u0E42\u0E1B\u0E23\u0E14":"\u2661  \u0E40\u0E1E\u0E34\u0E48\u0E21\u0E23\u0E32\u0E22\u0E01\u0E32\u0E23\u0E42\u0E1B\u0E23\u0E14",null);actions.Children.Add(shortcut);shortcut.Click+=(s,e)=>ToggleFavorite(g);
         }
         void SettingsPage()
@@ -230,66 +230,6 @@ namespace DalriVan
         void Save(){try{Storage.Save(settingsPath,settings);}catch(Exception ex){status.Text=AppLanguage.T("\u0E1A\u0E31\u0E19\u0E17\u0E36\u0E01\u0E01\u0E32\u0E23\u0E15\u0E31\u0E49\u0E07\u0E04\u0E48\u0E32\u0E44\u0E21\u0E48\u0E2A\u0E33\u0E40\u0E23\u0E47\u0E08: "+ex.Message);}}
 
 
-        async Task Install(Game g,bool ask)
-        {
-            // busy disables the install, play and update buttons on every re-render. The finally
-            // block always resets it and renders again, even when Install returns early or throws.
-            busy=true;Render();
-            try
-            {
-                string channel=settings.channel;string id=g.id+"_"+channel;
-                // The manifest id combines the game id and the channel, so each channel gets its
-                // own folder and manifest file.
-                var http=new HttpClient();http.DefaultRequestHeaders.UserAgent.ParseAdd("DalriVanLauncher/"+Updater.Version);string manifestUrl=Updater.ApiBase+"/games/"+id+"/update?app="+Updater.Encode(Updater.Version);string json=await http.GetStringAsync(manifestUrl);
-                // Only latestVersion is read, using a regex rather than a JSON parser. If the key
-                // is missing, latest stays empty and no prompt is shown.
-                string latest="";var match=System.Text.RegularExpressions.Regex.Match(json,"\\\"latestVersion\\\"\\s*:\\s*\\\"([^\\\"]+)\\\"");if(match.Success)latest=match.Groups[1].Value;
-                var installed=Storage.Current(g);string folder=Path.Combine(Storage.Root,id);
-                string manifest=Path.Combine(Storage.Root,".dalrivan_"+id+".json");string local=installed==null?null:Path.Combine(folder,installed.version);
-                // A recorded version whose folder has been deleted counts as no local copy. Update
-                // then gets null instead of a missing path.
-                if(local!=null&&!Directory.Exists(local))local=null;
-                await Updater.Manifest(id,manifest);
-                // A game that is not installed has nothing to compare against, so latest is
-                // cleared and the confirmation prompt is skipped.
-                if(installed==null)latest="";
-                // The player is asked only when a newer version is known, or when the stored
-                // normalized list differs from "2.0.9". Answering anything but Yes returns before
-                // any download starts, and the finally block still clears busy.
-                if(ask&&latest.Length>0 && (installed.version!=latest || installed.normalized!="2.0.9") && MessageBox.Show("\u0E1E\u0E1A\u0E40\u0E27\u0E2D\u0E23\u0E4C\u0E0A\u0E31\u0E19 "+latest+"\n\u0E15\u0E49\u0E2D\u0E07\u0E01\u0E32\u0E23\u0E42\u0E2B\u0E25\u0E14\u0E40\u0E01\u0E21\u0E43\u0E2B\u0E21\u0E48\u0E2B\u0E23\u0E37\u0E2D\u0E44\u0E21\u0E48?","DalriVan",MessageBoxButton.YesNo,MessageBoxImage.Question)!=MessageBoxResult.Yes){status.Text=AppLanguage.T("\u0E40\u0E01\u0E21\u0E23\u0E2D\u0E1A");return;}
-                String baseStatus="\u0E01\u0E33\u0E25\u0E31\u0E07\u0E15\u0E23\u0E27\u0E08\u0E40\u0E0A\u0E47\u0E04\u0E41\u0E25\u0E30\u0E22\u0E31\u0E19\u0E22\u0E31\u0E19\u0E41\u0E1E\u0E47\u0E01\u0E40\u0E01\u0E47\u0E15: ";status.Text=AppLanguage.T(baseStatus);
-                Directory.CreateDirectory(Storage.Root);
-                var progress=new Progress<String>(delegate(String m){status.Text=AppLanguage.T(baseStatus+m);});var result=await new Updater(settings.server).Update(id,manifest,local,progress);
-                string updated=result.Version;
-                if(g.category=="Roblox")
-                {
-                    status.Text=AppLanguage.T("\u0E44\u0E1F\u0E25\u0E4C Launcher \u0E16\u0E39\u0E01\u0E43\u0E08\u0E40\u0E23\u0E35\u0E22\u0E1A\u0E23\u0E49\u0E2D\u0E22");OpenRoblox(g);
-                }
-                else
-                {
-                    var normalized=new List<string>();
-                    // The earlier normalized markers are kept, and "2.0.9" is added once. For
-                    // example, "1.0,2.0.9" stays as it is, while "1.0" becomes "1.0,2.0.9".
-                    if(installed!=null)normalized.AddRange(installed.normalized.Split(','));
-                    if(normalized.IndexOf("2.0.9")<0)normalized.Add("2.0.9");
-                    status.Text=AppLanguage.T("\u0E1E\u0E23\u0E49\u0E2D\u0E21\u0E40\u0E25\u0E48\u0E19 ")+updated+"\n"+AppLanguage.T(result.Source);
-                    var path=Updater.Find(result.Destination);
-                    // Find returns an empty string when nothing can be launched, and then the game
-                    // is only recorded, not started.
-                    if(path.Length>0){
-                        var psi=new ProcessStartInfo{FileName=path,Arguments="-joinExperience  -placelauncherurl "+Uri.EscapeDataString(launchUrl(g)),UseShellExecute=true};
-                        var process=Process.Start(psi);
-                        var title=g.name;
-                        await Updater.BringRobloxWindowAsync(process,title);
-                    }
-                    // The install is recorded only after the download and any launch attempt
-                    // finish without throwing. A failure leaves the previous record unchanged.
-                    registry(id,channel,updated,DateTime.UtcNow.ToString("o"),String.Join(",",normalized));
-                }
-            }
-            catch(Exception ex){status.Text=AppLanguage.T("\u0E14\u0E33\u0E40\u0E19\u0E34\u0E19\u0E01\u0E32\u0E23\u0E44\u0E21\u0E48\u0E20\u0E32\u0E22\u0E43\u0E19\u0E17\u0E1A\u0E2D\u0E23\u0E4C\u0E01\u0E25\u0E31\u0E1A\u0E21\u0E32\u0E22\u0E31\u0E07\u0E40\u0E17\u0E48\u0E32\u0E40\u0E14\u0E34\u0E21\u0E41\u0E25\u0E30\u0E08\u0E30\u0E25\u0E2D\u0E07\u0E2D\u0E31\u0E1B\u0E40\u0E14\u0E15\u0E43\u0E2B\u0E21\u0E48: ")+ex.Message;MessageBox.Show(ex.ToString(),"DalriVan Installer",MessageBoxButton.OK,MessageBoxImage.Warning);}
-            finally{busy=false;Render();}
-        }
 
         /// <summary>
         /// Account features need both the config switch and a signed-in account. Everything guarded

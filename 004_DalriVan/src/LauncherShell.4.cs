@@ -155,53 +155,18 @@ namespace DalriVan
         private void GteLiveWeb(bool live)
         {
             // The heartbeat timer is made once and reused. Later calls only start or stop it.
-            if (gteBeat == null) { gteBeat = new DispatcherTimer { Interval = TimeSpan.FromSeconds(60) }; gteBeat.Tick += (s, e) => GteBeat(); }
+            if (gteBeat == null) { gteBeat = new DispatcherTimer { Interval = TimeSpan.FromSeconds(60) }; gteBeat.Tick += (s, e) => GteHeartbeat(); }
             // The stream is listed only while connected, with accounts on and show_on_web true
             // (true when unset). Otherwise the heartbeat stops and a listed stream is unlisted.
             if (live && AccountsOn && GteData.Bool(gteState, "show_on_web", true))
             {
-                GteBeat(); gteBeat.Start();
+                GteHeartbeat(); gteBeat.Start();
             }
             else
             {
                 gteBeat.Stop();
-                if (gteListed) GteUnlist();
+                if (gteListed) GteLiveStop();
             }
-        }
-        private async void GteBeat()
-        {
-            try
-            {
-                // Without both a key and a device id, the ping is skipped and the listing flag
-                // stays unchanged.
-                if (GteData.Str(gteState, "key", "") == "" || GteData.Str(gteState, "device_id", "") == "") return;
-                var window = GteStream.Window(gteState);
-                // Likes and gifts are read before the await, so the ping reports the totals as
-                // they were when it was sent.
-                int likes = GteLikes, gifts = GteGifts;
-                string st = await GteData.GetText(GteData.ApiBase + "/api/lives/ping?" +
-                    "device_id=" + Uri.EscapeDataString(GteData.Str(gteState, "device_id", "")) +
-                    "&username=" + Uri.EscapeDataString(GteData.Str(gteState, "username", "")) +
-                    "&key=" + Uri.EscapeDataString(GteData.Str(gteState, "key", "")) +
-                    "&today_likes=" + likes + "&today_gifts=" + gifts +
-                    "&win_current=" + GteData.Int(window, "count", 0) +
-                    "&win_max=" + GteData.Int(window, "max", 10));
-                // Any reply that does not throw marks the stream as listed, even before the reply
-                // is parsed.
-                gteListed = true;
-                var b = (GteData.Json.DeserializeObject(st) as Dictionary<string, object>) != null && GteData.Bool((Dictionary<string, object>)GteData.Json.DeserializeObject(st), "banned", false);
-                // A banned reply stops the timer for good in this session. Only a later
-                // GteLiveWeb(true) starts it again.
-                if (b) { gteBeat.Stop(); GteAddLog("🚫 ถูกระงับการใช้งานบนระบบ Game To Earn แล้ว", "#FF6B6B", "live"); }
-            }
-            catch { }
-        }
-        private async void GteUnlist()
-        {
-            try { await GteData.GetText(GteData.ApiBase + "/api/lives/unlist?device_id=" + Uri.EscapeDataString(GteData.Str(gteState, "device_id", "")) + "&username=" + Uri.EscapeDataString(GteData.Str(gteState, "username", ""))); } catch { }
-            // The flag is cleared even when the unlist request fails, so the unlist is not
-            // retried.
-            gteListed = false;
         }
 
         private void GteWin(int delta)
@@ -295,58 +260,8 @@ namespace DalriVan
 
 
 
-        private async Task GteOnRobloxOpen(Game game)
-        {
-            try
-            {
-                // The route and target are set before the game is launched, so the launch uses the
-                // new target.
-                await GteConfigureRoute();
-                string url = GteRecipient.RobloxUrl(game.id);
-                await GteSetTarget(game);
-                Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
-                GteAddLog("🎮 " + AppLanguage.T("เปิด Roblox และล็อกเป้าหมาย DRAVOLIA Game ของรหัสนี้แล้ว"), "#48DDAC", "live");
-            }
-            catch (Exception ex)
-            {
-                GteAddLog(AppLanguage.T("ไม่สามารถเชื่อม Roblox อัตโนมัติได้ กำลังใช้ลิงก์สำรอง: ") + ex.Message, "#FFC94A", "live");
-                // If any step above fails, the game's play link is opened instead.
-                Process.Start(new ProcessStartInfo(game.playUrl) { UseShellExecute = true });
-            }
-        }
 
-        private async Task GteConfigureRoute()
-        {
-            // A running engine already has its state, so the state is only reloaded when it is
-            // stopped.
-            if (GteEngine.Running) return;
-            var st = await GteEngine.GetState();
-            GteEngine.ApplyState(st);
-        }
 
-        private async Task GteSetTarget(Game game)
-        {
-            try
-            {
-                // The target is merged into a copy of the state. Other fields of roblox_target are
-                // kept, while place and server are reset.
-                var st = GteEngine.Running ? await GteEngine.GetState() : gteState;
-                var u = new Dictionary<string, object>(StringComparer.Ordinal);
-                foreach (var pair in st) u[pair.Key] = pair.Value;
-                var settings = new Dictionary<string, object>(StringComparer.Ordinal);
-                if (u.ContainsKey("roblox_target") && u["roblox_target"] is Dictionary<string, object>)
-                    foreach (var pair in (Dictionary<string, object>)u["roblox_target"]) settings[pair.Key] = pair.Value;
-                settings["experience_id"] = game.id;
-                settings["place_id"] = 0;
-                settings["server_job_id"] = "";
-                u["roblox_target"] = settings;
-                // A stopped engine is given the full merged state first, and then the
-                // roblox_target update is sent in both cases.
-                if (!GteEngine.Running) GteEngine.ApplyState(u);
-                await GteEngine.UpdateState(new Dictionary<string, object> { { "roblox_target", settings } });
-            }
-            catch { }
-        }
 
         private Border GCard(UIElement child)
         {
