@@ -165,6 +165,6 @@ namespace DalriVan
     public class AccountException : Exception
     {
         public int Status;
-        public AccountException(string message, int status) : base(message) { Status = status; }
+        public AccountException(string message, int status = 0) : base(message) { Status = status; }
     }
 }

@@ -301,7 +301,7 @@ public static class AccountGate
         }
 
         // ---- state accessors ----
-        public static string Str(Dictionary<string, object> d, string key, string fallback)
+        public static string Str(Dictionary<string, object> d, string key, string fallback = "")
         {
             object v; return d != null && d.TryGetValue(key, out v) && v != null ? v.ToString() : fallback;
         }
