@@ -85,10 +85,8 @@ namespace DalriVan
                 // Guards against an empty map list, where nothing is selected.
                 int i = mapBox.SelectedIndex; if (i < 0) return;
                 var g = maps[i];
-                App.LaunchGame(g);
+                OpenRoblox(g);
                 status.Text = AppLanguage.T("กำลังเปิด " + g.name);
-                settings.last = g.name;
-                Save();
             });
             col4.Children.Add(GRow(GameIcon(26, true), mapBox, open));
             content.Children.Add(GCols(GCard(col3), GCard(col4), 330));
@@ -151,69 +149,8 @@ namespace DalriVan
             // Selects the whole code on focus so it can be copied in one go.
             code.GotKeyboardFocus += (s, e) => code.SelectAll();
             card.Children.Add(code);
-            var create = GBtn("สร้างรหัสจับคู่", accent, async () =>
-            {
-                // Parses the app's bearer header string into a header value for the request.
-                var h = System.Net.Http.Headers.AuthenticationHeaderValue.Parse(App.BearerHeader);
-                var (ok, json) = await Api.Post("/gte/pair", new { }, new Dictionary<string, System.Net.Http.Headers.AuthenticationHeaderValue> { ["Authorization"] = h }, true);
-                var r = Storage.Json.Deserialize<Dictionary<string, object>>(json);
-                // "ok" is a nullable bool, and null counts as failure just like false. A success
-                // without a code is also a failure.
-                if (ok == null || ok == false || GteData.Str(r, "code", "") == "")
-                {
-                    // "upgrade_required" gets its own message, and every other error gets a
-                    // generic one.
-                    status.Text = GteData.Str(r, "error", "") == "upgrade_required" ? AppLanguage.T("ต้องอัปเดต DalriVan และ DRAVOLIARunner") : AppLanguage.T("สร้างรหัสไม่สำเร็จ");
-                    return;
-                }
-                // The pairing payload is the API base URL, the server code and its expiry. Its
-                // JSON form is both what the user pastes into the game and what is kept in
-                // PairCode.
-                var plain = new Dictionary<string, object>
-                {
-                    ["url"] = App.SkyApi,
-                    ["code"] = GteData.Str(r, "code", ""),
-                    ["expiresAt"] = GteData.Str(r, "expiresAt", "")
-                };
-                code.Text = Storage.Json.Serialize(plain);
-                GteRunnerTunnel.PairCode = code.Text;
-                // The tunnel is applied before the UI refreshes so that Render shows the new
-                // paired and running state.
-                await GteRunnerTunnel.Apply(App.MeToken, plain);
-                RefreshGteRunnerState();
-                Render();
-                status.Text = AppLanguage.T("สร้างรหัสแล้ว — คัดลอกไปใส่ในเกม");
-            });
-            var copy = GBtn("คัดลอกรหัสจับคู่", Ui.B("#166534"), async () =>
-            {
-                // Rebuilds the payload from the stored PairCode. When there is no code yet,
-                // nothing happens and no message is shown.
-                var pair = Storage.Json.Deserialize<Dictionary<string, object>>(GteRunnerTunnel.PairCode);
-                if (GteData.Str(pair, "code", "") == "") return;
-                var plain = new Dictionary<string, object>
-                {
-                    ["url"] = GteData.Str(pair, "url", ""),
-                    ["code"] = GteData.Str(pair, "code", ""),
-                    ["expiresAt"] = GteData.Str(pair, "expiresAt", "")
-                };
-                // Sends the existing payload to the server and shows the "plain" text it returns,
-                // not the locally built JSON.
-                var (ok, json) = await Api.Post("/gte/pair", new { plain = plain }, new Dictionary<string, System.Net.Http.Headers.AuthenticationHeaderValue> { ["Authorization"] = System.Net.Http.Headers.AuthenticationHeaderValue.Parse(App.BearerHeader) }, true);
-                var r = Storage.Json.Deserialize<Dictionary<string, object>>(json);
-                if (ok == null || ok == false || GteData.Str(r, "plain", "") == "")
-                {
-                    status.Text = GteData.Str(r, "error", "") == "upgrade_required" ? AppLanguage.T("ต้องอัปเดต DalriVan และ DRAVOLIARunner") : AppLanguage.T("คัดลอกรหัสไม่สำเร็จ");
-                    return;
-                }
-                code.Text = GteData.Str(r, "plain", "");
-                GteRunnerTunnel.PairCode = code.Text;
-                await GteRunnerTunnel.Apply(App.MeToken, plain);
-                RefreshGteRunnerState();
-                Render();
-                // The clipboard copy happens only after a successful server round-trip.
-                code.SelectAll(); code.Copy();
-                status.Text = AppLanguage.T("คัดลอกแล้ว — เปิด DRAVOLIARunner แล้ววางในหน้าจับคู่");
-            });
+            var create = GBtn("สร้างรหัสจับคู่", accent, () => GteStartTestWindows());
+            var copy = GBtn("คัดลอกรหัสจับคู่", Ui.B("#166534"), () => GteCopyPairCode());
             // Copying needs a running tunnel, because PairCode is only shown while the tunnel
             // runs.
             copy.IsEnabled = GteRunnerTunnel.Running;
