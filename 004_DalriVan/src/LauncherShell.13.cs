@@ -121,19 +121,11 @@ namespace DalriVan
             savePp.HorizontalAlignment = HorizontalAlignment.Left;
             // This save sends only the two PromptPay keys. The reseller settings are saved by
             // their own button.
-            savePp.Click += async (ss, ee) => await Act(savePp, "บันทึกแล้ว", () => AccountService.AdminSaveSettings(new Dictionary<string, object>
-                { { "promptpay_id", ppId.Text.Trim() }, { "promptpay_name", ppName.Text.Trim() } }));
+            savePp.Click += (ss, ee) => SavePromptpay(ppId, ppName, savePp);
 
             var saveAg = Btn("บันทึกการตั้งค่าตัวแทน", accent);
             saveAg.HorizontalAlignment = HorizontalAlignment.Left;
-            saveAg.Click += async (ss, ee) => await Act(saveAg, "บันทึกแล้ว", () =>
-            {
-                var vals = new Dictionary<string, object>();
-                // All values are sent as trimmed strings, including numeric settings such as rates
-                // and percentages, with no checking on the client side.
-                foreach (var kv in fields) vals[kv.Key] = kv.Value.Text.Trim();
-                return AccountService.AdminSaveSettings(vals);
-            });
+            saveAg.Click += (ss, ee) => SaveGeneral(fields, saveAg);
 
             var right = new StackPanel { Width = 330 };
             right.Children.Add(Ui.Bold(Text("พร้อมเพย์ (QR)", 17)));
@@ -170,119 +162,5 @@ namespace DalriVan
             grid.Children.Add(Box(right));
         }
 
-        public async void RenderAdminWithdrawals()
-        {
-            int id = ++renderId;
-            ScrollViewer scroll;
-            var body = ViewHost(out scroll);
-
-            // These codes are passed to AdminWithdrawals as the status filter. "ALL" is sent as
-            // null, so the list is not filtered.
-            var filters = new[] { "ALL", "REQ", "PAID", "NO" };
-            var filterRow = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 12) };
-            foreach (var f in filters)
-            {
-                var label = f == "ALL" ? "ทั้งหมด" : (f == "REQ" ? "รออนุมัติ" : (f == "PAID" ? "โอนแล้ว" : "ปฏิเสธ"));
-                var b = new Button
-                {
-                    Content = label,
-                    Style = (Style)FindResource(adminWithdrawFilter == f ? "GhostButton" : "SoftButton"),
-                    Padding = new Thickness(12, 6, 12, 6),
-                    Margin = new Thickness(0, 0, 8, 0)
-                };
-                // Copies f into a local for the click handler.
-                var key = f;
-                // The filter is stored in a field and the view re-renders, so the choice is kept
-                // and reapplied on the next Render call.
-                b.Click += (s, ev) => { adminWithdrawFilter = key; Render(); };
-                filterRow.Children.Add(b);
-            }
-
-            try
-            {
-                var rows = await AccountService.AdminWithdrawals(adminWithdrawFilter == "ALL" ? null : adminWithdrawFilter);
-                // The filter row is built before the await, but it is only attached if this render
-                // is still current.
-                if (id != renderId) return;
-
-                body.Children.Clear();
-                body.Children.Add(filterRow);
-                if (rows.Count == 0)
-                {
-                    body.Children.Add(Text(AppLanguage.T("ยังไม่มีรายการ"), 14, muted));
-                    return;
-                }
-                foreach (var w in rows)
-                {
-                    var wid = J.S(w, "id");
-                    var st = J.S(w, "status");
-                    // REQ is shown in gold and PAID in the ok colour. Any other status, including
-                    // NO, is shown in the bad colour.
-                    var color = st == "REQ" ? gold : (st == "PAID" ? ok : bad);
-                    var card = new StackPanel();
-                    card.Children.Add(Text(J.S(w, "agency_name") + "   " + J.I(w, "agency_code") + "   " + J.Date(J.S(w, "created_at")), 12, muted));
-                    card.Children.Add(Text(Ui.Money(J.D(w, "amount"), "THB") + "  [" + st + "]", 18, Foreground, FontWeights.Bold));
-                    var acct = J.S(w, "method") + " " + J.S(w, "account") + " " + J.S(w, "account_name") + " " + J.S(w, "bank");
-                    card.Children.Add(Text(AppLanguage.T("โอนไปที่: ") + acct, 13));
-                    // Captured for the confirmation dialog, so the prompt shows the same amount as
-                    // the card.
-                    decimal amount = J.D(w, "amount");
-                    {
-                        var lbl = Text("", 12, muted);
-                        lbl.Text = AppLanguage.T("หมายเหตุของตัวแทน");
-                        card.Children.Add(lbl);
-                    }
-                    card.Children.Add(Text(J.S(w, "note") ?? "-", 12));
-                    var copy = Btn("คัดลอกบัญชี", soft);
-                    copy.Click += (c, ev) => { Ui.Copy(acct); status.Text = AppLanguage.T("คัดลอกแล้ว"); };
-                    card.Children.Add(copy);
-
-                    // Only pending requests get the paid and reject actions. Paid and rejected
-                    // entries are read-only here.
-                    if (st == "REQ")
-                    {
-                        card.Children.Add(Text("", 2));
-                        var paid = Btn("ทำเครื่องหมาย: โอนแล้ว", accent);
-                        paid.Click += async (ss, ee) =>
-                        {
-                            // Anything other than Yes cancels, including closing the dialog, so
-                            // nothing is recorded.
-                            if (MessageBox.Show(AppLanguage.T("ยืนยันว่าโอน ") + Ui.Money(amount, "THB") + AppLanguage.T(" ไปที่ ") + acct + AppLanguage.T(" แล้ว?"), "DalriVan", MessageBoxButton.YesNo) != MessageBoxResult.Yes) return;
-                            await Act(paid, "บันทึกการโอนแล้ว", async () =>
-                            {
-                                await AccountService.AdminProcessWithdrawal(wid, true, AppLanguage.T("โอนแล้ว"));
-                                // Re-renders after success so the entry moves out of the pending
-                                // state and its buttons disappear.
-                                Render();
-                            });
-                        };
-                        card.Children.Add(paid);
-
-                        var no = Btn("ปฏิเสธ (คืนเงิน)", bad);
-                        no.Margin = new Thickness(0, 8, 0, 0);
-                        no.Click += async (ss, ee) =>
-                        {
-                            var reason = Ask("เหตุผล (เงินจะคืนเข้ากระเป๋าตัวแทน)", "ข้อมูลบัญชีไม่ถูกต้อง");
-                            // A null reason means the prompt was cancelled. An empty reason is
-                            // still sent.
-                            if (reason == null) return;
-                            await Act(no, "ปฏิเสธและคืนเงินแล้ว", async () =>
-                            {
-                                // Passing false with the reason rejects the request. The button
-                                // caption says the amount goes back to the reseller's wallet.
-                                await AccountService.AdminProcessWithdrawal(wid, false, reason);
-                                Render();
-                            });
-                        };
-                        card.Children.Add(no);
-                    }
-                    body.Children.Add(Box(card, new Thickness(0, 0, 0, 12)));
-                }
-            }
-            catch (Exception ex)
-            {
-                if (id == renderId) AdminError(body, ex);
-            }
-        }
     }
 }
