@@ -84,7 +84,7 @@ namespace DalriVan
                         // A purchase key with no matching plan falls back to the raw key, so an
                         // unknown plan still shows with its count, e.g. "keyA x2".
                         var plan = gamePlans.FirstOrDefault(p => p.name == kv.Key);
-                        if (plan != null) planName = plan.title + " @" + plan.box;
+                        if (plan != null) planName = plan.name;
                         return planName + " x" + kv.Value;
                     })), 12, Ui.Green));
                 }
@@ -119,7 +119,12 @@ namespace DalriVan
                 giveBtn.Foreground = Ui.B("#2A1C00");
                 giveBtn.FontSize = 12;
                 actions.Children.Add(giveBtn);
-                giveBtn.Click += async (s, e) => Render2.Show(() => Act(giveBtn, "", null));
+                giveBtn.Click += async (s, e) => {
+                    var game = InputBox(AppLanguage.T("รหัสเกม"), AppLanguage.T("+ ให้เกม"), "");
+                    int days;
+                    if (game == null || !int.TryParse(InputBox(AppLanguage.T("จำนวนวัน"), AppLanguage.T("+ ให้เกม"), "30"), out days)) return;
+                    await Act(giveBtn, "บันทึกแล้ว", async () => { await AccountService.AdminGrantGame(uid, game.Trim(), days); Render(); });
+                };
                 var linkBtn = Btn("ผูกตัวแทน", ColorBrush("#193B58"));
                 linkBtn.FontSize = 12;
                 actions.Children.Add(linkBtn);
@@ -128,7 +133,8 @@ namespace DalriVan
                     // A null result means the dialog was cancelled, so nothing is sent. An empty
                     // code is still trimmed and sent.
                     if (code == null) return;
-                    await Act(linkBtn, "บันทึกแล้ว", async () => { await AccountService.AdminLinkAgent(uid, code.Trim()); Render(); });
+                    long agent;
+                    await Act(linkBtn, "บันทึกแล้ว", async () => { await AccountService.AdminSetReferrer(uid, long.TryParse(code.Trim(), out agent) ? agent : (long?)null); Render(); });
                 };
 
                 // --- Wallet Management UI (Assign Funds to Agents) ---
@@ -139,7 +145,9 @@ namespace DalriVan
                     actions.Children.Add(walletBtn);
                     walletBtn.Click += async (s, e) => {
                         var currentWallet = J.M(u, "wallet_thb");
-                        Render2.Show(() => Act(walletBtn, "", null));
+                        decimal amount;
+                        if (!decimal.TryParse(InputBox(AppLanguage.T("จำนวนเงิน (บาท) ปัจจุบัน ") + currentWallet, AppLanguage.T("ปรับกระเป๋า"), "0"), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out amount)) return;
+                        await Act(walletBtn, "บันทึกแล้ว", async () => { await AccountService.AdminAdjustWallet(uid, amount, null); Render(); });
                     };
                 }
 

@@ -133,7 +133,7 @@ namespace DalriVan
                         // Approval grants game access, so any answer other than Yes aborts without
                         // calling the service.
                         if (ok != MessageBoxResult.Yes) return;
-                        await Act(approve, "อนุมัติแล้ว • เปิดเกมให้ผู้รับแล้ว", async delegate { await AccountService.AdminApprove(approveId); });
+                        await Act(approve, "อนุมัติแล้ว • เปิดเกมให้ผู้รับแล้ว", async delegate { await AccountService.AdminApprove(approveId.ToString()); });
                     };
                     Button reject = Btn("ปฏิเสธ", ColorBrush("#5A1E28"));
                     reject.FontSize = 12;
@@ -145,7 +145,7 @@ namespace DalriVan
                         // sent as the reason.
                         string reason = Ask("เหตุผลที่ปฏิเสธ (ผู้ซื้อจะเห็นข้อความนี้)", "สลิปไม่ถูกต้อง หรือยอดไม่ตรง");
                         if (reason == null) return;
-                        await Act(reject, "ปฏิเสธแล้ว", async delegate { await AccountService.AdminReject(rejectId, reason); });
+                        await Act(reject, "ปฏิเสธแล้ว", async delegate { await AccountService.AdminReject(rejectId.ToString(), reason); });
                     };
                 }
                 body.Children.Add(Box(row));
