@@ -77,7 +77,7 @@ namespace DalriVan
             {
                 // The name shown comes from the server's reply, not the local text, so any change
                 // the server makes to the name is what gets stored.
-                try { AccountService.Current.displayName = await AccountService.SetName(name.Text.Trim()); Render(); }
+                try { await AccountService.UpdateProfile(name.Text.Trim(), a.avatarUrl); await AccountService.Load(); Build(); }
                 catch (Exception ex) { MessageBox.Show(AppLanguage.T(ex.Message) + " กรอกใหม่แล้วกด [บันทึกชื่อ] ใต้ช่องกรอก", Title); }
             };
 
@@ -95,13 +95,13 @@ namespace DalriVan
                 // The version returned by the server is added as a query value so the new avatar
                 // URL differs from the old one and the picture is reloaded rather than served from
                 // cache.
-                usePic.Click += async delegate { try { long v = await AccountService.SetAvatarFromProvider(); AccountService.Current.avatarUrl = AccountService.Api + "/api/avatar/" + AccountService.Current.DravoliaIdText + "?v=" + v; Render(); } catch (Exception ex) { MessageBox.Show(AppLanguage.T(ex.Message), Title); } };
+                HookUsePic(usePic, a.displayName, providerPic);
             }
 
             if (!string.IsNullOrEmpty(a.avatarUrl))
             {
                 var remove = Btn("ลบรูป", ColorBrush("#3A2530")); pics.Children.Add(remove);
-                remove.Click += async delegate { try { await AccountService.RemoveAvatar(); AccountService.Current.avatarUrl = null; Render(); } catch (Exception ex) { MessageBox.Show(AppLanguage.T(ex.Message), Title); } };
+                HookRemovePic(remove, a.displayName);
             }
             sections.Children.Add(Box(box));
 
@@ -130,7 +130,7 @@ namespace DalriVan
             // Logout errors are swallowed on purpose: the local session and account are cleared
             // and the gate page shown regardless, so a failed server call never leaves the user
             // stuck signed in.
-            lo.Click += async delegate { try { await AccountService.Logout(); } catch { } AccountService.Session = null; AccountService.Current = null; Go(PageGate); };
+            lo.Click += delegate { SignOutAndRestart(); };
             sections.Children.Add(Box(acc));
         }
 

@@ -52,5 +52,25 @@ namespace DalriVan
             return body;
         }
         void View(string page) { Render(); }
+
+        /// <summary>A new profile picture: a chosen image, made a 256 px PNG, uploaded and set on the profile.</summary>
+        async void UploadAvatar()
+        {
+            var path = Ui.PickImage("เลือกรูปโปรไฟล์");
+            if (path == null) return;
+            try
+            {
+                var source = Ui.Bitmap(System.IO.File.ReadAllBytes(path), 256);
+                var encoder = new System.Windows.Media.Imaging.PngBitmapEncoder();
+                encoder.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(source));
+                byte[] png;
+                using (var output = new System.IO.MemoryStream()) { encoder.Save(output); png = output.ToArray(); }
+                var url = await AccountService.UploadAvatar(png);
+                await AccountService.UpdateProfile(AccountService.Current.displayName, url);
+                await AccountService.Load();
+                Build();
+            }
+            catch (Exception ex) { MessageBox.Show(this, AppLanguage.T(ex.Message), "DalriVan"); }
+        }
     }
 }
