@@ -186,7 +186,7 @@ namespace DalriVan
             var holder = new WrapPanel { Margin = new Thickness(0, 10, 0, 0) };
             sections.Children.Add(holder);
             holder.Children.Add(Text("กำลังโหลดราคา…", 14, muted));
-            FillPlans(holder, id, null, false);
+            LoadPlans(holder, id, null, false);
 
             var orders = new StackPanel { Margin = new Thickness(0, 10, 0, 0) };
             sections.Children.Add(Ui.Bold(Text("ประวัติคำสั่งซื้อ", 20)));
@@ -217,30 +217,7 @@ namespace DalriVan
                 row.Children.Add(box);
                 var apply = Btn("ใช้โค้ด", accent); apply.Margin = new Thickness(10, 0, 0, 6);
                 row.Children.Add(apply);
-                apply.Click += async delegate
-                {
-                    // CharacterCasing.Upper only affects typed text; upper-casing again here also
-                    // covers pasted text. An empty code returns before the busy state is set, so
-                    // the button stays usable.
-                    var code = (box.Text ?? "").Trim().ToUpperInvariant();
-                    if (code.Length == 0) return;
-                    if (apply.Tag as string != "busy") { apply.Tag = "busy"; apply.Content = Ui.T("..."); apply.IsEnabled = false; }
-                    try
-                    {
-                        var d = await AccountService.CheckCode("discount", code);
-                        // The code is stored only after the server check succeeds; a rejected code
-                        // throws before this line and leaves any earlier code in place.
-                        storeDiscountCode = code;
-                        storeDiscountAgent = Ui.S(d["agentName"] as string);
-                        // Falls back to 0 when the server value cannot be read, so the chip then
-                        // shows a 0% discount rather than failing.
-                        storeDiscountPct = (int)Ui.Dec(d["discountPct"], 0);
-                        Ui.Toast(apply, "ใช้ส่วนลดแล้ว");
-                        Render();
-                    }
-                    catch (Exception ex) { MessageBox.Show(AppLanguage.T(ex.Message), Title); }
-                    finally { apply.IsEnabled = true; }
-                };
+                apply.Click += async (ss, ee) => await Act(apply, "ใช้โค้ดส่วนลดแล้ว", async () => { var r = await AccountService.CheckDiscount(box.Text.Trim()); storeDiscountCode = J.S(r, "agent_code"); storeDiscountAgent = J.S(r, "agent_name"); storeDiscountPct = (int)J.L(r, "discount_pct"); Render(); });
             }
             return Box(col);
         }
@@ -257,68 +234,10 @@ namespace DalriVan
             row.Children.Add(box);
             var go = Btn("แลกโค้ด", Ui.Gold); go.Foreground = Ui.B("#2A1C00"); go.Margin = new Thickness(10, 0, 0, 6);
             row.Children.Add(go);
-            go.Click += async delegate
-            {
-                var code = (box.Text ?? "").Trim().ToUpperInvariant();
-                if (code.Length == 0) return;
-                if (go.Tag as string != "busy") { go.Tag = "busy"; go.Content = Ui.T("..."); go.IsEnabled = false; }
-                try
-                {
-                    // A successful redeem clears the box and calls Refresh so the newly owned game
-                    // appears in the badge and the plan list.
-                    var d = await AccountService.Redeem(code);
-                    string nm = Ui.S(d["gameName"] as string);
-                    box.Text = "";
-                    Ui.Toast(go, "เพิ่มเกมแล้ว" + (nm.Length > 0 ? " → " + nm : ""));
-                    Refresh();
-                }
-                catch (Exception ex) { MessageBox.Show(ex.Message, Title); }
-                finally { go.IsEnabled = true; }
-            };
+            HookRedeem(box, go);
             return Box(col);
         }
 
-        private async void FillPlans(WrapPanel holder, int id, Func<long?> target, bool wallet)
-        {
-            try
-            {
-                var store = await AccountService.Get("/api/store");
-                // FillPlans runs after StorePage returns; if the page was rendered again while the
-                // store request was in flight, renderId has moved on and this holder is no longer
-                // on screen, so the stale result is dropped instead of filling a detached panel.
-                if (id != renderId) return;
-                holder.Children.Clear();
-                holder.Children.Add(FreeCard());
-                // When a target selector is passed, the wallet card replaces the free-games note
-                // next to the free card.
-                if (target != null) holder.Children.Add(WalletCard());
-                else
-                {
-                    var note = Line("เกมอย่าง Game To Earn ใช้ฟรี • เกมซื้ออื่น ๆ เลือกซื้อทีละเกมด้านล่าง", 13, Ui.Gold);
-                    note.Width = double.NaN; note.MaxWidth = double.PositiveInfinity; note.TextWrapping = TextWrapping.Wrap;
-                    holder.Children.Add(note);
-                }
-                // การ์ดต่อเกม: เกมที่ซื้อได้ แสดงพร้อมราคา
-                if (store["games"] is System.Collections.Generic.IEnumerable<object> lst)
-                    foreach (var gv in lst)
-                    {
-                        var gm = gv as System.Collections.Generic.Dictionary<string, object>;
-                        // Games flagged by "sale" and games without a plans list are skipped, so
-                        // only games with plans get a price card.
-                        if (gm == null || Ui.F(gm["sale"])) continue;
-                        var plans = gm["plans"] as System.Collections.Generic.IEnumerable<object>;
-                        if (plans == null) continue;
-                        holder.Children.Add(BuildPlanCard(gm, id, target, wallet));
-                    }
-            }
-            catch (Exception ex)
-            {
-                // The same render check applies to failures: an error from an outdated request
-                // must not replace the content of a newer page.
-                if (id != renderId) return;
-                holder.Children.Clear(); holder.Children.Add(EmptyState(ex.Message));
-            }
-        }
 
         // การ์ดฟรี — เกมฟรี (เช่น Game To Earn) ใช้ได้ทันที ไม่ต้องซื้อ
         private UIElement FreeCard()

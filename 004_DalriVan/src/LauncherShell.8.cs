@@ -66,20 +66,6 @@ namespace DalriVan
             Application.Current.Shutdown();
         }
 
-        void BuildDiscount()
-        {
-            discountPanel.Children.Clear();
-            var title = new TextBlock { Text = AppLanguage.T("โค้ดส่วนลด"), Foreground = Ui.Text, FontSize = 13, HorizontalAlignment = System.Windows.HorizontalAlignment.Center, Margin = new Thickness(0, 0, 0, 8) };
-            discountPanel.Children.Add(title);
-            var box = new TextBox { Width = 190, Height = 32, Margin = new Thickness(0, 0, 10, 0), Text = "", FontSize = 13, Background = Ui.Section, Foreground = Ui.Text, BorderBrush = Ui.StrongBorder, BorderThickness = new Thickness(1), Padding = new Thickness(8) };
-            discountPanel.Children.Add(box);
-            var apply = new Button { Content = AppLanguage.T("ใช้โค้ด"), Padding = new Thickness(12, 5, 12, 5) };
-            StyleButton(apply, Ui.Secondary);
-            // The three discount fields are set one after another; if a lookup throws partway,
-            // earlier fields keep the new values and Render is skipped.
-            apply.Click += async (s, e) => await Act(apply, "ใช้โค้ดส่วนลดแล้ว", async () => { var r = await AccountService.CheckDiscount(box.Text.Trim()); storeDiscountCode = J.S(r, "agent_code"); storeDiscountAgent = J.S(r, "agent_name"); storeDiscountPct = (int)J.L(r, "discount_pct"); Render(); });
-            discountPanel.Children.Add(apply);
-        }
 
         // ---- redeem a game code ----
         void HookRedeem(TextBox box, Button go)
