@@ -123,7 +123,7 @@ namespace DalriVan
                     actions.Children.Add(approve);
                     // The confirmation names targetLine, the account that receives game access,
                     // not the buyer.
-                    long approveId = J.L(o, "id"); string approveWho = targetLine;
+                    string approveId = J.S(o, "id"); string approveWho = targetLine;
                     approve.Click += async delegate
                     {
                         MessageBoxResult ok = MessageBox.Show(
@@ -133,19 +133,19 @@ namespace DalriVan
                         // Approval grants game access, so any answer other than Yes aborts without
                         // calling the service.
                         if (ok != MessageBoxResult.Yes) return;
-                        await Act(approve, "อนุมัติแล้ว • เปิดเกมให้ผู้รับแล้ว", async delegate { await AccountService.AdminApprove(approveId.ToString()); });
+                        await Act(approve, "อนุมัติแล้ว • เปิดเกมให้ผู้รับแล้ว", async delegate { await AccountService.AdminApprove(approveId); });
                     };
                     Button reject = Btn("ปฏิเสธ", ColorBrush("#5A1E28"));
                     reject.FontSize = 12;
                     actions.Children.Add(reject);
-                    long rejectId = J.L(o, "id");
+                    string rejectId = J.S(o, "id");
                     reject.Click += async delegate
                     {
                         // A null reply means the dialog was cancelled; an empty string is still
                         // sent as the reason.
                         string reason = Ask("เหตุผลที่ปฏิเสธ (ผู้ซื้อจะเห็นข้อความนี้)", "สลิปไม่ถูกต้อง หรือยอดไม่ตรง");
                         if (reason == null) return;
-                        await Act(reject, "ปฏิเสธแล้ว", async delegate { await AccountService.AdminReject(rejectId.ToString(), reason); });
+                        await Act(reject, "ปฏิเสธแล้ว", async delegate { await AccountService.AdminReject(rejectId, reason); });
                     };
                 }
                 body.Children.Add(Box(row));

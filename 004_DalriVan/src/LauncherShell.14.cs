@@ -58,9 +58,9 @@ namespace DalriVan
                     var paid = Btn("โอนแล้ว", ColorBrush("#1E7A52")); paid.FontSize = 12; actions.Children.Add(paid);
                     // The RPC only runs when WithdrawNote returns true; the third argument, the
                     // note, is always sent as null.
-                    paid.Click += async delegate { if (WithdrawNote("โอนให้ ID " + J.L(r, "agent_dravolia_id").ToString("00000000") + " จำนวน " + J.M(r, "amount_thb") + " บาท")) try { await AccountService.Rpc("admin_withdraw", new object[] { wid, true, null }); status_("บันทึกว่าโอนให้เอเจนแล้ว"); Render(); } catch (Exception ex) { Error("ดำเนินการไม่สำเร็จ", ex); } };
+                    paid.Click += async delegate { if (WithdrawNote("โอนให้ ID " + J.L(r, "agent_dravolia_id").ToString("00000000") + " จำนวน " + J.M(r, "amount_thb") + " บาท")) try { await AccountService.AdminProcessWithdrawal(wid, true, null); status_("บันทึกว่าโอนให้เอเจนแล้ว"); Render(); } catch (Exception ex) { Error("ดำเนินการไม่สำเร็จ", ex); } };
                     var no = Btn("ปฏิเสธ", ColorBrush("#5A1E28")); no.FontSize = 12; actions.Children.Add(no);
-                    no.Click += async delegate { if (WithdrawNote("ปฏิเสธการถอนของ ID " + J.L(r, "agent_dravolia_id").ToString("00000000") + " — ระบบจะคืนยอดเข้ากระเป๋าเอเจนต์")) try { await AccountService.Rpc("admin_withdraw", new object[] { wid, false, null }); status_(AppLanguage.T("ปฏิเสธแล้ว ยอดคืนในกระเป๋าเอเจนต์")); Render(); } catch (Exception ex) { Error("ดำเนินการไม่สำเร็จ", ex); } };
+                    no.Click += async delegate { if (WithdrawNote("ปฏิเสธการถอนของ ID " + J.L(r, "agent_dravolia_id").ToString("00000000") + " — ระบบจะคืนยอดเข้ากระเป๋าเอเจนต์")) try { await AccountService.AdminProcessWithdrawal(wid, false, null); status_(AppLanguage.T("ปฏิเสธแล้ว ยอดคืนในกระเป๋าเอเจนต์")); Render(); } catch (Exception ex) { Error("ดำเนินการไม่สำเร็จ", ex); } };
                 }
                 body.Children.Add(Box(grid));
             }

@@ -51,7 +51,7 @@ namespace DalriVan
             var items=games.Where(g=>(g.name??"").IndexOf(filter,StringComparison.OrdinalIgnoreCase)>=0);
             // On this page, Roblox games always count as present, and other games appear only when
             // Storage reports an installed version.
-            if(page=="\u0E44\u0E25\u0E1A\u0E32\u0E23\u0E35")items=items.Where(g=>g.category=="Roblox" || Storage.Current(g)!=null);
+            if(page=="\u0E44\u0E25\u0E1A\u0E23\u0E32\u0E23\u0E35")items=items.Where(g=>g.category=="Roblox" || Storage.Current(g)!=null);
             if(page=="\u0E23\u0E32\u0E22\u0E01\u0E32\u0E23\u0E42\u0E1B\u0E23\u0E14")items=items.Where(g=>settings.favorites.Contains(g.id));
             var normal=items.Where(g=>g.category!="Roblox").ToList();
             var roblox=items.Where(g=>g.category=="Roblox").ToList();
@@ -143,7 +143,7 @@ namespace DalriVan
             // e.Handled stops the click from reaching the cover underneath, which would otherwise
             // open the detail view as well. The returned task is deliberately not awaited.
             play.Click+=(s,e)=>{e.Handled=true;System.Threading.Tasks.Task ignore=Play(g);};
-            cover.MouseLeftButtonUp+=(s,e)=>Detail(g);cover.Cursor=Cursors.Hand;
+            cover.MouseLeftButtonUp+=(s,e)=>{selected=g.id;Render();};cover.Cursor=Cursors.Hand;
             if(!string.IsNullOrWhiteSpace(g.newBadge))
             {
                 // The badge path goes through SafePath against the executable folder before it is

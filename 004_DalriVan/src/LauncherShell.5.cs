@@ -78,8 +78,8 @@ namespace DalriVan
             string lastMap = GteData.Str(gteState, "roblox", "");
             // When the last map is not found, FindIndex gives -1 and Math.Max falls back to the
             // first Roblox entry.
-            mapBox.SelectedIndex = Math.Max(0, maps.FindIndex(m => m.name == lastMap));
-            mapBox.SelectionChanged += (s, e) => { if (mapBox.SelectedIndex >= 0) { gteState["roblox"] = maps[mapBox.SelectedIndex].name; GteSave(true); } };
+            mapBox.SelectedIndex = Math.Max(0, maps.FindIndex(m => m.id == lastMap));
+            mapBox.SelectionChanged += (s, e) => { if (mapBox.SelectedIndex >= 0) { gteState["roblox"] = maps[mapBox.SelectedIndex].id; GteSave(true); } };
             var open = GBtn("▶ เปิด", accent, () =>
             {
                 // Guards against an empty map list, where nothing is selected.

@@ -23,6 +23,11 @@ namespace DalriVan
             if (string.IsNullOrEmpty(GteData.Str(gteState, "token", ""))) gteState["token"] = Guid.NewGuid().ToString("N");
             GteSelect(Math.Max(0, Math.Min(gtePresets.Count - 1, GteData.Int(gteState, "preset", 0))));
             GteVoice.Voice = GteData.Str(gteState, "voice", "off");
+            // The presets are pulled from the cloud now and every five minutes.
+            gteCloudTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMinutes(5) };
+            gteCloudTimer.Tick += delegate { GteCloudPull(); };
+            gteCloudTimer.Start();
+            GteCloudPull();
         }
 
         /// <summary>Selects a preset: its gift_map becomes the editable rows, and the choice is kept in the state.</summary>
@@ -57,7 +62,9 @@ namespace DalriVan
             GteData.Save(gtePresets, gteState);
             gteDirty = false;
             if (!quiet) GteAddLog(AppLanguage.T("บันทึกแล้ว"), "#48DDAC", "cmd");
-            GteCloudPush();
+            // The cloud copy follows a few seconds after the last save.
+            if (gteCloudPush == null) { gteCloudPush = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(3) }; gteCloudPush.Tick += delegate { gteCloudPush.Stop(); GteCloudPush(); }; }
+            gteCloudPush.Stop(); gteCloudPush.Start();
         }
 
         /// <summary>The viewer an engine event names: its display name, else @viewer.</summary>

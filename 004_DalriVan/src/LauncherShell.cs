@@ -116,6 +116,9 @@ namespace DalriVan
             // apply.
             Resources.Add(typeof(Button), System.Windows.Markup.XamlReader.Parse("<Style xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation' TargetType='Button'><Setter Property='Template'><Setter.Value><ControlTemplate TargetType='Button'><Border Background='{TemplateBinding Background}' BorderBrush='{TemplateBinding BorderBrush}' BorderThickness='{TemplateBinding BorderThickness}' CornerRadius='8' Padding='{TemplateBinding Padding}'><ContentPresenter HorizontalAlignment='{TemplateBinding HorizontalContentAlignment}' VerticalAlignment='Center'/></Border><ControlTemplate.Triggers><Trigger Property='IsEnabled' Value='False'><Setter Property='Opacity' Value='0.42'/></Trigger><Trigger Property='IsMouseOver' Value='True'><Setter Property='Opacity' Value='0.78'/></Trigger></ControlTemplate.Triggers></ControlTemplate></Setter.Value></Setter></Style>"));
             Build();
+            Loaded += (s, e) => UpdateSoftware(true);
+            AccountService.Changed += () => Dispatcher.BeginInvoke(new Action(Build));
+            Closed += (s, e) => { if (gteListed) GteLiveStop(); };
             // Closing is refused while busy so the window can't close mid-operation; the first
             // close cancels the work and the user must close again once busy clears. This assumes
             // cancellation is set whenever busy is true.
@@ -201,6 +204,7 @@ namespace DalriVan
             StackPanel windowButtons = new StackPanel{Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 12, 0)};
             Button updates = Btn("♧");
             updates.ToolTip = AppLanguage.T("ตรวจอัปเดตเกมที่ติดตั้ง");
+            updates.Click += (s, e) => UpdateAll();
             windowButtons.Children.Add(updates);
             Button minimize = Btn("—");
             minimize.Click += (s, e) => WindowState = WindowState.Minimized;
