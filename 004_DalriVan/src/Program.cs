@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Windows;
 
 namespace DalriVan
 {
@@ -22,8 +21,12 @@ namespace DalriVan
             }
             var settings = Storage.Read<Settings>(Path.Combine(Storage.Root, "settings.json"), new Settings());
             AppLanguage.Language = AppLanguage.Normalize(settings.language);
-            AccountGate.Run(new Application());
+            Run();
             return 0;
         }
+
+        /// <summary>The windows, in a method of their own so that the flags above never load WPF.</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        static void Run() { AccountGate.Run(new System.Windows.Application()); }
     }
 }
