@@ -9,20 +9,22 @@ namespace DalriVan
         [STAThread]
         static int Main(string[] args)
         {
-            // The update copy applies a downloaded launcher and restarts it; nothing else starts.
-            if (LauncherUpdate.Handle(args)) return 0;
             // LauncherUpdate.Test checks that a started launcher ends at once with this flag.
             if (args.Length > 0 && args[0] == "--update-exit-test") return 0;
             // Self-test, named as the desktop's --check-core: Tests.Run throws on a failed check.
-            if (args.Length > 0 && args[0] == "--check-core")
-            {
-                try { Tests.Run(); return 0; }
-                catch (Exception error) { Console.Error.WriteLine(error.Message); return 1; }
-            }
+            if (args.Length > 0 && args[0] == "--check-core") return SelfTest();
+            // The update copy applies a downloaded launcher and restarts it; nothing else starts.
+            if (LauncherUpdate.Handle(args)) return 0;
             var settings = Storage.Read<Settings>(Path.Combine(Storage.Root, "settings.json"), new Settings());
             AppLanguage.Language = AppLanguage.Normalize(settings.language);
             Run();
             return 0;
+        }
+
+        static int SelfTest()
+        {
+            try { Tests.Run(); return 0; }
+            catch (Exception error) { Console.Error.WriteLine(error.Message); return 1; }
         }
 
         /// <summary>The windows, in a method of their own so that the flags above never load WPF.</summary>

@@ -21,6 +21,16 @@ public class DalriVanLauncherTests
     }
 
     [Fact]
+    public void SelfTestEntryPassesWithTheShippedCatalog()
+    {
+        using (var launcher = Programs.Start("dalrivan/DalriVan-Launcher.exe", "--check-core", Temp.Folder(), null, Temp.Folder()))
+        {
+            Assert.True(launcher.WaitForExit(120000));
+            Assert.Equal(0, launcher.ExitCode);
+        }
+    }
+
+    [Fact]
     public void LauncherUpdateReplacesTheKnownFilesAndRefusesAnyOther()
     {
         var target = Temp.Folder();
