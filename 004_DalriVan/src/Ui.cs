@@ -63,9 +63,6 @@ namespace DalriVan
         {
             switch (method) { case "promptpay": return "PromptPay"; case "paypal": return "PayPal"; case "card": return AppLanguage.T("บัตร"); case "wallet": return AppLanguage.T("กระเป๋าเงิน"); default: return method ?? "-"; }
         }
-        public static string S(string value) { return value ?? ""; }
-        public static decimal Dec(object value, decimal fallback) { try { return value == null ? fallback : Convert.ToDecimal(value, CultureInfo.InvariantCulture); } catch { return fallback; } }
-        public static bool F(object value) { try { return value != null && Convert.ToBoolean(value, CultureInfo.InvariantCulture); } catch { return false; } }
 
         public static void Copy(string text) { Clipboard.SetText(text ?? ""); }
         public static void Toast(FrameworkElement anchor, string text)

@@ -49,7 +49,7 @@ namespace ElviDex.StandIn
     sealed class Message { public string eventId, room, card, type, nickname, uid, text, giftId, received_at; public long count; }
     sealed class Order { public string id, operationId, card, amount, channel, status = "PENDING", purpose, game_id, offerId, created; public long diamonds, revision = 1; public bool isTest; }
     sealed class GiftReceipt { public string operationId, giftId, giftName, viewerName, sourceEventId, status; public long quantity, totalDiamonds, chargedDiamonds; }
-    sealed class SwitchResult { public string card, outcome; public Dictionary<string, object> reply; }
+    sealed class SwitchResult { public string card; public Dictionary<string, object> reply; }
 
     public sealed class Central : IDisposable
     {
@@ -395,7 +395,7 @@ namespace ElviDex.StandIn
             card.identityRevision++;
             foreach (var capture in captures.Values.Where(c => c.card == card.card_number && c.state != "STOPPED")) { capture.state = "STOPPED"; capture.reason = "IDENTITY_SWITCHED"; }
             var reply = CardSession(card, token, "switched");
-            switches[operation] = new SwitchResult { card = card.card_number, outcome = "switched", reply = reply };
+            switches[operation] = new SwitchResult { card = card.card_number, reply = reply };
             return reply;
         }
 

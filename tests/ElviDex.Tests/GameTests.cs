@@ -16,8 +16,7 @@ public class GameTests
 
     static async Task<MainForm> LoggedInAt(string page)
     {
-        var window = await DesktopShellTests.Open("本机服务已连接  ·  目录已同步");
-        await LoginTests.LogIn(window, "EX1001", "pass-1001", "streamer_one");
+        var window = await LoginTests.OpenAs("EX1001", "pass-1001", "streamer_one");
         await LoginTests.Click(window, page);
         return window;
     }

@@ -14,9 +14,7 @@ public class LiveCaptureTests
 
     static async Task<MainForm> LoggedIn()
     {
-        var window = await DesktopShellTests.Open("本机服务已连接  ·  目录已同步");
-        if (SessionStore.Load() != null) { await LoginTests.Click(window, "退出登录"); await LoginTests.Shows(window, "已退出卡号登录。"); }
-        await LoginTests.LogIn(window, "EX1001", "pass-1001", "streamer_one");
+        var window = await LoginTests.OpenAs("EX1001", "pass-1001", "streamer_one");
         await LoginTests.Click(window, "直播连接");
         return window;
     }

@@ -42,6 +42,15 @@ public class LoginTests
         else await Ui.Until(() => login.IsDisposed || !login.Visible);
     }
 
+    /// <summary>Opens the main window and logs in with the card, after logging out a session saved by an earlier test.</summary>
+    internal static async Task<MainForm> OpenAs(string card, string password, string tiktokId)
+    {
+        var window = await DesktopShellTests.Open("本机服务已连接  ·  目录已同步");
+        if (SessionStore.Load() != null) { await Click(window, "退出登录"); await Shows(window, "已退出卡号登录。"); }
+        await LogIn(window, card, password, tiktokId);
+        return window;
+    }
+
     [Fact]
     public void LoginIsSavedAndRestoredAtTheNextStart()
     {
@@ -90,9 +99,7 @@ public class LoginTests
     {
         Ui.Run(async () =>
         {
-            var window = await DesktopShellTests.Open("本机服务已连接  ·  目录已同步");
-            if (SessionStore.Load() != null) { await Click(window, "退出登录"); await Shows(window, "已退出卡号登录。"); }
-            await LogIn(window, "EX1004", "pass-1004", "streamer_one");
+            var window = await OpenAs("EX1004", "pass-1004", "streamer_one");
             await Shows(window, "UID：7100000000000000001");
             await Click(window, "切换账号");
             var dialog = await Dialog<IdentitySwitchForm>();

@@ -12,20 +12,12 @@ public class RechargeTests
     readonly CentralHost central;
     public RechargeTests(CentralHost central) { this.central = central; }
 
-    static async Task<MainForm> LoggedIn()
-    {
-        var window = await DesktopShellTests.Open("本机服务已连接  ·  目录已同步");
-        if (SessionStore.Load() != null) { await LoginTests.Click(window, "退出登录"); await LoginTests.Shows(window, "已退出卡号登录。"); }
-        await LoginTests.LogIn(window, "EX1001", "pass-1001", "streamer_one");
-        return window;
-    }
-
     [Fact]
     public void RechargeOrderStaysPendingUntilAPaymentArrivesThenIsCredited()
     {
         Ui.Run(async () =>
         {
-            var window = await LoggedIn();
+            var window = await LoginTests.OpenAs("EX1001", "pass-1001", "streamer_one");
             await LoginTests.Click(window, "钻石充值 / 订单");
             var recharge = await LoginTests.Dialog<RechargeForm>();
             var amount = recharge.Controls.OfType<TextBox>().First();
@@ -52,7 +44,7 @@ public class RechargeTests
     {
         Ui.Run(async () =>
         {
-            var window = await LoggedIn();
+            var window = await LoginTests.OpenAs("EX1001", "pass-1001", "streamer_one");
             var account = (await new ClientApi { SessionToken = SessionStore.Load() }.Call<CardSession>("cards/me")).account;
             var store = new RechargeIntentStore(desktop::DalriVan.Storage.Root, account.id);
             store.Save(new RechargeIntent { operationId = Guid.NewGuid().ToString(), channel = "binance", amount = "20", configRevision = 2 });
