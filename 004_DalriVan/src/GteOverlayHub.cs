@@ -36,11 +36,8 @@ namespace DalriVan
             try
             {
                 var state = await GteEngine.Get("overlay/state");
-                var drops = new List<Dictionary<string, object>>();
-                object value;
-                if (state != null && state.TryGetValue("drops", out value) && value is System.Collections.IEnumerable)
-                    foreach (var item in (System.Collections.IEnumerable)value) if (item is Dictionary<string, object>) drops.Add((Dictionary<string, object>)item);
-                bool cleared = string.Equals(GteData.Str(state, "cleared", "false"), "true", StringComparison.OrdinalIgnoreCase);
+                var drops = J.Arr(state, "drops");
+                bool cleared = GteData.Bool(state, "cleared", false);
                 foreach (var view in views.ToArray()) view.Update(state, drops, cleared);
             }
             catch { }

@@ -15,7 +15,7 @@ namespace DalriVan
         }
 
         void status_(string text) { status.Text = AppLanguage.T(text); }
-        void pb(string text) { status.Text = AppLanguage.T(text); }
+        void pb(string text) { status_(text); }
         void Error(string message, Exception ex)
         {
             status.Text = AppLanguage.T(message) + ex.Message;

@@ -41,7 +41,7 @@ namespace DalriVan
             {
                 var row = entry.Value as Dictionary<string, object>;
                 gteRows.Add(row == null ? new GteRow { name = entry.Key, key = Convert.ToString(entry.Value, CultureInfo.InvariantCulture) }
-                    : new GteRow { name = entry.Key, key = GteData.Str(row, "key", ""), win = GteData.Str(row, "win", "false") == "True" || GteData.Str(row, "win", "false") == "true", delta = GteData.Int(row, "delta", 0) });
+                    : new GteRow { name = entry.Key, key = GteData.Str(row, "key", ""), win = GteData.Bool(row, "win", false), delta = GteData.Int(row, "delta", 0) });
             }
         }
 
