@@ -68,7 +68,6 @@ sealed class RechargeForm : Form {
     if (working || IsDisposed) return;
     working = true; create.Enabled = false;
     try { await work(); }
-    catch (ApiError error) { if (!IsDisposed) state.Text = UiText.T(error.Message); }
     catch (Exception error) { if (!IsDisposed) state.Text = UiText.T(error.Message); }
     finally { working = false; if (!IsDisposed) create.Enabled = true; }
   }

@@ -19,13 +19,18 @@ static class SessionStore {
   static readonly byte[] Entropy = Encoding.UTF8.GetBytes("elvidex-session-v1");
   static string FilePath { get { return Path.Combine(DalriVan.Storage.Root, "session.protected"); } }
 
-  internal static SessionContext Context {
-    get {
-      try {
-        if (!File.Exists(FilePath)) return null;
-        return new JavaScriptSerializer().Deserialize<SessionContext>(Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(FilePath), Entropy, DataProtectionScope.CurrentUser)));
-      } catch (CryptographicException) { return null; } catch (ArgumentException) { return null; } catch (InvalidOperationException) { return null; }
-    }
+  internal static SessionContext Context { get { return Read<SessionContext>(FilePath, Entropy); } }
+
+  /// <summary>A value kept as JSON protected for the current user; null when missing or unreadable.</summary>
+  internal static T Read<T>(string path, byte[] entropy) where T : class {
+    try {
+      if (!File.Exists(path)) return null;
+      return new JavaScriptSerializer().Deserialize<T>(Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(path), entropy, DataProtectionScope.CurrentUser)));
+    } catch (CryptographicException) { return null; } catch (ArgumentException) { return null; } catch (InvalidOperationException) { return null; }
+  }
+
+  internal static byte[] Protect(object value, byte[] entropy) {
+    return ProtectedData.Protect(Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(value)), entropy, DataProtectionScope.CurrentUser);
   }
 
   internal static string Load() { var context = Context; return context == null ? null : context.token; }
@@ -47,7 +52,7 @@ static class SessionStore {
 
   static void Write(SessionContext context) {
     Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
-    var bytes = ProtectedData.Protect(Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(context)), Entropy, DataProtectionScope.CurrentUser);
+    var bytes = Protect(context, Entropy);
     var temporary = FilePath + "." + Guid.NewGuid().ToString("N") + ".tmp";
     try {
       File.WriteAllBytes(temporary, bytes);
@@ -68,12 +73,7 @@ sealed class CredentialStore {
   readonly string path;
   internal CredentialStore(string root) { path = Path.Combine(root, "credential.protected"); }
 
-  SavedCredential Load() {
-    try {
-      if (!File.Exists(path)) return null;
-      return new JavaScriptSerializer().Deserialize<SavedCredential>(Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(path), Entropy, DataProtectionScope.CurrentUser)));
-    } catch (CryptographicException) { return null; } catch (ArgumentException) { return null; } catch (InvalidOperationException) { return null; }
-  }
+  SavedCredential Load() { return SessionStore.Read<SavedCredential>(path, Entropy); }
 
   internal SavedCredential Read(string card) { var saved = Load(); return saved != null && saved.card == card ? saved : null; }
 
@@ -94,6 +94,6 @@ sealed class CredentialStore {
 
   void Write(SavedCredential value) {
     Directory.CreateDirectory(Path.GetDirectoryName(path));
-    File.WriteAllBytes(path, ProtectedData.Protect(Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(value)), Entropy, DataProtectionScope.CurrentUser));
+    File.WriteAllBytes(path, SessionStore.Protect(value, Entropy));
   }
 }
