@@ -19,7 +19,7 @@ namespace ElviDex.Foundation {
                 CancelGameInstall();
             } else if (recovered) {
                 notice = "游戏提前退出，已停止继续加款。";
-                (page == "games" ? (Action)Games : Render)();
+                Render();
             }
             // Retry runs on every path, including when nothing was recovered, so exits left
             // pending earlier are retried on each report.
@@ -28,20 +28,23 @@ namespace ElviDex.Foundation {
         }
 
         private async Task ObserveGameProcess() {
-            // The exit is reported once no game process runs; a pending report is retried either way.
-            if (!ElviDex.Runtime.ProcessInstance.Running("Game")) await ReportGameExit();
-            else await RetryGameExit();
+            // The watch acts on the game's running-to-stopped flip, so an exit is reported once,
+            // after the game stops.
+            await CheckGameExitFallback();
         }
 
         private async Task RetryGameExit() {
+            // Nothing is reported while a game runs or a launch holds the game instance.
+            if (ElviDex.Runtime.ProcessInstance.Running("Game")) return;
             var outcome = await programExits.ReportExited();
             if (outcome == null) return;
+            if (outcome.state == "CLOSED") ForgetGameScene(outcome.id);
             // The "stopped further charges" wording is used only when the scene closed; otherwise
             // the notice says the scene is still closing.
             var key = outcome.state == "CLOSED" || outcome.superseded ? "游戏提前退出，已停止继续加款。" :
                 "游戏窗口已关闭，课时已保存；场次仍在关闭中。";
             notice = UiText.T(key);
-            (page == "games" ? (Action)Games : Render)();
+            Render();
         }
 
 

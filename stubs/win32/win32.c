@@ -5,9 +5,8 @@
  * it holds exactly the functions the code declares, with the signatures it declares, and does
  * only the work their callers rely on.
  *
- * - Named mutexes are lock files: the creator holds an exclusive flock, so a second process sees
- *   ERROR_ALREADY_EXISTS (183). Mono closes the handles itself and never calls CloseHandle, so a
- *   lock lasts as long as the process that took it; the same process may create a name again.
+ * - Named mutexes are lock files that each open handle holds a shared flock on, so a name exists
+ *   (ERROR_ALREADY_EXISTS, 183) while any process, this one included, holds a handle to it.
  * - CreateProcess starts the program through Mono's own Process class, so Mono reaps it and
  *   knows its exit code; with CREATE_SUSPENDED it stays stopped before exec until ResumeThread
  *   (SIGCONT). A .exe is run through mono. The thread id is the process id.
@@ -114,44 +113,54 @@ BOOL ConvertStringSecurityDescriptorToSecurityDescriptor(const wchar16 *value, u
 
 void *LocalFree(void *value) { free(value); return NULL; }
 
-/* ---- mutexes ---- */
+/* ---- mutexes ----
+ * Every handle to a named mutex holds a shared flock on the name's lock file, so the mutex exists
+ * while a handle to it is open in any process. Creating or opening first tries an exclusive lock,
+ * which is had only when no handle is open. Closing a handle, whether Mono closes it (close_event)
+ * or the code calls CloseHandle, drops its lock. */
+typedef struct OpenMutexHandle { Handle *handle; struct OpenMutexHandle *next; } OpenMutexHandle;
+static OpenMutexHandle *open_mutexes;
 
-static char held[32][512];
+static void release_mutex(Handle *handle)
+{
+    pthread_mutex_lock(&table_lock);
+    for (OpenMutexHandle **p = &open_mutexes; *p; p = &(*p)->next)
+        if ((*p)->handle == handle) { OpenMutexHandle *o = *p; *p = o->next; free(o); close(handle->fd); handle->fd = -1; break; }
+    pthread_mutex_unlock(&table_lock);
+}
 
-void *CreateMutex(void *attributes, BOOL owner, const wchar16 *name)
+/* A handle holding a shared lock on the name; *existed tells whether another handle was open. */
+static Handle *mutex_handle(const wchar16 *name, int create, int *existed)
 {
     char path[512];
     object_path(path, sizeof path, "mutex", name);
+    int fd = open(path, O_RDWR | O_CLOEXEC | (create ? O_CREAT : 0), 0600);
+    if (fd < 0) return NULL;
+    *existed = flock(fd, LOCK_EX | LOCK_NB) != 0;
+    if (!*existed && !create) { close(fd); return NULL; }
+    flock(fd, LOCK_SH);
+    OpenMutexHandle *o = malloc(sizeof(OpenMutexHandle));
+    o->handle = new_handle(KIND_MUTEX, 0, fd, path);
     pthread_mutex_lock(&table_lock);
-    for (int i = 0; i < 32; i++)
-        if (!strcmp(held[i], path)) { pthread_mutex_unlock(&table_lock); errno = 0; return new_handle(KIND_MUTEX, 0, -1, path); }
-    int fd = open(path, O_RDWR | O_CREAT | O_CLOEXEC, 0600);
-    if (fd < 0) { pthread_mutex_unlock(&table_lock); errno = ERROR_FILE_NOT_FOUND; return NULL; }
-    if (flock(fd, LOCK_EX | LOCK_NB) != 0) {
-        close(fd); pthread_mutex_unlock(&table_lock);
-        errno = ERROR_ALREADY_EXISTS;
-        return new_handle(KIND_MUTEX, 0, -1, path);
-    }
-    for (int i = 0; i < 32; i++) if (!held[i][0]) { snprintf(held[i], sizeof held[i], "%s", path); break; }
+    o->next = open_mutexes; open_mutexes = o;
     pthread_mutex_unlock(&table_lock);
-    errno = 0;
-    return new_handle(KIND_MUTEX, 0, fd, path);
+    return o->handle;
+}
+
+void *CreateMutex(void *attributes, BOOL owner, const wchar16 *name)
+{
+    int existed;
+    Handle *handle = mutex_handle(name, 1, &existed);
+    errno = !handle ? ERROR_FILE_NOT_FOUND : existed ? ERROR_ALREADY_EXISTS : 0;
+    return handle;
 }
 
 void *OpenMutex(uint32_t access, BOOL inherit, const wchar16 *name)
 {
-    char path[512];
-    object_path(path, sizeof path, "mutex", name);
-    int fd = open(path, O_RDWR | O_CLOEXEC);
-    if (fd < 0) { errno = ERROR_FILE_NOT_FOUND; return NULL; }
-    int taken = flock(fd, LOCK_EX | LOCK_NB) == 0;
-    close(fd);
-    int mine = 0;
-    pthread_mutex_lock(&table_lock);
-    for (int i = 0; i < 32; i++) if (!strcmp(held[i], path)) mine = 1;
-    pthread_mutex_unlock(&table_lock);
-    if (taken && !mine) { errno = ERROR_FILE_NOT_FOUND; return NULL; }
-    return new_handle(KIND_MUTEX, 0, -1, path);
+    int existed;
+    Handle *handle = mutex_handle(name, 0, &existed);
+    if (!handle) errno = ERROR_FILE_NOT_FOUND;
+    return handle;
 }
 
 /* ---- processes ---- */
@@ -274,7 +283,7 @@ static void append_quoted(char *out, const char *text)
     *o++ = '\''; *o = 0;
 }
 
-static int spawn_through_mono(char **argv, char **envp, const char *directory, int suspended)
+static int spawn_through_mono(char **argv, char **envp, const char *directory, int suspended, int inherit)
 {
     if (!mono_call("mono_runtime_invoke")) return -1;
     void *domain = ((void *(*)(void))mono_call("mono_domain_get"))();
@@ -287,10 +296,12 @@ static int spawn_through_mono(char **argv, char **envp, const char *directory, i
     void (*init)(void *) = (void (*)(void *))mono_call("mono_runtime_object_init");
     void *info = create(domain, info_class), *process = create(domain, process_class);
     init(info); init(process);
-    size_t size = 64;
+    size_t size = 96;
     for (char **a = argv; *a; a++) size += strlen(*a) * 4 + 4;
     char *arguments = malloc(size);
-    strcpy(arguments, suspended ? "-c 'kill -STOP $$; exec \"$0\" \"$@\"'" : "-c 'exec \"$0\" \"$@\"'");
+    strcpy(arguments, suspended ? "-c 'kill -STOP $$; exec \"$0\" \"$@\"" : "-c 'exec \"$0\" \"$@\"");
+    /* Without inherited handles the child's standard handles are not the parent's. */
+    strcat(arguments, inherit ? "'" : " </dev/null >/dev/null 2>&1'");
     for (char **a = argv; *a; a++) append_quoted(arguments, *a);
     int no = 0;
     void *flag[1] = { &no };
@@ -366,7 +377,7 @@ BOOL CreateProcess(const wchar16 *application, wchar16 *commandLine, void *proce
     char *directory = workingDirectory ? utf8(workingDirectory, wlen(workingDirectory)) : NULL;
     if (directory && access(directory, F_OK) != 0) return fail(ERROR_FILE_NOT_FOUND);
     int suspended = (flags & 0x4) != 0;
-    int pid = spawn_through_mono(argv, envp, directory, suspended);
+    int pid = spawn_through_mono(argv, envp, directory, suspended, inherit);
     if (pid <= 0) return fail(ERROR_NOT_SUPPORTED);
     if (suspended) wait_stopped(pid);
     created->process = new_handle(KIND_PROCESS, pid, -1, NULL);
@@ -403,6 +414,7 @@ BOOL TerminateProcess(Handle *process, uint32_t code)
 BOOL CloseHandle(Handle *handle)
 {
     if (!handle) return fail(ERROR_INVALID_HANDLE);
+    if (handle->kind == KIND_MUTEX) release_mutex(handle);
     if (handle->fd >= 0) { close(handle->fd); handle->fd = -1; }
     return 1;
 }
@@ -777,6 +789,7 @@ static int reset_event(void *local)
 }
 static void close_event(void *local)
 {
+    release_mutex(local);
     pthread_mutex_lock(&named_lock);
     for (Named **p = &named; *p; p = &(*p)->next)
         if ((*p)->local == local) { Named *n = *p; *p = n->next; if (n->creator) unlink(n->path); free(n); break; }

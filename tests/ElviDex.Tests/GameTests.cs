@@ -37,20 +37,28 @@ public class GameTests
         await LoginTests.Click(window, "游戏中心");
         await LoginTests.Click(window, "启动游戏");
         await LoginTests.Shows(window, "游戏已启动。");
-        await Ui.Until(() => !desktop::ElviDex.Runtime.ProcessInstance.Running("Game"), 90);
         using (var api = new ClientApi { SessionToken = SessionStore.Load() })
-            for (var tries = 0; (await api.Call<System.Collections.Generic.List<GameSession>>("client/game-sessions")).Any(s => s.state != "CLOSED"); tries++)
+        {
+            Func<Task<bool>> open = async () => (await api.Call<System.Collections.Generic.List<GameSession>>("client/game-sessions")).Any(s => s.state == "ACTIVE");
+            // The game runs past several watch ticks and a heartbeat, and its session stays open.
+            for (var end = DateTime.UtcNow.AddSeconds(18); DateTime.UtcNow < end; await Task.Delay(1000))
+                Assert.True(desktop::ElviDex.Runtime.ProcessInstance.Running("Game") && await open(), "the session closed while the game ran");
+            await Ui.Until(() => !desktop::ElviDex.Runtime.ProcessInstance.Running("Game"), 60);
+            for (var tries = 0; await open(); tries++)
             {
                 Assert.True(tries < 100, "the game's exit was not reported");
                 await Task.Delay(200);
             }
+        }
+        await LoginTests.Shows(window, "游戏提前退出，已停止继续加款。");
+        Assert.Null(Ui.Find<System.Windows.Forms.Label>(window, label => label.Text.Contains("已连接游戏服务")));
         await LoginTests.Shows(window, "已安装 1.0.0");
     }
 
     [Fact]
     public void GameInstallsStartsThroughGameHostAndItsExitIsReported()
     {
-        var closer = Task.Run(() => CloseWhenShown("StandInGame.exe"));
+        var closer = Task.Run(() => CloseWhenShown("StandInGame.exe", 26));
         Driver.Run("launch", Path.Combine(Programs.Out, "..", "stubs", "webview2", "sample-live-page.json"));
     }
 

@@ -78,8 +78,9 @@ public class LauncherStartTests
             Assert.Equal(Hash(good), state["good"]);
             Assert.True(File.Exists(Path.Combine(data, "box-releases", Directory.GetDirectories(Path.Combine(data, "box-releases"))[0].Split('/').Last(), Hash(good), "ElviDex.exe")));
         }
-        // The next release's desktop ends before it is ready: the launcher falls back to the last good one.
-        var broken = Release(replace: "ElviDex.exe", with: "Probe.exe");
+        // The next release's desktop ends before it is ready (the WPF launcher, which stops at once
+        // under Mono): the launcher falls back to the last good one.
+        var broken = Release(replace: "ElviDex.exe", with: "dalrivan/DalriVan-Launcher.exe");
         using (Serve(broken, 3))
         {
             var state = Launch();
