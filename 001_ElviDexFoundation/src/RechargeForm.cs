@@ -56,7 +56,7 @@ sealed class RechargeForm : Form {
     orders.DoubleClick += async delegate { var order = orders.SelectedItem as OrderRow; if (order != null) await Run(() => OpenOrder(order.Order)); };
     previous.Click += async delegate { page--; await Run(LoadOrders); };
     next.Click += async delegate { page++; await Run(LoadOrders); };
-    Shown += async delegate { await Run(async () => { await LoadChannels(); await ResumeIntent(); await LoadOrders(); }); };
+    Shown += async delegate { await Run(async () => { await LoadChannels(); try { await ResumeIntent(); } finally { await LoadOrders(); } }); };
   }
 
   /// <summary>The account left the diamond plan while the dialog was open.</summary>

@@ -324,7 +324,7 @@ namespace ElviDex.StandIn
                     {
                         string game = query["game"]; int page = Math.Max(1, Convert.ToInt32(query["page"] ?? "1"));
                         var mine = orders.Where(o => o.card == card.card_number && (string.IsNullOrEmpty(game) || o.game_id == game)).Reverse().ToList();
-                        return new { items = mine.Skip((page - 1) * 10).Take(10).Select(OrderReply).ToList(), total = mine.Count };
+                        return new { items = mine.Skip((page - 1) * 25).Take(25).Select(OrderReply).ToList(), total = mine.Count };
                     }
                 case "client/gift-tests/scenes":
                     {

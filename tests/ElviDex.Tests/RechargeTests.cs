@@ -40,18 +40,27 @@ public class RechargeTests
     }
 
     [Fact]
-    public void ChangedQuoteEndsTheSavedIntent()
+    public void ChangedQuoteEndsTheSavedIntentAndTheOrdersStillListByPage()
     {
         Ui.Run(async () =>
         {
             var window = await LoginTests.OpenAs("EX1001", "pass-1001", "streamer_one");
-            var account = (await new ClientApi { SessionToken = SessionStore.Load() }.Call<CardSession>("cards/me")).account;
+            var api = new ClientApi { SessionToken = SessionStore.Load() };
+            var account = (await api.Call<CardSession>("cards/me")).account;
+            var revision = (await api.Call<RechargeChannels>("payments/channels")).configRevision;
+            for (var i = 0; i < 26; i++)
+                await api.Call<RechargeOrder>("client/recharge-orders", new { operationId = Guid.NewGuid().ToString(), amount = "1", channel = "binance", configRevision = revision });
+            var total = (await api.Call<RechargeOrders>("client/recharge-orders?page=1")).total;
             var store = new RechargeIntentStore(desktop::DalriVan.Storage.Root, account.id);
-            store.Save(new RechargeIntent { operationId = Guid.NewGuid().ToString(), channel = "binance", amount = "20", configRevision = 2 });
+            store.Save(new RechargeIntent { operationId = Guid.NewGuid().ToString(), channel = "binance", amount = "20", configRevision = revision - 1 });
             await LoginTests.Click(window, "钻石充值 / 订单");
             var recharge = await LoginTests.Dialog<RechargeForm>();
             await LoginTests.Shows(recharge, "价格已更新，请重新选择。");
             Assert.Null(store.Load());
+            var list = recharge.Controls.OfType<ListBox>().First();
+            await Ui.Until(() => list.Items.Count == 25);
+            await LoginTests.Click(recharge, "下一页");
+            await Ui.Until(() => list.Items.Count == total - 25);
             recharge.Close();
             await DesktopShellTests.Close(window);
         });
