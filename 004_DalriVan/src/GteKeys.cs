@@ -15,7 +15,11 @@ namespace DalriVan
     public static class GteKeys
     {
         [StructLayout(LayoutKind.Sequential)] struct KeyInput { public ushort vk, scan; public uint flags, time; public IntPtr extra; }
-        [StructLayout(LayoutKind.Explicit)] struct Input { [FieldOffset(0)] public uint type; [FieldOffset(8)] public KeyInput key; [FieldOffset(8)] long pad0; [FieldOffset(16)] long pad1; [FieldOffset(24)] long pad2; }
+        [StructLayout(LayoutKind.Sequential)] struct MouseInput { public int dx, dy; public uint data, flags, time; public IntPtr extra; }
+        // Windows' INPUT: a DWORD type, then a union as large as MOUSEINPUT aligned to a pointer
+        // (40 bytes on x64 with the union at 8, 28 on x86 with it at 4); SendInput refuses other sizes.
+        [StructLayout(LayoutKind.Explicit)] struct InputUnion { [FieldOffset(0)] public MouseInput mouse; [FieldOffset(0)] public KeyInput key; }
+        [StructLayout(LayoutKind.Sequential)] struct Input { public uint type; public InputUnion input; }
         [DllImport("user32.dll", SetLastError = true)] static extern uint SendInput(uint count, Input[] inputs, int size);
 
         static readonly BlockingCollection<Tuple<int, ushort[], int>> queue = new BlockingCollection<Tuple<int, ushort[], int>>();
@@ -54,7 +58,7 @@ namespace DalriVan
                 foreach (var key in item.Item2)
                 {
                     if (item.Item1 != Volatile.Read(ref generation)) break;
-                    var press = new[] { new Input { type = 1, key = new KeyInput { vk = key } }, new Input { type = 1, key = new KeyInput { vk = key, flags = 2 } } };
+                    var press = new[] { new Input { type = 1, input = new InputUnion { key = new KeyInput { vk = key } } }, new Input { type = 1, input = new InputUnion { key = new KeyInput { vk = key, flags = 2 } } } };
                     SendInput(2, press, Marshal.SizeOf(typeof(Input)));
                     Thread.Sleep(item.Item3);
                 }
