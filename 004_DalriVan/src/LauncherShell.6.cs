@@ -247,7 +247,7 @@ namespace DalriVan
         slider.PreviewMouseUp += delegate { GteSave(true); GtePushOverlay(); };
         jz.Children.Add(GRow(new UIElement[] { Line("Scale", 13, muted), slider, pct }));
         gteJarCount = Line(gteJarDrops + " gifts", 13, muted);
-        jz.Children.Add(GRow(new UIElement[] { GBtn("⚗ Test Drop", Ui.B("#14375A"), delegate { GteInjectDemo(); }), GBtn("🗑 Clear", Ui.B("#5A1010"), delegate { GteResetOverlayDisplay("jar"); }), gteJarCount }));
+        jz.Children.Add(GRow(new UIElement[] { GBtn("⚗ Test Drop", Ui.B("#14375A"), delegate { GteTestDrop(); }), GBtn("🗑 Clear", Ui.B("#5A1010"), delegate { GteResetOverlayDisplay("jar"); }), gteJarCount }));
         content.Children.Add(GCols(GCard(ww), GCard(jz), 360));
 
         var useCard = new StackPanel();

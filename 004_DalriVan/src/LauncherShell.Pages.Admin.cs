@@ -13,7 +13,7 @@ namespace DalriVan
             sections.Children.Add(Ui.Bold(Text(PageAdmin, 28)));
             var tabs = new WrapPanel { Margin = new Thickness(0, 8, 0, 12) };
             sections.Children.Add(tabs);
-            foreach (var tab in new[] { "ภาพรวม", "ผู้ใช้", "คำสั่งซื้อ", "ราคาและการตั้งค่า", "ถอนเงินตัวแทน", "ประวัติการทำงาน" })
+            foreach (var tab in new[] { "ภาพรวม", "ผู้ใช้", "คำสั่งซื้อ", "ราคาและการชำระเงิน", "ถอนเงินตัวแทน", "บันทึกระบบ" })
             {
                 var name = tab;
                 var button = Btn(name, name == adminTab ? accent : ColorBrush("#193B58"));
@@ -21,7 +21,7 @@ namespace DalriVan
                 button.Click += delegate { adminTab = name; Render(); };
                 tabs.Children.Add(button);
             }
-            if (adminTab == "ราคาและการตั้งค่า") { RenderAdmin(); return; }
+            if (adminTab == "ราคาและการชำระเงิน") { RenderAdmin(); return; }
             var body = new StackPanel();
             sections.Children.Add(body);
             int id = renderId;
@@ -30,7 +30,7 @@ namespace DalriVan
                 case "ผู้ใช้": AdminRender(body, id); break;
                 case "คำสั่งซื้อ": LoadAdminOrders(body, id); break;
                 case "ถอนเงินตัวแทน": PaintAdminFinances(body, id); break;
-                case "ประวัติการทำงาน": PaintAdminAudit(body, id); break;
+                case "บันทึกระบบ": PaintAdminAudit(body, id); break;
                 default: AdminOverview(body, id); break;
             }
         }
@@ -45,14 +45,14 @@ namespace DalriVan
             info.Children.Add(Text("กำลังโหลด…", 13, muted));
             LoadAgent(info, id);
 
-            sections.Children.Add(Ui.Bold(Text("ซื้อเกมให้ผู้เล่น", 20)));
+            sections.Children.Add(Ui.Bold(Text("ส่งเกมให้ลูกค้า", 20)));
             var row = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 6, 0, 6) };
             var target = Ui.Input(agentTarget.HasValue ? agentTarget.Value.ToString("00000000") : "", 170);
-            var set = Btn("ใช้ ID นี้", accent); set.Margin = new Thickness(10, 0, 0, 0);
-            set.Click += async (s, e) => await Act(set, "พบผู้เล่นแล้ว", async () =>
+            var set = Btn("ค้นหาไอดี", accent); set.Margin = new Thickness(10, 0, 0, 0);
+            set.Click += async (s, e) => await Act(set, "✓ ยืนยันผู้รับแล้ว • เลือกเกมด้านล่าง", async () =>
             {
                 long player;
-                if (!long.TryParse(target.Text.Trim(), out player)) throw new Exception(AppLanguage.T("กรุณากรอก ID ผู้เล่น"));
+                if (!long.TryParse(target.Text.Trim(), out player)) throw new Exception(AppLanguage.T("ID ต้องเป็นตัวเลข 8 หลัก"));
                 await AccountService.LookupPlayer(player);
                 agentTarget = player; Render();
             });
@@ -65,10 +65,10 @@ namespace DalriVan
             sections.Children.Add(Ui.Bold(Text("ถอนเงิน", 20)));
             var amount = Ui.Input("", 120); var account = Ui.Input("", 260);
             var withdraw = Btn("ขอถอนเงิน", Ui.Gold); withdraw.Foreground = Ui.B("#2A1C00");
-            withdraw.Click += async (s, e) => await Act(withdraw, "ส่งคำขอถอนเงินแล้ว", async () =>
+            withdraw.Click += async (s, e) => await Act(withdraw, "ส่งคำขอถอนเงินแล้ว • รอแอดมินโอน", async () =>
             {
                 decimal value;
-                if (!decimal.TryParse(amount.Text.Trim(), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out value) || value <= 0) throw new Exception(AppLanguage.T("กรุณากรอกจำนวนเงิน"));
+                if (!decimal.TryParse(amount.Text.Trim(), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out value) || value <= 0) throw new Exception(AppLanguage.T("จำนวนเงินไม่ถูกต้อง"));
                 await AccountService.RequestWithdrawal(value, "promptpay", account.Text.Trim());
                 await AccountService.Load(); Render();
             });
@@ -92,6 +92,21 @@ namespace DalriVan
             copy.Click += delegate { Ui.Copy(link); Ui.Toast(copy, "คัดลอกแล้ว"); };
             info.Children.Add(copy);
             info.Children.Add(WalletCard());
+            // The game codes the agent bought; a click copies one, and the unused ones are marked.
+            var codes = J.Arr(agent, "codes");
+            int unused = 0;
+            foreach (var c in codes) if (IsUnredeemed(c)) unused++;
+            info.Children.Add(Ui.Bold(Line(AppLanguage.T("โค้ดของฉัน (") + unused + AppLanguage.T(" ยังไม่ใช้ / ") + codes.Count + AppLanguage.T(" ทั้งหมด)"), 16)));
+            if (codes.Count == 0) info.Children.Add(Text("ยังไม่มีโค้ด", 13, muted));
+            foreach (var c in codes)
+            {
+                string value = J.S(c, "code");
+                var row = Btn(value + (IsUnredeemed(c) ? "  •  " + AppLanguage.T("ยังไม่ใช้") : ""), ColorBrush("#193B58"));
+                row.HorizontalAlignment = HorizontalAlignment.Left;
+                if (!IsUnredeemed(c)) row.Foreground = muted;
+                row.Click += delegate { Ui.Copy(value); Ui.Toast(row, "คัดลอกโค้ดแล้ว"); };
+                info.Children.Add(row);
+            }
         }
     }
 }
