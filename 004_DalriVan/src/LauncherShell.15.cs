@@ -99,7 +99,7 @@ namespace DalriVan
             }
         }
 
-        private async void GteLiveStop()
+        private async Task GteLiveStop()
         {
             // Cleared before the RPC, so the launcher counts as unlisted even if the stop call
             // fails.

@@ -11,7 +11,7 @@ namespace DalriVan
         void AdminError(Panel body, Exception ex)
         {
             body.Children.Clear();
-            body.Children.Add(Ui.Raw(AppLanguage.T("โหลดข้อมูลไม่สำเร็จ: ") + ex.Message, 14, Ui.Red));
+            body.Children.Add(Ui.Raw(AppLanguage.T("โหลดไม่สำเร็จ: ") + ex.Message, 14, Ui.Red));
         }
 
         void status_(string text) { status.Text = AppLanguage.T(text); }

@@ -20,7 +20,7 @@ namespace DalriVan
             bool agentPrice = a != null && a.IsAgent;
             var col = new StackPanel { Width = 300 };
             col.Children.Add(Ui.Bold(Text(Ui.PlanName(p.code), 18)));
-            col.Children.Add(Text(p.days + " " + AppLanguage.T("วัน"), 13, muted));
+            col.Children.Add(Text(p.days + AppLanguage.T(" วัน"), 13, muted));
             decimal thb = agentPrice ? p.agentPriceThb : p.priceThb;
             col.Children.Add(Ui.Bold(Ui.Raw(Ui.Local(thb), 26, Ui.Gold)));
             if (DiscountFor("vip", target == null ? null : target()) != null) col.Children.Add(Text(AppLanguage.T("ลด ") + storeDiscountPct + "%", 12, Ui.Green));
@@ -36,7 +36,7 @@ namespace DalriVan
             }
             if (agentPrice && a.walletThb > 0)
             {
-                var fromWallet = Btn("กระเป๋าเงิน", Ui.Gold); fromWallet.Foreground = Ui.B("#2A1C00"); fromWallet.Margin = new Thickness(8, 0, 0, 0); buttons.Children.Add(fromWallet);
+                var fromWallet = Btn("จ่ายด้วยกระเป๋าเงิน", Ui.Gold); fromWallet.Foreground = Ui.B("#2A1C00"); fromWallet.Margin = new Thickness(8, 0, 0, 0); buttons.Children.Add(fromWallet);
                 fromWallet.Click += async delegate { await PayWallet(p, kind, target == null ? null : target(), 1, fromWallet); };
             }
             var card = Box(col); card.Margin = new Thickness(0, 0, 14, 14);
@@ -72,7 +72,7 @@ namespace DalriVan
                 if (st == "pending")
                 {
                     var orderId = J.S(o, "id");
-                    var cancel = Btn("ยกเลิก", ColorBrush("#3A2530")); cancel.FontSize = 12; cancel.Margin = new Thickness(10, 0, 0, 0);
+                    var cancel = Btn("ยกเลิกคำสั่งซื้อ", ColorBrush("#3A2530")); cancel.FontSize = 12; cancel.Margin = new Thickness(10, 0, 0, 0);
                     cancel.Click += async (s, e) => await Act(cancel, "ยกเลิกแล้ว", async () => { await AccountService.CancelOrder(orderId); Render(); });
                     row.Children.Add(cancel);
                 }

@@ -118,7 +118,9 @@ namespace DalriVan
             Build();
             Loaded += (s, e) => UpdateSoftware(true);
             AccountService.Changed += () => Dispatcher.BeginInvoke(new Action(Build));
-            Closed += (s, e) => { if (gteListed) GteLiveStop(); };
+            // The unlisting is waited for up to three seconds, as the shutdown that follows the
+            // close would cut it off; it runs off the UI thread, which the wait holds.
+            Closed += (s, e) => { if (gteListed) System.Threading.Tasks.Task.Run(() => GteLiveStop()).Wait(TimeSpan.FromSeconds(3)); };
             // Closing is refused while busy so the window can't close mid-operation; the first
             // close cancels the work and the user must close again once busy clears. This assumes
             // cancellation is set whenever busy is true.
