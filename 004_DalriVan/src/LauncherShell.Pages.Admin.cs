@@ -101,9 +101,10 @@ namespace DalriVan
             foreach (var c in codes)
             {
                 string value = J.S(c, "code");
-                var row = Btn(value + (IsUnredeemed(c) ? "  •  " + AppLanguage.T("ยังไม่ใช้") : ""), ColorBrush("#193B58"));
+                bool open = IsUnredeemed(c);
+                var row = Btn(value + (open ? "  •  " + AppLanguage.T("ยังไม่ใช้") : ""), ColorBrush("#193B58"));
                 row.HorizontalAlignment = HorizontalAlignment.Left;
-                if (!IsUnredeemed(c)) row.Foreground = muted;
+                if (!open) row.Foreground = muted;
                 row.Click += delegate { Ui.Copy(value); Ui.Toast(row, "คัดลอกโค้ดแล้ว"); };
                 info.Children.Add(row);
             }
