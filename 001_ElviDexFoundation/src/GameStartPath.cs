@@ -176,7 +176,7 @@ namespace ElviDex.Foundation
             using (var identity = System.Security.Principal.WindowsIdentity.GetCurrent()) user = identity.User;
             // The root name depends on both the user SID and the storage root, so different users
             // or different storage roots on the same machine never share a junction folder.
-            var root = Path.Combine(@"E:\ElviDexData", "g" + Digest(user.Value + "|" + Path.GetFullPath(DalriVan.Storage.Root)).Substring(0, 8));
+            var root = Path.Combine(DalriVan.Storage.Root, "g" + Digest(user.Value + "|" + Path.GetFullPath(DalriVan.Storage.Root)).Substring(0, 8));
             var security = new System.Security.AccessControl.DirectorySecurity();
             security.SetOwner(user);
             // Inherited entries are removed so that only the current user holds access. An

@@ -239,7 +239,10 @@ namespace ElviDex.Foundation {
                 }
                 if(scene==null||pendingOperation==null)return;
                 var receipt=await api.Call<GiftTestReceipt>("client/gift-tests/scenes/"+scene.id+"/gifts/"+pendingOperation);
-                if(!disposed)ShowReceipt(receipt);
+                if(disposed)return;
+                ShowReceipt(receipt);
+                // A final status from polling ends the pending gift, as a send's final result does.
+                if(receipt.status=="RECEIVED"||receipt.status=="APPLIED"||receipt.status=="CANCELLED"||receipt.status=="REJECTED"){pendingGift=null;Enable();}
             }catch{if(!disposed)status.Text="正在核对测试状态；发送结果不明时请重试原操作。";}finally{polling=false;}
         }
         private void ShowProgress(string text) {

@@ -171,6 +171,7 @@ namespace ElviDex.Foundation
                 // If Dispose or another lifecycle change happened during the start call, no local
                 // queue is created.
                 if (disposed || turn != lifecycle) return;
+                if (queue != null) queue.Dispose();
                 queue = new LiveOutbox(root, new LiveQueueInfo { id = SessionId, accountId = account.id, bindingId = identity.bindingId, uid = identity.uid });
                 running = true;
                 stopStatusPending = false;

@@ -345,9 +345,13 @@ namespace ElviDex.Foundation {
         }
 
         private Label LabelAt(string text, int x, int y, int w, int h, float size, Color color, bool bold = false) {
-            return new Label { Text = text, Location = new Point(x, y), Size = new Size(w, h),
-                Font = new Font("Microsoft YaHei UI", size, bold ? FontStyle.Bold : FontStyle.Regular), ForeColor = color,
+            var font = new Font("Microsoft YaHei UI", size, bold ? FontStyle.Bold : FontStyle.Regular);
+            var label = new Label { Text = text, Location = new Point(x, y), Size = new Size(w, h),
+                Font = font, ForeColor = color,
                 AutoEllipsis = true, UseMnemonic = false };
+            // Each label owns its font, so it is freed with the label when the page is rebuilt.
+            label.Disposed += delegate { font.Dispose(); };
+            return label;
         }
 
         private Button ButtonAt(string text, int x, int y, int w, EventHandler click, bool primary = true) {

@@ -564,6 +564,8 @@ namespace ElviDex.StandIn
         }
 
         // ---- gift tests ----
+        /// <summary>For tests only: new test gifts answer PENDING, and the next read of one finds it APPLIED.</summary>
+        public bool HoldTestGifts;
         string CatalogHash() { return Hash(Encoding.UTF8.GetBytes(json.Serialize(gifts))); }
 
         object GiftTestCall(Card card, string[] part, Dictionary<string, object> body)
@@ -586,6 +588,7 @@ namespace ElviDex.StandIn
             if (part.Length == 6)
             {
                 if (!giftReceipts.TryGetValue(part[3] + "/" + part[5], out receipt)) throw new Refusal(404, "TEST_GIFT_NOT_FOUND", "没有这次测试礼物。");
+                if (receipt.status == "PENDING") receipt.status = "APPLIED";
                 return receipt;
             }
             string operation = Str(body, "operationId");
@@ -602,7 +605,7 @@ namespace ElviDex.StandIn
                 if (from == null) throw new Refusal(409, "VIEWER_NOT_IN_CURRENT_ROOM", "这位观众不在当前直播间。");
                 viewer = from.nickname; source = from.eventId;
             }
-            receipt = new GiftReceipt { operationId = operation, giftId = Str(gift, "giftId"), giftName = Str(gift, "name"), viewerName = viewer, sourceEventId = source, status = "RECEIVED", quantity = quantity, totalDiamonds = quantity * Convert.ToInt64(gift["singleDiamond"]), chargedDiamonds = 0 };
+            receipt = new GiftReceipt { operationId = operation, giftId = Str(gift, "giftId"), giftName = Str(gift, "name"), viewerName = viewer, sourceEventId = source, status = HoldTestGifts ? "PENDING" : "RECEIVED", quantity = quantity, totalDiamonds = quantity * Convert.ToInt64(gift["singleDiamond"]), chargedDiamonds = 0 };
             giftReceipts[part[3] + "/" + operation] = receipt;
             return receipt;
         }

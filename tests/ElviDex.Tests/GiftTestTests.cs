@@ -9,6 +9,9 @@ using Xunit;
 [Collection("central")]
 public class GiftTestTests
 {
+    readonly CentralHost central;
+    public GiftTestTests(CentralHost central) { this.central = central; }
+
     static ComboBox Choices<T>(Form form) { return Ui.All<ComboBox>(form).First(box => box.Items.Cast<object>().Any(item => item is T)); }
     static bool InHistory(Form form, string text) { return Ui.All<ListBox>(form).Any(list => list.Items.Cast<object>().Any(row => row.ToString().Contains(text))); }
 
@@ -27,7 +30,8 @@ public class GiftTestTests
         var viewers = Choices<GiftTestViewer>(test);
         viewers.SelectedItem = viewers.Items.Cast<GiftTestViewer>().First(v => v.nickname == "Ann");
         await LoginTests.Click(test, "发送测试礼物");
-        await Ui.Until(() => InHistory(test, "Ann · Rose × 1 = 1 钻 · 盒子已接收，等游戏生效"));
+        // The gift waits for the service at first; polling reads it applied and lets the next one be sent.
+        await Ui.Until(() => InHistory(test, "Ann · Rose × 1 = 1 钻 · 等待后台确认") && InHistory(test, "Ann · Rose × 1 = 1 钻 · 游戏已生效"));
         // The live capture ends: its viewers are no longer in the current room.
         Application.OpenForms.Cast<Form>().First(f => f.Text.StartsWith("TikTok 直播页")).Close();
         await LoginTests.Shows(window, "采集已停止");
@@ -47,6 +51,8 @@ public class GiftTestTests
         File.WriteAllText(page, File.ReadAllText(Path.Combine(Programs.Out, "..", "stubs", "webview2", "sample-live-page.json"))
             .Replace("streamer_one", "test_room").Replace("7100000000000000001", "7100000000000000009"));
         var closer = Task.Run(() => GameTests.CloseWhenShown("StandInGame.exe", 25));
-        Driver.Run("gifttest", page);
+        central.Service.HoldTestGifts = true;
+        try { Driver.Run("gifttest", page); }
+        finally { central.Service.HoldTestGifts = false; }
     }
 }
