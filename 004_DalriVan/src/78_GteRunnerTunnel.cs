@@ -98,6 +98,8 @@ namespace DalriVan
             // Bumping the generation makes any running StartCore cancel at its next check, and its
             // catch kills the process it launched.
             Interlocked.Increment(ref generation);
+            // The attempt in flight is now stale, so the next Start begins a new one.
+            starting = null;
             PairCode = ""; Process old = process; process = null;
             try { if (old != null && !old.HasExited) old.Kill(); } catch { }
         }

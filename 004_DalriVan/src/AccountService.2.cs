@@ -540,6 +540,7 @@ namespace DalriVan
             Current = null;
             SecureFile.Delete(SessionPath);
             SecureFile.Delete(CachePath);
+            Notify();
         }
 
         public static bool CanPlay(Game g)

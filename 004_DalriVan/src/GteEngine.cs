@@ -83,14 +83,15 @@ namespace DalriVan
             {
                 // An engine that has already exited ends the wait at once, and the last output
                 // lines explain why.
-                if (Proc.HasExited) throw new Exception(AppLanguage.T("ระบบ Game To Earn หยุดทำงาน: ") + Tail());
+                if (Proc.HasExited) { c.Dispose(); throw new Exception(AppLanguage.T("ระบบ Game To Earn หยุดทำงาน: ") + Tail()); }
                 // Any failure counts as "not up yet", whether it is a refused connection, a
                 // timeout or a non-2xx reply. http is published only after the first healthy
                 // reply, so Running stays false until then.
-                try { var r = await c.GetAsync("health"); if (r.IsSuccessStatusCode) { http = c; return; } } catch { }
+                try { using (var r = await c.GetAsync("health")) if (r.IsSuccessStatusCode) { http = c; return; } } catch { }
                 await Task.Delay(250);
             }
             Kill();
+            c.Dispose();
             throw new Exception(AppLanguage.T("ระบบ Game To Earn ไม่ตอบสนอง ") + Tail());
         }
 

@@ -151,7 +151,7 @@ namespace DalriVan
 
             if (Kind == "win")
             {
-                var wsig = GteData.Str(win, "count") + "/" + GteData.Str(win, "max") + GteData.Str(win, "color") + GteData.Str(win, "size");
+                var wsig = GteData.Str(win, "count") + "/" + GteData.Str(win, "max") + GteData.Str(win, "color") + GteData.Str(win, "size") + GteData.Str(win, "label");
                 if (wsig == signature) return;
                 signature = wsig;
                 list.Children.Clear();
@@ -174,7 +174,8 @@ namespace DalriVan
                 // The totals signature concatenates values without separators, so different splits
                 // of the same digits compare equal.
                 var wsig = GteData.Str(totals, "likes") + GteData.Str(totals, "gifts") + GteData.Str(totals, "diamonds") + GteData.Str(win, "count");
-                if (wsig == signature) return;
+                // As with the rankings, the first draw happens even when every value is empty.
+                if (wsig == signature && list.Children.Count > 0) return;
                 signature = wsig; list.Children.Clear();
                 var wp = new WrapPanel(); list.Children.Add(wp);
                 string[] items = {

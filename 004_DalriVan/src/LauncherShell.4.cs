@@ -182,8 +182,8 @@ namespace DalriVan
             if (max > 0 && now > max) now = max;
             w["count"] = now;
             GteAddLog("🏆 Win " + (delta > 0 ? "+" : "") + delta + " = " + now + (max > 0 ? "/" + max : ""), "#FFC94A", "cmd");
-            // This sends the new win count at once instead of waiting for the next heartbeat. It
-            // reports zero likes and gifts in the ping.
+            // This sends the new win count to the overlay at once; nothing is sent while the engine
+            // is stopped.
             GtePushOverlay();
             GteRefreshPreview();
         }

@@ -79,17 +79,18 @@ namespace DalriVan
                     status.Text = AppLanguage.T("กรุณากรอกโค้ดเกม");
                     return;
                 }
+                string detail = null;
                 await Act(go, "แลกโค้ดสำเร็จ", async () =>
                 {
                     var r = await AccountService.RedeemCode(box.Text.Trim());
                     await AccountService.Load();
                     Build();
                     string gameName = J.S(r, "game_name");
-                    // Overwrites the text Act set before it, but Act sets the success text after
-                    // this lambda returns, so that text wins. An empty game_name reads as every
-                    // game.
-                    status.Text = AppLanguage.T("แลกโค้ดสำเร็จ • ได้ ") + (string.IsNullOrEmpty(gameName) ? AppLanguage.T("ทุกเกม") : gameName) + " " + J.L(r, "days") + AppLanguage.T(" วัน");
+                    // Act sets its success text after this lambda returns, so the game and days
+                    // are shown once Act is done. An empty game_name reads as every game.
+                    detail = AppLanguage.T("แลกโค้ดสำเร็จ • ได้ ") + (string.IsNullOrEmpty(gameName) ? AppLanguage.T("ทุกเกม") : gameName) + " " + J.L(r, "days") + AppLanguage.T(" วัน");
                 });
+                if (detail != null) status.Text = detail;
             };
         }
 

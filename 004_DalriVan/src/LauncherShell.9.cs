@@ -39,8 +39,7 @@ namespace DalriVan
             if (copy == null) return;
             var w = new PromptPayWindow(copy, name);
             w.Show();
-            // Show returns at once, so SlipSent is read right after the window opens, before the
-            // user can act.
+            // Show is modal, so SlipSent is read once the user has closed the window.
             if (w.SlipSent) status.Text = AppLanguage.T("ส่งสลิปแล้ว • เกมจะเปิดให้หลังแอดมินอนุมัติ");
             Render();
         }

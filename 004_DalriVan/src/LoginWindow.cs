@@ -281,8 +281,9 @@ namespace DalriVan
                 signUp = false;
                 Build();
                 // In the unconfirmed case, a sign-up is reported as success and the player can now
-                // use their password. A reset has to be requested again.
-                Ok(reset ? "ลิงก์ใช้ไม่ได้บนเครื่องนี้ กรุณากดลืมรหัสผ่านอีกครั้ง" : "ยืนยันอีเมลแล้ว • เข้าสู่ระบบด้วยรหัสผ่านได้เลย");
+                // use their password. A reset has to be requested again, and says so as a failure.
+                if (reset) Fail("ลิงก์ใช้ไม่ได้บนเครื่องนี้ กรุณากดลืมรหัสผ่านอีกครั้ง");
+                else Ok("ยืนยันอีเมลแล้ว • เข้าสู่ระบบด้วยรหัสผ่านได้เลย");
             }
         }
 

@@ -22,6 +22,8 @@ namespace DalriVan
 
         public static void Run()
         {
+            // A results file from an earlier run goes first, so only this run can leave one.
+            File.Delete(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "test-results.txt"));
             // Each test process owns its own directory, so a fixed temp
             // directory cannot be removed by another instance.
             string root = Path.Combine(AppDomain.CurrentDomain.BaseDirectory,

@@ -160,7 +160,7 @@ namespace DalriVan
             var psi = new ProcessStartInfo(exe) { WorkingDirectory = Path.GetDirectoryName(exe), UseShellExecute = false };
             // The ticket is passed both as a command-line argument and as an environment variable.
             if (!string.IsNullOrEmpty(ticket)) { psi.Arguments = "--dravolia-ticket=" + ticket; psi.EnvironmentVariables["DRAVOLIA_TICKET"] = ticket; }
-            Process.Start(psi);
+            using (Process.Start(psi)) { }
         }
     }
 }
