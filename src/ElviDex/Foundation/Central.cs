@@ -37,8 +37,8 @@ namespace ElviDex.Foundation
     internal sealed class ClientApi : IDisposable
     {
         internal const string Origin = "http://127.0.0.1:36540";
-        private static readonly System.Reflection.AssemblyInformationalVersionAttribute BuildVersion =
-            (System.Reflection.AssemblyInformationalVersionAttribute)Attribute.GetCustomAttribute(typeof(ClientApi).Assembly, typeof(System.Reflection.AssemblyInformationalVersionAttribute));
+        private static readonly AssemblyInformationalVersionAttribute BuildVersion =
+            (AssemblyInformationalVersionAttribute)Attribute.GetCustomAttribute(typeof(ClientApi).Assembly, typeof(AssemblyInformationalVersionAttribute));
         internal string SessionToken;
         private readonly string origin;
         /// <summary>
@@ -110,7 +110,7 @@ namespace ElviDex.Foundation
             using (var cancellation = new CancellationTokenSource(TimeSpan.FromSeconds(25)))
             using (var request = new HttpRequestMessage(HttpMethod.Get, origin + "/api/v1/" + path))
             {
-                if (!string.IsNullOrEmpty(SessionToken)) request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", SessionToken);
+                if (!string.IsNullOrEmpty(SessionToken)) request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", SessionToken);
                 // ResponseHeadersRead streams the body in 32 KB chunks instead of buffering it all
                 // in HttpClient first.
                 using (var response = await http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellation.Token).ConfigureAwait(false))
