@@ -185,7 +185,7 @@ static void Install(Release release, HttpClient http, string origin) { var targe
    if (ReferenceEquals(files, Layout.baseFiles) && KnownLegacyVersion(Path.Combine(stage, "ElviDex.exe")) != release.version) throw new InvalidReleaseContents("该程序无法确认属于可省略 GameHost 的旧版", null);
    if (!ClientArchitectureMatches(stage)) throw new InvalidReleaseContents("发行包内的盒子程序不支持当前 Windows 架构", null);
   } }
- catch (InvalidDataException expected) { throw new InvalidReleaseContents("发行包内容无法解压", expected); }
+ catch (InvalidDataException malformed) { throw new InvalidReleaseContents("发行包内容无法解压", malformed); }
  // The inventory is taken from the bytes that were extracted, and ValidInstall later uses it to
  // find later tampering or partial deletion.
  var inventory = Directory.EnumerateFiles(stage).ToDictionary(path => Path.GetFileName(path), Digest, StringComparer.OrdinalIgnoreCase);
@@ -230,7 +230,7 @@ static void Remember(DesktopReleaseState state) { try { state.Save(root); } catc
 [STAThread]
 static int Main() {
 AppDomain.CurrentDomain.ProcessExit += (sender, args) => { if (history.IsValueCreated) history.Value.Dispose(); };
-var instanceToken = instance = ProcessInstance.TryEnter("Desktop"); if (instanceToken == null) { if (!ProcessInstance.ActivateExisting()) MessageBox.Show("盒子已经运行，请查看当前或其他 Windows 会话中的盒子窗口。", "FsF"); return 0; } using (instanceToken) {
+instance = ProcessInstance.TryEnter("Desktop"); if (instance == null) { if (!ProcessInstance.ActivateExisting()) MessageBox.Show("盒子已经运行，请查看当前或其他 Windows 会话中的盒子窗口。", "FsF"); return 0; } using (instance) {
  DalriVan.BoxPreferences.Activate(); string service = DalriVan.BoxPreferences.Current.service;
  // The first 24 hex characters of the SHA-256 of base and service give each service its own update
  // mutex name.
@@ -252,8 +252,7 @@ var instanceToken = instance = ProcessInstance.TryEnter("Desktop"); if (instance
   // Redirects and proxies are turned off, and the 8 second timeout covers the release query and
   // the download headers.
   using (var client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, UseProxy = false }) { Timeout = TimeSpan.FromSeconds(8) }) {
-   Release release;
-   release = Json.Deserialize<Release>(client.GetStringAsync(service + "/api/v1/desktop/release").GetAwaiter().GetResult());
+   Release release = Json.Deserialize<Release>(client.GetStringAsync(service + "/api/v1/desktop/release").GetAwaiter().GetResult());
    if (release != null && (release.hash == "bundled" || WindowsClientArchitecture.SupportsRelease(release.version)) && !state.HasRejectedPackage(release.hash)) {
     string folder = Folder(release.hash); bool ready = release.hash == "bundled"
      ? ValidFallback(release.hash) : File.Exists(Path.Combine(folder, InventoryFile)) && ValidInstall(folder, release.version);
