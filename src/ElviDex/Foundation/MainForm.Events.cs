@@ -99,7 +99,7 @@ namespace ElviDex.Foundation
         /// Heartbeat tick. It skips when another refresh, operation, identity switch or heartbeat
         /// is running, so only one heartbeat is ever in flight.
         /// </summary>
-        private async Task IdentityCoordinator()
+        private async Task HeartbeatTick()
         {
             if (giftTestSession != null)
             {
@@ -121,8 +121,8 @@ namespace ElviDex.Foundation
                     await RetryGameExit();
                     if (disabledGameCloseToken != null)
                     {
-                        var gameExited = await ReadGameSessions();
-                        if (gameExited && !closing && !busy && page == "games") Render();
+                        var changed = await ReadGameSessions();
+                        if (changed && !closing && !busy && page == "games") Render();
                     }
                     if (collector != null) collector.SyncPendingStop();
                 }

@@ -65,12 +65,11 @@ namespace ElviDex.Foundation {
             // Sessions that are not CLOSED but whose game is missing from the catalogue get a
             // recovery card so they can still be closed; the id shown is its first 8 characters,
             // so it must be at least that long.
-            foreach (var unregistered in gameSessions.Where(s => s.state != "CLOSED" &&
+            foreach (var scene in gameSessions.Where(s => s.state != "CLOSED" &&
                 !games.Any(g => g.id == s.game_id))) {
-                var scene = unregistered;
                 var recoveryCard = Card(PageInset, y, width, 72);
                 content.Controls.Add(recoveryCard);
-                y += 88;
+                y += 72 + CardGap;
                 recoveryCard.Controls.Add(Stretch(LabelAt(
                     UiText.T("旧场待收尾") + " · " + scene.game_id + " · " +
                     scene.id.Substring(0, 8), 22, 18, width - 216, 36, 10, Navy)));
@@ -102,7 +101,7 @@ namespace ElviDex.Foundation {
             })) {
                 var card = CreateGameCard(registered, y, width, canOperate);
                 content.Controls.Add(card);
-                y += card.Height + 16;
+                y += card.Height + CardGap;
             }
         }
 
@@ -136,10 +135,10 @@ namespace ElviDex.Foundation {
                 iconBox.Disposed += delegate { iconBox.Image = null; };
                 details.Controls.Add(iconBox);
             }
-            details.Controls.Add(LabelAt(game.name, icon == null ? 0 : 38 + 2, 70, 1, 52, 22, Navy, true));
+            details.Controls.Add(LabelAt(game.name, icon == null ? 0 : 40, 70, 1, 52, 22, Navy, true));
             var price = timeGame ? "按时间授权" :
                 game.billing_kind == "diamond" ? "钻石收费" : "待设置";
-            details.Controls.Add(LabelAt(UiText.T("收费类型：") + UiText.T(price), 0, 129, 1, PageInset, 9, Navy, true));
+            details.Controls.Add(LabelAt(UiText.T("收费类型：") + UiText.T(price), 0, 129, 1, 24, 9, Navy, true));
             if (atomic) {
                 var status = LabelAt(UiText.T("正在检查已安装游戏"), 0, 154, 1, 24, 9, Muted);
                 details.Controls.Add(status);
@@ -169,7 +168,7 @@ namespace ElviDex.Foundation {
             details.Controls.AddRange(new[] { primary, documents });
             var rowWidth = 0;
             if (timeGame) {
-                var buy = GameAction("购买/续订", 0, y + GameNoticeSpace + 11, async delegate {
+                var buy = GameAction("购买/续订", 0, y + 37 + 11, async delegate {
                     // The purchase may have changed the balance, so the account is synced after it.
                     await Purchase(game);
                     await SyncAccount(false);
@@ -179,7 +178,7 @@ namespace ElviDex.Foundation {
                 rowWidth = buy.Right;
             }
             if (session != null) {
-                var close = GameAction("关闭场次", rowWidth == 0 ? 0 : rowWidth + 8, y + GameNoticeSpace + 11,
+                var close = GameAction("关闭场次", rowWidth == 0 ? 0 : rowWidth + 8, y + 37 + 11,
                     async delegate { await CloseGameScene(session); });
                 close.Enabled = canOperate;
                 details.Controls.Add(close);
@@ -187,7 +186,7 @@ namespace ElviDex.Foundation {
             }
             // The card is at least 296 high, matching the cover height; the extra 48 is added only
             // when a buy or close button row exists.
-            var expandedHeight = Math.Max(296, y + GameNoticeSpace + (rowWidth > 0 ? 48 : 0) + 30);
+            var expandedHeight = Math.Max(296, y + 37 + (rowWidth > 0 ? 48 : 0) + 30);
             var card = Card(PageInset, top, width, expandedHeight);
             if (cover != null) card.Controls.Add(cover);
             card.Controls.Add(details);
@@ -196,10 +195,10 @@ namespace ElviDex.Foundation {
             // details panel.
             Action fit = delegate {
                 var cardWidth = card.ClientSize.Width;
-                var canvasSize = details.Size = new Size(Math.Max(296, cardWidth - PageInset * 2), y + GameNoticeSpace + (rowWidth > 0 ? 48 : 0) + 30);
+                var canvasSize = details.Size = new Size(Math.Max(296, cardWidth - PageInset * 2), y + 37 + (rowWidth > 0 ? 48 : 0) + 30);
                 if (cover != null) {
                     cover.Bounds = new Rectangle(cardWidth - 266, 24, 236, 296);
-                    details.Location = new Point(cover.ImageVisible ? 24 : 24,
+                    details.Location = new Point(24,
                         cover.ImageVisible ? 24 : Math.Max(24, card.ClientSize.Height - canvasSize.Height - 24));
                     details.Anchor = cover.ImageVisible ? (AnchorStyles.Top | AnchorStyles.Right) :
                         (AnchorStyles.Left | AnchorStyles.Right);
@@ -325,7 +324,7 @@ namespace ElviDex.Foundation {
             BuildShell();
             ApplyLanguage(this);
             Shown += delegate { Init(); };
-            heartbeat.Tick += async delegate { await IdentityCoordinator(); };
+            heartbeat.Tick += async delegate { await HeartbeatTick(); };
             gameProcessWatch.Tick += async delegate { await ObserveGameProcess(); };
             FormClosing += MainForm_FormClosing;
             FormClosed += delegate { if (collector != null) collector.Dispose(); gameProcessWatch.Dispose();
@@ -355,7 +354,7 @@ namespace ElviDex.Foundation {
         }
 
         private Button ButtonAt(string text, int x, int y, int w, EventHandler click, bool primary = true) {
-            var button = new Button { Text = text, Location = new Point(x, y), Size = new Size(w, GameNoticeSpace) };
+            var button = new Button { Text = text, Location = new Point(x, y), Size = new Size(w, 37) };
             DesktopTheme.StyleButton(button, primary);
             if (click != null) button.Click += click;
             return button;

@@ -142,7 +142,7 @@ namespace ElviDex.Foundation
                 await AdoptSwitchCandidate();
                 using (IdentitySwitchForm dialog = new IdentitySwitchForm(
                     account.card_number, identity.tiktokId,
-                    new Func<string, Task>(SwitchIdentity)))
+                    SwitchIdentity))
                     dialog.ShowDialog(this);
             }
             catch (Exception ex)
@@ -170,13 +170,12 @@ namespace ElviDex.Foundation
             if (closing || generation != accountGeneration
                 || tokenAtStart != api.SessionToken)
                 throw new InvalidOperationException(UiText.T("登录状态已变化，请重新核对。"));
-            CardSession displayCandidate = candidate;
             // The identity revision is sent later as expectedIdentityRevision, so a candidate
             // without one cannot be used for a switch.
-            if (string.IsNullOrEmpty(displayCandidate.identityRevision))
+            if (string.IsNullOrEmpty(candidate.identityRevision))
                 throw new InvalidDataException(UiText.T("切换资料不完整，请刷新后重试。"));
-            AdoptIdentity(displayCandidate, false);
-            switchRevision = displayCandidate.identityRevision;
+            AdoptIdentity(candidate, false);
+            switchRevision = candidate.identityRevision;
         }
 
         private async Task SwitchIdentity(string requestedTikTokId)

@@ -34,10 +34,10 @@ namespace ElviDex.Foundation {
 						if (appInstance == null) throw new InvalidOperationException(UiText.T("游戏正在运行，请先关闭当前游戏。"));
 						await api.Heartbeat(deviceId);
 						if (game.adapter == "foundation_probe") {
-							var t = await api.Call<ProbeTicket>("client/probes",
+							var ticket = await api.Call<ProbeTicket>("client/probes",
 								new { deviceId, gameId = game.id }, true);
 							await Task.Run(() => PtvAdapter.PrepareLocalProbe());
-							await PtvAdapter.LaunchProbe(t.token, appInstance);
+							await PtvAdapter.LaunchProbe(ticket.token, appInstance);
 							notice = UiText.T("测试程序已启动。回执不计作真实对局。");
 							return;
 						}
@@ -48,16 +48,16 @@ namespace ElviDex.Foundation {
 						var liveId = collector.SessionId;
 						ownerToken = launchToken;
 						UpdateText(subtitle, Tr("正在验证游戏授权"));
-						var s = await GameSessionRecovery.Open(api, DalriVan.Storage.Root, account, identity,
+						var session = await GameSessionRecovery.Open(api, DalriVan.Storage.Root, account, identity,
 							game.id, liveId, o => openedForPreparation = o);
 						// Polls up to 12 times, one second apart, for the session to become active
 						// before giving up.
 						for (var attempt = 0; attempt < 12; attempt++) {
-							s = await api.Call<GameSession>("client/game-sessions/" + s.id);
-							if (s.state == "ACTIVE") break;
+							session = await api.Call<GameSession>("client/game-sessions/" + session.id);
+							if (session.state == "ACTIVE") break;
 							await Task.Delay(1000);
 						}
-						if (s.state != "ACTIVE")
+						if (session.state != "ACTIVE")
 							throw new InvalidOperationException(UiText.T("游戏服务尚未确认主播身份。请检查后台投递记录。"));
 						using (var preparation = new CancellationTokenSource()) {
 							gameInstallCancellation = preparation;
@@ -74,7 +74,7 @@ namespace ElviDex.Foundation {
 								UpdateText(subtitle, notice);
 							});
 							try {
-								await GamePackageAdapter.Prepare(game.id, s.manifest, progress,
+								await GamePackageAdapter.Prepare(game.id, session.manifest, progress,
 									api.Endpoint, api.SessionToken, preparation.Token);
 								preparation.Token.ThrowIfCancellationRequested();
 								installCompleted = true;
@@ -88,7 +88,7 @@ namespace ElviDex.Foundation {
 						}
 						Func<bool> sameLaunchContext = () => !closing && api.SessionToken == launchToken
 							&& collector != null && collector.SessionId == liveId && collector.Running;
-						var scope = s.id + "/" + liveId;
+						var scope = session.id + "/" + liveId;
 						// The launch request id is reused for the same session and room, so a
 						// retried or repeated resume is recognised by the server as the same
 						// launch; a new scope or a cleared id starts a fresh one.
@@ -104,19 +104,19 @@ namespace ElviDex.Foundation {
 						// collector still match those captured before install; a change ends the
 						// loop and the check below reports it.
 						while (sameLaunchContext()) try {
-							active = await api.Call<GameSession>("client/game-sessions/" + s.id + "/resume",
+							active = await api.Call<GameSession>("client/game-sessions/" + session.id + "/resume",
 								new { roomId = liveId, launchRequestId });
 							break;
 						} catch (Exception error) {
-							var api = error as ApiError;
+							var apiError = error as ApiError;
 							// A draining reply keeps retrying every 300 ms until 16 seconds have
 							// passed since admission started, then the error is rethrown.
-							if (api != null && api.Code == "GAME_LAUNCH_DRAINING") {
+							if (apiError != null && apiError.Code == "GAME_LAUNCH_DRAINING") {
 								if (admissionStarted.ElapsedMilliseconds >= 16000) throw;
 								UpdateText(subtitle, UiText.T(error.Message));
 							} else {
 								var transient = error is System.Net.Http.HttpRequestException
-									|| error is TaskCanceledException || (api != null && api.Status >= 500);
+									|| error is TaskCanceledException || (apiError != null && apiError.Status >= 500);
 								// A non-transient error clears the pending id so the next attempt
 								// gets a new one; a transient error keeps it for reuse.
 								if (!transient) { pendingGameLaunch = null; throw; }
@@ -129,9 +129,9 @@ namespace ElviDex.Foundation {
 						}
 						if (!sameLaunchContext()) throw new InvalidOperationException(
 							UiText.T("身份或直播连接已变化，请重新核对后启动"));
-						programExits.Remember(s.id, launchRequestId, active == null ? null : active.exitProof);
+						programExits.Remember(session.id, launchRequestId, active == null ? null : active.exitProof);
 						pendingGameLaunch = null;
-						using (var process = GamePackageAdapter.Launch(game.id, s, api.Endpoint, appInstance, launchRequestId))
+						using (var process = GamePackageAdapter.Launch(game.id, session, api.Endpoint, appInstance, launchRequestId))
 							await GameHost.WaitForHandoff(process, appInstance);
 						alreadyWatchedGame = true;
 						watchedGameRunning = true;
@@ -139,7 +139,7 @@ namespace ElviDex.Foundation {
 					} finally { if (appInstance != null) appInstance.Dispose(); }
 				} catch (Exception ex) {
 					notice = installCancelled ? UiText.T("已取消下载安装。")
-						: (ex as ApiError) != null && ((ApiError)ex).Code == "ROUND_UNFINISHED"
+						: (ex as ApiError)?.Code == "ROUND_UNFINISHED"
 							? UiText.T("上一局的结束结果还没确认，请等待游戏服务补报。")
 							: UiText.T("启动未完成：") + UiText.T(ex.Message);
 				}
@@ -182,7 +182,7 @@ namespace ElviDex.Foundation {
 			// The launcher is signalled only after the first reload completes and the form is
 			// still open.
 			if (signalled)
-				using (var handshake = System.Threading.EventWaitHandle.OpenExisting(startSignal))
+				using (var handshake = EventWaitHandle.OpenExisting(startSignal))
 					handshake.Set();
 		}
 	}

@@ -13,7 +13,7 @@ namespace ElviDex.Foundation {
         /// <summary>
         /// Keys are held weakly, so recording a form here never delays its collection.
         /// </summary>
-        private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<Form, object> watchedForms = new System.Runtime.CompilerServices.ConditionalWeakTable<Form, object>();
+        private static readonly ConditionalWeakTable<Form, object> watchedForms = new ConditionalWeakTable<Form, object>();
 	private static readonly Color Navy=DesktopTheme.Ink, Canvas=DesktopTheme.Canvas, Accent=DesktopTheme.Accent, Muted=DesktopTheme.Muted, Success=DesktopTheme.Success;
 
 	private void FitHeader(){
@@ -31,7 +31,7 @@ namespace ElviDex.Foundation {
 		header.Height=headerBase+(hasSub?22:0)+(hasUpdate?22:0);
 		// Buttons are laid out right to left from the inset edge with 8px gaps, so the first list
 		// entry sits rightmost.
-		int right=header.ClientSize.Width-PageInset,actionY=stacked?77:GameNoticeSpace; foreach(var control in actions){control.Location=new Point(right-control.Width,actionY-control.Height/2);right=control.Left-8;}
+		int right=header.ClientSize.Width-PageInset,actionY=stacked?77:37; foreach(var control in actions){control.Location=new Point(right-control.Width,actionY-control.Height/2);right=control.Left-8;}
 		title.SetBounds(PageInset,stacked?10:16,Math.Max(1,stacked?available:right-PageInset),42); subtitle.SetBounds(PageInset,headerBase-2,Math.Max(1,available),22); subtitle.Visible=hasSub;
 		updateNoticeLabel.SetBounds(PageInset,headerBase+(hasSub?22:0)-2,Math.Max(1,available),22);updateNoticeLabel.Visible=hasUpdate;
 	}
@@ -98,46 +98,46 @@ namespace ElviDex.Foundation {
 		Heading(UiText.T("首页"));
 		// The account card takes two fifths after the 16px gap. For example, a width of 816 gives
 		// 320 for the account card and 480 for the live card.
-		int width=PageWidth,accountWidth=(width-16)*2/5,liveWidth=width-16-accountWidth;
+		int width=PageWidth,accountWidth=(width-CardGap)*2/5,liveWidth=width-CardGap-accountWidth;
 		var accountPanel=Card(PageInset,22,accountWidth,205,false);
 		accountPanel.Controls.Add(LabelAt(UiText.T("当前主播"),22,20,accountWidth-44,26,9,Muted,true));
 		homeStreamerLabel=LabelAt("",22,55,accountWidth-44,36,18,Navy,true);accountPanel.Controls.Add(Stretch(homeStreamerLabel));
 		homeAccountDetail=LabelAt("",22,107,accountWidth-44,82,9,Muted,false);accountPanel.Controls.Add(Stretch(homeAccountDetail));
 		RefreshHomeAccount();
-		var live=Card(PageInset+accountWidth+16,22,liveWidth,205,true);
+		var live=Card(PageInset+accountWidth+CardGap,22,liveWidth,205,true);
 		var logo=DesktopBrand.LogoAt(liveWidth-130,50,100);logo.BackColor=Color.Transparent;logo.Anchor=AnchorStyles.Top|AnchorStyles.Right;live.Controls.Add(logo);
-		var liveTitle=LabelAt(UiText.T("直播状态"),22,23,liveWidth-158,PageInset,9,DesktopTheme.BannerText,true);liveTitle.BackColor=Color.Transparent;live.Controls.Add(Stretch(liveTitle));
-		homeLiveStatusLabel=LabelAt(collector==null?UiText.T("尚未连接"):collector.DisplayStatus,22,53,liveWidth-158,PageInset*3,22,Color.White,true);homeLiveStatusLabel.BackColor=Color.Transparent;live.Controls.Add(Stretch(homeLiveStatusLabel));
+		var liveTitle=LabelAt(UiText.T("直播状态"),22,23,liveWidth-158,24,9,DesktopTheme.BannerText,true);liveTitle.BackColor=Color.Transparent;live.Controls.Add(Stretch(liveTitle));
+		homeLiveStatusLabel=LabelAt(collector==null?UiText.T("尚未连接"):collector.DisplayStatus,22,53,liveWidth-158,72,22,Color.White,true);homeLiveStatusLabel.BackColor=Color.Transparent;live.Controls.Add(Stretch(homeLiveStatusLabel));
 		live.Controls.Add(ButtonAt(UiText.T("查看直播连接"),22,143,156,delegate{ page="live";Render(); },false));
 		var game=Card(PageInset,243,width,86,false);
 		game.Controls.Add(LabelAt(UiText.T("游戏中心"),22,12,240,26,13,Navy,true));
-		game.Controls.Add(Stretch(LabelAt(UiText.T("已同步 ")+games.Count+UiText.T(" 个游戏。可查看开播文档并启动已授权的游戏。"),22,45,width-229,PageInset+8,9,Muted,false)));
+		game.Controls.Add(Stretch(LabelAt(UiText.T("已同步 ")+games.Count+UiText.T(" 个游戏。可查看开播文档并启动已授权的游戏。"),22,45,width-229,32,9,Muted,false)));
 		var openGame=ButtonAt(UiText.T("打开游戏中心"),width-179,23,156,delegate{ page="games";Render(); },false);openGame.Anchor=AnchorStyles.Top|AnchorStyles.Right;game.Controls.Add(openGame);
-		var boxAnnouncement=Card(24,345,width,118,false);
-		boxAnnouncement.Controls.Add(LabelAt(UiText.T("公告"),22,13,120,PageInset,11,Navy,true));
+		var boxAnnouncement=Card(PageInset,345,width,118,false);
+		boxAnnouncement.Controls.Add(LabelAt(UiText.T("公告"),22,13,120,24,11,Navy,true));
 		homeAnnouncement=LabelAt(config==null?UiText.T(notice):config.value.announcement,22,44,width-45,63,9,Muted,false);boxAnnouncement.Controls.Add(Stretch(homeAnnouncement));
 		content.Controls.AddRange(new Control[]{accountPanel,live,game,boxAnnouncement});
 		fitPage=delegate{
-			int w=PageWidth,wAccount=(w-16)*2/5;
-			accountPanel.Width=wAccount;live.Left=PageInset+wAccount+16;live.Width=w-16-wAccount;game.Width=boxAnnouncement.Width=w;
+			int w=PageWidth,wAccount=(w-CardGap)*2/5;
+			accountPanel.Width=wAccount;live.Left=PageInset+wAccount+CardGap;live.Width=w-CardGap-wAccount;game.Width=boxAnnouncement.Width=w;
 		};
 	}
 
 	private void Live() {
 		// A five-eighths split, for example a width of 816 gives 500 on the left and 300 on the
 		// right.
-		int width=PageWidth,left=(width-16)*5/8,right=width-16-left;
-				var pnl=Card(PageInset,22,left,296,false);
-		liveStatusLabel=LabelAt("",22,21,left-44,45,17,Navy,true);pnl.Controls.Add(Stretch(liveStatusLabel));
-		liveIdentityLabel=LabelAt("",22,78,left-44,PageInset*2-5,9,Muted,false);pnl.Controls.Add(Stretch(liveIdentityLabel));
-		pnl.Controls.Add(LabelAt("TikTok ID",22,135,200,PageInset,10,Navy,true));
-		liveIdBox=new TextBox{Location=new Point(22,172),Width=left-194,ReadOnly=true,ForeColor=Muted,BackColor=Canvas,BorderStyle=BorderStyle.FixedSingle};pnl.Controls.Add(Stretch(liveIdBox));
-		liveToggleButton=ButtonAt("",left-160,165,138,async delegate{ await ConnectLive(); },true);liveToggleButton.Anchor=AnchorStyles.Top|AnchorStyles.Right;pnl.Controls.Add(liveToggleButton);
-		liveDetailLabel=LabelAt("",22,220,left-44,65,9,Muted,false);pnl.Controls.Add(Stretch(liveDetailLabel));
-		var tools=Card(PageInset+left+16,22,right,142,false);
+		int width=PageWidth,left=(width-CardGap)*5/8,right=width-CardGap-left;
+				var panel=Card(PageInset,22,left,296,false);
+		liveStatusLabel=LabelAt("",22,21,left-44,45,17,Navy,true);panel.Controls.Add(Stretch(liveStatusLabel));
+		liveIdentityLabel=LabelAt("",22,78,left-44,43,9,Muted,false);panel.Controls.Add(Stretch(liveIdentityLabel));
+		panel.Controls.Add(LabelAt("TikTok ID",22,135,200,24,10,Navy,true));
+		liveIdBox=new TextBox{Location=new Point(22,172),Width=left-194,ReadOnly=true,ForeColor=Muted,BackColor=Canvas,BorderStyle=BorderStyle.FixedSingle};panel.Controls.Add(Stretch(liveIdBox));
+		liveToggleButton=ButtonAt("",left-160,165,138,async delegate{ await ConnectLive(); },true);liveToggleButton.Anchor=AnchorStyles.Top|AnchorStyles.Right;panel.Controls.Add(liveToggleButton);
+		liveDetailLabel=LabelAt("",22,220,left-44,65,9,Muted,false);panel.Controls.Add(Stretch(liveDetailLabel));
+		var tools=Card(PageInset+left+CardGap,22,right,142,false);
 		viewLivePageButton=ButtonAt("",16,21,right-32,delegate{ if(collector!=null)collector.ShowPage(); },false);tools.Controls.Add(Stretch(viewLivePageButton));
 		liveCommentsButton=ButtonAt("",16,77,right-32,async delegate{ await RecentComments(); },false);tools.Controls.Add(Stretch(liveCommentsButton));
-		content.Controls.AddRange(new Control[]{pnl,tools});fitPage=delegate{int w=PageWidth,wLeft=(w-16)*5/8;pnl.Width=wLeft;tools.Left=PageInset+wLeft+16;tools.Width=w-16-wLeft;};UpdateLiveLanguage();RefreshLiveState();
+		content.Controls.AddRange(new Control[]{panel,tools});fitPage=delegate{int w=PageWidth,wLeft=(w-CardGap)*5/8;panel.Width=wLeft;tools.Left=PageInset+wLeft+CardGap;tools.Width=w-CardGap-wLeft;};UpdateLiveLanguage();RefreshLiveState();
 	}
 		private void UpdateLiveLanguage(){ Heading(UiText.T("直播连接"));UpdateText(viewLivePageButton,UiText.T("查看直播页"));UpdateText(liveCommentsButton,UiText.T("最近文字弹幕")); }
 			private static void UpdateText(Control control,string value){if(control!=null&&!control.IsDisposed&&control.Text!=value)control.Text=value;}
@@ -161,11 +161,11 @@ namespace ElviDex.Foundation {
 				BorderStyle=BorderStyle.FixedSingle,AccessibleName=UiText.T("当前游戏安装位置")}));
 		var saved=BoxPreferences.Saved;bool restartNeeded=BoxPreferences.GamesPath(saved)!=BoxPreferences.GamesRoot;
 		path.Controls.Add(Stretch(LabelAt(restartNeeded?UiText.T("下次启动使用：")+BoxPreferences.GamesPath(saved):UiText.T("修改位置后，下次启动生效；旧游戏文件保留。"),
-			22,100,width-44,PageInset+10,9,Muted,false)));
+			22,100,width-44,34,9,Muted,false)));
 		var editPath=ButtonAt(UiText.T("修改游戏地址"),22,138,170,delegate{ ShowPreferences(); },true);
                 editPath.Enabled=!busy&&!ElviDex.Runtime.ProcessInstance.Running("Game");path.Controls.Add(editPath);
 		var boxAnnouncement=Card(PageInset,229,width,82,false);content.Controls.Add(boxAnnouncement);
-		boxAnnouncement.Controls.Add(LabelAt(UiText.T("公告"),22,PageInset,210,35,15,Navy,true));
+		boxAnnouncement.Controls.Add(LabelAt(UiText.T("公告"),22,24,210,35,15,Navy,true));
 		var noticeButton=ButtonAt(UiText.T("查看公告"),width-192,22,170,async delegate{ await Announcements(); },false);noticeButton.Anchor=AnchorStyles.Top|AnchorStyles.Right;boxAnnouncement.Controls.Add(noticeButton);
 		fitPage=FitWidePage;
 	}

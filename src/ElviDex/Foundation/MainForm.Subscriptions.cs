@@ -18,10 +18,10 @@ namespace ElviDex.Foundation
     {
         private async Task OpenSubscriptionCenterAsync(string game, Form parent, int generation)
         {
-            var f = ToolWindow("订阅订单");
+            var window = ToolWindow("订阅订单");
             try
             {
-                var p = Fields(f);
+                var p = Fields(window);
                 var page = 1;
                 Func<Task> refresh = null;
                 refresh = async () =>
@@ -31,14 +31,12 @@ namespace ElviDex.Foundation
                         null, true);
                     // A response can arrive after an account switch or after the window closes, so
                     // it is dropped instead of being drawn into a stale or disposed panel.
-                    if (accountGeneration != generation || closing || f.IsDisposed) return;
+                    if (accountGeneration != generation || closing || window.IsDisposed) return;
                     // Controls removed from a panel are not disposed automatically, so each is
                     // disposed explicitly to avoid leaking handles on every refresh.
                     foreach (var control in p.Controls.Cast<Control>().ToArray()) { p.Controls.Remove(control); control.Dispose(); }
                     foreach (var order in orders.items)
                     {
-                        // The handler captures a local copy so each button reopens its own order.
-                        var original = order;
                         p.Controls.Add(ActionButton(order.id + " · " + order.amount + " " + order.currency + " · " + RechargeForm.Status(order.status),
                             async (_, e) =>
                             {
@@ -46,14 +44,14 @@ namespace ElviDex.Foundation
                                 {
                                     if (accountGeneration != generation) return;
                                     var current = await api.Call<RechargeOrder>(
-                                        "client/recharge-orders/" + original.id, null, true);
+                                        "client/recharge-orders/" + order.id, null, true);
                                     if (accountGeneration != generation) return;
-                                    await ShowSubscriptionOrder(current, f);
+                                    await ShowSubscriptionOrder(current, window);
                                     // Reload the page after the order dialog closes, so a status
                                     // changed by checkout shows in the list.
                                     await refresh();
                                 }
-                                catch (Exception error) { MessageBox.Show(f, UiText.T(error.Message)); }
+                                catch (Exception error) { MessageBox.Show(window, UiText.T(error.Message)); }
                             }));
                     }
                     if (orders.items.Count == 0) p.Controls.Add(new Label { AutoSize = true, Text = Tr("暂无订单") });
@@ -61,7 +59,7 @@ namespace ElviDex.Foundation
                     {
                         page--;
                         try { await refresh(); }
-                        catch (Exception error) { MessageBox.Show(f, UiText.T(error.Message)); }
+                        catch (Exception error) { MessageBox.Show(window, UiText.T(error.Message)); }
                     }));
                     // Pages hold 25 orders. With total 60, page 2 shows Next (50 < 60) and page 3
                     // does not (75 ≥ 60).
@@ -69,15 +67,15 @@ namespace ElviDex.Foundation
                     {
                         page++;
                         try { await refresh(); }
-                        catch (Exception error) { MessageBox.Show(f, UiText.T(error.Message)); }
+                        catch (Exception error) { MessageBox.Show(window, UiText.T(error.Message)); }
                     }));
                 };
                 await refresh();
                 // The dialog opens only after the first page loads. If that load fails, the
                 // exception reaches the caller and the window is still disposed.
-                if (accountGeneration == generation && !closing) { ApplyLanguage(f); f.ShowDialog(parent); }
+                if (accountGeneration == generation && !closing) { ApplyLanguage(window); window.ShowDialog(parent); }
             }
-            finally { f.Dispose(); }
+            finally { window.Dispose(); }
         }
 
         private async Task StartSubscriptionPurchase(Offer offer, Form parent)

@@ -159,9 +159,9 @@ namespace ElviDex.Foundation
                 row.Controls.Add(LabelAt(game.name, 22, 14, width - 230, 32, 15, Navy, true));
                 row.Controls.Add(LabelAt(game.summary, 22, 53, width - 230, 32, 10, Muted, false));
                 row.Controls.Add(ButtonAt("礼物测试", width - 180, 30, 156, delegate { ShowGiftTestWindow(); }, true));
-                // Each row is 100 high plus a 16 gap, matching CardGap; rows start below the
-                // 165-high status card.
-                y += 116;
+                // Each row is 100 high plus the card gap; rows start below the 165-high status
+                // card.
+                y += 100 + CardGap;
             }
             fitPage = FitWidePage;
         }
