@@ -114,8 +114,8 @@ namespace ElviDex.Foundation
 		{
 			this.api = api;
 			byte[] hash;
-			using (var md5 = System.Security.Cryptography.SHA256.Create())
-				hash = md5.ComputeHash(System.Text.Encoding.UTF8.GetBytes(api.Endpoint));
+			using (var sha = System.Security.Cryptography.SHA256.Create())
+				hash = sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes(api.Endpoint));
 			// The file name uses the first 12 bytes of the endpoint hash, 24 hex characters, so
 			// each server endpoint keeps its own ledger.
 			file = Path.Combine(root, "game-program-" + BitConverter.ToString(hash, 0, 12).Replace("-", "") + ".bin");

@@ -13,12 +13,12 @@ namespace ElviDex.Foundation {
     throw new InvalidDataException("游戏标识无效");
   }
 
-  internal static async Task Prepare(string id, GameManifest metadata, IProgress<string> progress,string origin= "http://127.0.0.1:36540", string token=null, CancellationToken cancellation=default(CancellationToken)) {
+  internal static async Task Prepare(string id, GameManifest metadata, IProgress<string> progress,string origin= ClientApi.Origin, string token=null, CancellationToken cancellation=default(CancellationToken)) {
    ValidateId(id);
    if (metadata==null) throw new InvalidOperationException("后台尚未配置游戏包");
    var manifest=new DalriVan.Manifest{version=metadata.version,url=metadata.url,sha256=metadata.sha256,
     size=metadata.size,executable=metadata.executable};
-   var g=new DalriVan.Game{id=id};
+   var game=new DalriVan.Game{id=id};
    var uri=new Uri(manifest.url);
    // Only a package on the caller's own origin, at a 64-hex-digit zip path with no query, fragment
    // or user info, counts as remote; that choice turns off redirects and proxy, shortens the
@@ -30,16 +30,16 @@ namespace ElviDex.Foundation {
    var external=new DalriVan.Manifest{version=manifest.version,url="https://127.0.0.1/local-package.zip",
     sha256=manifest.sha256,size=manifest.size,executable=manifest.executable};
    DalriVan.Updater.Validate(external);
-   var root=DalriVan.Storage.GameRoot(g);
+   var root=DalriVan.Storage.GameRoot(game);
    Directory.CreateDirectory(root);
    // The exclusive lock file keeps two installs of the same game from racing in one root; it stays
    // held until the build is selected or the stage removed.
    using (var lockFile=new FileStream(Path.Combine(root,"update.lock"),FileMode.OpenOrCreate,
     FileAccess.ReadWrite,FileShare.None)) {
     progress.Report("正在检查已安装游戏");
-    var current=DalriVan.Storage.Current(g);
+    var current=DalriVan.Storage.Current(game);
     var installed=await Task.Run(delegate {
-     return GameInstallReceipt.Find(g,manifest,current,cancellation);
+     return GameInstallReceipt.Find(game,manifest,current,cancellation);
     },cancellation);
     cancellation.ThrowIfCancellationRequested();
     if (installed!=null) {
@@ -148,11 +148,10 @@ namespace ElviDex.Foundation {
     // Once the timer wins, the pending read is abandoned, so a continuation reads its exception to
     // keep a later fault from going unobserved.
     if (!object.ReferenceEquals(completed,read)) {
-     Task<int> abortedRead=read;
      Action<Task<int>> observeAbortedRead=delegate(Task<int> task) {
       GC.KeepAlive(task.Exception);
      };
-     GC.KeepAlive(abortedRead.ContinueWith(observeAbortedRead,CancellationToken.None,
+     GC.KeepAlive(read.ContinueWith(observeAbortedRead,CancellationToken.None,
       TaskContinuationOptions.NotOnRanToCompletion|TaskContinuationOptions.NotOnCanceled|
       TaskContinuationOptions.ExecuteSynchronously,TaskScheduler.Default));
      // A cancel by the caller is reported as cancellation rather than as a stall timeout.
@@ -165,33 +164,33 @@ namespace ElviDex.Foundation {
    }
   }
 
-  internal static Process Launch(string id, GameSession game,
-   string origin="http://127.0.0.1:36540",
+  internal static Process Launch(string id, GameSession session,
+   string origin=ClientApi.Origin,
    ElviDex.Runtime.ProcessInstance instance=null, string launchId=null) {
    ValidateId(id);
    Guid identifier;
-   if (game==null || !System.Text.RegularExpressions.Regex.IsMatch(game.code??"","^[A-Za-z0-9_-]{43}$") ||
-    !Guid.TryParse(game.id,out identifier) || game.protocolGame<=0)
+   if (session==null || !System.Text.RegularExpressions.Regex.IsMatch(session.code??"","^[A-Za-z0-9_-]{43}$") ||
+    !Guid.TryParse(session.id,out identifier) || session.protocolGame<=0)
     throw new InvalidDataException("游戏启动身份无效");
    // Accepts only the two local ports or the configured service endpoint as the address handed to
    // the game.
-   if (origin!="http://127.0.0.1:36540" && origin!="http://127.0.0.1:36546" && origin!=DalriVan.BoxPreferences.Endpoint(
+   if (origin!=ClientApi.Origin && origin!="http://127.0.0.1:36546" && origin!=DalriVan.BoxPreferences.Endpoint(
     DalriVan.BoxPreferences.Current.service)) throw new InvalidDataException("游戏服务地址无效");
-   var g=new DalriVan.Game{id=id}; var current=DalriVan.Storage.Current(g);
+   var game=new DalriVan.Game{id=id}; var current=DalriVan.Storage.Current(game);
    // Refuses to start when the session expects a different build than the one currently recorded.
-   if (game.manifest!=null && (current==null ||
-    !string.Equals(current.sha256,game.manifest.sha256,StringComparison.OrdinalIgnoreCase) ||
-    current.version!=game.manifest.version)) throw new InvalidDataException("游戏包版本已变化，请重试启动");
-   var info=GameStartPath.ForInstalled(g,current);
+   if (session.manifest!=null && (current==null ||
+    !string.Equals(current.sha256,session.manifest.sha256,StringComparison.OrdinalIgnoreCase) ||
+    current.version!=session.manifest.version)) throw new InvalidDataException("游戏包版本已变化，请重试启动");
+   var info=GameStartPath.ForInstalled(game,current);
    string language=DalriVan.BoxPreferences.Current.language;
    // Maps the language's position in the box list to the protocol's own code; a language not in
    // the list gives index -1 and throws.
    int protocolLanguage=new[]{0,1,4,2,8,5,6,7}[
     Array.IndexOf(DalriVan.BoxPreferences.Languages,language)];
    info.EnvironmentVariables["ELVIDEX_LANGUAGE"]=language;
-   info.Arguments="-c "+game.code+" -lan "+protocolLanguage+" -plat-type 7 -game "+game.protocolGame+" -api-base "+origin+" -box-session "+game.id;
+   info.Arguments="-c "+session.code+" -lan "+protocolLanguage+" -plat-type 7 -game "+session.protocolGame+" -api-base "+origin+" -box-session "+session.id;
    info.EnvironmentVariables["ELVIDEX_API_BASE"]=origin;
-   info.EnvironmentVariables["ELVIDEX_GAME_SESSION"]=game.id;
+   info.EnvironmentVariables["ELVIDEX_GAME_SESSION"]=session.id;
    if (instance!=null) return GameHost.Launch(info,instance,launchId);
    return GameStartPath.Start(info);
   }

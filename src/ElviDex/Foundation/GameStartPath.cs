@@ -183,8 +183,8 @@ namespace ElviDex.Foundation
             // existing root that is a reparse point or has another owner is rejected below.
             security.SetAccessRuleProtection(true, false);
             security.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(user, System.Security.AccessControl.FileSystemRights.FullControl, System.Security.AccessControl.InheritanceFlags.ContainerInherit | System.Security.AccessControl.InheritanceFlags.ObjectInherit, System.Security.AccessControl.PropagationFlags.None, System.Security.AccessControl.AccessControlType.Allow));
-            var index = Directory.CreateDirectory(root, security);
-            if ((index.Attributes & FileAttributes.ReparsePoint) != 0 || !user.Equals(index.GetAccessControl().GetOwner(typeof(SecurityIdentifier))))
+            var rootDirectory = Directory.CreateDirectory(root, security);
+            if ((rootDirectory.Attributes & FileAttributes.ReparsePoint) != 0 || !user.Equals(rootDirectory.GetAccessControl().GetOwner(typeof(SecurityIdentifier))))
                 throw new IOException("游戏启动目录的所有者不正确");
             var digest = Digest(target);
             // The name is 8 hex digits, a dot and 3 hex digits, which keeps it within 8.3 form.

@@ -31,7 +31,7 @@ namespace ElviDex.Foundation {
         private string pendingOpen;
         private bool working;
         private bool polling;
-        private bool disposed;
+        private bool closed;
         private bool wasRunning;
         private bool closingWindow;
 
@@ -69,13 +69,13 @@ namespace ElviDex.Foundation {
             timer.Tick+=async (_,__)=>await Poll();
             // Every close is cancelled first and sent through CloseTestWindow, which checks the
             // game and reports the exit before closing.
-            FormClosing+=async(_,e)=>{if(!disposed){e.Cancel=true;await CloseTestWindow();}};
+            FormClosing+=async(_,e)=>{if(!closed){e.Cancel=true;await CloseTestWindow();}};
             FormClosed+=(_,__)=>{timer.Dispose();cancellation.Dispose();api.Dispose();if(icon.Image!=null)icon.Image.Dispose();};
             Enable();
         }
         private void Configure(ComboBox box,int x,int y,int width) {box.DropDownStyle=ComboBoxStyle.DropDownList;box.SetBounds(x,y,width,34);Controls.Add(box);}
         internal async Task<bool> CloseTestWindow() {
-            if(disposed)return true;
+            if(closed)return true;
             if(closingWindow)return false;
             // While the game runs or an action is in progress, closing is refused so the test
             // scene is not left without a reported exit.
@@ -84,15 +84,15 @@ namespace ElviDex.Foundation {
             try {
                 // 关闭按钮先写出退出证明，再关闭页面。
                 await exits.ReportExited();
-                // disposed is set before Close, so the FormClosing handler lets this second close
+                // closed is set before Close, so the FormClosing handler lets this second close
                 // through instead of cancelling it again.
-                disposed=true;cancellation.Cancel();Close();return true;
+                closed=true;cancellation.Cancel();Close();return true;
             } catch {
                 status.Text="游戏退出尚未确认，请恢复服务后再关闭测试窗口。";return false;
             } finally {
                 // On failure the buttons and polling come back on; after a successful close they
                 // stay off.
-                closingWindow=false;working=false;if(!disposed){Enable();timer.Start();}
+                closingWindow=false;working=false;if(!closed){Enable();timer.Start();}
             }
         }
         private void Place(Button button,int x,int y,int width,int height) {
@@ -106,8 +106,8 @@ namespace ElviDex.Foundation {
         }
         private async Task Run(Func<Task> action) {
             // Only one action runs at a time; clicks made while one is in progress are ignored.
-            if(working||disposed)return; working=true; Enable();
-            try{await action();}catch(Exception error){if(!disposed)status.Text=error is ApiError?error.Message:"未完成："+error.Message;}finally{working=false;if(!disposed)Enable();}
+            if(working||closed)return; working=true; Enable();
+            try{await action();}catch(Exception error){if(!closed)status.Text=error is ApiError?error.Message:"未完成："+error.Message;}finally{working=false;if(!closed)Enable();}
         }
         private async Task OpenGame() {
             var game=games.SelectedItem as GameRecord;if(game==null)throw new InvalidOperationException("没有可测试的授权游戏。");
@@ -185,7 +185,7 @@ namespace ElviDex.Foundation {
                 var bytes=await api.ImageBytes("client/gift-tests/icons/"+selected.giftId+".png");
                 // The icon request can finish after the user has picked another gift or the window
                 // has closed; a late result is dropped so it cannot overwrite the current icon.
-                if(disposed||gifts.SelectedItem!=selected)return;
+                if(closed||gifts.SelectedItem!=selected)return;
                 using(var stream=new MemoryStream(bytes)){
                     using(var source=Image.FromStream(stream)){
                         // The new bitmap is a copy, because an image made from a stream needs that
@@ -226,7 +226,7 @@ namespace ElviDex.Foundation {
         private async Task Poll() {
             // The timer fires every 1.5 s whether or not the last poll finished; the polling flag
             // skips overlapping ticks, and polls wait while an action runs.
-            if(polling||working||disposed)return; polling=true;
+            if(polling||working||closed)return; polling=true;
             try{
                 var runningNow=ProcessInstance.Running("Game");
                 if(wasRunning&&!runningNow){
@@ -239,11 +239,11 @@ namespace ElviDex.Foundation {
                 }
                 if(scene==null||pendingOperation==null)return;
                 var receipt=await api.Call<GiftTestReceipt>("client/gift-tests/scenes/"+scene.id+"/gifts/"+pendingOperation);
-                if(disposed)return;
+                if(closed)return;
                 ShowReceipt(receipt);
                 // A final status from polling ends the pending gift, as a send's final result does.
                 if(receipt.status=="RECEIVED"||receipt.status=="APPLIED"||receipt.status=="CANCELLED"||receipt.status=="REJECTED"){pendingGift=null;Enable();}
-            }catch{if(!disposed)status.Text="正在核对测试状态；发送结果不明时请重试原操作。";}finally{polling=false;}
+            }catch{if(!closed)status.Text="正在核对测试状态；发送结果不明时请重试原操作。";}finally{polling=false;}
         }
         private void ShowProgress(string text) {
             status.Text=text;

@@ -420,10 +420,10 @@ namespace ElviDex.Foundation
                 catch { CaptureFailure("这条平台消息读取失败，之前已保存的采集记录仍在本机"); }
             };
         }
-        private static string S(Dictionary<string, object> d, string key) { object value; return d.TryGetValue(key, out value) ? Convert.ToString(value) : ""; }
+        private static string Field(Dictionary<string, object> d, string key) { object value; return d.TryGetValue(key, out value) ? Convert.ToString(value) : ""; }
         private void Created(Dictionary<string, object> p)
         {
-            Uri uri; if (!Uri.TryCreate(S(p, "url"), UriKind.Absolute, out uri)) return;
+            Uri uri; if (!Uri.TryCreate(Field(p, "url"), UriKind.Absolute, out uri)) return;
             // Only wss sockets on tiktok.com or its subdomains with a /webcast/im/ path are
             // tracked, plus the local test port in isolated mode.
             bool platform = uri.Scheme == "wss" && (uri.Host == "tiktok.com" || uri.Host.EndsWith(".tiktok.com", StringComparison.OrdinalIgnoreCase)) && uri.AbsolutePath.StartsWith("/webcast/im/");
@@ -441,12 +441,12 @@ namespace ElviDex.Foundation
             // The record keeps the address epoch and whether the page was the target when the
             // socket was created. socketId joins the document id with the DevTools requestId,
             // because the requestId alone can repeat in a new document.
-            sockets[S(p, "requestId")] = new Dictionary<string, object> { { "epoch", addressEpoch }, { "onTarget", currentAddressKey == "target" }, { "socketId", documentId + ":" + S(p, "requestId") }, { "endpoint", uri.GetLeftPart(UriPartial.Path) }, { "roomId", room } };
+            sockets[Field(p, "requestId")] = new Dictionary<string, object> { { "epoch", addressEpoch }, { "onTarget", currentAddressKey == "target" }, { "socketId", documentId + ":" + Field(p, "requestId") }, { "endpoint", uri.GetLeftPart(UriPartial.Path) }, { "roomId", room } };
         }
         private void Handshake(Dictionary<string, object> p)
         {
             Dictionary<string, object> socket;
-            if (!sockets.TryGetValue(S(p, "requestId"), out socket)) return;
+            if (!sockets.TryGetValue(Field(p, "requestId"), out socket)) return;
             Dictionary<string, object> response = (Dictionary<string, object>)p["response"];
             if (Convert.ToInt32(response["status"]) != 101) return;
             TrackAddress();
@@ -466,8 +466,8 @@ namespace ElviDex.Foundation
             // Only opcode 2 (binary) frames are stored; text and control frames are ignored.
             if (Convert.ToInt32(response["opcode"]) != 2) return;
             Dictionary<string, object> socket;
-            if (!sockets.TryGetValue(S(p, "requestId"), out socket) || !socket.ContainsKey("registered")) return;
-            string payload = S(response, "payloadData");
+            if (!sockets.TryGetValue(Field(p, "requestId"), out socket) || !socket.ContainsKey("registered")) return;
+            string payload = Field(response, "payloadData");
             // This limit applies to the raw payload text before any decoding. A longer frame stops
             // the whole capture instead of being skipped.
             if (payload.Length > 1398104) { CaptureFailure("这条平台消息超出上限，采集已停止，之前已保存的记录仍在本机"); return; }
@@ -485,7 +485,7 @@ namespace ElviDex.Foundation
             // is known, any registered socket from the current epoch counts.
             string expectedRoom = string.IsNullOrEmpty(verifiedRoom) ? roomId : verifiedRoom;
             return socket.ContainsKey("registered") && !socket.ContainsKey("retired") && (long)socket["epoch"] == addressEpoch &&
-                (string.IsNullOrEmpty(expectedRoom) || S(socket, "roomId") == expectedRoom);
+                (string.IsNullOrEmpty(expectedRoom) || Field(socket, "roomId") == expectedRoom);
         }
         private void ResumeChannel(Dictionary<string, object> socket)
         {
@@ -498,13 +498,13 @@ namespace ElviDex.Foundation
             Dictionary<string, object> socket;
             // A frame error asks for a reconnect only when no other current channel remains. One
             // failing socket among several does not tear the page down.
-            if (currentAddressKey == "target" && sockets.TryGetValue(S(p, "requestId"), out socket) &&
+            if (currentAddressKey == "target" && sockets.TryGetValue(Field(p, "requestId"), out socket) &&
                 CurrentChannel(socket) && !sockets.Values.Any(delegate(Dictionary<string, object> other) { return !ReferenceEquals(other, socket) && CurrentChannel(other); }))
                 RequestReconnect("连接中断，等待网页恢复");
         }
         private void Closed(Dictionary<string, object> p)
         {
-            Dictionary<string, object> socket; string key = S(p, "requestId");
+            Dictionary<string, object> socket; string key = Field(p, "requestId");
             if (!sockets.TryGetValue(key, out socket)) return;
             if (socket.ContainsKey("registered"))
                 Enqueue(new Dictionary<string, object> { { "kind", "close" }, { "socketId", socket["socketId"] } });
@@ -716,8 +716,8 @@ namespace ElviDex.Foundation
                 // Page data from any address other than the target page is thrown away and
                 // reported as WAITING_PAGE with PAGE_DATA_MISSING.
                 if (currentAddressKey != "target") value = null;
-                pageState = value == null ? "WAITING_PAGE" : S(value, "state"); pageReason = value == null ? "PAGE_DATA_MISSING" : S(value, "reason");
-                ownerUid = value == null ? "" : S(value, "ownerUid"); roomId = value == null ? "" : S(value, "roomId");
+                pageState = value == null ? "WAITING_PAGE" : Field(value, "state"); pageReason = value == null ? "PAGE_DATA_MISSING" : Field(value, "reason");
+                ownerUid = value == null ? "" : Field(value, "ownerUid"); roomId = value == null ? "" : Field(value, "roomId");
                 // Once a room has been verified, a different room id on the page blocks ACTIVE.
                 // The same room with a different owner stays ACTIVE but sends an empty owner with
                 // OWNER_RECHECK.
@@ -831,7 +831,7 @@ namespace ElviDex.Foundation
                 // an untagged frame at the head stops the flush, so later records also wait behind
                 // it. Socket, close and "outside:" records still go through, which keeps the
                 // upload order intact.
-                if (next.Key == null || (currentCapture && WaitingForOriginalRoom && S(next.Value, "kind") == "frame" && !S(next.Value, "socketId").StartsWith("outside:", StringComparison.Ordinal))) break;
+                if (next.Key == null || (currentCapture && WaitingForOriginalRoom && Field(next.Value, "kind") == "frame" && !Field(next.Value, "socketId").StartsWith("outside:", StringComparison.Ordinal))) break;
                 LiveReceipt receipt = await api.Call<LiveReceipt>("client/live/" + source.Info.id + "/inputs", next.Value, true, default(System.Threading.CancellationToken), null);
                 long requested = Convert.ToInt64(next.Value["seq"]);
                 // A record counts as delivered only if the back-end says it stored it and echoes

@@ -18,21 +18,21 @@ namespace ElviDex.Foundation
    string full=Path.GetFullPath(logicalPath);
    // Opening with no access rights and backup semantics lets a directory be opened, so its final
    // path can be read without holding any lock on it.
-   using(SafeFileHandle h=CreateFile(full,0,0x7,IntPtr.Zero,3,0x02000000,IntPtr.Zero))
+   using(SafeFileHandle handle=CreateFile(full,0,0x7,IntPtr.Zero,3,0x02000000,IntPtr.Zero))
    {
-    if(h.IsInvalid) throw new Win32Exception(Marshal.GetLastWin32Error(),"无法读取本地数据目录");
-    StringBuilder s=new StringBuilder(1024);
-    uint n=GetFinalPathNameByHandle(h,s,(uint)s.Capacity,0);
-    if(n==0) throw new Win32Exception(Marshal.GetLastWin32Error(),"无法确认本地数据目录");
+    if(handle.IsInvalid) throw new Win32Exception(Marshal.GetLastWin32Error(),"无法读取本地数据目录");
+    StringBuilder path=new StringBuilder(1024);
+    uint length=GetFinalPathNameByHandle(handle,path,(uint)path.Capacity,0);
+    if(length==0) throw new Win32Exception(Marshal.GetLastWin32Error(),"无法确认本地数据目录");
     // A return value at or above the buffer size is the required size including the terminator,
     // not a length, so the buffer is grown and the call repeated.
-    if(n>=s.Capacity)
+    if(length>=path.Capacity)
     {
-     s.Capacity=checked((int)n+1);
-     n=GetFinalPathNameByHandle(h,s,(uint)s.Capacity,0);
+     path.Capacity=checked((int)length+1);
+     length=GetFinalPathNameByHandle(handle,path,(uint)path.Capacity,0);
     }
-    if(n==0 || n>=s.Capacity) throw new IOException("无法确认完整的本地数据路径");
-    string value=s.ToString();
+    if(length==0 || length>=path.Capacity) throw new IOException("无法确认完整的本地数据路径");
+    string value=path.ToString();
     // The extended UNC form keeps the server part after the prefix, so the "UNC" marker is
     // replaced by a plain leading double backslash.
     if(value.StartsWith(@"\\?\UNC\",StringComparison.OrdinalIgnoreCase)) return @"\\"+value.Substring(8);

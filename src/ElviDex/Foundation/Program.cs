@@ -28,7 +28,7 @@ namespace ElviDex.Foundation
     }
     catch(Exception e){File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"core-check-error.txt"),e.ToString());return 1;}
    }
-   Application.ThreadException += delegate(object sender,System.Threading.ThreadExceptionEventArgs e){MessageBox.Show(UiText.T("操作未完成，请刷新后重试。\n" )+e.Exception.Message,"ObdaRex");};
+   Application.ThreadException += delegate(object sender,ThreadExceptionEventArgs e){MessageBox.Show(UiText.T("操作未完成，请刷新后重试。\n" )+e.Exception.Message,"ObdaRex");};
    using(ProcessInstance instance=ProcessInstance.TryEnter("Desktop"))
    {
     // Exit code 17 means another copy already owns the instance; a message is shown only when the
