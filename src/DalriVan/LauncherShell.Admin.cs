@@ -14,8 +14,7 @@ namespace DalriVan
             body.Children.Add(Ui.Raw(AppLanguage.T("โหลดไม่สำเร็จ: ") + ex.Message, 14, Ui.Red));
         }
 
-        void status_(string text) { status.Text = AppLanguage.T(text); }
-        void pb(string text) { status_(text); }
+        void SetStatus(string text) { status.Text = AppLanguage.T(text); }
         void Error(string message, Exception ex)
         {
             status.Text = AppLanguage.T(message) + ex.Message;

@@ -14,7 +14,7 @@ namespace DalriVan
 {
     public partial class LauncherShell : Window
     {
-        public async void RenderAdmin()
+        public async void AdminPrices()
         {
             // Each render takes a new id; after every await the handler checks it is still the
             // latest render, so a slow load cannot draw over a screen the user has already left.
@@ -112,8 +112,8 @@ namespace DalriVan
                 grid.Children.Add(Box(c));
             }
 
-            var ppId = Ui.Input(J.S(s, "promptpay_id"), double.NaN);
-            var ppName = Ui.Input(J.S(s, "promptpay_name"), double.NaN);
+            var ppId = Ui.Input(JsonValue.Str(s, "promptpay_id"), double.NaN);
+            var ppName = Ui.Input(JsonValue.Str(s, "promptpay_name"), double.NaN);
             // This is filled by the reseller loop further down. The save handler only reads it
             // when clicked, and by then every key/box pair has been added.
             var fields = new List<KeyValuePair<string, TextBox>>();
@@ -149,7 +149,7 @@ namespace DalriVan
             foreach (var d in defs)
             {
                 right2.Children.Add(Text(d[1], 12, muted));
-                var tb = Ui.Input(J.S(s, d[0]), double.NaN);
+                var tb = Ui.Input(JsonValue.Str(s, d[0]), double.NaN);
                 right2.Children.Add(tb);
                 fields.Add(new KeyValuePair<string, TextBox>(d[0], tb));
             }

@@ -326,27 +326,20 @@ namespace DalriVan
     /// </summary>
     void ShellClosing(object s, System.ComponentModel.CancelEventArgs e) { if (busy) { e.Cancel = true; cancellation.Cancel(); status.Text = AppLanguage.T("กำลังยกเลิก กรุณารอแล้วปิดอีกครั้ง"); } }
 
-    void SetStatusText(string t) { status.Text = AppLanguage.T(t); }
-    void SetStatusMessage(string t) { status.Text = AppLanguage.T(t); }
-    void SetStatusNote(string t) { status.Text = AppLanguage.T(t); }
 
-    void ShowStatusText(string t) { status.Text = AppLanguage.T(t); }
 
-    static bool HasGameId(Plan x) { return !string.IsNullOrEmpty(x.gameId); }
 
     long? CurrentAgentTarget() { return agentTarget; }
 
-    static bool PlanHasGame(Plan x) { return !string.IsNullOrEmpty(x.gameId); }
 
     /// <summary>
-    /// A card counts as unredeemed only when redeemed_at reads as null through J.T.
+    /// A card counts as unredeemed only when redeemed_at reads as null through JsonValue.Time.
     /// </summary>
-    static bool IsUnredeemed(Dictionary<string, object> c) { return J.T(c, "redeemed_at") == null; }
+    static bool IsUnredeemed(Dictionary<string, object> c) { return JsonValue.Time(c, "redeemed_at") == null; }
 
     void OpenAgentWithdrawals(object x, RoutedEventArgs e) { adminTab = "ถอนเงินตัวแทน"; Render(); }
     void OpenOrdersForReview(object x, RoutedEventArgs e) { adminTab = "คำสั่งซื้อ"; adminOrderFilter = "review"; Render(); }
 
-    void ReportStatus(string t) { status.Text = AppLanguage.T(t); }
 
     /// <summary>
     /// When no roblox id is stored, the default empty string matches only a game whose id is also

@@ -199,7 +199,7 @@ namespace DalriVan
             if(Locked(g)){play.Content=AppLanguage.T("\uD83D\uDED2  \u0E0B\u0E37\u0E49\u0E2D\u0E40\u0E01\u0E21\u0E19\u0E35\u0E49 \u2022 ")+PriceTag(g);play.Background=Ui.Gold;play.Foreground=Ui.B("#2A1C00");}
             // Update checks pass ask=true, so the player confirms before a new version is
             // downloaded.
-            if(g.category!="Roblox"){var update=Btn("\u0E15\u0E23\u0E27\u0E08\u0E2A\u0E2D\u0E1A\u0E2D\u0E31\u0E1B\u0E40\u0E14\u0E15",ColorBrush("#193B58"));update.Margin=new Thickness(10,0,0,0);update.IsEnabled=!busy;actions.Children.Add(update);update.Click+=(s,e)=>Act(g,true);}
+            if(g.category!="Roblox"){var update=Btn("\u0E15\u0E23\u0E27\u0E08\u0E2A\u0E2D\u0E1A\u0E2D\u0E31\u0E1B\u0E40\u0E14\u0E15",ColorBrush("#193B58"));update.Margin=new Thickness(10,0,0,0);update.IsEnabled=!busy;actions.Children.Add(update);update.Click+=(s,e)=>UpdateGame(g,true);}
             var shortcut=Btn(settings.favorites.Contains(g.id)?"\u2665  \u0E19\u0E33\u0E2D\u0E2D\u0E01\u0E08\u0E32\u0E01\u0E23\u0E32\u0E22\u0E01\u0E32\u0E23\u0E42\u0E1B\u0E23\u0E14":"\u2661  \u0E40\u0E1E\u0E34\u0E48\u0E21\u0E23\u0E32\u0E22\u0E01\u0E32\u0E23\u0E42\u0E1B\u0E23\u0E14",null);actions.Children.Add(shortcut);shortcut.Click+=(s,e)=>ToggleFavorite(g);
         }
         void SettingsPage()

@@ -15,7 +15,7 @@ namespace DalriVan
         /// </summary>
         async Task Play(Game g)
         {
-            // The busy flag stops a second Play or Act from replacing the shared cancellation
+            // The busy flag stops a second Play or UpdateGame from replacing the shared cancellation
             // source while one is still running.
             if (busy || !Gate(g)) return;
             if (g.category == "Roblox") { OpenRoblox(g); return; }
@@ -42,7 +42,7 @@ namespace DalriVan
             finally { busy = false; cancellation.Dispose(); cancellation = null; progress.Visibility = Visibility.Collapsed; cancel.Visibility = Visibility.Collapsed; Render(); }
         }
 
-        async Task Act(Game g, bool ask)
+        async Task UpdateGame(Game g, bool ask)
         {
             if (busy) return; busy = true; cancellation = new CancellationTokenSource();
             progress.Visibility = Visibility.Visible; cancel.Visibility = Visibility.Visible; Render();

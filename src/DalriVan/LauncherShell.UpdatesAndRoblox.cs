@@ -73,19 +73,19 @@ namespace DalriVan
             // Only installed non-Roblox games with a manifest URL are refreshed, one after
             // another, never in parallel.
             foreach(Game g in games.Where(g=>g.category!="Roblox" && Storage.Current(g)!=null && !string.IsNullOrWhiteSpace(g.manifestUrl)))
-                await Act(g,false);
+                await UpdateGame(g,false);
         }
 
         async void UpdateAll()
         {
             foreach(Game g in games.Where(g=>g.category!="Roblox" && Storage.Current(g)!=null))
-                await Act(g,false);
+                await UpdateGame(g,false);
         }
 
         async Task Gte(Game g)
         {
             if (!Gate(g)) return;
-            if (Storage.Current(g)==null) await Act(g,false);
+            if (Storage.Current(g)==null) await UpdateGame(g,false);
             else await Play(g);
         }
 
@@ -93,7 +93,7 @@ namespace DalriVan
         {
             if (!Gate(g)) return;
             if (g.category=="Roblox") { OpenRoblox(g); return; }
-            if (Storage.Current(g)==null) await Act(g,false);
+            if (Storage.Current(g)==null) await UpdateGame(g,false);
             else await Play(g);
         }
 

@@ -224,7 +224,7 @@ namespace DalriVan
                 // Dragging and double-click maximize only fire when the press lands on the bare
                 // header or its grid, so clicks on the search box, brand or window buttons keep
                 // their own behaviour.
-                if (e.OriginalSource == (object)top || e.OriginalSource == (object)header) {
+                if (e.OriginalSource == top || e.OriginalSource == header) {
                     if (e.ClickCount == 2) {
                         // A double-click raises the maximize button's Click instead of toggling
                         // WindowState here, so the toggle logic lives in one handler.
