@@ -123,8 +123,8 @@ namespace DalriVan
             }
             // Port 0 lets the OS pick any free loopback port when the whole preferred range is
             // taken.
-            var l2 = new TcpListener(System.Net.IPAddress.Loopback, 0); l2.Start();
-            int port = ((System.Net.IPEndPoint)l2.LocalEndpoint).Port; l2.Stop();
+            var listener = new TcpListener(System.Net.IPAddress.Loopback, 0); listener.Start();
+            int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port; listener.Stop();
             return port;
         }
 
@@ -148,10 +148,10 @@ namespace DalriVan
             }
             // ใช้ version.txt ในแพ็กเกจ — เปลี่ยนรุ่น = แตกใหม่
             string ver = "";
-            using (var za = System.IO.Compression.ZipFile.OpenRead(zip))
+            using (var archive = System.IO.Compression.ZipFile.OpenRead(zip))
             {
-                var ve = za.GetEntry("version.txt");
-                ver = ve == null ? "" : new StreamReader(ve.Open()).ReadToEnd().Trim();
+                var versionEntry = archive.GetEntry("version.txt");
+                ver = versionEntry == null ? "" : new StreamReader(versionEntry.Open()).ReadToEnd().Trim();
             }
             // Reuse needs a non-empty version that matches exactly after trimming. A package
             // without version.txt is unpacked again on every start.
@@ -164,8 +164,8 @@ namespace DalriVan
                 if (Directory.Exists(tmp)) Directory.Delete(tmp, true);
                 Directory.CreateDirectory(tmp);
                 string full = Path.GetFullPath(tmp) + Path.DirectorySeparatorChar;
-                using (var za = System.IO.Compression.ZipFile.OpenRead(zip))
-                    foreach (var e in za.Entries)
+                using (var archive = System.IO.Compression.ZipFile.OpenRead(zip))
+                    foreach (var e in archive.Entries)
                     {
                         string d = Path.GetFullPath(Path.Combine(tmp, e.FullName));
                         // An entry whose resolved path falls outside the temporary folder aborts
@@ -213,8 +213,8 @@ namespace DalriVan
             };
             // Each PATH entry is tried as a folder holding node.exe. Malformed entries that make
             // Path.Combine throw are skipped.
-            foreach (var pth in (Environment.GetEnvironmentVariable("PATH") ?? "").Split(';'))
-                try { if (pth.Trim() != "") candidates.Add(Path.Combine(pth.Trim().Trim('"'), "node.exe")); } catch { }
+            foreach (var folder in (Environment.GetEnvironmentVariable("PATH") ?? "").Split(';'))
+                try { if (folder.Trim() != "") candidates.Add(Path.Combine(folder.Trim().Trim('"'), "node.exe")); } catch { }
             // Candidates are checked in list order, and the first one that passes wins.
             foreach (var c in candidates)
                 if (await Task.Run(() => NodeOk(c))) return c;

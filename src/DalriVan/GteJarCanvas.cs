@@ -38,7 +38,7 @@ namespace DalriVan
         /// </summary>
         public void Queue(string file) { if (queue.Count < 600) queue.Enqueue(file); }
         public void Clear() { sim.Clear(); queue.Clear(); InvalidateVisual(); }
-        private void Gift(DrawingContext dc, GteJarSim.P q)
+        private void Gift(DrawingContext dc, GteJarSim.Item q)
         {
             BitmapImage img = GteData.Image(q.img);
             bool faded = q.alpha < 1;
@@ -66,8 +66,8 @@ namespace DalriVan
             // aligned to the bottom. For example, at 1000x580 with Scale 1, s = min(2, 1) = 1, and
             // the jar is offset 250 right and 0 down.
             double full = Math.Min(W / 500, H / 580), s = full * Scale;
-            TransformGroup xf = new TransformGroup(); xf.Children.Add(new ScaleTransform(s, s)); xf.Children.Add(new TranslateTransform((W - 500 * s) / 2, H - 580 * s));
-            dc.PushTransform(xf);
+            TransformGroup transform = new TransformGroup(); transform.Children.Add(new ScaleTransform(s, s)); transform.Children.Add(new TranslateTransform((W - 500 * s) / 2, H - 580 * s));
+            dc.PushTransform(transform);
             // Gifts inside the jar are clipped to its interior and drawn before the glass, so the
             // body tint lies over them. Overflow gifts are drawn afterwards, unclipped and in
             // front.
@@ -87,8 +87,8 @@ namespace DalriVan
             dc.Pop();
             // The counter excludes dying gifts. It is drawn after the transform is popped, so it
             // stays unscaled at the top of the control.
-            FormattedText ft = new FormattedText("🎁 " + sim.Items.Count(p => !p.dying), CultureInfo.InvariantCulture, System.Windows.FlowDirection.LeftToRight, new Typeface(new FontFamily("Segoe UI"), FontStyles.Normal, FontWeights.Black, FontStretches.Normal), 16, Brushes.White);
-            dc.DrawText(ft, new Point((W - ft.Width) / 2, 4));
+            FormattedText count = new FormattedText("🎁 " + sim.Items.Count(p => !p.dying), CultureInfo.InvariantCulture, System.Windows.FlowDirection.LeftToRight, new Typeface(new FontFamily("Segoe UI"), FontStyles.Normal, FontWeights.Black, FontStretches.Normal), 16, Brushes.White);
+            dc.DrawText(count, new Point((W - count.Width) / 2, 4));
         }
         /// <summary>
         /// The jar body runs from x 140 to 360 and from the rim at y 322 down to the floor at 570.
@@ -110,15 +110,15 @@ namespace DalriVan
         static readonly Geometry Shine1 = Geo(string.Format(CultureInfo.InvariantCulture, "M{0},{1} Q{2},{3} {4},{5}", 140 + 18, 290 + 32 + 25, 140 + 22, 290 + 32 + 100, 140 + 19, 570 - 45));
         static readonly Geometry Shine2 = Geo(string.Format(CultureInfo.InvariantCulture, "M{0},{1} Q{2},{3} {4},{5}", 360 - 18, 290 + 32 + 30, 360 - 20, 290 + 32 + 80, 360 - 19, 290 + 32 + 130));
         static readonly Brush BodyFill; static readonly Brush LidFill;
-        static readonly Pen BodyPen = Pn(A(195, 215, 235, 255), 2.5, false);
-        static readonly Pen FloorPen = Pn(A(130, 235, 245, 255), 1.5, false);
-        static readonly Pen LidPen = Pn(A(150, 145, 150, 155), 2, false);
-        static readonly Pen StripePen = Pn(A(120, 125, 130, 135), 1.5, false);
-        static readonly Pen ShinePen1 = Pn(A(140, 255, 255, 255), 6, true);
-        static readonly Pen ShinePen2 = Pn(A(90, 255, 255, 255), 3, true);
-        static Color A(byte a, byte r, byte g, byte b) { return Color.FromArgb(a, r, g, b); }
+        static readonly Pen BodyPen = MakePen(Argb(195, 215, 235, 255), 2.5, false);
+        static readonly Pen FloorPen = MakePen(Argb(130, 235, 245, 255), 1.5, false);
+        static readonly Pen LidPen = MakePen(Argb(150, 145, 150, 155), 2, false);
+        static readonly Pen StripePen = MakePen(Argb(120, 125, 130, 135), 1.5, false);
+        static readonly Pen ShinePen1 = MakePen(Argb(140, 255, 255, 255), 6, true);
+        static readonly Pen ShinePen2 = MakePen(Argb(90, 255, 255, 255), 3, true);
+        static Color Argb(byte a, byte r, byte g, byte b) { return Color.FromArgb(a, r, g, b); }
         static Geometry Geo(string d) { Geometry g = Geometry.Parse(d); g.Freeze(); return g; }
-        static Pen Pn(Color c, double w, bool round)
+        static Pen MakePen(Color c, double w, bool round)
         {
             Pen p = new Pen(new SolidColorBrush(c), w);
             if (round) { p.StartLineCap = PenLineCap.Round; p.EndLineCap = PenLineCap.Round; }
@@ -129,17 +129,17 @@ namespace DalriVan
             // Lid is not built through Geo, so it is frozen here. Static field initialisers run
             // before this body, so Lid already exists.
             Lid.Freeze();
-            LinearGradientBrush bf = new LinearGradientBrush { StartPoint = new Point(0, 0), EndPoint = new Point(1, 0) };
+            LinearGradientBrush bodyFill = new LinearGradientBrush { StartPoint = new Point(0, 0), EndPoint = new Point(1, 0) };
             int[][] stops = { new[] { 0, 120 }, new[] { 10, 50 }, new[] { 30, 15 }, new[] { 50, 5 }, new[] { 70, 15 }, new[] { 90, 50 }, new[] { 100, 120 } };
             // The alpha is high at the edges (120) and drops to 5 in the middle, so the sides of
             // the glass read as thicker.
-            foreach (int[] s in stops) bf.GradientStops.Add(new GradientStop(A((byte)s[1], 230, 245, 255), s[0] / 100.0));
-            bf.Freeze(); BodyFill = bf;
-            LinearGradientBrush lf = new LinearGradientBrush { StartPoint = new Point(0, 0), EndPoint = new Point(0, 1) };
-            lf.GradientStops.Add(new GradientStop(A(140, 195, 200, 205), 0));
-            lf.GradientStops.Add(new GradientStop(A(160, 245, 248, 250), 0.4));
-            lf.GradientStops.Add(new GradientStop(A(140, 165, 170, 175), 1));
-            lf.Freeze(); LidFill = lf;
+            foreach (int[] s in stops) bodyFill.GradientStops.Add(new GradientStop(Argb((byte)s[1], 230, 245, 255), s[0] / 100.0));
+            bodyFill.Freeze(); BodyFill = bodyFill;
+            LinearGradientBrush lidFill = new LinearGradientBrush { StartPoint = new Point(0, 0), EndPoint = new Point(0, 1) };
+            lidFill.GradientStops.Add(new GradientStop(Argb(140, 195, 200, 205), 0));
+            lidFill.GradientStops.Add(new GradientStop(Argb(160, 245, 248, 250), 0.4));
+            lidFill.GradientStops.Add(new GradientStop(Argb(140, 165, 170, 175), 1));
+            lidFill.Freeze(); LidFill = lidFill;
         }
     }
 }

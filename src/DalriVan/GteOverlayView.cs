@@ -134,12 +134,12 @@ namespace DalriVan
                         Foreground = Ui.B(medalInk[i]), HorizontalAlignment = HorizontalAlignment.Center,
                         VerticalAlignment = VerticalAlignment.Center};
                     row.Children.Add(badge);
-                    var av = Ui.Avatar(GteData.Str(r, "avatar"),
+                    var avatar = Ui.Avatar(GteData.Str(r, "avatar"),
                         GteData.Str(r, "name", GteData.Str(r, "viewer", "?")), 40);
-                    av.Margin = new Thickness(6, 0, 0, 0); Grid.SetColumn(av, 1); row.Children.Add(av);
-                    var nm = T(GteData.Str(r, "name") != "" ? GteData.Str(r, "name") : GteData.Str(r, "viewer"),
+                    avatar.Margin = new Thickness(6, 0, 0, 0); Grid.SetColumn(avatar, 1); row.Children.Add(avatar);
+                    var name = T(GteData.Str(r, "name") != "" ? GteData.Str(r, "name") : GteData.Str(r, "viewer"),
                         16, Brushes.White, FontWeights.Bold);
-                    nm.Margin = new Thickness(8, 0, 8, 0); Grid.SetColumn(nm, 2); row.Children.Add(nm);
+                    name.Margin = new Thickness(8, 0, 8, 0); Grid.SetColumn(name, 2); row.Children.Add(name);
                     string prefix = Kind == "likers" ? "❤ " : "💎 ";
                     var score = T(prefix + GteData.Int(r, "score", 0).ToString("#,0"), 16,
                         Brushes.White, FontWeights.Black);
@@ -151,38 +151,38 @@ namespace DalriVan
 
             if (Kind == "win")
             {
-                var wsig = GteData.Str(win, "count") + "/" + GteData.Str(win, "max") + GteData.Str(win, "color") + GteData.Str(win, "size") + GteData.Str(win, "label");
-                if (wsig == signature) return;
-                signature = wsig;
+                var newSignature = GteData.Str(win, "count") + "/" + GteData.Str(win, "max") + GteData.Str(win, "color") + GteData.Str(win, "size") + GteData.Str(win, "label");
+                if (newSignature == signature) return;
+                signature = newSignature;
                 list.Children.Clear();
-                int mx = GteData.Int(win, "max", 10);
+                int max = GteData.Int(win, "max", 10);
                 // A colour string that Ui.B cannot parse falls back to white instead of failing
                 // the update.
                 Brush c; try { c = Ui.B(GteData.Str(win, "color", "#ffffff")); } catch { c = Brushes.White; }
-                var txt = T(GteData.Str(win, "label", "WIN") + " " + GteData.Int(win, "count", 0)
-                    + (mx > 0 ? " / " + mx : ""), Math.Max(20, GteData.Int(win, "size", 64)), c, FontWeights.Black);
-                txt.HorizontalAlignment = HorizontalAlignment.Center;
-                txt.Effect = new DropShadowEffect { BlurRadius = 12, ShadowDepth = 2, Opacity = 0.9 };
+                var label = T(GteData.Str(win, "label", "WIN") + " " + GteData.Int(win, "count", 0)
+                    + (max > 0 ? " / " + max : ""), Math.Max(20, GteData.Int(win, "size", 64)), c, FontWeights.Black);
+                label.HorizontalAlignment = HorizontalAlignment.Center;
+                label.Effect = new DropShadowEffect { BlurRadius = 12, ShadowDepth = 2, Opacity = 0.9 };
                 list.VerticalAlignment = VerticalAlignment.Center;
                 // DownOnly lets a large font shrink to fit the overlay but never enlarges small
                 // text.
-                list.Children.Add(new Viewbox { Child = txt, StretchDirection = StretchDirection.DownOnly });
+                list.Children.Add(new Viewbox { Child = label, StretchDirection = StretchDirection.DownOnly });
                 return;
             }
 
             {
                 // The totals signature concatenates values without separators, so different splits
                 // of the same digits compare equal.
-                var wsig = GteData.Str(totals, "likes") + GteData.Str(totals, "gifts") + GteData.Str(totals, "diamonds") + GteData.Str(win, "count");
+                var newSignature = GteData.Str(totals, "likes") + GteData.Str(totals, "gifts") + GteData.Str(totals, "diamonds") + GteData.Str(win, "count");
                 // As with the rankings, the first draw happens even when every value is empty.
-                if (wsig == signature && list.Children.Count > 0) return;
-                signature = wsig; list.Children.Clear();
-                var wp = new WrapPanel(); list.Children.Add(wp);
+                if (newSignature == signature && list.Children.Count > 0) return;
+                signature = newSignature; list.Children.Clear();
+                var wrap = new WrapPanel(); list.Children.Add(wrap);
                 string[] items = {
                     "❤️ " + GteData.Int(totals, "likes", 0).ToString("#,0"), "🎁 " + GteData.Int(totals, "gifts", 0).ToString("#,0"),
                     "💎 " + GteData.Int(totals, "diamonds", 0).ToString("#,0"), "🏆 " + GteData.Int(win, "count", 0)
                 };
-                foreach (var msg in items) wp.Children.Add(new Border {
+                foreach (var msg in items) wrap.Children.Add(new Border {
                     Background = new SolidColorBrush(Color.FromArgb(170, 0, 0, 0)),
                     CornerRadius = new CornerRadius(14), Padding = new Thickness(14, 8, 14, 8), Margin = new Thickness(0, 0, 10, 10),
                     Child = T(msg, 20, Brushes.White, FontWeights.Black)
@@ -197,12 +197,12 @@ namespace DalriVan
     /// </summary>
     public class GteJarSim
     {
-        public class P {
+        public class Item {
             public double x, y, px, py, rot, vrot, finalRot, r = 15, alpha = 1;
             public string img;
             public bool overflow, sleep, dying; public int still, rim;
         }
-        public readonly List<P> Items = new List<P>();
+        public readonly List<Item> Items = new List<Item>();
         readonly Random rnd = new Random();
         public const double W = 500, H = 580, Cx = W / 2;
         public const double Jt = 290, Jb = 570, Jx1 = 140, Jx2 = Jx1 + 220, Nx1 = 164, Nx2 = 336, NeckH = 32, Size = 32, R = 15;
@@ -219,7 +219,7 @@ namespace DalriVan
             // Items spawn above the top edge, between 0 and 40 px higher than Size. py = y - 3
             // gives them an initial downward speed of 3.
             double x = 186 + rnd.NextDouble() * 128, y = -Size - rnd.NextDouble() * 40;
-            Items.Add(new P { x = x, y = y, px = x, py = y - 3, rot = (rnd.NextDouble() - .5) * 70,
+            Items.Add(new Item { x = x, y = y, px = x, py = y - 3, rot = (rnd.NextDouble() - .5) * 70,
                 vrot = (rnd.NextDouble() - .5) * 3, finalRot = (rnd.NextDouble() - .5) * 60, img = img });
             // A new item wakes sleepers high in the pile (y < 380) so the upper layer can settle
             // around it.
@@ -247,7 +247,7 @@ namespace DalriVan
             l = 168 - 12 * f; r = 332 + 12 * f;
         }
 
-        static void Inside(P p)
+        static void Inside(Item p)
         {
             if (p.y + p.r > FloorIn) p.y = FloorIn - p.r;
             if (p.y + p.r * .5 > Jt) { Walls(p.y, out double wl, out double wr);
@@ -261,7 +261,7 @@ namespace DalriVan
                     if (d > ed && ed > 0) { p.x = pX + dx / d * ed; p.y = Jt + 242 + dy / d * ed; } } }
         }
 
-        static bool Outside(P p)
+        static bool Outside(Item p)
         {
             bool angled = false;
             foreach (var b in Boxes)
@@ -308,16 +308,16 @@ namespace DalriVan
             // Spatial hash with 32 px cells and key cx*1000+cy. Pairs are built once per step from
             // positions after integration and reused in every iteration, and j > iA lists each
             // pair once.
-            var sorc = new Dictionary<long, List<int>>();
+            var cells = new Dictionary<long, List<int>>();
             for (int iA = 0, nA = arr.Count; iA < nA; iA++)
-            { var pA = arr[iA]; long kk = (long)Math.Floor(pA.x / 32) * 1000 + (long)Math.Floor(pA.y / 32);
-              if (!sorc.TryGetValue(kk, out List<int> cellA)) sorc[kk] = cellA = new List<int>();
+            { var pA = arr[iA]; long key = (long)Math.Floor(pA.x / 32) * 1000 + (long)Math.Floor(pA.y / 32);
+              if (!cells.TryGetValue(key, out List<int> cellA)) cells[key] = cellA = new List<int>();
               cellA.Add(iA); }
             var pairs = new List<int>();
             for (int iA = 0, nA = arr.Count; iA < nA; iA++)
             { var pA = arr[iA]; long cx = (long)Math.Floor(pA.x / 32), cy = (long)Math.Floor(pA.y / 32);
               for (int cxO = -1; cxO <= 1; cxO++) for (int cyO = -1; cyO <= 1; cyO++)
-              if (sorc.TryGetValue((cx + cxO) * 1000 + cy + cyO, out List<int> cellA))
+              if (cells.TryGetValue((cx + cxO) * 1000 + cy + cyO, out List<int> cellA))
               foreach (int j in cellA) if (j > iA) { pairs.Add(iA); pairs.Add(j); } }
             for (iter = 0; iter < Iter; iter++)
             {

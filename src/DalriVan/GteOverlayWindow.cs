@@ -28,16 +28,16 @@ namespace DalriVan
             // The window has no title bar, so a left press anywhere drags it. DragMove throws if
             // the button is no longer down, and that error is ignored.
             MouseLeftButtonDown += (s, e) => { try { DragMove(); } catch { } };
-            ContextMenu cm = new ContextMenu();
-            MenuItem top = new MenuItem { Header = AppLanguage.T("อยู่บนสุดเสมอ"), IsCheckable = true }; top.Click += (s, e) => Topmost = top.IsChecked; cm.Items.Add(top);
+            ContextMenu menu = new ContextMenu();
+            MenuItem top = new MenuItem { Header = AppLanguage.T("อยู่บนสุดเสมอ"), IsCheckable = true }; top.Click += (s, e) => Topmost = top.IsChecked; menu.Items.Add(top);
             string[][] colours = { new[] { "พื้นหลังเขียว (Chroma)", "#00FF00" }, new[] { "พื้นหลังน้ำเงิน (Chroma)", "#0000FF" }, new[] { "พื้นหลังดำ", "#000000" }, new[] { "พื้นหลังกรมท่า", "#0B2238" } };
-            foreach (string[] c in colours) { string colour = c[1]; MenuItem m = new MenuItem { Header = AppLanguage.T(c[0]) }; m.Click += (s, e) => Background = Ui.B(colour); cm.Items.Add(m); }
-            cm.Items.Add(new Separator());
-            MenuItem close = new MenuItem { Header = AppLanguage.T("ปิดหน้าต่างนี้") }; close.Click += (s, e) => Close(); cm.Items.Add(close);
-            ContextMenu = cm;
+            foreach (string[] c in colours) { string colour = c[1]; MenuItem m = new MenuItem { Header = AppLanguage.T(c[0]) }; m.Click += (s, e) => Background = Ui.B(colour); menu.Items.Add(m); }
+            menu.Items.Add(new Separator());
+            MenuItem close = new MenuItem { Header = AppLanguage.T("ปิดหน้าต่างนี้") }; close.Click += (s, e) => Close(); menu.Items.Add(close);
+            ContextMenu = menu;
         }
-        private void sj(object s, System.Windows.Input.MouseButtonEventArgs e) { try { DragMove(); } catch { } }
-        private void sk(object s, RoutedEventArgs e) { Close(); }
+        private void StartDrag(object s, System.Windows.Input.MouseButtonEventArgs e) { try { DragMove(); } catch { } }
+        private void CloseClicked(object s, RoutedEventArgs e) { Close(); }
         public static void Show(string kind, string title, string background)
         {
             // Asking again for a kind that is already open only activates the existing window. The

@@ -34,7 +34,7 @@ namespace DalriVan
             }
             if (rows.Count == 0) { var none = Text("ไม่มีรายการ", 14, muted); none.Margin = new Thickness(0, 14, 0, 0); body.Children.Add(none); return; }
             foreach (var r in rows) {
-                var wid = JsonValue.Str(r, "id");
+                var withdrawalId = JsonValue.Str(r, "id");
                 var status = JsonValue.Str(r, "status");
                 var grid = new Grid();
                 grid.ColumnDefinitions.Add(new ColumnDefinition());
@@ -58,9 +58,9 @@ namespace DalriVan
                     var paid = Btn("โอนแล้ว", ColorBrush("#1E7A52")); paid.FontSize = 12; actions.Children.Add(paid);
                     // The RPC only runs when WithdrawNote returns true; the third argument, the
                     // note, is always sent as null.
-                    paid.Click += async delegate { if (WithdrawNote("โอนให้ ID " + JsonValue.Long(r, "agent_dravolia_id").ToString("00000000") + " จำนวน " + JsonValue.Decimal(r, "amount_thb") + " บาท")) try { await AccountService.AdminProcessWithdrawal(wid, true, null); SetStatus("บันทึกว่าโอนให้เอเจนแล้ว"); Render(); } catch (Exception ex) { Error("ดำเนินการไม่สำเร็จ", ex); } };
+                    paid.Click += async delegate { if (WithdrawNote("โอนให้ ID " + JsonValue.Long(r, "agent_dravolia_id").ToString("00000000") + " จำนวน " + JsonValue.Decimal(r, "amount_thb") + " บาท")) try { await AccountService.AdminProcessWithdrawal(withdrawalId, true, null); SetStatus("บันทึกว่าโอนให้เอเจนแล้ว"); Render(); } catch (Exception ex) { Error("ดำเนินการไม่สำเร็จ", ex); } };
                     var no = Btn("ปฏิเสธ", ColorBrush("#5A1E28")); no.FontSize = 12; actions.Children.Add(no);
-                    no.Click += async delegate { if (WithdrawNote("ปฏิเสธการถอนของ ID " + JsonValue.Long(r, "agent_dravolia_id").ToString("00000000") + " — ระบบจะคืนยอดเข้ากระเป๋าเอเจนต์")) try { await AccountService.AdminProcessWithdrawal(wid, false, null); SetStatus(AppLanguage.T("ปฏิเสธแล้ว ยอดคืนในกระเป๋าเอเจนต์")); Render(); } catch (Exception ex) { Error("ดำเนินการไม่สำเร็จ", ex); } };
+                    no.Click += async delegate { if (WithdrawNote("ปฏิเสธการถอนของ ID " + JsonValue.Long(r, "agent_dravolia_id").ToString("00000000") + " — ระบบจะคืนยอดเข้ากระเป๋าเอเจนต์")) try { await AccountService.AdminProcessWithdrawal(withdrawalId, false, null); SetStatus(AppLanguage.T("ปฏิเสธแล้ว ยอดคืนในกระเป๋าเอเจนต์")); Render(); } catch (Exception ex) { Error("ดำเนินการไม่สำเร็จ", ex); } };
                 }
                 body.Children.Add(Box(grid));
             }
@@ -94,29 +94,29 @@ namespace DalriVan
             // local edits are unsaved, so a server copy never overwrites pending local changes.
             if (!AccountsOn || gteCloudBusy || gteDirty) return;
             gteCloudBusy = true;
-            bool wplaces = false;
+            bool pushLocal = false;
             try {
                 var row = await AccountService.RpcObj("gte_get", null);
                 // No row on the server means nothing has been saved online yet; the flag makes the
                 // finally block upload the local presets once the busy flag is cleared.
-                if (row == null) { wplaces = true; return; }
-                var upd = GteData.Str(row, "updated_at", "");
+                if (row == null) { pushLocal = true; return; }
+                var updatedAt = GteData.Str(row, "updated_at", "");
                 // Only applies the server copy when its updated_at is newer than the last synced
                 // stamp; an equal stamp means this launcher already holds that version.
-                if (GteTime(upd) <= GteTime(GteData.Str(gteState, "synced_at", ""))) return;
+                if (GteTime(updatedAt) <= GteTime(GteData.Str(gteState, "synced_at", ""))) return;
                 List<Dictionary<string, object>> presets = null;
-                object po, so;
-                if (row.TryGetValue("presets", out po))
-                    presets = Storage.Json.Deserialize<List<Dictionary<string, object>>>(Storage.Json.Serialize(po));
-                Dictionary<string, object> st = (row.TryGetValue("state", out so)) ? so as Dictionary<string, object> : null;
+                object presetsValue, stateValue;
+                if (row.TryGetValue("presets", out presetsValue))
+                    presets = Storage.Json.Deserialize<List<Dictionary<string, object>>>(Storage.Json.Serialize(presetsValue));
+                Dictionary<string, object> state = (row.TryGetValue("state", out stateValue)) ? stateValue as Dictionary<string, object> : null;
                 // gteDirty is checked again because local edits may have been made while the
                 // request was awaited; an empty preset list is never applied.
                 if (presets == null || presets.Count == 0 || gteDirty) return;
                 // Keys listed in GteLocalKeys stay per machine and are never taken from the server
                 // state.
-                if (st != null) foreach (var kv in st) { if (System.Array.IndexOf(GteLocalKeys, kv.Key) >= 0) continue; gteState[kv.Key] = kv.Value; }
+                if (state != null) foreach (var kv in state) { if (System.Array.IndexOf(GteLocalKeys, kv.Key) >= 0) continue; gteState[kv.Key] = kv.Value; }
                 gtePresets = presets;
-                gteState["synced_at"] = upd;
+                gteState["synced_at"] = updatedAt;
                 gteRows = null; gteIdx = -1;
                 // Clamps the stored preset index into range, e.g. index 5 with 3 presets selects
                 // 2, and an index below 0 selects 0.
@@ -135,7 +135,7 @@ namespace DalriVan
                 gteCloudBusy = false;
                 // The push runs here, after gteCloudBusy is reset, because GteCloudPush returns at
                 // once while the flag is still set.
-                if (wplaces) GteCloudPush();
+                if (pushLocal) GteCloudPush();
             }
         }
 

@@ -71,7 +71,7 @@ namespace DalriVan
             if (orders.Count == 0) { TextBlock none = Text("ไม่มีรายการ", 14, muted); none.Margin = new Thickness(0, 14, 0, 0); body.Children.Add(none); return; }
             foreach (Dictionary<string, object> o in orders)
             {
-                string oid = JsonValue.Str(o, "id");
+                string orderId = JsonValue.Str(o, "id");
                 string st = JsonValue.Str(o, "status");
                 string slip = JsonValue.Str(o, "slip_path");
                 Grid row = new Grid();
@@ -111,7 +111,7 @@ namespace DalriVan
                     // Copied into locals so the click handler keeps this order's path and caption
                     // after the loop moves on.
                     string viewPath = slip;
-                    string viewCap = oid + "  " + Ui.Money(JsonValue.Decimal(o, "amount"), JsonValue.Str(o, "currency"));
+                    string viewCap = orderId + "  " + Ui.Money(JsonValue.Decimal(o, "amount"), JsonValue.Str(o, "currency"));
                     view.Click += async delegate { await ViewSlip(view, viewPath, viewCap); };
                 }
                 // Decision buttons exist only for orders still awaiting a decision; paid, rejected
@@ -126,13 +126,13 @@ namespace DalriVan
                     string approveId = JsonValue.Str(o, "id"); string approveWho = targetLine;
                     approve.Click += async delegate
                     {
-                        MessageBoxResult ok = MessageBox.Show(
+                        MessageBoxResult answer = MessageBox.Show(
                             AppLanguage.T("ยืนยันว่าได้รับเงิน ") + Ui.Money(JsonValue.Decimal(o, "amount"), JsonValue.Str(o, "currency")) +
                             AppLanguage.T(" แล้ว และเปิดเกมให้ ") + approveWho + "?",
                             "DalriVan", MessageBoxButton.YesNo);
                         // Approval grants game access, so any answer other than Yes aborts without
                         // calling the service.
-                        if (ok != MessageBoxResult.Yes) return;
+                        if (answer != MessageBoxResult.Yes) return;
                         await Act(approve, "อนุมัติแล้ว • เปิดเกมให้ผู้รับแล้ว", async delegate { await AccountService.AdminApprove(approveId); });
                     };
                     Button reject = Btn("ปฏิเสธ", ColorBrush("#5A1E28"));

@@ -58,18 +58,18 @@ namespace DalriVan
 
                 // Adds a caption and a box prefilled with the value to the card. The "0.##" format
                 // keeps at most two decimals, so 12.5 shows as "12.5" and 10 shows as "10".
-                Func<string, decimal, TextBox> att = (lbl, v) =>
+                Func<string, decimal, TextBox> addPriceBox = (lbl, v) =>
                 {
                     c.Children.Add(Text(lbl, 12, muted));
-                    var tb = Ui.Input(v.ToString("0.##"), double.NaN);
-                    c.Children.Add(tb);
-                    return tb;
+                    var box = Ui.Input(v.ToString("0.##"), double.NaN);
+                    c.Children.Add(box);
+                    return box;
                 };
-                var usd = att("ราคาปกติ (USD)", p.priceUsd);
-                var list = att("ราคาก่อนลด / ขีดฆ่า (USD)", p.listPriceUsd);
-                var agentUsd = att("ราคาตัวแทน (USD)", p.agentPriceUsd);
-                var thb = att("ราคา QR พร้อมเพย์ (บาท)", p.priceThb);
-                var agentThb = att("ราคาตัวแทน QR (บาท)", p.agentPriceThb);
+                var usd = addPriceBox("ราคาปกติ (USD)", p.priceUsd);
+                var list = addPriceBox("ราคาก่อนลด / ขีดฆ่า (USD)", p.listPriceUsd);
+                var agentUsd = addPriceBox("ราคาตัวแทน (USD)", p.agentPriceUsd);
+                var thb = addPriceBox("ราคา QR พร้อมเพย์ (บาท)", p.priceThb);
+                var agentThb = addPriceBox("ราคาตัวแทน QR (บาท)", p.agentPriceThb);
                 var active = new CheckBox { Content = AppLanguage.T("เปิดขาย"), IsChecked = p.active, Foreground = Foreground, Margin = new Thickness(0, 0, 0, 8) };
                 c.Children.Add(active);
                 var save = Btn("บันทึกราคา", accent);
@@ -94,7 +94,7 @@ namespace DalriVan
                     // Every field is rebuilt from the boxes, and code ties the update to the
                     // existing plan. The required prices are validated while this initializer
                     // runs, so the first bad box throws before anything is sent.
-                    var np = new Plan
+                    var plan = new Plan
                     {
                         code = p.code,
                         name = nameBox.Text.Trim(),
@@ -106,7 +106,7 @@ namespace DalriVan
                         agentPriceThb = dec(agentThb),
                         active = (active.IsChecked ?? false)
                     };
-                    await AccountService.AdminUpdatePlan(np);
+                    await AccountService.AdminUpdatePlan(plan);
                 });
 
                 grid.Children.Add(Box(c));
@@ -139,19 +139,19 @@ namespace DalriVan
             right2.Children.Add(Ui.Bold(Text("ระบบตัวแทน", 17)));
             // Each entry pairs a settings key with its caption. The key is used both to read the
             // current value from s and as the key written back on save.
-            var defs = new[] {
+            var settingFields = new[] {
                 new[]{"discount_pct","ส่วนลดครั้งแรกด้วยรหัสตัวแทน (%)"},
                 new[]{"commission_months","ระยะเวลาผูกลูกค้ากับตัวแทน (เดือน)"},
                 new[]{"usd_thb_rate","อัตราแปลง USD → บาท (ค่าคอมและการแสดงผล)"},
                 new[]{"min_withdrawal_thb","ถอนเงินขั้นต่ำ (บาท)"},
                 new[]{"download_url","ลิงก์ดาวน์โหลด Launcher (ปลายทางของลิงก์ตัวแทน)"}
             };
-            foreach (var d in defs)
+            foreach (var d in settingFields)
             {
                 right2.Children.Add(Text(d[1], 12, muted));
-                var tb = Ui.Input(JsonValue.Str(s, d[0]), double.NaN);
-                right2.Children.Add(tb);
-                fields.Add(new KeyValuePair<string, TextBox>(d[0], tb));
+                var box = Ui.Input(JsonValue.Str(s, d[0]), double.NaN);
+                right2.Children.Add(box);
+                fields.Add(new KeyValuePair<string, TextBox>(d[0], box));
             }
             right2.Children.Add(saveAg);
             grid.Children.Add(Box(right2));

@@ -23,14 +23,14 @@ namespace DalriVan
         async void AdminUsers(StackPanel body, int id)
         {
             List<Dictionary<string, object>> users;
-            Dictionary<string, object> ugames;
+            Dictionary<string, object> userGames;
             List<Plan> gamePlans;
             try
             {
                 users = await AccountService.AdminUsers(adminSearch);
                 // Purchased games are fetched in one batch for every listed user id, keyed by that
                 // id, so the rows below look up by the same "id" value.
-                ugames = await AccountService.AdminUsersGames(users.Select(x => JsonValue.Str(x, "id")).ToList());
+                userGames = await AccountService.AdminUsersGames(users.Select(x => JsonValue.Str(x, "id")).ToList());
                 
                 var allPlans = await AccountService.AllPlans();
                 // Only plans tied to a game are kept, because the purchase summary matches
@@ -57,7 +57,7 @@ namespace DalriVan
             {
                 // Users with no entry, or a null map, get null here, and every later check treats
                 // null and an empty map the same way ("no games").
-                var game = ugames != null && ugames.TryGetValue(JsonValue.Str(u, "id"), out var o2) ? o2 as Dictionary<string, object> : null;
+                var game = userGames != null && userGames.TryGetValue(JsonValue.Str(u, "id"), out var entry) ? entry as Dictionary<string, object> : null;
                 var row = new Grid();
                 row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
                 row.ColumnDefinitions.Add(new ColumnDefinition());

@@ -26,8 +26,8 @@ namespace DalriVan
         private void GteHandle(Dictionary<string, object> e)
         {
             string kind = GteData.Str(e, "kind", "");
-            var pr = GtePreset;
-            int kd = GteData.Int(pr, "key_delay_ms", 130);
+            var preset = GtePreset;
+            int keyDelay = GteData.Int(preset, "key_delay_ms", 130);
 
             // Demo events only move the counters and the preview. They never press keys, change
             // the win count or touch the status.
@@ -78,7 +78,7 @@ namespace DalriVan
                 {
                     if (!string.IsNullOrWhiteSpace(row.key))
                     {
-                        GteKeys.Enqueue(row.key, amount, kd);
+                        GteKeys.Enqueue(row.key, amount, keyDelay);
                         GteAddLog("⌨ " + name + " x" + amount + " → กด '" + row.key + "'", "#25F4EE", "cmd");
                     }
                     // The win change is scaled by the gift count. Example: delta 2 with a gift x3
@@ -94,12 +94,12 @@ namespace DalriVan
                 gteLikes += add;
                 if (!GteSignalOnly)
                 {
-                    if (GteData.Bool(pr, "like_enabled", true))
+                    if (GteData.Bool(preset, "like_enabled", true))
                     {
                         // A target below 1 is clamped to 1, so the loop below always ends and each
                         // like can fire at most once.
-                        int target = Math.Max(1, GteData.Int(pr, "like_target", 100));
-                        string seq = GteData.Str(pr, "like_seq", "v");
+                        int target = Math.Max(1, GteData.Int(preset, "like_target", 100));
+                        string likeKeys = GteData.Str(preset, "like_seq", "v");
                         gteLikeCounter += add;
                         int fires = 0;
                         // Converts the running like count into whole key presses and carries the
@@ -107,10 +107,10 @@ namespace DalriVan
                         // likes arrive, so the counter reaches 310, fires is 3 and 10 is carried
                         // over.
                         while (gteLikeCounter >= target) { gteLikeCounter -= target; fires++; }
-                        if (fires > 0 && seq.Trim() != "")
+                        if (fires > 0 && likeKeys.Trim() != "")
                         {
-                            GteKeys.Enqueue(seq, fires, kd);
-                            GteAddLog("❤ Like ครบ " + target + " → กด '" + seq + "' x" + fires, "#FF6B9A", "cmd");
+                            GteKeys.Enqueue(likeKeys, fires, keyDelay);
+                            GteAddLog("❤ Like ครบ " + target + " → กด '" + likeKeys + "' x" + fires, "#FF6B9A", "cmd");
                         }
                     }
                 }
@@ -124,8 +124,8 @@ namespace DalriVan
                 // The follow is logged before the signal-only and enabled checks, so it always
                 // shows up in the log.
                 if (GteSignalOnly) return;
-                if (!GteData.Bool(pr, "follow_enabled", true)) return;
-                if (GteData.Bool(pr, "follow_once", true))
+                if (!GteData.Bool(preset, "follow_enabled", true)) return;
+                if (GteData.Bool(preset, "follow_once", true))
                 {
                     // With follow_once, a viewer triggers the follow keys only once per
                     // connection, because the set is cleared on each new Connected status. A
@@ -134,11 +134,11 @@ namespace DalriVan
                     if (gteFollowed.Contains(viewer)) return;
                     gteFollowed.Add(viewer);
                 }
-                string fseq = GteData.Str(pr, "follow_seq", "r");
-                if (fseq.Trim() != "")
+                string followKeys = GteData.Str(preset, "follow_seq", "r");
+                if (followKeys.Trim() != "")
                 {
-                    GteKeys.Enqueue(fseq, 1, kd);
-                    GteAddLog("⌨ ติดตาม → กด '" + fseq + "'", "#25F4EE", "cmd");
+                    GteKeys.Enqueue(followKeys, 1, keyDelay);
+                    GteAddLog("⌨ ติดตาม → กด '" + followKeys + "'", "#25F4EE", "cmd");
                 }
                 return;
             }
@@ -201,8 +201,8 @@ namespace DalriVan
                 gteLogPanel.Children.Add(GteLogLine(log));
                 // The visible panel keeps at most 400 lines, separate from the stored limit above.
                 if (gteLogPanel.Children.Count > 400) gteLogPanel.Children.RemoveAt(0);
-                var sv = gteLogPanel.Parent as ScrollViewer;
-                if (sv != null) sv.ScrollToEnd();
+                var scroll = gteLogPanel.Parent as ScrollViewer;
+                if (scroll != null) scroll.ScrollToEnd();
             }
         }
 

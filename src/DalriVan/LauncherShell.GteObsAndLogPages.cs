@@ -53,9 +53,6 @@ namespace DalriVan
                 // therefore shows only the first 240 gifts, and the search box is the way to reach
                 // the rest.
                 if (++shown > 240) break;
-                // Copies the loop variable so each Click handler keeps its own gift. Older C#
-                // compilers shared one foreach variable across all the closures.
-                var gg = g;
                 var cell = new StackPanel { Width = 104 };
                 var img = GteData.Image(g.file);
                 if (img != null) cell.Children.Add(new System.Windows.Controls.Image { Source = img, Width = 56, Height = 56, Margin = new Thickness(0, 2, 0, 4) });
@@ -72,7 +69,7 @@ namespace DalriVan
                 // identity. That way a saved name still lights up the right cell after the list is
                 // reloaded.
                 var item = new Button { Content = cell, Margin = new Thickness(4), Padding = new Thickness(4, 6, 4, 6), Background = GteData.Norm(g.name) == GteData.Norm(current) ? accent : Ui.B("#14FFFFFF"), Foreground = Foreground, BorderThickness = new Thickness(0), Cursor = Cursors.Hand };
-                item.Click += delegate { chosen = gg; win.Close(); };
+                item.Click += delegate { chosen = g; win.Close(); };
                 panel.Children.Add(item);
             }
         };
@@ -92,32 +89,32 @@ namespace DalriVan
     /// </summary>
     static Brush Checker()
     {
-        var dg = new DrawingGroup();
-        dg.Children.Add(new GeometryDrawing(Ui.B("#2A3440"), null, new RectangleGeometry(new Rect(0, 0, 20, 20))));
-        dg.Children.Add(new GeometryDrawing(Ui.B("#202833"), null, new RectangleGeometry(new Rect(0, 0, 10, 10))));
-        dg.Children.Add(new GeometryDrawing(Ui.B("#202833"), null, new RectangleGeometry(new Rect(10, 10, 10, 10))));
-        var db = new DrawingBrush(dg);
-        db.TileMode = TileMode.Tile;
-        db.Viewport = new Rect(0, 0, 20, 20);
-        db.ViewportUnits = BrushMappingMode.Absolute;
-        return db;
+        var drawing = new DrawingGroup();
+        drawing.Children.Add(new GeometryDrawing(Ui.B("#2A3440"), null, new RectangleGeometry(new Rect(0, 0, 20, 20))));
+        drawing.Children.Add(new GeometryDrawing(Ui.B("#202833"), null, new RectangleGeometry(new Rect(0, 0, 10, 10))));
+        drawing.Children.Add(new GeometryDrawing(Ui.B("#202833"), null, new RectangleGeometry(new Rect(10, 10, 10, 10))));
+        var brush = new DrawingBrush(drawing);
+        brush.TileMode = TileMode.Tile;
+        brush.Viewport = new Rect(0, 0, 20, 20);
+        brush.ViewportUnits = BrushMappingMode.Absolute;
+        return brush;
     }
 
     // ── แดชบอร์ด OBS ────────────────────────────────────────────────────────
     void GteObsPage(StackPanel content)
     {
         string bg = GteData.Str(gteState, "obs_bg", "");
-        string sel = GteData.Str(gteState, "obs_preview", "likers");
+        string selected = GteData.Str(gteState, "obs_preview", "likers");
         // A stored preview key that no longer matches any widget falls back to "likers". Without
         // this the First() call further down would throw.
-        if (!GteWidgets.Any(x => x[0] == sel)) sel = "likers";
+        if (!GteWidgets.Any(x => x[0] == selected)) selected = "likers";
 
         var left = new StackPanel();
         left.Children.Add(GTitle("วิดเจ็ต"));
         foreach (var w in GteWidgets)
         {
             string kind = w[0], label = AppLanguage.T(w[1]);
-            bool block1 = kind == sel;
+            bool block1 = kind == selected;
             var row = new Grid { Margin = new Thickness(0, 0, 0, 8) };
             row.ColumnDefinitions.Add(new ColumnDefinition());
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
@@ -177,26 +174,26 @@ namespace DalriVan
             left.Children.Add(row);
         }
 
-        var bgBox = new ComboBox { Width = 200 };
-        bgBox.Items.Add(AppLanguage.T("พื้นหลังโปร่งใส"));
-        bgBox.Items.Add(AppLanguage.T("พื้นหลังเขียว (Chroma)"));
-        bgBox.SelectedIndex = (bg == "") ? 0 : 1;
+        var backgroundBox = new ComboBox { Width = 200 };
+        backgroundBox.Items.Add(AppLanguage.T("พื้นหลังโปร่งใส"));
+        backgroundBox.Items.Add(AppLanguage.T("พื้นหลังเขียว (Chroma)"));
+        backgroundBox.SelectedIndex = (bg == "") ? 0 : 1;
         // Index 1 stores "#00ff00", index 0 stores the empty string. The initial SelectedIndex
         // treats any non-empty bg as green.
-        bgBox.SelectionChanged += delegate { gteState["obs_bg"] = (bgBox.SelectedIndex == 1) ? "#00ff00" : ""; GteSave(true); Render(); };
-        left.Children.Add(GRow(new UIElement[] { Line(AppLanguage.T("พื้นหลังลิงก์"), 12, muted), new Border { Width = 8 }, bgBox }));
+        backgroundBox.SelectionChanged += delegate { gteState["obs_bg"] = (backgroundBox.SelectedIndex == 1) ? "#00ff00" : ""; GteSave(true); Render(); };
+        left.Children.Add(GRow(new UIElement[] { Line(AppLanguage.T("พื้นหลังลิงก์"), 12, muted), new Border { Width = 8 }, backgroundBox }));
 
         var note = Line(AppLanguage.T("หน้าต่างใช้พื้นเขียวเสมอ (คลิกขวาเปลี่ยนได้) • ใช้ Chroma Key ลบสีเขียวในโปรแกรมไลฟ์"), 11, muted);
         note.TextWrapping = TextWrapping.Wrap; note.Margin = new Thickness(0, 6, 0, 0);
         left.Children.Add(note);
 
         var right = new StackPanel();
-        var sw = GteWidgets.First(x => x[0] == sel);
-        right.Children.Add(GTitle(AppLanguage.T("ตัวอย่างผลลัพธ์: ") + AppLanguage.T(sw[1]).Trim()));
+        var widget = GteWidgets.First(x => x[0] == selected);
+        right.Children.Add(GTitle(AppLanguage.T("ตัวอย่างผลลัพธ์: ") + AppLanguage.T(widget[1]).Trim()));
         // Preview height depends on the widget: win 160, stats 120, jar 400, everything else 380.
-        double pw = (sel == "win") ? 160 : (sel == "stats") ? 120 : (sel == "jar") ? 400 : 380;
-        var preview = new GteOverlayView(sel);
-        right.Children.Add(new Border { Height = pw, CornerRadius = new CornerRadius(10), ClipToBounds = true, BorderBrush = Ui.B("#1E4566"), BorderThickness = new Thickness(1), Background = (bg == "") ? Checker() : Ui.B(bg), Child = preview });
+        double previewHeight = (selected == "win") ? 160 : (selected == "stats") ? 120 : (selected == "jar") ? 400 : 380;
+        var preview = new GteOverlayView(selected);
+        right.Children.Add(new Border { Height = previewHeight, CornerRadius = new CornerRadius(10), ClipToBounds = true, BorderBrush = Ui.B("#1E4566"), BorderThickness = new Thickness(1), Background = (bg == "") ? Checker() : Ui.B(bg), Child = preview });
         var livePrevStatus = Line(GteEngine.Running ? AppLanguage.T("แสดงผลจริงจาก LIVE • อัปเดตทุก 0.5 วินาที") : AppLanguage.T("ระบบยังไม่พร้อม • รอสักครู่"), 11, muted);
         livePrevStatus.Margin = new Thickness(0, 6, 0, 0);
         right.Children.Add(livePrevStatus);
@@ -205,13 +202,13 @@ namespace DalriVan
         content.Children.Add(GCols(GCard(left), GCard(right), 360));
 
         var win2 = GteData.Sub(gteState, "win");
-        var ww = new StackPanel();
-        ww.Children.Add(GTitle("นับ Win"));
+        var winPanel = new StackPanel();
+        winPanel.Children.Add(GTitle("นับ Win"));
         gtePreview = new TextBlock { Text = GtePreviewText(), FontSize = 14, FontWeight = FontWeights.Bold, Foreground = Foreground, LineHeight = 24, Margin = new Thickness(0, 0, 0, 8) };
-        ww.Children.Add(gtePreview);
+        winPanel.Children.Add(gtePreview);
         // Reset writes 0 straight into the win sub-dictionary, then saves, pushes to the overlay
         // and refreshes the preview, in that order, just like the other edits.
-        ww.Children.Add(GRow(new UIElement[] { GBtn("−", Ui.B("#193B58"), delegate { GteWin(-1); }), GBtn("+", Ui.B("#193B58"), delegate { GteWin(1); }), GBtn("รีเซ็ต", Ui.B("#4A0000"), delegate { win2["count"] = 0; GteSave(true); GtePushOverlay(); GteRefreshPreview(); }) }));
+        winPanel.Children.Add(GRow(new UIElement[] { GBtn("−", Ui.B("#193B58"), delegate { GteWin(-1); }), GBtn("+", Ui.B("#193B58"), delegate { GteWin(1); }), GBtn("รีเซ็ต", Ui.B("#4A0000"), delegate { win2["count"] = 0; GteSave(true); GtePushOverlay(); GteRefreshPreview(); }) }));
         int maxV = GteData.Int(win2, "max", 10);
         // Max accepts any non-negative integer, including 0. Text that fails to parse is ignored
         // and the old value is kept.
@@ -220,24 +217,23 @@ namespace DalriVan
         // Size is accepted only in the range 12 to 200. Unlike max, it does not refresh the text
         // preview.
         var sizeBox = GInput(sizeV.ToString(), 56, delegate(string v) { int x; if (int.TryParse(v, out x) && x >= 12 && x <= 200) { win2["size"] = x; GteSave(true); GtePushOverlay(); } });
-        ww.Children.Add(GRow(new UIElement[] { Line(AppLanguage.T("สูงสุด"), 12, muted), new Border { Width = 6 }, maxBox, Line(AppLanguage.T("ขนาด"), 12, muted), new Border { Width = 6 }, sizeBox }));
-        var clr = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 6, 0, 0) };
-        clr.Children.Add(Line(AppLanguage.T("สี"), 12, muted));
+        winPanel.Children.Add(GRow(new UIElement[] { Line(AppLanguage.T("สูงสุด"), 12, muted), new Border { Width = 6 }, maxBox, Line(AppLanguage.T("ขนาด"), 12, muted), new Border { Width = 6 }, sizeBox }));
+        var colours = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 6, 0, 0) };
+        colours.Children.Add(Line(AppLanguage.T("สี"), 12, muted));
         foreach (string col in new[] { "#FFFFFF", "#FFD700", "#FF4F9A", "#25F4EE", "#48DDAC", "#FF6B3D" })
         {
-            string cv = col;
             // The colour match ignores case because the stored default is lowercase "#ffffff"
             // while the swatch is "#FFFFFF".
             bool isCur = GteData.Str(win2, "color", "#ffffff").Equals(col, StringComparison.OrdinalIgnoreCase);
-            var cb = new Button { Width = 26, Height = 26, Margin = new Thickness(8, 0, 0, 0), Background = Ui.B(col), BorderBrush = isCur ? accent : Brushes.Transparent, BorderThickness = new Thickness(3), Cursor = Cursors.Hand };
-            cb.Click += delegate { win2["color"] = cv; GteSave(true); GtePushOverlay(); Render(); };
-            clr.Children.Add(cb);
+            var swatch = new Button { Width = 26, Height = 26, Margin = new Thickness(8, 0, 0, 0), Background = Ui.B(col), BorderBrush = isCur ? accent : Brushes.Transparent, BorderThickness = new Thickness(3), Cursor = Cursors.Hand };
+            swatch.Click += delegate { win2["color"] = col; GteSave(true); GtePushOverlay(); Render(); };
+            colours.Children.Add(swatch);
         }
-        ww.Children.Add(clr);
+        winPanel.Children.Add(colours);
 
         // ของขวัญเข้าแก้ว
-        var jz = new StackPanel();
-        jz.Children.Add(GTitle("แก้วโหลของขวัญ"));
+        var jarPanel = new StackPanel();
+        jarPanel.Children.Add(GTitle("แก้วโหลของขวัญ"));
         var pct = Line(GteData.Int(gteState, "jar_scale", 100) + "%", 15, Ui.Gold); pct.FontWeight = FontWeights.Bold; pct.Width = 56;
         var slider = new Slider { Minimum = 40, Maximum = 200, Value = GteData.Int(gteState, "jar_scale", 100), Width = 200, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(10, 0, 12, 0) };
         // The state and the label follow the slider while it is dragged. Saving and pushing wait
@@ -245,10 +241,10 @@ namespace DalriVan
         // from the keyboard does not fire PreviewMouseUp, so such a change is not saved here.
         slider.ValueChanged += delegate { gteState["jar_scale"] = (int)slider.Value; pct.Text = (int)slider.Value + "%"; };
         slider.PreviewMouseUp += delegate { GteSave(true); GtePushOverlay(); };
-        jz.Children.Add(GRow(new UIElement[] { Line("Scale", 13, muted), slider, pct }));
+        jarPanel.Children.Add(GRow(new UIElement[] { Line("Scale", 13, muted), slider, pct }));
         gteJarCount = Line(gteJarDrops + " gifts", 13, muted);
-        jz.Children.Add(GRow(new UIElement[] { GBtn("⚗ Test Drop", Ui.B("#14375A"), delegate { GteTestDrop(); }), GBtn("🗑 Clear", Ui.B("#5A1010"), delegate { GteResetOverlayDisplay("jar"); }), gteJarCount }));
-        content.Children.Add(GCols(GCard(ww), GCard(jz), 360));
+        jarPanel.Children.Add(GRow(new UIElement[] { GBtn("⚗ Test Drop", Ui.B("#14375A"), delegate { GteTestDrop(); }), GBtn("🗑 Clear", Ui.B("#5A1010"), delegate { GteResetOverlayDisplay("jar"); }), gteJarCount }));
+        content.Children.Add(GCols(GCard(winPanel), GCard(jarPanel), 360));
 
         var useCard = new StackPanel();
         useCard.Children.Add(GTitle("ใช้กับ TikTok LIVE Studio / OBS"));
@@ -267,11 +263,11 @@ namespace DalriVan
     {
         var t = new TextBlock { FontFamily = new FontFamily("Consolas"), FontSize = 13, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 2, 0, 2) };
         t.Inlines.Add(new Run("[" + l.at.ToString("HH:mm:ss") + "] ") { Foreground = Ui.B("#7F9BB5") });
-        Brush cb;
+        Brush brush;
         // The colour string comes from the log entry. If Ui.B throws on it, the text is drawn in
         // white rather than dropping the line.
-        try { cb = Ui.B(l.color); } catch { cb = Brushes.White; }
-        t.Inlines.Add(new Run(l.text) { Foreground = cb });
+        try { brush = Ui.B(l.color); } catch { brush = Brushes.White; }
+        t.Inlines.Add(new Run(l.text) { Foreground = brush });
         return t;
     }
 
@@ -280,24 +276,24 @@ namespace DalriVan
         var top = new Grid { Margin = new Thickness(0, 0, 0, 10) };
         var leftF = new StackPanel { Orientation = Orientation.Horizontal };
         leftF.Children.Add(Line(AppLanguage.T("ตัวกรอง:"), 13, muted));
-        foreach (var fil in new[] { new[] { "all", "ทั้งหมด" }, new[] { "live", "LIVE" }, new[] { "cmd", "คำสั่ง" } })
+        foreach (var filter in new[] { new[] { "all", "ทั้งหมด" }, new[] { "live", "LIVE" }, new[] { "cmd", "คำสั่ง" } })
         {
-            string key = fil[0];
+            string key = filter[0];
             bool on = gteFilter == key;
-            var fb = Btn(fil[1], on ? accent : Brushes.Transparent);
-            fb.BorderBrush = on ? accent : Ui.B("#3A6A92"); fb.BorderThickness = new Thickness(1);
-            fb.Padding = new Thickness(16, 6, 16, 6); fb.Margin = new Thickness(10, 0, 0, 0);
-            if (on) fb.Foreground = Brushes.White;
-            fb.Click += delegate { gteFilter = key; Render(); };
-            leftF.Children.Add(fb);
+            var filterButton = Btn(filter[1], on ? accent : Brushes.Transparent);
+            filterButton.BorderBrush = on ? accent : Ui.B("#3A6A92"); filterButton.BorderThickness = new Thickness(1);
+            filterButton.Padding = new Thickness(16, 6, 16, 6); filterButton.Margin = new Thickness(10, 0, 0, 0);
+            if (on) filterButton.Foreground = Brushes.White;
+            filterButton.Click += delegate { gteFilter = key; Render(); };
+            leftF.Children.Add(filterButton);
         }
         top.Children.Add(leftF);
-        var clr = Btn("🗑  ล้าง", Brushes.Transparent);
-        clr.BorderBrush = Ui.B("#3A6A92"); clr.BorderThickness = new Thickness(1);
-        clr.HorizontalAlignment = HorizontalAlignment.Right;
-        clr.Padding = new Thickness(14, 6, 14, 6);
-        clr.Click += delegate { gteLogs.Clear(); Render(); };
-        top.Children.Add(clr);
+        var clearButton = Btn("🗑  ล้าง", Brushes.Transparent);
+        clearButton.BorderBrush = Ui.B("#3A6A92"); clearButton.BorderThickness = new Thickness(1);
+        clearButton.HorizontalAlignment = HorizontalAlignment.Right;
+        clearButton.Padding = new Thickness(14, 6, 14, 6);
+        clearButton.Click += delegate { gteLogs.Clear(); Render(); };
+        top.Children.Add(clearButton);
         content.Children.Add(top);
 
         gteLogPanel = new StackPanel();

@@ -44,9 +44,9 @@ namespace DalriVan
             // show.
             if (gteDetail != "" && gteStatus == "Error")
             {
-                var de = Line(gteDetail, 11, muted);
-                de.Margin = new Thickness(0, 6, 0, 0);
-                col2.Children.Add(de);
+                var detail = Line(gteDetail, 11, muted);
+                detail.Margin = new Thickness(0, 6, 0, 0);
+                col2.Children.Add(detail);
             }
             content.Children.Add(GCols(GCard(col1), GCard(col2), 250));
 
@@ -94,9 +94,9 @@ namespace DalriVan
 
             var col5 = new StackPanel();
             col5.Children.Add(GTitle("ก่อนเริ่ม LIVE"));
-            var chkTik = GCheck("เชื่อมต่อ TikTok LIVE ด้วย @ชื่อผู้ใช้", gteStatus == "Connected", _ => { });
-            chkTik.IsEnabled = false;
-            col5.Children.Add(chkTik);
+            var tikTokCheck = GCheck("เชื่อมต่อ TikTok LIVE ด้วย @ชื่อผู้ใช้", gteStatus == "Connected", _ => { });
+            tikTokCheck.IsEnabled = false;
+            col5.Children.Add(tikTokCheck);
             if (!GteSignalOnly)
                 col5.Children.Add(GCheck("เลือก Preset ที่ต้องการใช้งาน", GteData.Bool(gteState, "chk_preset", false), v => { gteState["chk_preset"] = v; GteSave(true); }));
             if (!GteSignalOnly)
@@ -239,24 +239,23 @@ namespace DalriVan
                 GInput(GteData.Str(p, "name", ""), 280, v => p["name"] = v)));
 
             // ตาราง command
-            var cmds = new StackPanel { Margin = new Thickness(0, 8, 0, 0) };
+            var commands = new StackPanel { Margin = new Thickness(0, 8, 0, 0) };
             var head = Line(AppLanguage.T("คำสั่ง (เหตุการณ์ → ปุ่มกด)"), 13, muted);
             head.Margin = new Thickness(0, 0, 0, 6);
-            cmds.Children.Add(head);
-            cmds.Children.Add(GteCmdRow(Line("👤", 18), Line(AppLanguage.T("ติดตาม"), 14), GInput(GteData.Str(p, "follow_seq", "r"), 80, v => p["follow_seq"] = v.Trim()),
+            commands.Children.Add(head);
+            commands.Children.Add(GteCmdRow(Line("👤", 18), Line(AppLanguage.T("ติดตาม"), 14), GInput(GteData.Str(p, "follow_seq", "r"), 80, v => p["follow_seq"] = v.Trim()),
                 GCheck("เปิดใช้", GteData.Bool(p, "follow_enabled", true), v => p["follow_enabled"] = v),
                 GCheck("ครั้งเดียว/คน", GteData.Bool(p, "follow_once", true), v => p["follow_once"] = v), null));
             int likeTarget = GteData.Int(p, "like_target", 100);
             // Only positive integers are stored. Any other input leaves the previous target
             // unchanged.
-            var likeTeb = GInput(likeTarget.ToString(), 70, v => { int n2; if (int.TryParse(v, out n2) && n2 > 0) p["like_target"] = n2; });
-            cmds.Children.Add(GteCmdRow(Line("❤", 18, Ui.B("#FF6B9A")), GRow(Line("Like", 14), new Border { Width = 6 }, likeTeb),
+            var likeTargetBox = GInput(likeTarget.ToString(), 70, v => { int target; if (int.TryParse(v, out target) && target > 0) p["like_target"] = target; });
+            commands.Children.Add(GteCmdRow(Line("❤", 18, Ui.B("#FF6B9A")), GRow(Line("Like", 14), new Border { Width = 6 }, likeTargetBox),
                 GInput(GteData.Str(p, "like_seq", "v"), 80, v => p["like_seq"] = v.Trim()),
                 GCheck("เปิดใช้", GteData.Bool(p, "like_enabled", true), v => p["like_enabled"] = v), null, null));
             // Iterates over a snapshot because a row's delete button removes the row from gteRows.
-            foreach (var g0 in gteRows.ToList())
+            foreach (var g in gteRows.ToList())
             {
-                var g = g0;
                 var picker = Btn(string.IsNullOrEmpty(g.name) ? AppLanguage.T("เลือกของขวัญ…") : g.name, Ui.B("#14FFFFFF"));
                 picker.Padding = new Thickness(8, 5, 8, 5); picker.MinWidth = 130; picker.HorizontalContentAlignment = HorizontalAlignment.Left;
                 // A cancelled picker returns null and leaves the row as it is.
@@ -266,11 +265,11 @@ namespace DalriVan
                 // it is null, and GRow/GteCmdRow must cope with that.
                 TextBlock gemChip = gift != null && gift.price > 0 ? Line("💎" + gift.price, 11, muted) : null;
                 // A non-integer delta is ignored and the old value is kept.
-                var valueBox = GRow(GCheck("Win", g.win, v => g.win = v), GInput(g.delta.ToString(), 46, v => { int n2; if (int.TryParse(v, out n2)) g.delta = n2; }));
+                var valueBox = GRow(GCheck("Win", g.win, v => g.win = v), GInput(g.delta.ToString(), 46, v => { int target; if (int.TryParse(v, out target)) g.delta = target; }));
                 var del = GBtn("🗑", Brushes.Transparent, () => { gteRows.Remove(g); gteDirty = true; Render(); });
                 del.Padding = new Thickness(8, 4, 8, 4);
                 // Row edits mark gteDirty, and they are persisted only by a later save.
-                cmds.Children.Add(GteCmdRow(GiftIcon(g.name, 28), GRow(picker, new Border { Width = 6 }, gemChip), GInput(g.key, 80, v => g.key = v), valueBox, null, del));
+                commands.Children.Add(GteCmdRow(GiftIcon(g.name, 28), GRow(picker, new Border { Width = 6 }, gemChip), GInput(g.key, 80, v => g.key = v), valueBox, null, del));
             }
             var plus = GBtn("+ เพิ่มของขวัญ", Ui.B("#166534"), () =>
             {
@@ -278,15 +277,15 @@ namespace DalriVan
                 if (chosen != null) { gteRows.Add(new GteRow { name = chosen.name }); gteDirty = true; Render(); }
             });
             plus.Margin = new Thickness(0, 8, 0, 0); plus.HorizontalAlignment = HorizontalAlignment.Left;
-            cmds.Children.Add(plus);
+            commands.Children.Add(plus);
             var hint = Line(AppLanguage.T("คีย์: yy = กด y สองครั้ง • a b = กด a แล้ว b • ปุ่มพิเศษ: up down left right space enter"), 11, muted);
             hint.Margin = new Thickness(0, 8, 0, 0);
-            cmds.Children.Add(hint);
-            right.Children.Add(cmds);
+            commands.Children.Add(hint);
+            right.Children.Add(commands);
 
             // The key delay is accepted only from 10 to 2000 ms and defaults to 130. Out-of-range
             // input keeps the old value.
-            var delay = GInput(GteData.Int(p, "key_delay_ms", 130).ToString(), 90, v => { int n2; if (int.TryParse(v, out n2) && n2 >= 10 && n2 <= 2000) p["key_delay_ms"] = n2; });
+            var delay = GInput(GteData.Int(p, "key_delay_ms", 130).ToString(), 90, v => { int target; if (int.TryParse(v, out target) && target >= 10 && target <= 2000) p["key_delay_ms"] = target; });
             var voice = new ComboBox { Width = 220, VerticalAlignment = VerticalAlignment.Center };
             foreach (var vo in GteVoices) voice.Items.Add(AppLanguage.T(vo[1]));
             // Each voice entry is [id, label]. An unknown or missing id falls back to the first
@@ -299,10 +298,10 @@ namespace DalriVan
             opts.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             opts.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(20) });
             opts.ColumnDefinitions.Add(new ColumnDefinition());
-            var b1 = new StackPanel(); b1.Children.Add(Line(AppLanguage.T("ระยะหน่วง (มิลลิวินาที)"), 12, muted)); b1.Children.Add(delay);
-            opts.Children.Add(b1);
-            var b2 = new StackPanel(); b2.Children.Add(Line(AppLanguage.T("เสียงอ่านข้อความ"), 12, muted)); b2.Children.Add(voice);
-            Grid.SetColumn(b2, 2); opts.Children.Add(b2);
+            var delayColumn = new StackPanel(); delayColumn.Children.Add(Line(AppLanguage.T("ระยะหน่วง (มิลลิวินาที)"), 12, muted)); delayColumn.Children.Add(delay);
+            opts.Children.Add(delayColumn);
+            var voiceColumn = new StackPanel(); voiceColumn.Children.Add(Line(AppLanguage.T("เสียงอ่านข้อความ"), 12, muted)); voiceColumn.Children.Add(voice);
+            Grid.SetColumn(voiceColumn, 2); opts.Children.Add(voiceColumn);
             right.Children.Add(opts);
             // GteSave(false) is the explicit save, while other handlers call GteSave(true).
             var save = GBtn("💾  บันทึก", accent, () => { GteSave(false); Render(); });

@@ -83,15 +83,15 @@ namespace DalriVan
 
             box.Children.Add(Ui.Bold(Text("รูปโปรไฟล์", 18)));
             ((TextBlock)box.Children[box.Children.Count - 1]).Margin = new Thickness(0, 22, 0, 4);
-            var pics = new WrapPanel { }; box.Children.Add(pics);
-            var upload = Btn("อัปโหลดรูปใหม่", accent); pics.Children.Add(upload);
+            var pictures = new WrapPanel { }; box.Children.Add(pictures);
+            var upload = Btn("อัปโหลดรูปใหม่", accent); pictures.Children.Add(upload);
             upload.Click += delegate { UploadAvatar(); };
             string providerPic = AccountService.Session == null ? null : AccountService.Session.providerAvatar;
             // The provider picture is offered only when it is an https URL and differs from the
             // current avatar, so the button never offers to set the same picture again.
             if (!string.IsNullOrEmpty(providerPic) && providerPic.StartsWith("https://") && providerPic != a.avatarUrl)
             {
-                var usePic = Btn(a.provider == "facebook" ? "ใช้รูปจาก Facebook" : "ใช้รูปจาก Google", ColorBrush("#193B58")); pics.Children.Add(usePic);
+                var usePic = Btn(a.provider == "facebook" ? "ใช้รูปจาก Facebook" : "ใช้รูปจาก Google", ColorBrush("#193B58")); pictures.Children.Add(usePic);
                 // The version returned by the server is added as a query value so the new avatar
                 // URL differs from the old one and the picture is reloaded rather than served from
                 // cache.
@@ -100,14 +100,14 @@ namespace DalriVan
 
             if (!string.IsNullOrEmpty(a.avatarUrl))
             {
-                var remove = Btn("ลบรูป", ColorBrush("#3A2530")); pics.Children.Add(remove);
+                var remove = Btn("ลบรูป", ColorBrush("#3A2530")); pictures.Children.Add(remove);
                 HookRemovePic(remove, a.displayName);
             }
             sections.Children.Add(Box(box));
 
             // ข้อมูลบัญชี + ทางลัด
-            var acc = new StackPanel();
-            acc.Children.Add(Ui.Bold(Text("ข้อมูลบัญชี", 18)));
+            var accountPanel = new StackPanel();
+            accountPanel.Children.Add(Ui.Bold(Text("ข้อมูลบัญชี", 18)));
             foreach (var r in new[] {
                 new[]{"อีเมล", a.email ?? "-"},
                 new[]{"เข้าสู่ระบบด้วย", a.provider=="google"?"Google":a.provider=="facebook"?"Facebook":AppLanguage.T("อีเมล")},
@@ -119,19 +119,19 @@ namespace DalriVan
                 var row = new DockPanel { Margin = new Thickness(0, 8, 0, 0) };
                 var k = Text(r[0], 13, muted); k.Width = 150; row.Children.Add(k);
                 row.Children.Add(Line(r[1], 13, null));
-                acc.Children.Add(row);
+                accountPanel.Children.Add(row);
             }
             var quick = new WrapPanel { Margin = new Thickness(0, 14, 0, 0) };
-            acc.Children.Add(quick);
+            accountPanel.Children.Add(quick);
             var shop = Btn("🛒  ร้านค้าเกม", Ui.Gold); shop.Foreground = Ui.B("#2A1C00");
             shop.Click += delegate { Go(PageStore); };
             quick.Children.Add(shop);
-            var lo = Btn("ออกจากระบบ", ColorBrush("#3A2530")); quick.Children.Add(lo);
+            var signOut = Btn("ออกจากระบบ", ColorBrush("#3A2530")); quick.Children.Add(signOut);
             // Logout errors are swallowed on purpose: the local session and account are cleared
             // and the gate page shown regardless, so a failed server call never leaves the user
             // stuck signed in.
-            lo.Click += delegate { SignOutAndRestart(); };
-            sections.Children.Add(Box(acc));
+            signOut.Click += delegate { SignOutAndRestart(); };
+            sections.Children.Add(Box(accountPanel));
         }
 
         #region ── ไลบรารี: ร้านค้าเกม ───────────────────
@@ -270,14 +270,14 @@ namespace DalriVan
                                       new[]{"✓","เกมฟรีใน DalriVan"},
                                       new[]{"✓","ซื้อเกมที่อยากเล่นได้ทีละเกม"} })
             {
-                var it = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 5, 0, 0) };
-                it.Children.Add(Line(f[0], 14, f[0] == "✓" ? Ui.Green : muted));
-                var tx = Text(f[1], 13, f[0] == "✓" ? this.Foreground : muted);
-                tx.Margin = new Thickness(10, 0, 0, 0);
-                tx.TextWrapping = TextWrapping.Wrap;
-                tx.MaxWidth = 270;
-                it.Children.Add(tx);
-                feats.Children.Add(it);
+                var featureRow = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 5, 0, 0) };
+                featureRow.Children.Add(Line(f[0], 14, f[0] == "✓" ? Ui.Green : muted));
+                var featureText = Text(f[1], 13, f[0] == "✓" ? this.Foreground : muted);
+                featureText.Margin = new Thickness(10, 0, 0, 0);
+                featureText.TextWrapping = TextWrapping.Wrap;
+                featureText.MaxWidth = 270;
+                featureRow.Children.Add(featureText);
+                feats.Children.Add(featureRow);
             }
             var go = Btn("▶  ใช้ Game To Earn ฟรี", ColorBrush("#166534"));
             go.Margin = new Thickness(0, 6, 0, 0); go.FontWeight = FontWeights.Bold;

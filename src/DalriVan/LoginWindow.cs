@@ -294,11 +294,11 @@ namespace DalriVan
             title.Margin = new Thickness(0, 12, 0, 16);
             form.Children.Add(title);
             form.Children.Add(Ui.T("รหัสผ่านใหม่", 12, Ui.Muted));
-            var p1 = Ui.Password();
-            form.Children.Add(p1);
+            var password = Ui.Password();
+            form.Children.Add(password);
             form.Children.Add(Ui.T("ยืนยันรหัสผ่าน", 12, Ui.Muted));
-            var p2 = Ui.Password();
-            form.Children.Add(p2);
+            var repeated = Ui.Password();
+            form.Children.Add(repeated);
             var go = Ui.Btn("บันทึกรหัสผ่านและเข้าสู่ระบบ", Ui.B("#268EFF"), null);
             go.IsDefault = true;
             go.Margin = new Thickness(0, 6, 0, 0);
@@ -308,9 +308,9 @@ namespace DalriVan
             form.Children.Add(status);
             go.Click += async (s, e) =>
             {
-                if (p1.Password.Length < 6) { Fail("รหัสผ่านต้องยาวอย่างน้อย 6 ตัวอักษร"); return; }
-                if (p1.Password != p2.Password) { Fail("รหัสผ่านไม่ตรงกัน"); return; }
-                await Run(async () => { await AccountService.SetPassword(p1.Password); w.DialogResult = true; });
+                if (password.Password.Length < 6) { Fail("รหัสผ่านต้องยาวอย่างน้อย 6 ตัวอักษร"); return; }
+                if (password.Password != repeated.Password) { Fail("รหัสผ่านไม่ตรงกัน"); return; }
+                await Run(async () => { await AccountService.SetPassword(password.Password); w.DialogResult = true; });
             };
         }
 

@@ -29,21 +29,21 @@ namespace DalriVan
         public static async Task<Manifest> Check(Game g, CancellationToken token)
         {
             Https(g.manifestUrl);
-            using (var rs = await Http.GetAsync(g.manifestUrl, HttpCompletionOption.ResponseHeadersRead, token))
+            using (var response = await Http.GetAsync(g.manifestUrl, HttpCompletionOption.ResponseHeadersRead, token))
             {
-                rs.EnsureSuccessStatusCode();
+                response.EnsureSuccessStatusCode();
                 // Redirects are followed automatically, so the final request URI is checked again
                 // to make sure the response still came over HTTPS.
-                Https(rs.RequestMessage.RequestUri.ToString()); // ป้องกัน redirect ลด https
-                using (var s = await rs.Content.ReadAsStreamAsync())
+                Https(response.RequestMessage.RequestUri.ToString()); // ป้องกัน redirect ลด https
+                using (var s = await response.Content.ReadAsStreamAsync())
                 using (var data = new MemoryStream())
                 {
-                    var buf = new byte[4096]; int n;
-                    while ((n = await s.ReadAsync(buf, 0, buf.Length, token)) > 0)
+                    var buffer = new byte[4096]; int n;
+                    while ((n = await s.ReadAsync(buffer, 0, buffer.Length, token)) > 0)
                     {
                         // The size is checked before each write, so no more than 65536 bytes (64
                         // KiB) of manifest are ever held.
-                        if (data.Length + n > 65536) throw new Exception(AppLanguage.T("Manifest มีขนาดใหญ่เกินไป")); data.Write(buf, 0, n);
+                        if (data.Length + n > 65536) throw new Exception(AppLanguage.T("Manifest มีขนาดใหญ่เกินไป")); data.Write(buffer, 0, n);
                     }
                     // A leading UTF-8 byte order mark is stripped before parsing.
                     var m = Storage.Json.Deserialize<Manifest>(System.Text.Encoding.UTF8.GetString(data.ToArray()).TrimStart('\uFEFF')); Validate(m); return m;
@@ -98,24 +98,24 @@ namespace DalriVan
             {
                 // This needs three times the archive size free, for the zip, the extracted files
                 // and some headroom. For example, a 2 GB zip needs 6 GB free.
-                var di = new DriveInfo(Path.GetPathRoot(root)); if (di.AvailableFreeSpace < m.size * 3) throw new Exception(AppLanguage.T("พื้นที่ว่างไม่เพียงพอ"));
-                using (var rs = await Http.GetAsync(m.url, HttpCompletionOption.ResponseHeadersRead, token))
+                var drive = new DriveInfo(Path.GetPathRoot(root)); if (drive.AvailableFreeSpace < m.size * 3) throw new Exception(AppLanguage.T("พื้นที่ว่างไม่เพียงพอ"));
+                using (var response = await Http.GetAsync(m.url, HttpCompletionOption.ResponseHeadersRead, token))
                 {
                     // A Content-Length that doesn't match fails before any download. If the header
                     // is missing, the byte count during the read enforces the size instead.
-                    rs.EnsureSuccessStatusCode(); Https(rs.RequestMessage.RequestUri.ToString()); var len = rs.Content.Headers.ContentLength; if (len.HasValue && len.Value != m.size) throw new Exception(AppLanguage.T("ขนาดไฟล์บนเซิร์ฟเวอร์ไม่ตรงกับ manifest"));
-                    using (var s = await rs.Content.ReadAsStreamAsync()) using (var f = File.Create(zip))
+                    response.EnsureSuccessStatusCode(); Https(response.RequestMessage.RequestUri.ToString()); var len = response.Content.Headers.ContentLength; if (len.HasValue && len.Value != m.size) throw new Exception(AppLanguage.T("ขนาดไฟล์บนเซิร์ฟเวอร์ไม่ตรงกับ manifest"));
+                    using (var s = await response.Content.ReadAsStreamAsync()) using (var f = File.Create(zip))
                     {
-                        var buf = new byte[81920]; long total = 0; int n;
-                        while ((n = await s.ReadAsync(buf, 0, buf.Length, token)) > 0)
-                        { total += n; if (total > m.size) throw new Exception(AppLanguage.T("ไฟล์ดาวน์โหลดมีขนาดเกินกำหนด")); await f.WriteAsync(buf, 0, n, token); progress.Report(AppLanguage.T("กำลังดาวน์โหลด  ") + (total * 100 / m.size) + "%  •  " + (total >> 20) + " MB"); }
+                        var buffer = new byte[81920]; long total = 0; int n;
+                        while ((n = await s.ReadAsync(buffer, 0, buffer.Length, token)) > 0)
+                        { total += n; if (total > m.size) throw new Exception(AppLanguage.T("ไฟล์ดาวน์โหลดมีขนาดเกินกำหนด")); await f.WriteAsync(buffer, 0, n, token); progress.Report(AppLanguage.T("กำลังดาวน์โหลด  ") + (total * 100 / m.size) + "%  •  " + (total >> 20) + " MB"); }
                         // A stream that ends early is rejected here. An overlong stream was
                         // already stopped inside the loop.
                         if (total != m.size) throw new Exception(AppLanguage.T("ไฟล์ดาวน์โหลดไม่ครบ"));
                     }
                 }
                 progress.Report(AppLanguage.T("กำลังตรวจสอบ SHA-256…"));
-                var sha = await Task.Run(() => { using (var sh = SHA256.Create()) using (var f = File.OpenRead(zip)) return BitConverter.ToString(sh.ComputeHash(f)).Replace("-", ""); }, token);
+                var sha = await Task.Run(() => { using (var algorithm = SHA256.Create()) using (var f = File.OpenRead(zip)) return BitConverter.ToString(algorithm.ComputeHash(f)).Replace("-", ""); }, token);
                 if (!sha.Equals(m.sha256, StringComparison.OrdinalIgnoreCase)) throw new Exception(AppLanguage.T("SHA-256 ไม่ตรงกัน ยกเลิกการติดตั้ง"));
                 progress.Report(AppLanguage.T("กำลังติดตั้ง…")); await Task.Run(() => Extract(zip, payload, token), token);
                 var exe = SafePath(payload, m.executable); if (!File.Exists(exe)) throw new Exception(AppLanguage.T("ไม่พบไฟล์เกม: ") + m.executable);
@@ -133,19 +133,19 @@ namespace DalriVan
         }
         public static void Extract(string zip, string payload, CancellationToken token)
         {
-            using (var fs = File.OpenRead(zip)) using (var z = GameZip.Open(fs, token))
+            using (var file = File.OpenRead(zip)) using (var archive = GameZip.Open(file, token))
             {
                 // Entry count and the running total below rely on the archive's declared lengths.
-                if (z.Entries.Count > 100000) throw new Exception(AppLanguage.T("ZIP มีไฟล์มากเกินไป"));
+                if (archive.Entries.Count > 100000) throw new Exception(AppLanguage.T("ZIP มีไฟล์มากเกินไป"));
                 long total = 0;
-                foreach (var e in z.Entries)
+                foreach (var e in archive.Entries)
                 {
                     // 40L << 30 is 40 GiB of total uncompressed size.
                     token.ThrowIfCancellationRequested(); total += e.Length; if (total > 40L << 30) throw new Exception(AppLanguage.T("ZIP แตกไฟล์เกิน 40 GB"));
                     var target = SafePath(payload, e.FullName); if (GameZip.IsSymbolicLink(e)) throw new Exception(AppLanguage.T("ไม่รองรับ symbolic link ใน ZIP"));
                     // An entry with an empty Name is a directory entry.
                     if (string.IsNullOrEmpty(e.Name)) Directory.CreateDirectory(target);
-                    else { Directory.CreateDirectory(Path.GetDirectoryName(target)); using (var inp = e.Open()) using (var outp = new FileStream(target, FileMode.CreateNew)) { var b = new byte[81920]; int r; while ((r = inp.Read(b, 0, b.Length)) > 0) { token.ThrowIfCancellationRequested(); outp.Write(b, 0, r); } } }
+                    else { Directory.CreateDirectory(Path.GetDirectoryName(target)); using (var input = e.Open()) using (var output = new FileStream(target, FileMode.CreateNew)) { var b = new byte[81920]; int r; while ((r = input.Read(b, 0, b.Length)) > 0) { token.ThrowIfCancellationRequested(); output.Write(b, 0, r); } } }
                 }
             }
         }
