@@ -115,8 +115,8 @@ namespace DalriVan
                 Assert(m.GetLength(0)==37&&m[0,0]&&m[6,6]&&!m[7,7],"PromptPay QR is version 5 with finder patterns");
                 var q=Loopback.ParseQuery("code=a%2Bb&x=1+2&error_description=Bad%20thing");
                 Assert(q["code"]=="a+b"&&q["x"]=="1 2"&&q["error_description"]=="Bad thing","OAuth callback query parsing");
-                var o=JsonValue.Obj("{\"dravolia_id\":12345678,\"is_vip\":true,\"amount\":690.5,\"vip_until\":\"2030-01-02T03:04:05+00:00\"}");
-                Assert(JsonValue.Long(o,"dravolia_id")==12345678&&JsonValue.Bool(o,"is_vip")&&JsonValue.Decimal(o,"amount")==6905m/10m&&JsonValue.Time(o,"vip_until").Value== new DateTime(2030,1,2,3,4,5,DateTimeKind.Utc),"JSON helpers");
+                var o=J.Obj("{\"dravolia_id\":12345678,\"is_vip\":true,\"amount\":690.5,\"vip_until\":\"2030-01-02T03:04:05+00:00\"}");
+                Assert(J.L(o,"dravolia_id")==12345678&&J.B(o,"is_vip")&&J.M(o,"amount")==6905m/10m&&J.T(o,"vip_until").Value== new DateTime(2030,1,2,3,4,5,DateTimeKind.Utc),"JSON helpers");
 
                 var free=new Game{id="a",access="free"};var paid=new Game{id="b"};
                 AccountConfig.Current=new AccountConfig();

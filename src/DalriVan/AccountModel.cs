@@ -100,7 +100,7 @@ namespace DalriVan
         public bool active;
     }
 
-    public static class JsonValue
+    public static class J
     {
         public static Dictionary<string, object> Obj(string json) { return Storage.Json.Deserialize<Dictionary<string, object>>(json); }
         public static List<Dictionary<string, object>> List(string json)
@@ -110,31 +110,31 @@ namespace DalriVan
             if (arr != null) foreach (var o in arr) { var d = o as Dictionary<string, object>; if (d != null) list.Add(d); }
             return list;
         }
-        public static string Str(Dictionary<string, object> d, string k) { object v; return (d != null && d.TryGetValue(k, out v) && v != null) ? Convert.ToString(v, CultureInfo.InvariantCulture) : null; }
+        public static string S(Dictionary<string, object> d, string k) { object v; return (d != null && d.TryGetValue(k, out v) && v != null) ? Convert.ToString(v, CultureInfo.InvariantCulture) : null; }
         /// <summary>
         /// Missing or unparsable values read as 0, so a zero price cannot be told apart from an
         /// absent one.
         /// </summary>
-        public static decimal Decimal(Dictionary<string, object> d, string k)
-        { string s = Str(d, k); decimal v; return decimal.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out v) ? v : 0; }
-        public static long Long(Dictionary<string, object> d, string k)
-        { string s = Str(d, k); long v; return long.TryParse(s, out v) ? v : 0; }
+        public static decimal M(Dictionary<string, object> d, string k)
+        { string s = S(d, k); decimal v; return decimal.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out v) ? v : 0; }
+        public static long L(Dictionary<string, object> d, string k)
+        { string s = S(d, k); long v; return long.TryParse(s, out v) ? v : 0; }
         /// <summary>
         /// Only a real JSON boolean true counts; strings such as "true" read as false.
         /// </summary>
-        public static bool Bool(Dictionary<string, object> d, string k) { object v; return d != null && d.TryGetValue(k, out v) && v is bool && (bool)v; }
+        public static bool B(Dictionary<string, object> d, string k) { object v; return d != null && d.TryGetValue(k, out v) && v is bool && (bool)v; }
         /// <summary>
         /// Timestamps without an offset are taken as UTC; the result is always UTC or null when
         /// empty or unparsable.
         /// </summary>
-        public static DateTime? Time(Dictionary<string, object> d, string k)
-        { string s = Str(d, k); DateTimeOffset v; return string.IsNullOrEmpty(s) ? (DateTime?)null : (DateTimeOffset.TryParse(s, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out v) ? v.UtcDateTime : (DateTime?)null); }
+        public static DateTime? T(Dictionary<string, object> d, string k)
+        { string s = S(d, k); DateTimeOffset v; return string.IsNullOrEmpty(s) ? (DateTime?)null : (DateTimeOffset.TryParse(s, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out v) ? v.UtcDateTime : (DateTime?)null); }
         /// <summary>
         /// Strings are excluded because they are enumerable too; non-object elements are skipped.
         /// </summary>
         public static List<Dictionary<string, object>> Arr(Dictionary<string, object> d, string k)
         { var list = new List<Dictionary<string, object>>(); object v; if (d == null || !d.TryGetValue(k, out v) || v == null) return list; var e = v as System.Collections.IEnumerable; if (e == null || v is string) return list; foreach (object o in e) { var x = o as Dictionary<string, object>; if (x != null) list.Add(x); } return list; }
-        public static Dictionary<string, object> Dict(Dictionary<string, object> d, string k) { object v; return (d != null && d.TryGetValue(k, out v)) ? v as Dictionary<string, object> : null; }
+        public static Dictionary<string, object> D(Dictionary<string, object> d, string k) { object v; return (d != null && d.TryGetValue(k, out v)) ? v as Dictionary<string, object> : null; }
     }
 
     /// <summary>Tiny DPAPI-encrypted file store.</summary>

@@ -50,7 +50,7 @@ namespace DalriVan
         public static bool OnlinePay;
         public static event Action Changed;
 
-        private static AccountConfig Config { get { return AccountConfig.Current; } }
+        private static AccountConfig Cfg { get { return AccountConfig.Current; } }
 
         /// <summary>
         /// Every REST, RPC, auth and storage call goes through here. When auth is true the session
@@ -66,7 +66,7 @@ namespace DalriVan
             if (auth) await EnsureFresh();
             using (var req = new HttpRequestMessage(method, url))
             {
-                req.Headers.Add("apikey", Config.anonKey);
+                req.Headers.Add("apikey", Cfg.anonKey);
                 if (auth && Session != null)
                     req.Headers.TryAddWithoutValidation("Authorization", "Bearer " + Session.accessToken);
                 if (upsert)
@@ -144,12 +144,12 @@ namespace DalriVan
             string body = await Rpc(fn, args);
             // A function that returns no row comes back as an empty body or the literal "null".
             // Both map to a null dictionary, so callers must handle null.
-            return string.IsNullOrWhiteSpace(body) || body.Trim() == "null" ? null : JsonValue.Obj(body);
+            return string.IsNullOrWhiteSpace(body) || body.Trim() == "null" ? null : J.Obj(body);
         }
 
         public static async Task<List<Dictionary<string, object>>> RpcList(string fn, object args)
         {
-            return JsonValue.List(await Rpc(fn, args));
+            return J.List(await Rpc(fn, args));
         }
 
         // ดึงข้อความ error จาก body ที่ Supabase ส่งกลับมา
@@ -157,12 +157,12 @@ namespace DalriVan
         {
             try
             {
-                var data = JsonValue.Obj(body);
+                var data = J.Obj(body);
                 // Keys are checked in this order because the auth endpoints and PostgREST put the
                 // message under different names. The first non-blank value is used.
                 foreach (var key in new[] { "msg", "message", "error_description", "error" })
                 {
-                    string m = JsonValue.Str(data, key);
+                    string m = J.S(data, key);
                     if (!string.IsNullOrWhiteSpace(m)) return m;
                 }
             }
@@ -177,14 +177,14 @@ namespace DalriVan
             return message;
         }
 
-        private static string Rest(string path) { return Config.Base + "/rest/v1/" + path; }
+        private static string Rest(string path) { return Cfg.Base + "/rest/v1/" + path; }
 
         /// <summary>
-        /// Builds a dictionary from alternating key/value arguments, for example Args("a",1,"b",2)
+        /// Builds a dictionary from alternating key/value arguments, for example A("a",1,"b",2)
         /// gives {a:1, b:2}. A trailing key with no value is silently dropped, and null values are
         /// kept so they serialize as JSON null.
         /// </summary>
-        private static Dictionary<string, object> Args(params object[] kv)
+        private static Dictionary<string, object> A(params object[] kv)
         {
             var d = new Dictionary<string, object>();
             for (int i = 0; i + 1 < kv.Length; i += 2) d[(string)kv[i]] = kv[i + 1];
@@ -194,21 +194,21 @@ namespace DalriVan
         // รับ token ทั้งจาก login และจาก refresh — body ชุดเดียวกัน
         private static void Accept(string json)
         {
-            var data = JsonValue.Obj(json);
-            var user = JsonValue.Dict(data, "user");
-            var meta = JsonValue.Dict(user, "user_metadata");
+            var data = J.Obj(json);
+            var user = J.D(data, "user");
+            var meta = J.D(user, "user_metadata");
             var s = new Session
             {
-                accessToken = JsonValue.Str(data, "access_token"),
-                refreshToken = JsonValue.Str(data, "refresh_token"),
-                userId = JsonValue.Str(user, "id"),
-                email = JsonValue.Str(user, "email"),
+                accessToken = J.S(data, "access_token"),
+                refreshToken = J.S(data, "refresh_token"),
+                userId = J.S(user, "id"),
+                email = J.S(user, "email"),
             };
-            long expiresIn = JsonValue.Long(data, "expires_in");
-            s.expiresAt = JsonValue.Long(data, "expires_at");
+            long expiresIn = J.L(data, "expires_in");
+            s.expiresAt = J.L(data, "expires_at");
             if (s.expiresAt == 0)
                 s.expiresAt = Now() + (expiresIn > 0 ? expiresIn : 3600);
-            s.providerAvatar = JsonValue.Str(meta, "avatar_url") ?? JsonValue.Str(meta, "picture");
+            s.providerAvatar = J.S(meta, "avatar_url") ?? J.S(meta, "picture");
             // body ที่ไม่มีรูปมาด้วย — ยกของเดิมมาไว้
             if (Session != null && s.providerAvatar == null)
                 s.providerAvatar = Session.providerAvatar;
@@ -244,8 +244,8 @@ namespace DalriVan
                 // already have refreshed. Without the recheck, the same refresh_token would be
                 // sent twice.
                 if (Session.expiresAt - Now() > 90) return;
-                string body = await Send(HttpMethod.Post, Config.Base + "/auth/v1/token?grant_type=refresh_token",
-                    Storage.Json.Serialize(Args("refresh_token", Session.refreshToken)), false);
+                string body = await Send(HttpMethod.Post, Cfg.Base + "/auth/v1/token?grant_type=refresh_token",
+                    Storage.Json.Serialize(A("refresh_token", Session.refreshToken)), false);
                 Accept(body);
             }
             finally { RefreshGate.Release(); }
@@ -253,8 +253,8 @@ namespace DalriVan
 
         public static async Task SignIn(string email, string password)
         {
-            string body = await Send(HttpMethod.Post, Config.Base + "/auth/v1/token?grant_type=password",
-                Storage.Json.Serialize(Args("email", email.Trim(), "password", password)), false);
+            string body = await Send(HttpMethod.Post, Cfg.Base + "/auth/v1/token?grant_type=password",
+                Storage.Json.Serialize(A("email", email.Trim(), "password", password)), false);
             Accept(body);
             await Load();
         }
@@ -262,7 +262,7 @@ namespace DalriVan
         // ลิงก์ในอีเมลพากลับมาที่ callback ของ Launcher
         private static string EmailRedirect
         {
-            get { return "?redirect_to=" + Uri.EscapeDataString(Config.CallbackBase + "/auth/callback"); }
+            get { return "?redirect_to=" + Uri.EscapeDataString(Cfg.CallbackBase + "/auth/callback"); }
         }
 
         // PKCE: Launcher เลือก verifier และส่ง challenge ไปขอรหัส.
@@ -280,13 +280,13 @@ namespace DalriVan
         public static async Task<bool> SignUp(string email, string password, string name)
         {
             string challenge = NewChallenge();
-            string body = await Send(HttpMethod.Post, Config.Base + "/auth/v1/signup" + EmailRedirect,
-                Storage.Json.Serialize(Args(
+            string body = await Send(HttpMethod.Post, Cfg.Base + "/auth/v1/signup" + EmailRedirect,
+                Storage.Json.Serialize(A(
                     "email", email.Trim(), "password", password,
-                    "data", Args("full_name", name.Trim()),
+                    "data", A("full_name", name.Trim()),
                     "code_challenge", challenge, "code_challenge_method", "s256")), false);
             // มีการตั้งค่ายืนยันอีเมล → token ว่าง แต่มีข้อมูลผู้ใช้กลับมา
-            if (string.IsNullOrEmpty(JsonValue.Str(JsonValue.Obj(body), "access_token"))) return false;
+            if (string.IsNullOrEmpty(J.S(J.Obj(body), "access_token"))) return false;
             Accept(body);
             await Load();
             return true;
@@ -295,22 +295,22 @@ namespace DalriVan
         // ขอส่งอีเมลยืนยันการสมัครอีกครั้ง
         public static Task ResendSignup(string email)
         {
-            return Send(HttpMethod.Post, Config.Base + "/auth/v1/resend" + EmailRedirect,
-                Storage.Json.Serialize(Args("type", "signup", "email", email.Trim())), false);
+            return Send(HttpMethod.Post, Cfg.Base + "/auth/v1/resend" + EmailRedirect,
+                Storage.Json.Serialize(A("type", "signup", "email", email.Trim())), false);
         }
 
         public static Task ResetPassword(string email)
         {
             // PKCE เหมือนสมัคร: ลิงก์ในอีเมลคืนรหัสที่ต้องแลกด้วย verifier ของ Launcher เอง
             string challenge = NewChallenge();
-            return Send(HttpMethod.Post, Config.Base + "/auth/v1/recover" + EmailRedirect,
-                Storage.Json.Serialize(Args("email", email.Trim(), "code_challenge", challenge, "code_challenge_method", "s256")), false);
+            return Send(HttpMethod.Post, Cfg.Base + "/auth/v1/recover" + EmailRedirect,
+                Storage.Json.Serialize(A("email", email.Trim(), "code_challenge", challenge, "code_challenge_method", "s256")), false);
         }
 
         // รอผู้ใช้กดลิงก์ในอีเมล แล้วแลกรหัสที่ได้เป็น token
         public static async Task<bool> WaitForEmailLink(CancellationToken token, string message)
         {
-            using (var server = new Loopback(Config.callbackPort))
+            using (var server = new Loopback(Cfg.callbackPort))
             {
                 var q = await server.Wait("/auth/callback", TimeSpan.FromMinutes(30), token, message);
 
@@ -324,8 +324,8 @@ namespace DalriVan
                 // PKCE: เซิร์ฟเวอร์ไม่คืน access_token ตรง ๆ ทาง URL แต่คืน code → เอาไปแลกด้วย verifier เดิม
                 if (q.TryGetValue("code", out code) && pendingVerifier != null)
                 {
-                    string body = await Send(HttpMethod.Post, Config.Base + "/auth/v1/token?grant_type=pkce",
-                        Storage.Json.Serialize(Args("auth_code", code, "code_verifier", pendingVerifier)), false);
+                    string body = await Send(HttpMethod.Post, Cfg.Base + "/auth/v1/token?grant_type=pkce",
+                        Storage.Json.Serialize(A("auth_code", code, "code_verifier", pendingVerifier)), false);
                     Accept(body);
                     // The verifier is cleared only after a successful exchange, so a failed
                     // exchange can be retried with the same link.
@@ -339,16 +339,16 @@ namespace DalriVan
 
         public static Task SetPassword(string password)
         {
-            return Send(HttpMethod.Put, Config.Base + "/auth/v1/user",
-                Storage.Json.Serialize(Args("password", password)), true);
+            return Send(HttpMethod.Put, Cfg.Base + "/auth/v1/user",
+                Storage.Json.Serialize(A("password", password)), true);
         }
 
         // อ่านว่าเซิร์ฟเวอร์เปิดล็อกอินผ่านผู้ให้บริการไหนบ้าง
         public static async Task<HashSet<string>> EnabledProviders()
         {
-            string body = await Send(HttpMethod.Get, Config.Base + "/auth/v1/settings", null, false);
+            string body = await Send(HttpMethod.Get, Cfg.Base + "/auth/v1/settings", null, false);
             var set = new HashSet<string>();
-            var data = JsonValue.Dict(JsonValue.Obj(body), "external");
+            var data = J.D(J.Obj(body), "external");
             if (data != null) foreach (var kv in data)
                 if (kv.Value is bool && (bool)kv.Value) set.Add(kv.Key);
             return set;
@@ -369,12 +369,12 @@ namespace DalriVan
             using (var sha = System.Security.Cryptography.SHA256.Create())
                 challenge = Base64Url(sha.ComputeHash(Encoding.ASCII.GetBytes(verifier)));
 
-            string redirect = Config.CallbackBase + "/auth/callback";
+            string redirect = Cfg.CallbackBase + "/auth/callback";
             // The listener is opened before the browser is launched so the redirect cannot arrive
             // before the port is bound.
-            using (var server = new Loopback(Config.callbackPort))
+            using (var server = new Loopback(Cfg.callbackPort))
             {
-                string url = Config.Base + "/auth/v1/authorize?provider=" + Uri.EscapeDataString(provider)
+                string url = Cfg.Base + "/auth/v1/authorize?provider=" + Uri.EscapeDataString(provider)
                     + "&redirect_to=" + Uri.EscapeDataString(redirect)
                     + "&code_challenge=" + challenge + "&code_challenge_method=s256";
                 if (provider == "facebook") url += "&scopes=" + Uri.EscapeDataString("email public_profile");
@@ -387,8 +387,8 @@ namespace DalriVan
                 if (!p.TryGetValue("code", out code))
                     throw new AccountException("ไม่ได้รับรหัสยืนยันจากผู้ให้บริการ", 400);
 
-                string body = await Send(HttpMethod.Post, Config.Base + "/auth/v1/token?grant_type=pkce",
-                    Storage.Json.Serialize(Args("auth_code", code, "code_verifier", verifier)), false);
+                string body = await Send(HttpMethod.Post, Cfg.Base + "/auth/v1/token?grant_type=pkce",
+                    Storage.Json.Serialize(A("auth_code", code, "code_verifier", verifier)), false);
                 Accept(body);
             }
             await Load();
@@ -450,7 +450,7 @@ namespace DalriVan
             // offlineHours. For example, with offlineHours=72, a cache checked 80 hours ago is
             // rejected.
             if (cache != null && cache.id == Session.userId &&
-                (DateTime.UtcNow - cache.checkedAt).TotalHours < Config.offlineHours)
+                (DateTime.UtcNow - cache.checkedAt).TotalHours < Cfg.offlineHours)
             {
                 Current = cache;
                 Offline = true;
@@ -465,25 +465,25 @@ namespace DalriVan
             var data = await RpcObj("my_account", null);
             var a = new Account
             {
-                id = JsonValue.Str(data, "id"),
-                dravoliaId = JsonValue.Long(data, "dravolia_id"),
-                displayName = JsonValue.Str(data, "display_name"),
-                avatarUrl = JsonValue.Str(data, "avatar_url"),
-                provider = JsonValue.Str(data, "provider"),
-                role = JsonValue.Str(data, "role") ?? "user",
-                vipUntil = JsonValue.Time(data, "vip_until"),
-                isVip = JsonValue.Bool(data, "is_vip"),
-                banned = JsonValue.Bool(data, "banned"), email = JsonValue.Str(data, "email"),
+                id = J.S(data, "id"),
+                dravoliaId = J.L(data, "dravolia_id"),
+                displayName = J.S(data, "display_name"),
+                avatarUrl = J.S(data, "avatar_url"),
+                provider = J.S(data, "provider"),
+                role = J.S(data, "role") ?? "user",
+                vipUntil = J.T(data, "vip_until"),
+                isVip = J.B(data, "is_vip"),
+                banned = J.B(data, "banned"), email = J.S(data, "email"),
                 checkedAt = DateTime.UtcNow,
-                agentCode = JsonValue.Str(data, "agent_code"), agentName = JsonValue.Str(data, "agent_name"),
-                agentDravoliaId = JsonValue.Long(data, "agent_dravolia_id"),
-                walletThb = JsonValue.Decimal(data, "wallet_thb"), discountUsed = JsonValue.Bool(data, "discount_used"),
-                discountPct = (int)JsonValue.Long(data, "discount_pct"),
-                agentUntil = JsonValue.Time(data, "agent_until"),
+                agentCode = J.S(data, "agent_code"), agentName = J.S(data, "agent_name"),
+                agentDravoliaId = J.L(data, "agent_dravolia_id"),
+                walletThb = J.M(data, "wallet_thb"), discountUsed = J.B(data, "discount_used"),
+                discountPct = (int)J.L(data, "discount_pct"),
+                agentUntil = J.T(data, "agent_until"),
             };
             // ใช้เรท USD→THB จากเซิร์ฟเวอร์เมื่อมีค่า
 
-            var rate = JsonValue.Decimal(data, "usd_thb_rate");
+            var rate = J.M(data, "usd_thb_rate");
             if (rate > 0) a.usdThbRate = rate;
             // A missing or zero discount_pct defaults to 10.
             if (a.discountPct <= 0) a.discountPct = 10;
@@ -529,7 +529,7 @@ namespace DalriVan
         {
             // The server-side logout is best effort. Local data is cleared even when offline or
             // when the token has expired.
-            try { if (Session != null) await Send(HttpMethod.Post, Config.Base + "/auth/v1/logout", null, true); } catch { }
+            try { if (Session != null) await Send(HttpMethod.Post, Cfg.Base + "/auth/v1/logout", null, true); } catch { }
             SignOutLocal();
         }
 
@@ -545,8 +545,8 @@ namespace DalriVan
 
         public static bool CanPlay(Game g)
         {
-            if (!Config.Enabled) return true;
-            string access = string.IsNullOrWhiteSpace(g.access) ? Config.defaultAccess : g.access;
+            if (!Cfg.Enabled) return true;
+            string access = string.IsNullOrWhiteSpace(g.access) ? Cfg.defaultAccess : g.access;
             // Free games still need someone to be signed in. Admins bypass only the ownership
             // check.
             if (access == "free") return Current != null;
@@ -554,25 +554,25 @@ namespace DalriVan
             if (Current.IsAdmin) return true;
             if (!Current.Owns(g.id)) return false;
             // ออฟไลน์ใช้ของที่เคย verify ผ่านไปแล้ว แต่ไม่เกิน offlineHours
-            if (Offline) return (DateTime.UtcNow - Current.checkedAt).TotalHours < Config.offlineHours;
+            if (Offline) return (DateTime.UtcNow - Current.checkedAt).TotalHours < Cfg.offlineHours;
             return true;
         }
 
         // ขอตั๋วเล่นเกมจากเซิร์ฟเวอร์ ครั้งละเกม
         public static async Task<string> PlayTicket(string game)
         {
-            var body = await Send(HttpMethod.Post, Config.Base + "/functions/v1/play-ticket",
-                Storage.Json.Serialize(Args("game", game)), true);
-            var d = JsonValue.Obj(body);
-            var ticket = JsonValue.Str(d, "ticket");
+            var body = await Send(HttpMethod.Post, Cfg.Base + "/functions/v1/play-ticket",
+                Storage.Json.Serialize(A("game", game)), true);
+            var d = J.Obj(body);
+            var ticket = J.S(d, "ticket");
             if (string.IsNullOrEmpty(ticket)) throw new AccountException("เซิร์ฟเวอร์ไม่ได้ส่งสิทธิ์เล่นกลับมา", 500);
             return ticket;
         }
 
         public static bool RequiresVip(Game g)
         {
-            if (!Config.Enabled) return false;
-            return (string.IsNullOrWhiteSpace(g.access) ? Config.defaultAccess : g.access) != "free";
+            if (!Cfg.Enabled) return false;
+            return (string.IsNullOrWhiteSpace(g.access) ? Cfg.defaultAccess : g.access) != "free";
         }
 
         // โหลดรูปจาก https แล้วแคชไว้ ขอซ้ำจะได้ task เดิม
@@ -610,21 +610,21 @@ namespace DalriVan
             try { opts = await RpcObj("pay_options", null); } catch { OnlinePay = false; }
             // This line overrides the catch above. Any failure, or a missing "online" flag, leaves
             // OnlinePay false.
-            OnlinePay = opts != null && JsonValue.Bool(opts, "online");
+            OnlinePay = opts != null && J.B(opts, "online");
             string body = await Send(HttpMethod.Get,
                 Rest("plans?select=*&active=eq.true&order=sort"), null, Session != null);
-            return JsonValue.List(body).Select(d => new Plan
+            return J.List(body).Select(d => new Plan
             {
-                code = JsonValue.Str(d, "code"),
-                name = JsonValue.Str(d, "name"),
-                days = (int)JsonValue.Long(d, "days"),
-                priceUsd = JsonValue.Decimal(d, "price_usd"),
-                listPriceUsd = JsonValue.Decimal(d, "list_price_usd"),
-                agentPriceUsd = JsonValue.Decimal(d, "agent_price_usd"),
-                priceThb = JsonValue.Decimal(d, "price_thb"),
-                agentPriceThb = JsonValue.Decimal(d, "agent_price_thb"),
-                active = JsonValue.Bool(d, "active"),
-                gameId = JsonValue.Str(d, "game_id")
+                code = J.S(d, "code"),
+                name = J.S(d, "name"),
+                days = (int)J.L(d, "days"),
+                priceUsd = J.M(d, "price_usd"),
+                listPriceUsd = J.M(d, "list_price_usd"),
+                agentPriceUsd = J.M(d, "agent_price_usd"),
+                priceThb = J.M(d, "price_thb"),
+                agentPriceThb = J.M(d, "agent_price_thb"),
+                active = J.B(d, "active"),
+                gameId = J.S(d, "game_id")
             }).Select(p => { PlanNames[p.code] = p.name; if (!string.IsNullOrEmpty(p.gameId) && p.active) GamePlans[p.gameId] = p; return p; }).ToList();
         }
 
@@ -632,38 +632,38 @@ namespace DalriVan
         public static async Task<List<Plan>> AllPlans()
         {
             string body = await Send(HttpMethod.Get, Rest("plans?select=*&order=sort"), null, true);
-            return JsonValue.List(body).Select(d => new Plan
+            return J.List(body).Select(d => new Plan
             {
-                code = JsonValue.Str(d, "code"), name = JsonValue.Str(d, "name"),
-                days = (int)JsonValue.Long(d, "days"),
-                priceUsd = JsonValue.Decimal(d, "price_usd"),
-                listPriceUsd = JsonValue.Decimal(d, "list_price_usd"),
-                agentPriceUsd = JsonValue.Decimal(d, "agent_price_usd"),
-                priceThb = JsonValue.Decimal(d, "price_thb"),
-                agentPriceThb = JsonValue.Decimal(d, "agent_price_thb"),
-                active = JsonValue.Bool(d, "active"), gameId = JsonValue.Str(d, "game_id")
+                code = J.S(d, "code"), name = J.S(d, "name"),
+                days = (int)J.L(d, "days"),
+                priceUsd = J.M(d, "price_usd"),
+                listPriceUsd = J.M(d, "list_price_usd"),
+                agentPriceUsd = J.M(d, "agent_price_usd"),
+                priceThb = J.M(d, "price_thb"),
+                agentPriceThb = J.M(d, "agent_price_thb"),
+                active = J.B(d, "active"), gameId = J.S(d, "game_id")
             }).Select(p => { PlanNames[p.code] = p.name; if (!string.IsNullOrEmpty(p.gameId) && p.active) GamePlans[p.gameId] = p; return p; }).ToList();
         }
 
         public static Task<Dictionary<string, object>> CreatePromptPay(string plan, long? targetDravoliaId, string kind = "vip", int quantity = 1, string discountCode = null)
         {
-            return RpcObj("create_order", Args("p_plan", plan, "p_method", "promptpay",
+            return RpcObj("create_order", A("p_plan", plan, "p_method", "promptpay",
                 "p_target_dravolia_id", targetDravoliaId, "p_kind", kind, "p_quantity", quantity, "p_discount_code", discountCode));
         }
 
         public static Task<Dictionary<string, object>> CheckDiscount(string code)
         {
-            return RpcObj("check_discount_code", Args("p_code", code));
+            return RpcObj("check_discount_code", A("p_code", code));
         }
 
         public static Task<Dictionary<string, object>> RedeemCode(string code)
         {
-            return RpcObj("redeem_code", Args("p_code", code));
+            return RpcObj("redeem_code", A("p_code", code));
         }
 
         public static Task<Dictionary<string, object>> WalletBuy(string plan, string kind, long? targetDravoliaId, int quantity)
         {
-            return RpcObj("wallet_buy", Args("p_plan", plan, "p_kind", kind, "p_target_dravolia_id", targetDravoliaId, "p_quantity", quantity));
+            return RpcObj("wallet_buy", A("p_plan", plan, "p_kind", kind, "p_target_dravolia_id", targetDravoliaId, "p_quantity", quantity));
         }
 
         public static Task<Dictionary<string, object>> MyAgent()
@@ -675,9 +675,9 @@ namespace DalriVan
         public static async Task<byte[]> AdminSlip(string path)
         {
             await EnsureFresh();
-            using (var req = new HttpRequestMessage(HttpMethod.Get, Config.Base + "/storage/v1/object/authenticated/slips/" + path))
+            using (var req = new HttpRequestMessage(HttpMethod.Get, Cfg.Base + "/storage/v1/object/authenticated/slips/" + path))
             {
-                req.Headers.Add("apikey", Config.anonKey);
+                req.Headers.Add("apikey", Cfg.anonKey);
                 req.Headers.TryAddWithoutValidation("Authorization", "Bearer " + Session.accessToken);
                 using (var res = await Http.SendAsync(req))
                 {
@@ -689,12 +689,12 @@ namespace DalriVan
 
         public static Task RequestWithdrawal(decimal amount, string method, string account)
         {
-            return Rpc("request_withdrawal", Args("p_amount", amount, "p_method", method, "p_account", account));
+            return Rpc("request_withdrawal", A("p_amount", amount, "p_method", method, "p_account", account));
         }
 
         public static string AgentLink(string code)
         {
-            return Config.Base + "/functions/v1/dl?ref=" + Uri.EscapeDataString(code ?? "");
+            return Cfg.Base + "/functions/v1/dl?ref=" + Uri.EscapeDataString(code ?? "");
         }
 
         public static async Task AttachSlip(string orderId, byte[] image, string contentType)
@@ -703,15 +703,15 @@ namespace DalriVan
             // Ticks make the file name unique, so a second slip for the same order does not
             // collide. Without upsert, a repeated path would be refused.
             string path = Session.userId + "/" + orderId + "-" + DateTime.UtcNow.Ticks + ext;
-            await Send(HttpMethod.Post, Config.Base + "/storage/v1/object/slips/" + path, null, true,
+            await Send(HttpMethod.Post, Cfg.Base + "/storage/v1/object/slips/" + path, null, true,
                 image, contentType);
             // แจ้งฐานข้อมูลหลังอัปโหลดสำเร็จเท่านั้น ไม่งั้น order.slip_path จะชี้ไฟล์หาย
-            await Rpc("attach_slip", Args("p_order", orderId, "p_path", path));
+            await Rpc("attach_slip", A("p_order", orderId, "p_path", path));
         }
 
         public static Task CancelOrder(string orderId)
         {
-            return Rpc("cancel_order", Args("p_order", orderId));
+            return Rpc("cancel_order", A("p_order", orderId));
         }
 
         public static async Task<List<Dictionary<string, object>>> MyOrders()
@@ -721,7 +721,7 @@ namespace DalriVan
 
         public static Task UpdateProfile(string name, string avatarUrl)
         {
-            return Rpc("update_my_profile", Args("p_display_name", name, "p_avatar_url", avatarUrl));
+            return Rpc("update_my_profile", A("p_display_name", name, "p_avatar_url", avatarUrl));
         }
 
         public static async Task<string> UploadAvatar(byte[] png)
@@ -729,33 +729,33 @@ namespace DalriVan
             // A new path on each upload gives a new public URL, which avoids stale copies in the
             // image cache.
             string path = Session.userId + "/avatar-" + DateTime.UtcNow.Ticks + ".png";
-            await Send(HttpMethod.Post, Config.Base + "/storage/v1/object/avatars/" + path, null, true,
+            await Send(HttpMethod.Post, Cfg.Base + "/storage/v1/object/avatars/" + path, null, true,
                 png, "image/png", upsert: true);
-            return Config.Base + "/storage/v1/object/public/avatars/" + path;
+            return Cfg.Base + "/storage/v1/object/public/avatars/" + path;
         }
 
         public static Task<Dictionary<string, object>> LookupPlayer(long dravoliaId)
         {
-            return RpcObj("lookup_player", Args("p_dravolia_id", dravoliaId));
+            return RpcObj("lookup_player", A("p_dravolia_id", dravoliaId));
         }
 
         public static async Task<string> PayWithPayPal(string plan, string method, long? targetDravoliaId, IProgress<string> progress, CancellationToken token, string kind = "vip", int quantity = 1, string discountCode = null)
         {
             // The listener is opened before the order is created, so the return redirect always
             // has a port to land on.
-            using (var server = new Loopback(Config.callbackPort))
+            using (var server = new Loopback(Cfg.callbackPort))
             {
-                string returnUrl = Config.CallbackBase + "/paypal/return";
-                string cancelUrl = Config.CallbackBase + "/paypal/cancel";
+                string returnUrl = Cfg.CallbackBase + "/paypal/return";
+                string cancelUrl = Cfg.CallbackBase + "/paypal/cancel";
 
                 progress.Report("กำลังสร้างรายการชำระเงิน…");
-                string body = await Send(HttpMethod.Post, Config.Base + "/functions/v1/paypal-create",
-                    Storage.Json.Serialize(Args("plan", plan, "method", method, "target_dravolia_id", targetDravoliaId,
+                string body = await Send(HttpMethod.Post, Cfg.Base + "/functions/v1/paypal-create",
+                    Storage.Json.Serialize(A("plan", plan, "method", method, "target_dravolia_id", targetDravoliaId,
                         "kind", kind, "quantity", quantity, "discount_code", discountCode,
                         "return_url", returnUrl, "cancel_url", cancelUrl)), true);
-                var created = JsonValue.Obj(body);
-                string orderId = JsonValue.Str(created, "order_id");
-                string approve = JsonValue.Str(created, "approve_url");
+                var created = J.Obj(body);
+                string orderId = J.S(created, "order_id");
+                string approve = J.S(created, "approve_url");
                 if (string.IsNullOrEmpty(approve)) throw new AccountException("PayPal ไม่ได้ส่งลิงก์ชำระเงินกลับมา", 502);
 
                 OpenBrowser(approve);
@@ -776,10 +776,10 @@ namespace DalriVan
                 // request time. After that it returns "waiting" and the order stays open.
                 for (int i = 0; i < 6; i++)
                 {
-                    string capBody = await Send(HttpMethod.Post, Config.Base + "/functions/v1/paypal-capture",
-                        Storage.Json.Serialize(Args("order_id", orderId)), true);
-                    var r = JsonValue.Obj(capBody);
-                    string status = JsonValue.Str(r, "status");
+                    string capBody = await Send(HttpMethod.Post, Cfg.Base + "/functions/v1/paypal-capture",
+                        Storage.Json.Serialize(A("order_id", orderId)), true);
+                    var r = J.Obj(capBody);
+                    string status = J.S(r, "status");
                     if (status == "paid")
                     {
                         await Load();
@@ -799,42 +799,42 @@ namespace DalriVan
 
         public static async Task<List<Dictionary<string, object>>> AdminUsers(string search)
         {
-            return await RpcList("admin_list_users", Args("p_search", search ?? "", "p_limit", 100, "p_offset", 0));
+            return await RpcList("admin_list_users", A("p_search", search ?? "", "p_limit", 100, "p_offset", 0));
         }
 
         public static async Task<List<Dictionary<string, object>>> AdminOrders(string status)
         {
-            return await RpcList("admin_list_orders", Args("p_status", status ?? "", "p_limit", 100, "p_offset", 0));
+            return await RpcList("admin_list_orders", A("p_status", status ?? "", "p_limit", 100, "p_offset", 0));
         }
 
         public static Task AdminApprove(string orderId)
         {
-            return Rpc("admin_approve_order", Args("p_order", orderId));
+            return Rpc("admin_approve_order", A("p_order", orderId));
         }
 
         public static Task AdminReject(string orderId, string reason)
         {
-            return Rpc("admin_reject_order", Args("p_order", orderId, "p_reason", reason ?? ""));
+            return Rpc("admin_reject_order", A("p_order", orderId, "p_reason", reason ?? ""));
         }
 
         public static Task AdminSetRole(string userId, string role)
         {
-            return Rpc("admin_set_role", Args("p_user", userId, "p_role", role));
+            return Rpc("admin_set_role", A("p_user", userId, "p_role", role));
         }
 
         public static Task AdminGrantVip(string userId, int days)
         {
-            return Rpc("admin_grant_vip", Args("p_user", userId, "p_days", days));
+            return Rpc("admin_grant_vip", A("p_user", userId, "p_days", days));
         }
 
         public static Task AdminSetBanned(string userId, bool banned)
         {
-            return Rpc("admin_set_banned", Args("p_user", userId, "p_banned", banned));
+            return Rpc("admin_set_banned", A("p_user", userId, "p_banned", banned));
         }
 
         public static Task AdminUpdatePlan(Plan p)
         {
-            return Rpc("admin_update_plan", Args("p_code", p.code,
+            return Rpc("admin_update_plan", A("p_code", p.code,
                 "p_price_usd", p.priceUsd, "p_list_price_usd", p.listPriceUsd > 0 ? (object)p.listPriceUsd : null,
                 "p_agent_price_usd", p.agentPriceUsd,
                 "p_price_thb", p.priceThb, "p_agent_price_thb", p.agentPriceThb,
@@ -844,7 +844,7 @@ namespace DalriVan
 
         public static Task AdminGrantGame(string userId, string game, int days)
         {
-            return Rpc("admin_grant_game", Args("p_user", userId, "p_game", game, "p_days", days));
+            return Rpc("admin_grant_game", A("p_user", userId, "p_game", game, "p_days", days));
         }
 
         public static async Task<Dictionary<string, object>> AdminUsersGames(List<string> userIds)
@@ -852,12 +852,12 @@ namespace DalriVan
             // An empty list returns early with no request. A null RPC result also becomes an empty
             // dictionary.
             if (userIds.Count == 0) return new Dictionary<string, object>();
-            return await RpcObj("admin_users_games", Args("p_users", userIds.ToArray())) ?? new Dictionary<string, object>();
+            return await RpcObj("admin_users_games", A("p_users", userIds.ToArray())) ?? new Dictionary<string, object>();
         }
 
         public static Task<Dictionary<string, object>> AdminUserGames(string userId)
         {
-            return RpcObj("admin_user_games", Args("p_user", userId));
+            return RpcObj("admin_user_games", A("p_user", userId));
         }
 
         public static Task<Dictionary<string, object>> AdminSettings()
@@ -867,32 +867,32 @@ namespace DalriVan
 
         public static Task AdminSetSetting(string key, string value)
         {
-            return Rpc("admin_set_setting", Args("p_key", key, "p_value", value ?? ""));
+            return Rpc("admin_set_setting", A("p_key", key, "p_value", value ?? ""));
         }
 
         public static async Task<List<Dictionary<string, object>>> AdminAudit()
         {
-            return await RpcList("admin_audit", Args("p_limit", 150));
+            return await RpcList("admin_audit", A("p_limit", 150));
         }
 
         public static async Task<List<Dictionary<string, object>>> AdminWithdrawals(string status)
         {
-            return await RpcList("admin_list_withdrawals", Args("p_status", status ?? ""));
+            return await RpcList("admin_list_withdrawals", A("p_status", status ?? ""));
         }
 
         public static Task AdminProcessWithdrawal(string id, bool paid, string note)
         {
-            return Rpc("admin_process_withdrawal", Args("p_id", id, "p_paid", paid, "p_note", note ?? ""));
+            return Rpc("admin_process_withdrawal", A("p_id", id, "p_paid", paid, "p_note", note ?? ""));
         }
 
         public static Task AdminAdjustWallet(string userId, decimal amount, string note)
         {
-            return Rpc("admin_adjust_wallet", Args("p_user", userId, "p_amount", amount, "p_note", note ?? ""));
+            return Rpc("admin_adjust_wallet", A("p_user", userId, "p_amount", amount, "p_note", note ?? ""));
         }
 
         public static Task AdminSetReferrer(string userId, long? agentDravoliaId)
         {
-            return Rpc("admin_set_referrer", Args("p_user", userId, "p_agent_dravolia_id", agentDravoliaId));
+            return Rpc("admin_set_referrer", A("p_user", userId, "p_agent_dravolia_id", agentDravoliaId));
         }
     }
 }

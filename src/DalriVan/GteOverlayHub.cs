@@ -36,7 +36,7 @@ namespace DalriVan
             try
             {
                 var state = await GteEngine.Get("overlay/state");
-                var drops = JsonValue.Arr(state, "drops");
+                var drops = J.Arr(state, "drops");
                 bool cleared = GteData.Bool(state, "cleared", false);
                 foreach (var view in views.ToArray()) view.Update(state, drops, cleared);
             }

@@ -85,10 +85,10 @@ namespace DalriVan
                     var r = await AccountService.RedeemCode(box.Text.Trim());
                     await AccountService.Load();
                     Build();
-                    string gameName = JsonValue.Str(r, "game_name");
+                    string gameName = J.S(r, "game_name");
                     // Act sets its success text after this lambda returns, so the game and days
                     // are shown once Act is done. An empty game_name reads as every game.
-                    detail = AppLanguage.T("แลกโค้ดสำเร็จ • ได้ ") + (string.IsNullOrEmpty(gameName) ? AppLanguage.T("ทุกเกม") : gameName) + " " + JsonValue.Long(r, "days") + AppLanguage.T(" วัน");
+                    detail = AppLanguage.T("แลกโค้ดสำเร็จ • ได้ ") + (string.IsNullOrEmpty(gameName) ? AppLanguage.T("ทุกเกม") : gameName) + " " + J.L(r, "days") + AppLanguage.T(" วัน");
                 });
                 if (detail != null) status.Text = detail;
             };

@@ -34,8 +34,8 @@ namespace DalriVan
             }
             if (rows.Count == 0) { var none = Text("ไม่มีรายการ", 14, muted); none.Margin = new Thickness(0, 14, 0, 0); body.Children.Add(none); return; }
             foreach (var r in rows) {
-                var withdrawalId = JsonValue.Str(r, "id");
-                var status = JsonValue.Str(r, "status");
+                var withdrawalId = J.S(r, "id");
+                var status = J.S(r, "status");
                 var grid = new Grid();
                 grid.ColumnDefinitions.Add(new ColumnDefinition());
                 grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
@@ -44,11 +44,11 @@ namespace DalriVan
                 var head = new StackPanel { Orientation = Orientation.Horizontal };
                 head.Children.Add(Ui.Pill(status == "paid" ? "โอนแล้ว" : status == "rejected" ? "ถูกปฏิเสธ" : "รอโอน",
                     status == "paid" ? Ui.Green : status == "rejected" ? Ui.Red : Ui.Gold, Ui.B("#14202B")));
-                var acct=JsonValue.Str(r,"account");
-                head.Children.Add(Ui.Bold(Line(Ui.Money(JsonValue.Decimal(r, "amount_thb"), "THB") + "  •  " + JsonValue.Str(r, "agent_name") + "  (ID " + JsonValue.Long(r, "agent_dravolia_id").ToString("00000000") + ")", 15)));
+                var acct=J.S(r,"account");
+                head.Children.Add(Ui.Bold(Line(Ui.Money(J.M(r, "amount_thb"), "THB") + "  •  " + J.S(r, "agent_name") + "  (ID " + J.L(r, "agent_dravolia_id").ToString("00000000") + ")", 15)));
                 left.Children.Add(head);
-                left.Children.Add(Line((JsonValue.Str(r, "method") == "bank" ? AppLanguage.T("บัญชีธนาคาร") : AppLanguage.T("พร้อมเพย์")) + ": " + acct, 13, Foreground));
-                left.Children.Add(Line(AppLanguage.T("ขอเมื่อ ") + Ui.Date(JsonValue.Time(r, "created_at")) + (JsonValue.Time(r, "processed_at").HasValue ? AppLanguage.T(" • ดำเนินการ ") + Ui.Date(JsonValue.Time(r, "processed_at")) : "") + (string.IsNullOrEmpty(JsonValue.Str(r, "admin_note")) ? "" : " • " + JsonValue.Str(r, "admin_note")), 12, muted));
+                left.Children.Add(Line((J.S(r, "method") == "bank" ? AppLanguage.T("บัญชีธนาคาร") : AppLanguage.T("พร้อมเพย์")) + ": " + acct, 13, Foreground));
+                left.Children.Add(Line(AppLanguage.T("ขอเมื่อ ") + Ui.Date(J.T(r, "created_at")) + (J.T(r, "processed_at").HasValue ? AppLanguage.T(" • ดำเนินการ ") + Ui.Date(J.T(r, "processed_at")) : "") + (string.IsNullOrEmpty(J.S(r, "admin_note")) ? "" : " • " + J.S(r, "admin_note")), 12, muted));
                 var actions = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
                 Grid.SetColumn(actions, 1);
                 grid.Children.Add(actions);
@@ -58,9 +58,9 @@ namespace DalriVan
                     var paid = Btn("โอนแล้ว", ColorBrush("#1E7A52")); paid.FontSize = 12; actions.Children.Add(paid);
                     // The RPC only runs when WithdrawNote returns true; the third argument, the
                     // note, is always sent as null.
-                    paid.Click += async delegate { if (WithdrawNote("โอนให้ ID " + JsonValue.Long(r, "agent_dravolia_id").ToString("00000000") + " จำนวน " + JsonValue.Decimal(r, "amount_thb") + " บาท")) try { await AccountService.AdminProcessWithdrawal(withdrawalId, true, null); SetStatus("บันทึกว่าโอนให้เอเจนแล้ว"); Render(); } catch (Exception ex) { Error("ดำเนินการไม่สำเร็จ", ex); } };
+                    paid.Click += async delegate { if (WithdrawNote("โอนให้ ID " + J.L(r, "agent_dravolia_id").ToString("00000000") + " จำนวน " + J.M(r, "amount_thb") + " บาท")) try { await AccountService.AdminProcessWithdrawal(withdrawalId, true, null); SetStatus("บันทึกว่าโอนให้เอเจนแล้ว"); Render(); } catch (Exception ex) { Error("ดำเนินการไม่สำเร็จ", ex); } };
                     var no = Btn("ปฏิเสธ", ColorBrush("#5A1E28")); no.FontSize = 12; actions.Children.Add(no);
-                    no.Click += async delegate { if (WithdrawNote("ปฏิเสธการถอนของ ID " + JsonValue.Long(r, "agent_dravolia_id").ToString("00000000") + " — ระบบจะคืนยอดเข้ากระเป๋าเอเจนต์")) try { await AccountService.AdminProcessWithdrawal(withdrawalId, false, null); SetStatus(AppLanguage.T("ปฏิเสธแล้ว ยอดคืนในกระเป๋าเอเจนต์")); Render(); } catch (Exception ex) { Error("ดำเนินการไม่สำเร็จ", ex); } };
+                    no.Click += async delegate { if (WithdrawNote("ปฏิเสธการถอนของ ID " + J.L(r, "agent_dravolia_id").ToString("00000000") + " — ระบบจะคืนยอดเข้ากระเป๋าเอเจนต์")) try { await AccountService.AdminProcessWithdrawal(withdrawalId, false, null); SetStatus(AppLanguage.T("ปฏิเสธแล้ว ยอดคืนในกระเป๋าเอเจนต์")); Render(); } catch (Exception ex) { Error("ดำเนินการไม่สำเร็จ", ex); } };
                 }
                 body.Children.Add(Box(grid));
             }
@@ -79,8 +79,8 @@ namespace DalriVan
                 // show nothing.
                 var detail = r.ContainsKey("detail") ? Storage.Json.Serialize(r["detail"]) : "";
                 var box = new StackPanel();
-                box.Children.Add(Ui.Bold(Line(Ui.Date(JsonValue.Time(r, "at")) + "  •  " + JsonValue.Str(r, "action"), 13)));
-                box.Children.Add(Line((JsonValue.Str(r, "actor") ?? AppLanguage.T("ระบบอัตโนมัติ")) + (JsonValue.Long(r, "target_dravolia_id") > 0 ? "  →  ID " + JsonValue.Long(r, "target_dravolia_id").ToString("00000000") : "") + "  " + detail, 12, muted));
+                box.Children.Add(Ui.Bold(Line(Ui.Date(J.T(r, "at")) + "  •  " + J.S(r, "action"), 13)));
+                box.Children.Add(Line((J.S(r, "actor") ?? AppLanguage.T("ระบบอัตโนมัติ")) + (J.L(r, "target_dravolia_id") > 0 ? "  →  ID " + J.L(r, "target_dravolia_id").ToString("00000000") : "") + "  " + detail, 12, muted));
                 var border = Box(box);
                 border.Padding = new Thickness(14, 10, 14, 10);
                 border.Margin = new Thickness(0, 0, 0, 8);

@@ -71,9 +71,9 @@ namespace DalriVan
             if (orders.Count == 0) { TextBlock none = Text("ไม่มีรายการ", 14, muted); none.Margin = new Thickness(0, 14, 0, 0); body.Children.Add(none); return; }
             foreach (Dictionary<string, object> o in orders)
             {
-                string orderId = JsonValue.Str(o, "id");
-                string st = JsonValue.Str(o, "status");
-                string slip = JsonValue.Str(o, "slip_path");
+                string orderId = J.S(o, "id");
+                string st = J.S(o, "status");
+                string slip = J.S(o, "slip_path");
                 Grid row = new Grid();
                 row.ColumnDefinitions.Add(new ColumnDefinition());
                 row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
@@ -81,24 +81,24 @@ namespace DalriVan
                 row.Children.Add(left);
                 StackPanel head = new StackPanel { Orientation = Orientation.Horizontal };
                 head.Children.Add(Ui.Pill(Ui.Status(st), Ui.StatusColor(st), Ui.B("#14202B")));
-                head.Children.Add(Ui.Bold(Line("#" + JsonValue.Str(o, "order_no") + "  " + Ui.Money(JsonValue.Decimal(o, "amount"), JsonValue.Str(o, "currency")) + "  •  " + AppLanguage.T(Ui.PlanName(JsonValue.Str(o, "plan_code"))), 15)));
+                head.Children.Add(Ui.Bold(Line("#" + J.S(o, "order_no") + "  " + Ui.Money(J.M(o, "amount"), J.S(o, "currency")) + "  •  " + AppLanguage.T(Ui.PlanName(J.S(o, "plan_code"))), 15)));
                 left.Children.Add(head);
-                string buyerName = JsonValue.Str(o, "buyer_name");
+                string buyerName = J.S(o, "buyer_name");
                 // IDs are zero-padded to eight digits, e.g. 1234 shows as "00001234".
-                string buyerLine = buyerName + " (ID " + JsonValue.Long(o, "buyer_dravolia_id").ToString("00000000") + ")";
-                string targetLine = JsonValue.Str(o, "target_name") + " (ID " + JsonValue.Long(o, "target_dravolia_id").ToString("00000000") + ")";
+                string buyerLine = buyerName + " (ID " + J.L(o, "buyer_dravolia_id").ToString("00000000") + ")";
+                string targetLine = J.S(o, "target_name") + " (ID " + J.L(o, "target_dravolia_id").ToString("00000000") + ")";
                 // The recipient part appears only when buyer and target IDs differ, i.e. a
                 // purchase made for someone else.
-                left.Children.Add(Line(AppLanguage.T("ผู้ซื้อ: ") + buyerLine + (JsonValue.Long(o, "buyer_dravolia_id") != JsonValue.Long(o, "target_dravolia_id") ? AppLanguage.T("  →  ผู้รับ: ") + targetLine : "") + (JsonValue.Bool(o, "agent_price") ? AppLanguage.T("  • ราคาตัวแทน") : ""), 12, muted));
-                if (JsonValue.Str(o, "kind") == "codes")
-                    left.Children.Add(Line(AppLanguage.T("ชุดโค้ดเกม x") + JsonValue.Long(o, "quantity"), 12, Ui.Gold));
+                left.Children.Add(Line(AppLanguage.T("ผู้ซื้อ: ") + buyerLine + (J.L(o, "buyer_dravolia_id") != J.L(o, "target_dravolia_id") ? AppLanguage.T("  →  ผู้รับ: ") + targetLine : "") + (J.B(o, "agent_price") ? AppLanguage.T("  • ราคาตัวแทน") : ""), 12, muted));
+                if (J.S(o, "kind") == "codes")
+                    left.Children.Add(Line(AppLanguage.T("ชุดโค้ดเกม x") + J.L(o, "quantity"), 12, Ui.Gold));
                 // The line is shown when any of discount, commission amount or agent name is
                 // present; each piece is then added only if its own value is set.
-                if (JsonValue.Long(o, "discount_pct") > 0 || JsonValue.Decimal(o, "commission_thb") > 0 || !String.IsNullOrEmpty(JsonValue.Str(o, "commission_agent_name")))
-                    left.Children.Add(Line((JsonValue.Long(o, "discount_pct") > 0 ? AppLanguage.T("ส่วนลด ") + JsonValue.Long(o, "discount_pct") + "% (" + JsonValue.Str(o, "discount_code") + ")  " : "") + (String.IsNullOrEmpty(JsonValue.Str(o, "commission_agent_name")) ? "" : AppLanguage.T("ตัวแทน ") + JsonValue.Str(o, "commission_agent_name") + "  ") + (JsonValue.Decimal(o, "commission_thb") > 0 ? AppLanguage.T("ค่าคอม ") + Ui.Money(JsonValue.Decimal(o, "commission_thb"), "THB") : ""), 12, Ui.Gold));
-                left.Children.Add(Line(AppLanguage.T(Ui.Method(JsonValue.Str(o, "method"))) + " • " + AppLanguage.T("สร้าง ") + Ui.Date(JsonValue.Time(o, "created_at")) + (JsonValue.Time(o, "paid_at").HasValue ? AppLanguage.T(" • ชำระ ") + Ui.Date(JsonValue.Time(o, "paid_at")) : "") + (String.IsNullOrEmpty(JsonValue.Str(o, "paypal_order_id")) ? "" : " • PayPal " + JsonValue.Str(o, "paypal_order_id")), 12, muted));
-                if (!String.IsNullOrEmpty(JsonValue.Str(o, "note")))
-                    left.Children.Add(Line(AppLanguage.T("หมายเหตุ: ") + JsonValue.Str(o, "note"), 12, Ui.Red));
+                if (J.L(o, "discount_pct") > 0 || J.M(o, "commission_thb") > 0 || !String.IsNullOrEmpty(J.S(o, "commission_agent_name")))
+                    left.Children.Add(Line((J.L(o, "discount_pct") > 0 ? AppLanguage.T("ส่วนลด ") + J.L(o, "discount_pct") + "% (" + J.S(o, "discount_code") + ")  " : "") + (String.IsNullOrEmpty(J.S(o, "commission_agent_name")) ? "" : AppLanguage.T("ตัวแทน ") + J.S(o, "commission_agent_name") + "  ") + (J.M(o, "commission_thb") > 0 ? AppLanguage.T("ค่าคอม ") + Ui.Money(J.M(o, "commission_thb"), "THB") : ""), 12, Ui.Gold));
+                left.Children.Add(Line(AppLanguage.T(Ui.Method(J.S(o, "method"))) + " • " + AppLanguage.T("สร้าง ") + Ui.Date(J.T(o, "created_at")) + (J.T(o, "paid_at").HasValue ? AppLanguage.T(" • ชำระ ") + Ui.Date(J.T(o, "paid_at")) : "") + (String.IsNullOrEmpty(J.S(o, "paypal_order_id")) ? "" : " • PayPal " + J.S(o, "paypal_order_id")), 12, muted));
+                if (!String.IsNullOrEmpty(J.S(o, "note")))
+                    left.Children.Add(Line(AppLanguage.T("หมายเหตุ: ") + J.S(o, "note"), 12, Ui.Red));
 
                 StackPanel actions = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
                 Grid.SetColumn(actions, 1);
@@ -111,7 +111,7 @@ namespace DalriVan
                     // Copied into locals so the click handler keeps this order's path and caption
                     // after the loop moves on.
                     string viewPath = slip;
-                    string viewCap = orderId + "  " + Ui.Money(JsonValue.Decimal(o, "amount"), JsonValue.Str(o, "currency"));
+                    string viewCap = orderId + "  " + Ui.Money(J.M(o, "amount"), J.S(o, "currency"));
                     view.Click += async delegate { await ViewSlip(view, viewPath, viewCap); };
                 }
                 // Decision buttons exist only for orders still awaiting a decision; paid, rejected
@@ -123,11 +123,11 @@ namespace DalriVan
                     actions.Children.Add(approve);
                     // The confirmation names targetLine, the account that receives game access,
                     // not the buyer.
-                    string approveId = JsonValue.Str(o, "id"); string approveWho = targetLine;
+                    string approveId = J.S(o, "id"); string approveWho = targetLine;
                     approve.Click += async delegate
                     {
                         MessageBoxResult answer = MessageBox.Show(
-                            AppLanguage.T("ยืนยันว่าได้รับเงิน ") + Ui.Money(JsonValue.Decimal(o, "amount"), JsonValue.Str(o, "currency")) +
+                            AppLanguage.T("ยืนยันว่าได้รับเงิน ") + Ui.Money(J.M(o, "amount"), J.S(o, "currency")) +
                             AppLanguage.T(" แล้ว และเปิดเกมให้ ") + approveWho + "?",
                             "DalriVan", MessageBoxButton.YesNo);
                         // Approval grants game access, so any answer other than Yes aborts without
@@ -138,7 +138,7 @@ namespace DalriVan
                     Button reject = Btn("ปฏิเสธ", ColorBrush("#5A1E28"));
                     reject.FontSize = 12;
                     actions.Children.Add(reject);
-                    string rejectId = JsonValue.Str(o, "id");
+                    string rejectId = J.S(o, "id");
                     reject.Click += async delegate
                     {
                         // A null reply means the dialog was cancelled; an empty string is still

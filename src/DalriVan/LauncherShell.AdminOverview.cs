@@ -35,15 +35,15 @@ namespace DalriVan
             body.Children.Clear();
             var cards = new WrapPanel();
             body.Children.Add(cards);
-            foreach (var m in new [] { new[] { "ผู้ใช้ทั้งหมด", JsonValue.Str(d, "users") }, new[] { "ผู้เล่นที่มีเกม", JsonValue.Str(d, "vip") }, new[] { PageAgent, JsonValue.Str(d, "agents") }, new[] { "สลิปรอตรวจ", JsonValue.Str(d, "review") }, new[] { "รอชำระ", JsonValue.Str(d, "pending") }, new[] { "สมัครใหม่ 7 วัน", JsonValue.Str(d, "new_users_7d") }, new[] { "รายได้ 30 วัน (USD)", Ui.Money(JsonValue.Decimal(d, "revenue_usd_30d"), "USD") }, new[] { "รายได้ 30 วัน (THB)", Ui.Money(JsonValue.Decimal(d, "revenue_thb_30d"), "THB") }, new[] { "คำขอถอนเงินรอโอน", JsonValue.Str(d, "withdrawals") }, new[] { "ยอดในกระเป๋าตัวแทนรวม", Ui.Money(JsonValue.Decimal(d, "wallets_thb"), "THB") } })
+            foreach (var m in new [] { new[] { "ผู้ใช้ทั้งหมด", J.S(d, "users") }, new[] { "ผู้เล่นที่มีเกม", J.S(d, "vip") }, new[] { PageAgent, J.S(d, "agents") }, new[] { "สลิปรอตรวจ", J.S(d, "review") }, new[] { "รอชำระ", J.S(d, "pending") }, new[] { "สมัครใหม่ 7 วัน", J.S(d, "new_users_7d") }, new[] { "รายได้ 30 วัน (USD)", Ui.Money(J.M(d, "revenue_usd_30d"), "USD") }, new[] { "รายได้ 30 วัน (THB)", Ui.Money(J.M(d, "revenue_thb_30d"), "THB") }, new[] { "คำขอถอนเงินรอโอน", J.S(d, "withdrawals") }, new[] { "ยอดในกระเป๋าตัวแทนรวม", Ui.Money(J.M(d, "wallets_thb"), "THB") } })
             {
                 // The fixed width keeps the stat cards in an even grid inside the WrapPanel.
                 var p = new StackPanel { Width = 170.0 }; p.Children.Add(Text(m[0], 12.0, muted)); p.Children.Add(Ui.Bold(Line(m[1], 28.0))); var b = Box(p); b.Padding = new Thickness(18); cards.Children.Add(b);
             }
             // Shortcut buttons appear only when the count is above zero. They open the agent
             // withdrawals or the slips waiting for review.
-            if (JsonValue.Long(d, "withdrawals") > 0) { var go = Btn("ดูคำขอถอนเงิน", Ui.Gold); go.Foreground = Ui.B("#2A1C00"); go.HorizontalAlignment = HorizontalAlignment.Left; go.Click += OpenAgentWithdrawals; body.Children.Add(go); }
-            if (JsonValue.Long(d, "review") > 0) { var go2 = Btn("ตรวจสลิปที่รออยู่", Ui.Gold); go2.Foreground = Ui.B("#2A1C00"); go2.HorizontalAlignment = HorizontalAlignment.Left; go2.Click += OpenOrdersForReview; body.Children.Add(go2); }
+            if (J.L(d, "withdrawals") > 0) { var go = Btn("ดูคำขอถอนเงิน", Ui.Gold); go.Foreground = Ui.B("#2A1C00"); go.HorizontalAlignment = HorizontalAlignment.Left; go.Click += OpenAgentWithdrawals; body.Children.Add(go); }
+            if (J.L(d, "review") > 0) { var go2 = Btn("ตรวจสลิปที่รออยู่", Ui.Gold); go2.Foreground = Ui.B("#2A1C00"); go2.HorizontalAlignment = HorizontalAlignment.Left; go2.Click += OpenOrdersForReview; body.Children.Add(go2); }
         }
     }
 }

@@ -112,8 +112,8 @@ namespace DalriVan
                 grid.Children.Add(Box(c));
             }
 
-            var ppId = Ui.Input(JsonValue.Str(s, "promptpay_id"), double.NaN);
-            var ppName = Ui.Input(JsonValue.Str(s, "promptpay_name"), double.NaN);
+            var ppId = Ui.Input(J.S(s, "promptpay_id"), double.NaN);
+            var ppName = Ui.Input(J.S(s, "promptpay_name"), double.NaN);
             // This is filled by the reseller loop further down. The save handler only reads it
             // when clicked, and by then every key/box pair has been added.
             var fields = new List<KeyValuePair<string, TextBox>>();
@@ -149,7 +149,7 @@ namespace DalriVan
             foreach (var d in settingFields)
             {
                 right2.Children.Add(Text(d[1], 12, muted));
-                var box = Ui.Input(JsonValue.Str(s, d[0]), double.NaN);
+                var box = Ui.Input(J.S(s, d[0]), double.NaN);
                 right2.Children.Add(box);
                 fields.Add(new KeyValuePair<string, TextBox>(d[0], box));
             }

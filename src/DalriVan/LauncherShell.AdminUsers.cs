@@ -30,7 +30,7 @@ namespace DalriVan
                 users = await AccountService.AdminUsers(adminSearch);
                 // Purchased games are fetched in one batch for every listed user id, keyed by that
                 // id, so the rows below look up by the same "id" value.
-                userGames = await AccountService.AdminUsersGames(users.Select(x => JsonValue.Str(x, "id")).ToList());
+                userGames = await AccountService.AdminUsersGames(users.Select(x => J.S(x, "id")).ToList());
                 
                 var allPlans = await AccountService.AllPlans();
                 // Only plans tied to a game are kept, because the purchase summary matches
@@ -57,24 +57,24 @@ namespace DalriVan
             {
                 // Users with no entry, or a null map, get null here, and every later check treats
                 // null and an empty map the same way ("no games").
-                var game = userGames != null && userGames.TryGetValue(JsonValue.Str(u, "id"), out var entry) ? entry as Dictionary<string, object> : null;
+                var game = userGames != null && userGames.TryGetValue(J.S(u, "id"), out var entry) ? entry as Dictionary<string, object> : null;
                 var row = new Grid();
                 row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
                 row.ColumnDefinitions.Add(new ColumnDefinition());
                 row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-                row.Children.Add(Ui.Avatar(JsonValue.Str(u, "avatar_url"), JsonValue.Str(u, "display_name"), 44));
+                row.Children.Add(Ui.Avatar(J.S(u, "avatar_url"), J.S(u, "display_name"), 44));
                 var info = new StackPanel { Margin = new Thickness(12, 0, 12, 0), VerticalAlignment = VerticalAlignment.Center };
                 Grid.SetColumn(info, 1);
                 row.Children.Add(info);
                 var nameLine = new StackPanel { Orientation = Orientation.Horizontal };
-                nameLine.Children.Add(Ui.Bold(Line(JsonValue.Str(u, "display_name"), 15)));
+                nameLine.Children.Add(Ui.Bold(Line(J.S(u, "display_name"), 15)));
                 // The id is zero-padded to eight digits, e.g. 4521 shows as "ID 00004521".
-                nameLine.Children.Add(Line("   ID " + JsonValue.Long(u, "dravolia_id").ToString("00000000"), 13, muted));
+                nameLine.Children.Add(Line("   ID " + J.L(u, "dravolia_id").ToString("00000000"), 13, muted));
                 info.Children.Add(nameLine);
-                info.Children.Add(Line((JsonValue.Str(u, "email") ?? "-") + " • " + (JsonValue.Str(u, "provider") ?? "") + " • " + AppLanguage.T("สมัคร ") + Ui.Date(JsonValue.Time(u, "created_at")) + " • " + AppLanguage.T("ล่าสุด ") + Ui.Date(JsonValue.Time(u, "last_seen")), 12, muted));
+                info.Children.Add(Line((J.S(u, "email") ?? "-") + " • " + (J.S(u, "provider") ?? "") + " • " + AppLanguage.T("สมัคร ") + Ui.Date(J.T(u, "created_at")) + " • " + AppLanguage.T("ล่าสุด ") + Ui.Date(J.T(u, "last_seen")), 12, muted));
                 var roleLine = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 4, 0, 0) };
                 info.Children.Add(roleLine);
-                roleLine.Children.Add(Ui.Pill(Ui.Role(JsonValue.Str(u, "role")), ColorBrush("#193B58"), Brushes.White));
+                roleLine.Children.Add(Ui.Pill(Ui.Role(J.S(u, "role")), ColorBrush("#193B58"), Brushes.White));
                 roleLine.Children.Add(Ui.Pill(game != null && game.Count > 0 ? AppLanguage.T("เกมที่ซื้อแล้ว: ") + game.Count : AppLanguage.T("ยังไม่ได้ซื้อเกม"), game != null && game.Count > 0 ? Ui.Gold : ColorBrush("#2B3B4A"), game != null && game.Count > 0 ? Ui.B("#2A1C00") : Brushes.White));
                 if (game != null && game.Count > 0)
                 {
@@ -90,22 +90,22 @@ namespace DalriVan
                 }
                 // The ban pill goes after the role and games pills, so it sits at the end of the
                 // line.
-                if (JsonValue.Bool(u, "banned")) roleLine.Children.Add(Ui.Pill("ถูกระงับ", Ui.Red, Brushes.White));
-                if (!string.IsNullOrEmpty(JsonValue.Str(u, "agent_code")))
-                    info.Children.Add(Line(AppLanguage.T("รหัสตัวแทน ") + JsonValue.Str(u, "agent_code") + " • " + AppLanguage.T("กระเป๋า ") + Ui.Money(JsonValue.Decimal(u, "wallet_thb"), "THB") + " • " + AppLanguage.T("ลูกค้า ") + JsonValue.Long(u, "customers"), 12, Ui.Gold));
-                if (!string.IsNullOrEmpty(JsonValue.Str(u, "agent_name")))
-                    info.Children.Add(Line(AppLanguage.T("ผูกกับตัวแทน ") + JsonValue.Str(u, "agent_name") + " (ID " + JsonValue.Long(u, "agent_dravolia_id").ToString("00000000") + ")", 12, muted));
+                if (J.B(u, "banned")) roleLine.Children.Add(Ui.Pill("ถูกระงับ", Ui.Red, Brushes.White));
+                if (!string.IsNullOrEmpty(J.S(u, "agent_code")))
+                    info.Children.Add(Line(AppLanguage.T("รหัสตัวแทน ") + J.S(u, "agent_code") + " • " + AppLanguage.T("กระเป๋า ") + Ui.Money(J.M(u, "wallet_thb"), "THB") + " • " + AppLanguage.T("ลูกค้า ") + J.L(u, "customers"), 12, Ui.Gold));
+                if (!string.IsNullOrEmpty(J.S(u, "agent_name")))
+                    info.Children.Add(Line(AppLanguage.T("ผูกกับตัวแทน ") + J.S(u, "agent_name") + " (ID " + J.L(u, "agent_dravolia_id").ToString("00000000") + ")", 12, muted));
                 var actions = new WrapPanel { MaxWidth = 330, VerticalAlignment = VerticalAlignment.Center };
                 Grid.SetColumn(actions, 2);
                 row.Children.Add(actions);
 
                 // uid and banned are captured per row so each button's handler acts on its own
                 // account and the state at render time.
-                var uid = JsonValue.Str(u, "id");
-                var banned = JsonValue.Bool(u, "banned");
+                var uid = J.S(u, "id");
+                var banned = J.B(u, "banned");
 
                 // --- Level adjustment UI ---
-                var roleCombo = new ComboBox { ItemsSource = new[] { "user", "agent", "admin" }, SelectedItem = JsonValue.Str(u, "role"), Width = 90, Margin = new Thickness(0, 6, 8, 0) };
+                var roleCombo = new ComboBox { ItemsSource = new[] { "user", "agent", "admin" }, SelectedItem = J.S(u, "role"), Width = 90, Margin = new Thickness(0, 6, 8, 0) };
                 actions.Children.Add(roleCombo);
                 var roleBtn = Btn("ตั้งระดับ", ColorBrush("#193B58"));
                 roleBtn.FontSize = 12;
@@ -138,13 +138,13 @@ namespace DalriVan
                 };
 
                 // --- Wallet Management UI (Assign Funds to Agents) ---
-                if (!string.IsNullOrEmpty(JsonValue.Str(u, "agent_code")))
+                if (!string.IsNullOrEmpty(J.S(u, "agent_code")))
                 {
                     var walletBtn = Btn("ปรับกระเป๋า", ColorBrush("#193B58"));
                     walletBtn.FontSize = 12;
                     actions.Children.Add(walletBtn);
                     walletBtn.Click += async (s, e) => {
-                        var currentWallet = JsonValue.Decimal(u, "wallet_thb");
+                        var currentWallet = J.M(u, "wallet_thb");
                         decimal amount;
                         if (!decimal.TryParse(InputBox(AppLanguage.T("จำนวนเงิน (บาท) ปัจจุบัน ") + currentWallet, AppLanguage.T("ปรับกระเป๋า"), "0"), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out amount)) return;
                         await Act(walletBtn, "บันทึกแล้ว", async () => { await AccountService.AdminAdjustWallet(uid, amount, null); Render(); });
@@ -161,7 +161,7 @@ namespace DalriVan
                     banBtn.Click += async (s, e) =>
                     {
                         // Only banning asks for confirmation; unbanning goes straight through.
-                        if (!banned && System.Windows.MessageBox.Show(AppLanguage.T("ระงับบัญชี ") + JsonValue.Str(u, "display_name") + "?", "DalriVan", MessageBoxButton.YesNo) != MessageBoxResult.Yes) return;
+                        if (!banned && System.Windows.MessageBox.Show(AppLanguage.T("ระงับบัญชี ") + J.S(u, "display_name") + "?", "DalriVan", MessageBoxButton.YesNo) != MessageBoxResult.Yes) return;
                         await Act(banBtn, "บันทึกแล้ว", async () =>
                         {
                             // The new state is the inverse of the captured one; the Render that

@@ -329,9 +329,9 @@ namespace DalriVan
 
 
     /// <summary>
-    /// A card counts as unredeemed only when redeemed_at reads as null through JsonValue.Time.
+    /// A card counts as unredeemed only when redeemed_at reads as null through J.T.
     /// </summary>
-    static bool IsUnredeemed(Dictionary<string, object> c) { return JsonValue.Time(c, "redeemed_at") == null; }
+    static bool IsUnredeemed(Dictionary<string, object> c) { return J.T(c, "redeemed_at") == null; }
 
     void OpenAgentWithdrawals(object x, RoutedEventArgs e) { adminTab = "ถอนเงินตัวแทน"; Render(); }
     void OpenOrdersForReview(object x, RoutedEventArgs e) { adminTab = "คำสั่งซื้อ"; adminOrderFilter = "review"; Render(); }

@@ -84,7 +84,7 @@ namespace DalriVan
             catch (Exception ex) { if (id == renderId) AdminError(info, ex); return; }
             if (id != renderId) return;
             info.Children.Clear();
-            var code = JsonValue.Str(agent, "agent_code");
+            var code = J.S(agent, "agent_code");
             info.Children.Add(Ui.Bold(Text(AppLanguage.T("รหัสตัวแทน ") + code, 18)));
             var link = AccountService.AgentLink(code);
             info.Children.Add(Line(link, 12, muted));
@@ -93,14 +93,14 @@ namespace DalriVan
             info.Children.Add(copy);
             info.Children.Add(WalletCard());
             // The game codes the agent bought; a click copies one, and the unused ones are marked.
-            var codes = JsonValue.Arr(agent, "codes");
+            var codes = J.Arr(agent, "codes");
             int unused = 0;
             foreach (var c in codes) if (IsUnredeemed(c)) unused++;
             info.Children.Add(Ui.Bold(Line(AppLanguage.T("โค้ดของฉัน (") + unused + AppLanguage.T(" ยังไม่ใช้ / ") + codes.Count + AppLanguage.T(" ทั้งหมด)"), 16)));
             if (codes.Count == 0) info.Children.Add(Text("ยังไม่มีโค้ด", 13, muted));
             foreach (var c in codes)
             {
-                string value = JsonValue.Str(c, "code");
+                string value = J.S(c, "code");
                 bool open = IsUnredeemed(c);
                 var row = Btn(value + (open ? "  •  " + AppLanguage.T("ยังไม่ใช้") : ""), ColorBrush("#193B58"));
                 row.HorizontalAlignment = HorizontalAlignment.Left;

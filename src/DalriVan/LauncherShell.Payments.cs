@@ -31,7 +31,7 @@ namespace DalriVan
                 copy = await AccountService.CreatePromptPay(plan, target, kind, quantity, DiscountFor(kind, target));
                 // The payee name is fetched after the order exists; if only this call fails, copy
                 // is already set and the window still opens with an empty name.
-                var pi = await AccountService.RpcObj("payment_info", null); name = JsonValue.Str(pi, "promptpay_name");
+                var pi = await AccountService.RpcObj("payment_info", null); name = J.S(pi, "promptpay_name");
                 status.Text = AppLanguage.T("สร้างคำสั่งซื้อแล้ว • สแกนเพื่อชำระเงิน");
             }
             catch (Exception ex) { status.Text = AppLanguage.T("สร้างคำสั่งซื้อไม่สำเร็จ: ") + ex.Message; }

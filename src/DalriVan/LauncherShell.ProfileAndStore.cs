@@ -217,7 +217,7 @@ namespace DalriVan
                 row.Children.Add(box);
                 var apply = Btn("ใช้โค้ด", accent); apply.Margin = new Thickness(10, 0, 0, 6);
                 row.Children.Add(apply);
-                apply.Click += async (ss, ee) => await Act(apply, "ใช้โค้ดส่วนลดแล้ว", async () => { var r = await AccountService.CheckDiscount(box.Text.Trim()); storeDiscountCode = JsonValue.Str(r, "agent_code"); storeDiscountAgent = JsonValue.Str(r, "agent_name"); storeDiscountPct = (int)JsonValue.Long(r, "discount_pct"); Render(); });
+                apply.Click += async (ss, ee) => await Act(apply, "ใช้โค้ดส่วนลดแล้ว", async () => { var r = await AccountService.CheckDiscount(box.Text.Trim()); storeDiscountCode = J.S(r, "agent_code"); storeDiscountAgent = J.S(r, "agent_name"); storeDiscountPct = (int)J.L(r, "discount_pct"); Render(); });
             }
             return Box(col);
         }

@@ -65,13 +65,13 @@ namespace DalriVan
             if (orders.Count == 0) { holder.Children.Add(EmptyState(AppLanguage.T("ยังไม่มีคำสั่งซื้อ"))); return; }
             foreach (var o in orders)
             {
-                var st = JsonValue.Str(o, "status");
+                var st = J.S(o, "status");
                 var row = new DockPanel { Margin = new Thickness(0, 6, 0, 0) };
                 row.Children.Add(Ui.Pill(Ui.Status(st), Ui.StatusColor(st), Ui.B("#14202B")));
-                row.Children.Add(Line("  " + Ui.PlanName(JsonValue.Str(o, "plan_code")) + " • " + Ui.Money(JsonValue.Decimal(o, "amount"), JsonValue.Str(o, "currency")) + " • " + Ui.Method(JsonValue.Str(o, "method")) + " • " + Ui.Date(JsonValue.Time(o, "created_at")), 13, null));
+                row.Children.Add(Line("  " + Ui.PlanName(J.S(o, "plan_code")) + " • " + Ui.Money(J.M(o, "amount"), J.S(o, "currency")) + " • " + Ui.Method(J.S(o, "method")) + " • " + Ui.Date(J.T(o, "created_at")), 13, null));
                 if (st == "pending")
                 {
-                    var orderId = JsonValue.Str(o, "id");
+                    var orderId = J.S(o, "id");
                     var cancel = Btn("ยกเลิกคำสั่งซื้อ", ColorBrush("#3A2530")); cancel.FontSize = 12; cancel.Margin = new Thickness(10, 0, 0, 0);
                     cancel.Click += async (s, e) => await Act(cancel, "ยกเลิกแล้ว", async () => { await AccountService.CancelOrder(orderId); Render(); });
                     row.Children.Add(cancel);

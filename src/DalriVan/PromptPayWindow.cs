@@ -36,12 +36,12 @@ public class PromptPayWindow
         var panel = new StackPanel { Margin = new Thickness(30, 0, 30, 24) };
         Ui.SetBody(w, panel);
 
-        string payload = JsonValue.Str(order, "promptpay_payload");
-        string orderId = JsonValue.Str(order, "id");
-        decimal amount  = JsonValue.Decimal(order, "amount");
+        string payload = J.S(order, "promptpay_payload");
+        string orderId = J.S(order, "id");
+        decimal amount  = J.M(order, "amount");
 
         panel.Children.Add(Ui.Bold(Ui.T("สแกนจ่ายด้วยแอปธนาคาร", 22)));
-        panel.Children.Add(Ui.T("คำสั่งซื้อ #" + JsonValue.Str(order, "order_no") + " • " + Ui.PlanName(JsonValue.Str(order, "plan_code")), 13, Ui.Muted));
+        panel.Children.Add(Ui.T("คำสั่งซื้อ #" + J.S(order, "order_no") + " • " + Ui.PlanName(J.S(order, "plan_code")), 13, Ui.Muted));
 
         // QR ของร้าน
         var box = new Border { Background = Brushes.White, CornerRadius = new CornerRadius(14), Padding = new Thickness(12),

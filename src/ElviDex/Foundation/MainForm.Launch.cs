@@ -48,16 +48,16 @@ namespace ElviDex.Foundation {
 						var liveId = collector.SessionId;
 						ownerToken = launchToken;
 						UpdateText(subtitle, Tr("正在验证游戏授权"));
-						var session = await GameSessionRecovery.Open(api, DalriVan.Storage.Root, account, identity,
+						var s = await GameSessionRecovery.Open(api, DalriVan.Storage.Root, account, identity,
 							game.id, liveId, o => openedForPreparation = o);
 						// Polls up to 12 times, one second apart, for the session to become active
 						// before giving up.
 						for (var attempt = 0; attempt < 12; attempt++) {
-							session = await api.Call<GameSession>("client/game-sessions/" + session.id);
-							if (session.state == "ACTIVE") break;
+							s = await api.Call<GameSession>("client/game-sessions/" + s.id);
+							if (s.state == "ACTIVE") break;
 							await Task.Delay(1000);
 						}
-						if (session.state != "ACTIVE")
+						if (s.state != "ACTIVE")
 							throw new InvalidOperationException(UiText.T("游戏服务尚未确认主播身份。请检查后台投递记录。"));
 						using (var preparation = new CancellationTokenSource()) {
 							gameInstallCancellation = preparation;
@@ -74,7 +74,7 @@ namespace ElviDex.Foundation {
 								UpdateText(subtitle, notice);
 							});
 							try {
-								await GamePackageAdapter.Prepare(game.id, session.manifest, progress,
+								await GamePackageAdapter.Prepare(game.id, s.manifest, progress,
 									api.Endpoint, api.SessionToken, preparation.Token);
 								preparation.Token.ThrowIfCancellationRequested();
 								installCompleted = true;
@@ -88,7 +88,7 @@ namespace ElviDex.Foundation {
 						}
 						Func<bool> sameLaunchContext = () => !closing && api.SessionToken == launchToken
 							&& collector != null && collector.SessionId == liveId && collector.Running;
-						var scope = session.id + "/" + liveId;
+						var scope = s.id + "/" + liveId;
 						// The launch request id is reused for the same session and room, so a
 						// retried or repeated resume is recognised by the server as the same
 						// launch; a new scope or a cleared id starts a fresh one.
@@ -104,7 +104,7 @@ namespace ElviDex.Foundation {
 						// collector still match those captured before install; a change ends the
 						// loop and the check below reports it.
 						while (sameLaunchContext()) try {
-							active = await api.Call<GameSession>("client/game-sessions/" + session.id + "/resume",
+							active = await api.Call<GameSession>("client/game-sessions/" + s.id + "/resume",
 								new { roomId = liveId, launchRequestId });
 							break;
 						} catch (Exception error) {
@@ -129,9 +129,9 @@ namespace ElviDex.Foundation {
 						}
 						if (!sameLaunchContext()) throw new InvalidOperationException(
 							UiText.T("身份或直播连接已变化，请重新核对后启动"));
-						programExits.Remember(session.id, launchRequestId, active == null ? null : active.exitProof);
+						programExits.Remember(s.id, launchRequestId, active == null ? null : active.exitProof);
 						pendingGameLaunch = null;
-						using (var process = GamePackageAdapter.Launch(game.id, session, api.Endpoint, appInstance, launchRequestId))
+						using (var process = GamePackageAdapter.Launch(game.id, s, api.Endpoint, appInstance, launchRequestId))
 							await GameHost.WaitForHandoff(process, appInstance);
 						alreadyWatchedGame = true;
 						watchedGameRunning = true;

@@ -235,9 +235,10 @@ namespace ElviDex.Foundation
                 unauthorized = caught;
             }
             if (unauthorized == null) return;
+            var error = unauthorized;
             // Only a plain invalid session (401 SESSION_INVALID) may be recovered from saved
             // credentials, and only when the caller allows it.
-            if (unauthorized.Status == 401 && unauthorized.Code == "SESSION_INVALID" && allowSavedRecovery && await TryRestoreSession(generation, token)) return;
+            if (error.Status == 401 && error.Code == "SESSION_INVALID" && allowSavedRecovery && await TryRestoreSession(generation, token)) return;
             // Recovery awaited, so it is checked again that no other login change has taken place
             // before the session is cleared.
             if (generation != accountGeneration || token != api.SessionToken) return;
@@ -252,7 +253,7 @@ namespace ElviDex.Foundation
             identity = null;
             // For disabled or restricted cards the game sessions are kept and the token
             // remembered, while other failures clear sessions and saved login.
-            if (unauthorized.Code == "CARD_DISABLED" || unauthorized.Code == "AGENT_RESTRICTED")
+            if (error.Code == "CARD_DISABLED" || error.Code == "AGENT_RESTRICTED")
                 disabledGameCloseToken = token;
             else
             {
@@ -260,7 +261,7 @@ namespace ElviDex.Foundation
                 try { SessionStore.Save(null, null, null, 0); } catch { }
             }
             ResetIdentitySwitch();
-            notice = accountMessage = unauthorized.Message;
+            notice = accountMessage = error.Message;
             Render();
         }
     }
