@@ -33,7 +33,7 @@ namespace DalriVan
         {
             using(var linked=System.Threading.CancellationTokenSource.CreateLinkedTokenSource(token)){
             linked.CancelAfter(timeout);
-            using(linked.Token.Register(new Action(CloseGuts)))
+            using(linked.Token.Register(new Action(StopListening)))
             {
             while(true)
             {
@@ -100,7 +100,7 @@ namespace DalriVan
         }
 
         public void Dispose(){try{listener.Stop();}catch{}}
-        void CloseGuts(){try{listener.Stop();}catch{}}
+        void StopListening(){try{listener.Stop();}catch{}}
     }
 
     public static class AccountTests

@@ -65,8 +65,8 @@ namespace DalriVan
             // Drawing uses a 500x580 design space that is scaled to fit, centred horizontally and
             // aligned to the bottom. For example, at 1000x580 with Scale 1, s = min(2, 1) = 1, and
             // the jar is offset 250 right and 0 down.
-            double full = Math.Min(W / 500, H / 580), s = full * Scale;
-            TransformGroup transform = new TransformGroup(); transform.Children.Add(new ScaleTransform(s, s)); transform.Children.Add(new TranslateTransform((W - 500 * s) / 2, H - 580 * s));
+            double full = Math.Min(W / GteJarSim.W, H / GteJarSim.H), s = full * Scale;
+            TransformGroup transform = new TransformGroup(); transform.Children.Add(new ScaleTransform(s, s)); transform.Children.Add(new TranslateTransform((W - GteJarSim.W * s) / 2, H - GteJarSim.H * s));
             dc.PushTransform(transform);
             // Gifts inside the jar are clipped to its interior and drawn before the glass, so the
             // body tint lies over them. Overflow gifts are drawn afterwards, unclipped and in

@@ -126,7 +126,7 @@ sealed class GameGuideForm:Form{
    browser.CoreWebView2.Navigate(address);
   } catch(WebView2RuntimeNotFoundException) {
    if(!IsDisposed) {
-    status.Text = UiText.T("缺少微软 WebView2 网页组件，请联网重新运行 FsF 安装程序。");
+    status.Text = UiText.T(BrowserRuntime.MissingMessage);
     retry.Visible = true;
    }
   } catch(Exception) {
