@@ -1,26 +1,8 @@
-#pragma warning disable CS1591, CS1587, CS0078, CS0162, CS0168, CS0169, CS0219
-
 using System;
 using System.Collections.Generic;
-using System.IO;
-using System.Text;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using System.Windows.Media.Imaging;
-using System.Windows.Documents;
-using System.Threading;
-using System.Web.Script.Serialization;
-using System.Globalization;
-using System.Linq;
-using Size = System.Windows.Size;
-using Timer = System.Threading.Timer;
-using Button     = System.Windows.Controls.Button;
-using Panel      = System.Windows.Controls.Panel;
-using TextBox    = System.Windows.Controls.TextBox;
-using CheckBox   = System.Windows.Controls.CheckBox;
-using ComboBox   = System.Windows.Controls.ComboBox;
-using ProgressBar= System.Windows.Controls.ProgressBar;
 
 namespace DalriVan
 {
