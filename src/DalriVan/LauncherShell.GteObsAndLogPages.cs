@@ -104,17 +104,17 @@ namespace DalriVan
     void GteObsPage(StackPanel content)
     {
         string bg = GteData.Str(gteState, "obs_bg", "");
-        string selected = GteData.Str(gteState, "obs_preview", "likers");
+        string previewKind = GteData.Str(gteState, "obs_preview", "likers");
         // A stored preview key that no longer matches any widget falls back to "likers". Without
         // this the First() call further down would throw.
-        if (!GteWidgets.Any(x => x[0] == selected)) selected = "likers";
+        if (!GteWidgets.Any(x => x[0] == previewKind)) previewKind = "likers";
 
         var left = new StackPanel();
         left.Children.Add(GTitle("วิดเจ็ต"));
         foreach (var w in GteWidgets)
         {
             string kind = w[0], label = AppLanguage.T(w[1]);
-            bool block1 = kind == selected;
+            bool block1 = kind == previewKind;
             var row = new Grid { Margin = new Thickness(0, 0, 0, 8) };
             row.ColumnDefinitions.Add(new ColumnDefinition());
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
@@ -188,11 +188,11 @@ namespace DalriVan
         left.Children.Add(note);
 
         var right = new StackPanel();
-        var widget = GteWidgets.First(x => x[0] == selected);
+        var widget = GteWidgets.First(x => x[0] == previewKind);
         right.Children.Add(GTitle(AppLanguage.T("ตัวอย่างผลลัพธ์: ") + AppLanguage.T(widget[1]).Trim()));
         // Preview height depends on the widget: win 160, stats 120, jar 400, everything else 380.
-        double previewHeight = (selected == "win") ? 160 : (selected == "stats") ? 120 : (selected == "jar") ? 400 : 380;
-        var preview = new GteOverlayView(selected);
+        double previewHeight = (previewKind == "win") ? 160 : (previewKind == "stats") ? 120 : (previewKind == "jar") ? 400 : 380;
+        var preview = new GteOverlayView(previewKind);
         right.Children.Add(new Border { Height = previewHeight, CornerRadius = new CornerRadius(10), ClipToBounds = true, BorderBrush = Ui.B("#1E4566"), BorderThickness = new Thickness(1), Background = (bg == "") ? Checker() : Ui.B(bg), Child = preview });
         var livePrevStatus = Line(GteEngine.Running ? AppLanguage.T("แสดงผลจริงจาก LIVE • อัปเดตทุก 0.5 วินาที") : AppLanguage.T("ระบบยังไม่พร้อม • รอสักครู่"), 11, muted);
         livePrevStatus.Margin = new Thickness(0, 6, 0, 0);
@@ -276,11 +276,11 @@ namespace DalriVan
         var top = new Grid { Margin = new Thickness(0, 0, 0, 10) };
         var leftF = new StackPanel { Orientation = Orientation.Horizontal };
         leftF.Children.Add(Line(AppLanguage.T("ตัวกรอง:"), 13, muted));
-        foreach (var filter in new[] { new[] { "all", "ทั้งหมด" }, new[] { "live", "LIVE" }, new[] { "cmd", "คำสั่ง" } })
+        foreach (var option in new[] { new[] { "all", "ทั้งหมด" }, new[] { "live", "LIVE" }, new[] { "cmd", "คำสั่ง" } })
         {
-            string key = filter[0];
+            string key = option[0];
             bool on = gteFilter == key;
-            var filterButton = Btn(filter[1], on ? accent : Brushes.Transparent);
+            var filterButton = Btn(option[1], on ? accent : Brushes.Transparent);
             filterButton.BorderBrush = on ? accent : Ui.B("#3A6A92"); filterButton.BorderThickness = new Thickness(1);
             filterButton.Padding = new Thickness(16, 6, 16, 6); filterButton.Margin = new Thickness(10, 0, 0, 0);
             if (on) filterButton.Foreground = Brushes.White;
